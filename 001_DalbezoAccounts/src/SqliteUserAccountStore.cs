@@ -709,6 +709,27 @@ internal sealed class SqliteUserAccountStore
         InsertLoginLog(connection, null, userId, userName, now, result);
     }
 
+    internal void RecordFailedLogin(Guid? userId, string userName, DateTimeOffset now)
+    {
+        using DatabaseConnection connection = Open();
+        using System.Data.Common.DbTransaction transaction =
+            connection.BeginTransaction();
+        // A known user's failure count goes up with the log row; an unknown name is only logged.
+        if (userId is not null)
+        {
+            using DatabaseCommand update = connection.CreateCommand();
+            update.Transaction = transaction;
+            update.CommandText =
+                "UPDATE Users SET FailedLoginCount=FailedLoginCount+1 WHERE UserId=$id;";
+            update.Parameters.AddWithValue("$id", userId.Value.ToString("D"));
+            update.ExecuteNonQuery();
+        }
+
+        InsertLoginLog(connection, transaction, userId, userName, now,
+            AuthenticationStatus.InvalidCredentials);
+        transaction.Commit();
+    }
+
     internal IReadOnlyList<UserLoginLog> ListLoginLogs(int maximumCount)
     {
         using DatabaseConnection connection = Open();
