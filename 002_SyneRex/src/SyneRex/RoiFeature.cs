@@ -16,7 +16,7 @@ namespace SyneRex
         // ---------- 原始几何 ----------
 
         [Browsable(false)]
-        public Point[]? Contour { get; set; }
+        public OpenCvSharp.Point[]? Contour { get; set; }
 
         /// <summary>
         /// Each converter type sets how many decimals the panel shows, so Area is shown with none
