@@ -34,14 +34,14 @@ internal static class AppLocalization
     /// Remembers the catalogue entry that an element's text was last matched to. Ambiguous texts
     /// can then still switch back and forth after the first translation.
     /// </summary>
-    private static readonly ConditionalWeakTable<object, LocalizedTextState> TextStates = [];
+    private static readonly ConditionalWeakTable<object, LocalizedTextState> TextStates = new();
     private static readonly ConditionalWeakTable<object, Dictionary<string, LocalizedTextState>> PropertyTextStates =
-        [];
-    private static readonly ConditionalWeakTable<Control, object> TextExclusions = [];
-    private static readonly ConditionalWeakTable<TreeNode, object> NodeTextExclusions = [];
-    private static readonly ConditionalWeakTable<ToolStripItem, object> ItemTextExclusions = [];
-    private static readonly ConditionalWeakTable<DataGridViewColumn, object> CellTextExclusions = [];
-    private static readonly ConditionalWeakTable<ListControl, object> LocalizedLists = [];
+        new();
+    private static readonly ConditionalWeakTable<Control, object> TextExclusions = new();
+    private static readonly ConditionalWeakTable<TreeNode, object> NodeTextExclusions = new();
+    private static readonly ConditionalWeakTable<ToolStripItem, object> ItemTextExclusions = new();
+    private static readonly ConditionalWeakTable<DataGridViewColumn, object> CellTextExclusions = new();
+    private static readonly ConditionalWeakTable<ListControl, object> LocalizedLists = new();
     private static readonly List<TemplateTranslation> Templates = [];
     private static System.Windows.Forms.Timer? _refreshTimer;
     /// <summary>
@@ -88,9 +88,19 @@ internal static class AppLocalization
         _refreshTimer.Start();
     }
 
-    internal static void SetLanguageCode(string? code, bool raiseEvent = true)
+    /// <summary>
+    /// With persist the language is also stored in "Ui.Settings", which Initialize reads, so the
+    /// next start shows the windows before login in it.
+    /// </summary>
+    internal static void SetLanguageCode(string? code, bool raiseEvent = true, bool persist = false)
     {
         SetLanguage(ParseLanguageCode(code), raiseEvent);
+        if (persist)
+        {
+            HostCentralDatabase.Shared.SaveConfiguration(
+                UiSettingsSection,
+                new AppLanguageSettings { Language = CurrentLanguage == AppUiLanguage.English ? "en-US" : "zh-CN" });
+        }
     }
 
     internal static void SetLanguageCodeExcept(string? code, Form excludedForm, bool raiseEvent = true)
@@ -431,7 +441,7 @@ internal static class AppLocalization
         {
             textBox.PlaceholderText = TranslateOwnedPropertyText(
                 textBox,
-                nameof(TextBox.PlaceholderText),
+                "PlaceholderText",
                 textBox.PlaceholderText);
         }
 

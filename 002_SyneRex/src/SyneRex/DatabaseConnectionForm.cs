@@ -91,14 +91,16 @@ internal sealed class DatabaseConnectionForm : Form
         _addresses.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
         {
             BackColor = Color.FromArgb(55, 59, 63),
-            ForeColor = Color.White
+            ForeColor = Color.White,
+            Font = Font
         };
         _addresses.DefaultCellStyle = new DataGridViewCellStyle
         {
             BackColor = BackColor,
             ForeColor = Color.Gainsboro,
             SelectionBackColor = Color.FromArgb(52, 98, 150),
-            SelectionForeColor = Color.White
+            SelectionForeColor = Color.White,
+            Font = Font
         };
         _addresses.Columns.Add(new DataGridViewTextBoxColumn
         {

@@ -265,7 +265,7 @@ internal sealed class HostTelemetry : IDisposable
             FaultMessage = message,
             Severity = severity,
             OsVersion = Environment.OSVersion.VersionString,
-            Metadata = metadata == null ? null : new Dictionary<string, object?>(metadata)
+            Metadata = metadata == null ? null : metadata.ToDictionary(pair => pair.Key, pair => pair.Value)
         };
     }
 

@@ -61,7 +61,7 @@ static class ProgramWorkspace
         // Task scope keeps only the "Slot:{task}" part, Points scope keeps only "Points", and
         // Project scope keeps every part.
         foreach (var key in parts.Keys.ToArray()) if (scope==ProgramDataScope.Task&&key!=$"Slot:{task}"||scope==ProgramDataScope.Points&&key!="Points") parts.Remove(key);
-        if (scope==ProgramDataScope.Project) foreach (string key in new[]{"PixelPulseRatio","RoiConfiguration","AffineCalibration"})
+        if (scope==ProgramDataScope.Machine) foreach (string key in new[]{"PixelPulseRatio","RoiConfiguration","AffineCalibration"})
             if (project[key] is JsonNode node) parts[key]=node.ToJsonString();
         return parts;
     }

@@ -172,7 +172,7 @@ internal sealed class UserLoginForm : Form {
             int remaining = MaximumAttempts - _attempts;
             // A disabled account gets its own message instead of the remaining-attempts count, but
             // still uses up an attempt.
-            _message.Text = result.Status == Dalbezo.Accounts.AuthenticationStatus.UserDisabled
+            _message.Text = result.Status == Dalbezo.Accounts.AuthenticationStatus.Disabled
                 ? "该用户已停用。"
                 : $"密码错误，还可尝试 {remaining} 次。";
             // The password is cleared and refocused after each failure so the next attempt starts

@@ -60,7 +60,8 @@ internal static class WindowWorkingArea
                 fit(false);
             }
         };
-        form.DpiChanged += (_, _) => fit(false);
+        // Mono has no DpiChanged (its WinForms never changes DPI); only .NET Framework hooks it.
+        if (Type.GetType("Mono.Runtime") is null) HookDpiChanged(form, () => fit(false));
         form.ResizeEnd += (_, _) => fit(false);
         SystemEvents.DisplaySettingsChanged += invalidate;
         SystemEvents.UserPreferenceChanged += invalidate;
@@ -71,6 +72,17 @@ internal static class WindowWorkingArea
             SystemEvents.DisplaySettingsChanged -= invalidate;
             SystemEvents.UserPreferenceChanged -= invalidate;
         };
+    }
+
+    private static void HookDpiChanged(Form form, Action fit) => form.DpiChanged += (_, _) => fit();
+
+    /// <summary>
+    /// Control.LogicalToDeviceUnits, which Mono lacks: the size scaled by the form's DPI over 96.
+    /// </summary>
+    private static Size ScaleToDeviceUnits(Form form, Size size)
+    {
+        using Graphics graphics = form.CreateGraphics();
+        return new Size((int)Math.Round(size.Width * graphics.DpiX / 96F), (int)Math.Round(size.Height * graphics.DpiY / 96F));
     }
 
     /// <summary>
@@ -96,7 +108,7 @@ internal static class WindowWorkingArea
         // Border and title-bar size at the current DPI, added because MinimumSize covers the whole
         // window while the requirement is for the client area.
         Size chrome = form.Size - form.ClientSize;
-        Size minimum = form.LogicalToDeviceUnits(minimumClientSize) + chrome;
+        Size minimum = ScaleToDeviceUnits(form, minimumClientSize) + chrome;
 
         form.MaximumSize = available.Size;
         // Minimum is also capped by the working area so it can never exceed MaximumSize on a small
