@@ -16,6 +16,8 @@ internal sealed class SerialMachineTransportChannel : ISelectableSerialTransport
         StopBits = StopBits.One,
     };
 
+    private int _readerGeneration;
+
     internal SerialMachineTransportChannel()
     {
         _port.DataReceived += HandleDataReceived;
@@ -48,6 +50,39 @@ internal sealed class SerialMachineTransportChannel : ISelectableSerialTransport
         _port.Open();
         // Drops bytes left over from before the open so the first reads start clean.
         DiscardBuffers();
+        if (Type.GetType("Mono.Runtime") is not null)
+            StartMonoReader();
+    }
+
+    /// <summary>
+    /// Mono never raises DataReceived, so under Mono a background thread polls the port and feeds
+    /// the same handler until the port is closed or reopened.
+    /// </summary>
+    private void StartMonoReader()
+    {
+        int generation = Interlocked.Increment(ref _readerGeneration);
+        new Thread(() =>
+        {
+            try
+            {
+                while (generation == Volatile.Read(ref _readerGeneration) && _port.IsOpen)
+                {
+                    if (_port.BytesToRead > 0)
+                        HandleDataReceived(_port, null!);
+                    else
+                        Thread.Sleep(5);
+                }
+            }
+            catch (Exception ex) when (_port.IsOpen)
+            {
+                Faulted?.Invoke(new InvalidOperationException("读取本地串口失败。", ex));
+            }
+            catch
+            {
+                // The port closed while it was being polled.
+            }
+        })
+        { IsBackground = true, Name = "Serial reader " + _port.PortName }.Start();
     }
 
     public void DiscardBuffers()
@@ -93,7 +128,7 @@ internal sealed class SerialMachineTransportChannel : ISelectableSerialTransport
             if (read == buffer.Length)
                 BytesReceived?.Invoke(buffer);
             else if (read > 0)
-                BytesReceived?.Invoke(buffer[..read]);
+                BytesReceived?.Invoke(buffer.AsSpan(0, read).ToArray());
         }
         catch (Exception ex)
         {

@@ -919,7 +919,7 @@ namespace SyneRex
             return OpenPort(portName, assertControlLines: true);
         }
 
-        internal bool OpenPort(string portName, bool assertControlLines)
+        internal bool OpenPort(string portName, bool assertControlLines = true, bool promptOnFailure = true)
         {
             if (_transport is not ISelectableSerialTransportChannel selectableTransport)
             {
@@ -939,7 +939,7 @@ namespace SyneRex
             catch (Exception ex)
             {
                 RaiseComLog("OPEN " + portName + " FAIL: " + ex.Message);
-                if (!_suppressOpenPortErrorEvents)
+                if (!_suppressOpenPortErrorEvents && promptOnFailure)
                 {
                     RaiseError(ex.Message);
                 }
@@ -1328,7 +1328,7 @@ namespace SyneRex
 
                 // The RESULT payload is everything after the status byte. For example, p = {00,
                 // 0A, ...} gives status 0 and a payload that begins 0x0A.
-                byte[] payload = plen > 1 ? p[1..] : Array.Empty<byte>();
+                byte[] payload = plen > 1 ? p.AsSpan(1).ToArray() : Array.Empty<byte>();
                 // The safety-config read that runs inside a run start is kept off OnCommandResult,
                 // so UI listeners never see it as a user query.
                 bool runSafetySnapshotRequest = _readingRunSafetyConfig &&

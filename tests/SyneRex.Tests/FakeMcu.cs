@@ -1,0 +1,84 @@
+namespace SyneRex.Tests;
+
+/// <summary>
+/// Test MCU: collects the host's 55 AA frames, hands each command (type 0x01) to Handler and
+/// sends back the frames it returns. By default every command gets ACK_OK and an empty RES_OK.
+/// </summary>
+internal sealed class FakeMcu
+{
+    private readonly object _sync = new();
+    private readonly List<byte> _pending = new();
+    private readonly List<(byte Command, byte[] Parameters)> _commands = new();
+    private readonly Action<byte[]> _send;
+
+    internal FakeMcu(Action<byte[]> send) => _send = send;
+
+    internal Func<byte, byte[], byte[][]> Handler { get; set; } = (command, _) => Reply(command, 0, []);
+
+    internal List<(byte Command, byte[] Parameters)> Commands
+    {
+        get { lock (_sync) return _commands.ToList(); }
+    }
+
+    /// <summary>An external transport for <paramref name="create"/>: host writes reach this MCU,
+    /// replies are fed back on a pool thread, in order.</summary>
+    internal static (SerialPortManager Manager, FakeMcu Mcu) Attach(MCU_UART_ROLE requestedRole = MCU_UART_ROLE.UNKNOWN)
+    {
+        SerialPortManager? manager = null;
+        FakeMcu? mcu = null;
+        mcu = new FakeMcu(reply => Task.Run(() => manager!.FeedExternalData(reply)));
+        manager = new SerialPortManager(0, "fake", "TCP fake", () => true, mcu.Accept, requestedRole);
+        return (manager, mcu);
+    }
+
+    internal static byte[] Frame(byte type, params byte[] data)
+    {
+        byte[] frame = [0x55, 0xAA, type, (byte)data.Length, .. data, 0, 0];
+        ushort crc = 0xFFFF;
+        for (int index = 2; index < frame.Length - 2; index++)
+        {
+            crc ^= frame[index];
+            for (int bit = 0; bit < 8; bit++)
+                crc = (crc & 1) != 0 ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+        }
+        frame[^2] = (byte)crc;
+        frame[^1] = (byte)(crc >> 8);
+        return frame;
+    }
+
+    /// <summary>ACK [command, ackStatus], then RESULT [command, resultStatus, payload…] when
+    /// <paramref name="resultStatus"/> is given.</summary>
+    internal static byte[][] Reply(byte command, byte? resultStatus, byte[] payload, byte ackStatus = 0)
+        => resultStatus is byte status
+            ? [Frame(0x02, command, ackStatus), Frame(0x03, [command, status, .. payload])]
+            : [Frame(0x02, command, ackStatus)];
+
+    internal void Accept(byte[] bytes)
+    {
+        var replies = new List<byte[]>();
+        lock (_sync)
+        {
+            _pending.AddRange(bytes);
+            while (_pending.Count >= 6)
+            {
+                if (_pending[0] != 0x55 || _pending[1] != 0xAA)
+                {
+                    _pending.RemoveAt(0);
+                    continue;
+                }
+                int total = _pending[3] + 6;
+                if (_pending.Count < total)
+                    break;
+                byte[] frame = _pending.GetRange(0, total).ToArray();
+                _pending.RemoveRange(0, total);
+                if (frame[2] != 0x01 || frame[3] == 0 || !frame.SequenceEqual(Frame(0x01, frame.Skip(4).Take(frame[3]).ToArray())))
+                    continue;
+                byte[] parameters = frame.Skip(5).Take(frame[3] - 1).ToArray();
+                _commands.Add((frame[4], parameters));
+                replies.AddRange(Handler(frame[4], parameters));
+            }
+        }
+        if (replies.Count > 0)
+            _send(replies.SelectMany(reply => reply).ToArray());
+    }
+}
