@@ -20,13 +20,13 @@ internal sealed class FakeMcu
         get { lock (_sync) return _commands.ToList(); }
     }
 
-    /// <summary>An external transport for <paramref name="create"/>: host writes reach this MCU,
-    /// replies are fed back on a pool thread, in order.</summary>
+    /// <summary>A manager on an external transport whose writes reach this MCU; replies are fed
+    /// back on a thread of their own (the pool may be starved by other tests).</summary>
     internal static (SerialPortManager Manager, FakeMcu Mcu) Attach(MCU_UART_ROLE requestedRole = MCU_UART_ROLE.UNKNOWN)
     {
         SerialPortManager? manager = null;
         FakeMcu? mcu = null;
-        mcu = new FakeMcu(reply => Task.Run(() => manager!.FeedExternalData(reply)));
+        mcu = new FakeMcu(reply => new Thread(() => manager!.FeedExternalData(reply)).Start());
         manager = new SerialPortManager(0, "fake", "TCP fake", () => true, mcu.Accept, requestedRole);
         return (manager, mcu);
     }
