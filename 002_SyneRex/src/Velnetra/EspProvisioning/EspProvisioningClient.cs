@@ -181,7 +181,7 @@ public sealed class EspProvisioningClient : IAsyncDisposable
         // The ESP's error body is put into the exception message to keep the device-side cause
         // visible.
         var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-        throw new HttpRequestException($"ESP HTTP {(int)response.StatusCode}: {body}", null, response.StatusCode);
+        throw new HttpRequestException($"ESP HTTP {(int)response.StatusCode}: {body}");
     }
 
     private static IPAddress ParseAddress(string? value) =>

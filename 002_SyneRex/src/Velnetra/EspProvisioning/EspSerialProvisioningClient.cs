@@ -267,7 +267,7 @@ public sealed class EspSerialProvisioningClient : IAsyncDisposable
         var effectiveConfigSource = value.Length == 10
             ? value[5]
             : (byte)0x01;
-        var stationAddress = new IPAddress(value.AsSpan(offset, 4));
+        var stationAddress = new IPAddress(value.AsSpan(offset, 4).ToArray());
         return new EspStatus((EspNetworkState)value[0], value[1], value[2],
             value[3], effectiveWifiChannel, effectiveConfigSource,
             0, stationAddress, IPAddress.Any, string.Empty);
@@ -364,7 +364,7 @@ public sealed class EspSerialProvisioningClient : IAsyncDisposable
                 || frame.Value.Length != 6) continue;
             backends.Add(new ServerEndpointSettings(
                 true,
-                new IPAddress(frame.Value.AsSpan(0, 4)).ToString(),
+                new IPAddress(frame.Value.AsSpan(0, 4).ToArray()).ToString(),
                 BinaryPrimitives.ReadUInt16LittleEndian(
                     frame.Value.AsSpan(4))));
         }

@@ -98,6 +98,7 @@ namespace Velnetra.EspProvisioningTool
                 {
                     _passwordStore.Save(ssid, password);
                     _passwordSsid = ssid;
+                    _historyStore.SaveLastSsid(_connectedEspIdentity, ssid);
                     AppendLog("Wi-Fi 密码已明文保存到中央数据库，可随数据库复制到其他电脑。");
                 }
                 catch (Exception saveException)

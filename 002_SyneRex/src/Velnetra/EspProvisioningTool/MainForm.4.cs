@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using Velnetra.EspProvisioning;
-using Velnetra.MotionCore.IO;
 
 using Npgsql;
 
@@ -151,7 +150,7 @@ partial class MainForm
                     AccessPointConnected = (payload[3] & 0x02) != 0,
                     ServerSocketConnected = (payload[3] & 0x10) != 0
                 };
-                var (socketText, socketColor) = VerifyServerConnection(currentProfile, new IPAddress(payload.AsSpan(8, 4)));
+                var (socketText, socketColor) = VerifyServerConnection(currentProfile, new IPAddress(payload.AsSpan(8, 4).ToArray()));
                 SetBackendConnectionStatus(socketText, socketColor);
                 RefreshSummaryConnectionStatus((currentProfile.AccessPointConnected ? "已连接到AP" : "未连接AP") + "，" + socketText);
             }
@@ -195,7 +194,7 @@ partial class MainForm
             var client = RequireSerialClient();
             var servers = client.SupportsEspBackendDiscovery
                 ? await client.DiscoverBackendsAsync(token)
-                : await DiscoverBackendsFromHostAsync(token);
+                : await SearchServersAsync(token);
             if (!client.SupportsEspBackendDiscovery)
             {
                 AppendLog("当前 ESP 为旧版兼容模式：由 Host 在当前局域网搜索后台；保存后 ESP 将按所选地址自动连接。");
@@ -296,8 +295,8 @@ partial class MainForm
         await RunOperationAsync(
             "检测 UART5 上的 ESP",
             TimeSpan.FromSeconds(15),
-            token => OpenMcuSessionAsync(token),
-            includeReconnect: false);
+            token => ConnectSerialAsync(token),
+            openMcuSession: false);
     }
 
     /// <summary>

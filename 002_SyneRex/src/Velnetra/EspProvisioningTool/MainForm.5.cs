@@ -372,8 +372,14 @@ public partial class MainForm : Form
 
     private static bool TryFindExistingListener(System.Net.IPAddress configuredAddress, int port, out System.Net.IPEndPoint existingListener)
     {
-        existingListener = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties()
-            .GetActiveTcpListeners()
+        var properties = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();
+        // Mono lists every TCP socket as a listener, TIME_WAIT ones too; its connection table
+        // marks the real listeners.
+        existingListener = (Type.GetType("Mono.Runtime") is null
+                ? properties.GetActiveTcpListeners()
+                : properties.GetActiveTcpConnections()
+                    .Where(connection => connection.State == System.Net.NetworkInformation.TcpState.Listen)
+                    .Select(connection => connection.LocalEndPoint))
             .FirstOrDefault(endpoint => endpoint.Port == port &&
                 endpoint.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork &&
                 (endpoint.Address.Equals(System.Net.IPAddress.Any) ||

@@ -170,6 +170,13 @@ namespace Velnetra.EspProvisioningTool
             }
         }
 
+        /// <summary>
+        /// Where the backend search broadcasts: 255.255.255.255, or the address set in
+        /// SYNEREX_ESP_DISCOVERY_ADDRESS (127.0.0.1 where no broadcast may leave the machine).
+        /// </summary>
+        private static IPAddress DiscoveryBroadcastAddress =>
+            IPAddress.TryParse(Environment.GetEnvironmentVariable("SYNEREX_ESP_DISCOVERY_ADDRESS"), out var address) ? address : IPAddress.Broadcast;
+
         private async Task<IReadOnlyList<ServerEndpointSettings>> SearchServersAsync(CancellationToken token)
         {
             using var udp = new UdpClient(0) { EnableBroadcast = true };
@@ -183,7 +190,7 @@ namespace Velnetra.EspProvisioningTool
             prefix.CopyTo(request, 0);
             requestId.CopyTo(request, 10);
             // The same request also goes to loopback so a backend on this machine can answer.
-            await udp.SendAsync(request, request.Length, new IPEndPoint(IPAddress.Broadcast, 3334)).ConfigureAwait(false);
+            await udp.SendAsync(request, request.Length, new IPEndPoint(DiscoveryBroadcastAddress, 3334)).ConfigureAwait(false);
             await udp.SendAsync(request, request.Length, new IPEndPoint(IPAddress.Loopback, 3334)).ConfigureAwait(false);
             using var searchToken = CancellationTokenSource.CreateLinkedTokenSource(token);
             // The search always ends after 2.5 seconds. That timeout cancels the linked token, and

@@ -361,6 +361,7 @@ public partial class MainForm : Form
                     // The first port that answers is kept and the search ends. The remaining ports
                     // are not probed.
                     _serialClient = client;
+                    _connectedEspIdentity = string.IsNullOrWhiteSpace(identity.MacAddress) ? identity.Hostname : identity.MacAddress;
                     SetSelectedSerialPort(portName);
                     connectSerialButton.Text = "断开串口";
                     stopWifiButton.Enabled = true;
@@ -380,6 +381,7 @@ public partial class MainForm : Form
                     {
                         AppendLog("设备设置读取失败（可能需要升级 ESP 固件）：" + settingsException.Message);
                     }
+                    if (_historyStore.TryGetLastSsid(_connectedEspIdentity, out var history)) { ssidComboBox.Text = history; AppendLog("已显示该 ESP 上次成功保存的 Wi-Fi：" + history + "。"); }
                     return;
                 }
                 catch (OperationCanceledException) when (!token.IsCancellationRequested)
