@@ -102,6 +102,7 @@ internal sealed class EspModule : IDisposable
             }
             if (raw.Count > 0 && _tcp is { } tcp)
             {
+                Log?.Invoke($"UART -> TCP {raw.Count} bytes");
                 try { tcp.GetStream().Write(raw.ToArray(), 0, raw.Count); }
                 catch (Exception exception) when (exception is IOException or ObjectDisposedException or InvalidOperationException) { }
             }
@@ -312,6 +313,7 @@ internal sealed class EspModule : IDisposable
             while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
             {
                 int skip = DropRelayByte ? 1 : 0;
+                Log?.Invoke($"TCP -> UART {count - skip} of {count} bytes");
                 if (count > skip)
                     _toUart(buffer.Skip(skip).Take(count - skip).ToArray());
             }

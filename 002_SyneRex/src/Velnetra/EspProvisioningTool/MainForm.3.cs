@@ -173,6 +173,8 @@ public partial class MainForm : Form
         subtitleLabel.Text = "ESP-01S / ESP32-C3 · 串口配网 · TCP 串口桥";
         hostLabel.Text = "配网参数";
         hostLabel.Visible = false;
+        // Mono's table layout keeps a cell for a hidden control: the label leaves the summary's cell.
+        connectionLayoutPanel.SetCellPosition(hostLabel, new TableLayoutPanelCellPosition(0, 3));
         hostTextBox.Visible = true;
         hostTextBox.ReadOnly = true;
         hostTextBox.TabStop = false;
