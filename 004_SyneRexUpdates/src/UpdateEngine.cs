@@ -328,9 +328,9 @@ internal sealed class UpdateEngine
             existingLength = 0;
         }
 
-        await using Stream source = await response.Content.ReadAsStreamAsync(
+        using Stream source = await response.Content.ReadAsStreamAsync(
             cancellationToken);
-        await using FileStream destination = new(
+        using FileStream destination = new(
             partialPath,
             append ? FileMode.Append : FileMode.Create,
             FileAccess.Write,
@@ -557,7 +557,7 @@ internal sealed class UpdateEngine
                 _options.HostProcessId);
             // First, the host gets a grace period to exit on its own after launching the updater.
             // After that comes a close request, and only then a kill.
-            if (process.WaitForExit(HostSelfExitGraceMs))
+            if (WaitForHostExit(process, HostSelfExitGraceMs))
             {
                 Log("Dalbezo MotionPLC exited normally.");
                 return;
@@ -576,7 +576,7 @@ internal sealed class UpdateEngine
                 return;
             }
 
-            if (process.WaitForExit(HostGracefulExitTimeoutMs))
+            if (WaitForHostExit(process, HostGracefulExitTimeoutMs))
             {
                 Log("Dalbezo MotionPLC exited after the graceful close request.");
                 return;
@@ -596,7 +596,7 @@ internal sealed class UpdateEngine
             }
             // Files cannot be moved while the old process holds them. If it survives the kill, the
             // update stops before any backup is made.
-            if (!process.WaitForExit(HostForcedExitTimeoutMs))
+            if (!WaitForHostExit(process, HostForcedExitTimeoutMs))
             {
                 throw new TimeoutException(
                     "The old Dalbezo MotionPLC process could not be terminated.");
@@ -607,6 +607,20 @@ internal sealed class UpdateEngine
         {
             // The exact process has already exited.
         }
+    }
+
+    /// <summary>
+    /// Polls instead of Process.WaitForExit(ms), which returns at once under Mono for a process
+    /// it did not start, so the waits above would otherwise be skipped.
+    /// </summary>
+    private static bool WaitForHostExit(Process process, int timeoutMs)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        while (!process.HasExited && clock.ElapsedMilliseconds < timeoutMs)
+        {
+            Thread.Sleep(100);
+        }
+        return process.HasExited;
     }
 
     private void ExtractPackageSafely(string packagePath, string destination)

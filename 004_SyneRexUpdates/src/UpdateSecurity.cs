@@ -23,7 +23,7 @@ internal static class UpdateSecurity
 
     internal static async Task<string> ComputeSha256Async(string path, CancellationToken cancellationToken)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
             1 << 20, FileOptions.Asynchronous | FileOptions.SequentialScan);
         using var sha = SHA256.Create();
         return Convert.ToHexString(await sha.ComputeHashAsync(stream, cancellationToken));
