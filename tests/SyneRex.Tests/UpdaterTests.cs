@@ -108,8 +108,8 @@ public sealed class UpdaterTests
     }
 }
 
-/// <summary>A release 2.0.1 on the update server stand-in (the Setup stand-in as its Setup), and
-/// app folders of version 1.0.0 beside it. The Setup installs a small host that records its
+/// <summary>A release (2.0.1 unless told) on the update server stand-in (the Setup stand-in as its
+/// Setup), and app folders of version 1.0.0 beside it. The Setup installs a small host that records its
 /// arguments and confirms a post-update start as Program.3.cs does.</summary>
 internal sealed class UpdateRelease : IDisposable
 {
@@ -137,7 +137,7 @@ internal sealed class UpdateRelease : IDisposable
         return path;
     });
 
-    internal UpdateRelease()
+    internal UpdateRelease(string version = "2.0.1")
     {
         Folder = TestFolders.Create();
         string release = Path.Combine(Folder, "release");
@@ -145,12 +145,12 @@ internal sealed class UpdateRelease : IDisposable
         Directory.CreateDirectory(release);
         Directory.CreateDirectory(payload);
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SyneRexSetupStandIn.exe"),
-            Path.Combine(release, "Setup-2.0.1-win10.exe"));
-        File.WriteAllText(Path.Combine(release, "release.json"), """
-            { "schemaVersion": 4, "latestVersion": "2.0.1", "minimumVersion": "1.0", "mandatory": false,
+            Path.Combine(release, "Setup.exe"));
+        File.WriteAllText(Path.Combine(release, "release.json"), $$"""
+            { "schemaVersion": 4, "latestVersion": "{{version}}", "minimumVersion": "1.0", "mandatory": false,
               "releaseNotes": "stand-in release", "publishedUtc": "2026-12-01T00:00:00Z",
-              "updateTarget": "host", "hostVersion": "2.0.1", "protocolVersion": 1,
-              "win7Setup": { "url": "Setup-2.0.1-win10.exe" }, "win10Setup": { "url": "Setup-2.0.1-win10.exe" } }
+              "updateTarget": "host", "hostVersion": "{{version}}", "protocolVersion": 1,
+              "win7Setup": { "url": "Setup.exe" }, "win10Setup": { "url": "Setup.exe" } }
             """);
         File.Copy(HostExecutable.Value, Path.Combine(payload, "SyneRex.exe"));
         Environment.SetEnvironmentVariable("SYNEREX_SETUP_PAYLOAD_DIR", payload);

@@ -34,12 +34,11 @@ internal sealed class UpdateService : IDisposable
 
     internal UpdateService()
     {
-        // The connect timeout and the whole-request timeout are both 15 seconds. The request
-        // timeout also bounds package downloads.
-        var handler = new SocketsHttpHandler
+        // The whole-request timeout is 15 seconds (net48's handler has no separate connect
+        // timeout). The request timeout also bounds package downloads.
+        var handler = new HttpClientHandler
         {
-            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
-            ConnectTimeout = TimeSpan.FromSeconds(RequestTimeoutSeconds)
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
         };
         _httpClient = new HttpClient(handler)
         {
@@ -220,8 +219,8 @@ internal sealed class UpdateService : IDisposable
         // If the server sends no Content-Length, the signed size is used as the progress
         // denominator.
         long contentLength = response.Content.Headers.ContentLength ?? package.SizeBytes;
-        await using Stream source = await response.Content.ReadAsStreamAsync(cancellationToken);
-        await using var destination = new FileStream(
+        using Stream source = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var destination = new FileStream(
             partialPath,
             FileMode.CreateNew,
             FileAccess.Write,
