@@ -1,12 +1,22 @@
 namespace SyneRex;
 
+/// <summary>
+/// A control command from the machine list or an automation program. The list's names stand for
+/// the session's: Run and Continue for RunOrResume, Pause for ShortPause, Stop for ControlledStop,
+/// Reboot for Reset.
+/// </summary>
 internal enum MachineControlAction
 {
-    Pause,
-    Continue,
-    Stop,
-    Reboot,
+    RunOrResume,
+    ShortPause,
+    ControlledStop,
+    Reset,
+    Pause = ShortPause,
+    Continue = RunOrResume,
+    Stop = ControlledStop,
+    Reboot = Reset,
     EmergencyStop,
+    Run = RunOrResume,
 }
 
 /// <summary>

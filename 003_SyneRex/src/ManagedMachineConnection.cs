@@ -142,7 +142,9 @@ internal sealed class ManagedMachineConnection : IMachineChannelConnection, IAsy
                 : "esp-ip:" + remoteAddress,
             "ESP",
             remoteAddress,
-            resolvedMac);
+            resolvedMac,
+            SerialPortManager.DedicatedBackendUartPortId,
+            (MCU_UART_ROLE)2);
         PeerAddress = _profile.PeerAddress;
         PeerMacAddress = _profile.PeerMacAddress;
         ProtocolManager = new SerialPortManager(

@@ -5,7 +5,6 @@ using System.IO.Ports;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
-using Dalbezo.Data.Sqlite;
 using Microsoft.Data.Sqlite;
 
 namespace SyneRex;

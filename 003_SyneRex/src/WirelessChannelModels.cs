@@ -1,5 +1,3 @@
-using SyneRex.MotionCompilers.SL;
-
 namespace SyneRex
 {
     /// <summary>

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using Dalbezo.Motion.Core;
 
 namespace SyneRex;
 
@@ -40,7 +39,7 @@ internal sealed class MachineClientSimulator : IAsyncDisposable
         // The identity comes from hashing the device id, so the same sequence number on the same
         // machine always yields the same 12-byte identity across runs.
         byte[] uniqueIdentifier = SHA256.HashData(Encoding.UTF8.GetBytes(deviceId));
-        _mcuUniqueId = uniqueIdentifier[..12].ToArray();
+        _mcuUniqueId = uniqueIdentifier.AsSpan(0, 12).ToArray();
     }
 
     internal string McuUniqueIdHex => Convert.ToHexString(_mcuUniqueId);
