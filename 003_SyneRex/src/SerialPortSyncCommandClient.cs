@@ -11,4 +11,16 @@ internal readonly record struct ProtocolSessionOpenAttempt(
     IDisposable? Lease,
     string Error,
     bool HandshakeAttempted,
-    SyncCommandFailureKind FailureKind);
+    SyncCommandFailureKind FailureKind)
+{
+    /// <summary>The link the session was opened on (the hub's answer to a controller window).</summary>
+    internal IMachineChannelConnection? Connection { get; init; }
+
+    internal bool Success => Opened;
+
+    internal SerialPortManager? Manager => ProtocolManager;
+
+    internal IDisposable? Disposable => Lease;
+
+    internal string FailureReason => Error;
+}

@@ -4,14 +4,14 @@ using System.Reflection;
 namespace SyneRex.Tests;
 
 /// <summary>The farm store, the hub's sessions and MachineClientSimulator over loopback.</summary>
-public sealed class MachineFarmTests : IDisposable
+public sealed partial class MachineFarmTests : IDisposable
 {
     private readonly string _folder = TestFolders.Create();
     private readonly MachineTcpListenerService _service;
 
     public MachineFarmTests()
     {
-        _service = new MachineTcpListenerService(new MachineApprovalStore(new MachineFarmRepository(_folder)));
+        _service = new MachineTcpListenerService(new MachineApprovalStore(new MachineFarmRepository(_folder)), new HostListenerSettings());
     }
 
     public void Dispose()
@@ -131,8 +131,9 @@ public sealed class MachineFarmTests : IDisposable
         var pending = (await RowsAsync(rows => rows.Any(IsPending))).Single(IsPending);
         Assert.Null(pending.MachineId);
         await Task.Run(() => _service.Approve(pending.PendingConnection!, name));
-        return (await RowsAsync(rows => rows.Any(item => item.State == ManagedMachineState.Online)))
-            .Single().MachineId!.Value;
+        bool IsOnline(MachineFarmRow item)
+            => item.Key == "UID:" + simulator.McuUniqueIdHex && item.State == ManagedMachineState.Online;
+        return (await RowsAsync(rows => rows.Any(IsOnline))).Single(IsOnline).MachineId!.Value;
     }
 
     private async Task<MachineFarmRow> RowAsync(Guid machineId, Func<MachineFarmRow, bool> condition)
