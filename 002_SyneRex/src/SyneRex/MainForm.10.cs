@@ -8,10 +8,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Dalbezo.Motion.Core.Control;
-using SyneRex.Modbus;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 
 namespace SyneRex;
 

@@ -1,4 +1,3 @@
-using Dalbezo.Motion.Core;
 using Dalbezo.Data;
 using MvCamCtrl.NET;
 using OpenCvSharp;
@@ -272,7 +271,7 @@ if (programMismatchMessages.Count > 0)
             $"，{rowCountMismatchSlotCount} 个任务的行数不一致",
             $"; {rowCountMismatchSlotCount} task(s) have different row counts");
     }
-    mismatchMessages.Add(taskMessage + LocalText("。", ". ") + string.Join(_uiLanguage == UiLanguage.Zh ? "；" : "; ", programMismatchMessages));
+    mismatchMessages.Add(taskMessage + LocalText("。", ". ") + string.Join(_uiLanguage == UiLanguage.Chinese ? "；" : "; ", programMismatchMessages));
 }
 int matchedPointLabelCount = 0;
 int mismatchedPointLabelCount = 0;

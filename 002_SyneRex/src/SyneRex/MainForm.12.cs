@@ -6,8 +6,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using Dalbezo.Accounts;
 using Dalbezo.Data;
-using Dalbezo.Data.Postgres;
-using MvCameraControl;
 using OpenCvSharp;
 using Microsoft.Data.Sqlite;
 using Npgsql;

@@ -12,7 +12,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Npgsql;
 using SyneRex;
-using MvCameraControl;
 
 namespace SyneRex
 {

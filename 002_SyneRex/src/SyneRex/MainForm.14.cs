@@ -10,6 +10,7 @@ public partial class MainForm
     /// </summary>
     private void AddProgramParamRowsForModel(ProgramOperationRowModel model)
     {
+        _programParamGridContext.model = model;
         // A step type not listed here adds no rows, so the grid stays empty for it.
         switch (model.Type)
         {

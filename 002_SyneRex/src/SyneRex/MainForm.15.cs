@@ -5,9 +5,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Text.Json;
-using CameraControlDemo.Camera;
-using SyneRex.MotionDefinitions;
-using MV = MvCameraControl;
 using OpenCvSharp;
 
 namespace SyneRex;
@@ -268,7 +265,7 @@ public partial class MainForm : Form
             var name = GetLocalizedConfiguredDisplayName(chineseNames, englishNames, key);
             // The motion-mode variable always shows a fixed description instead of a configured
             // name.
-            if (string.Equals(keyPrefix, "Variable", StringComparison.Ordinal) && index == MotionModeVariableIndex)
+            if (string.Equals(keyPrefix, "Variable", StringComparison.Ordinal) && index == ProgramMotionModeVariableIndex)
                 name = T("ProgramVariable.MotionMode.Description");
             // A program slot whose name is still the default is shown blank, so only names the
             // operator has set appear.
@@ -373,7 +370,7 @@ public partial class MainForm : Form
         // not changed.
         if (IsMotionModeDisplayNameTag(tag))
         {
-            treeDisplayNames!.SelectedNode.Text = GetProgramVariableDisplayText(MotionModeVariableIndex);
+            treeDisplayNames!.SelectedNode.Text = GetProgramVariableDisplayText(ProgramMotionModeVariableIndex);
             return;
         }
 
@@ -554,7 +551,7 @@ public partial class MainForm : Form
     {
         // The key is compared without regard to case; the category is compared exactly.
         return string.Equals(tag.Category, "Variable", StringComparison.Ordinal) &&
-            string.Equals(tag.Key, $"Variable{MotionModeVariableIndex}", StringComparison.OrdinalIgnoreCase);
+            string.Equals(tag.Key, $"Variable{ProgramMotionModeVariableIndex}", StringComparison.OrdinalIgnoreCase);
     }
 
     private string GetDisplayVisibleKey(string keyPrefix, int index)

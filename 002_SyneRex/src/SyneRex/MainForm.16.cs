@@ -16,8 +16,6 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using Dalbezo.Data;
-using Dalbezo.Data.Accounts;
-using MvCameraControl;
 using OpenCvSharp;
 
 namespace SyneRex

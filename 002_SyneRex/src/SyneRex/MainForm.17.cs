@@ -16,74 +16,12 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
-using Accounts;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 
 namespace SyneRex
 {
     public partial class MainForm : Form
     {
-        /// <summary>
-        /// Upper bound, in milliseconds, that every synchronous config read or write below waits
-        /// for the controller to answer.
-        /// </summary>
-        private const int CMD_TIMEOUT_SET_CONFIG_MS = 10000;
-
-        private SerialPortManager serial;
-
-        private const int HEARTBEAT_PROGRAM_TASK_STATE_OFFSET = 34;
-        private const int HEARTBEAT_SYS_ERROR_OFFSET = 45;
-        private const int HEARTBEAT_COUNTER_OFFSET = 46;
-        private const int HEARTBEAT_PROGRAM_TASK_ROW_OFFSET = 54;
-        private const int HEARTBEAT_SYSTEM_MODE_OFFSET = 85;
-        private const int HEARTBEAT_BASELINE_BYTES = 93;
-        private const int X_IO_STATUS_COUNT = 40;
-        private const int VACUUM_Y_IO_INDEX = 18;
-        private const int DisplayXNameCount = 41;
-        private const int ProgramVariableCount = 20;
-        private UiLanguage _uiLanguage = UiLanguage.Chinese;
-        private const int StartupLoadProgramProgressStart = 30;
-        private const int StartupLoadSlotProgressStart = 35;
-        private const uint PhysicalXInputCount = (uint)X_IO_STATUS_COUNT;
-        private const int ProgramOpReadChunkDataMaxLen = 64;
-        private string? _lastVisionInitError;
-        private bool? _confirmedMcuInterpolationMode;
-        private const int ProjectTextCrcOffset = 28;
-        private bool _workspaceCaptureConfig;
-        private MotionSystemConfigModel? _workspaceReadConfig;
-        private readonly HashSet<byte> _workspaceReadConfigTypes = new();
-        /// <summary>
-        /// Wire slot numbers of the buttons in use, in display order. Position k here pairs with
-        /// entry k in both name tables, so all three arrays must stay the same length and order.
-        /// </summary>
-        private static readonly int[] ActivePhysicalButtonWireIndices = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 30 };
-        private static readonly string[] PhysicalSystemButtonNames =
-        {
-            "回原点",
-            "直线停止",
-            "急停",
-            "气缸升起",
-            "气缸降下",
-            "吸合",
-            "吸断",
-            "触屏启动",
-            "T1示教",
-            "机器锁定"
-        };
-        private static readonly string[] PhysicalSystemButtonEnglishNames =
-        {
-            "Home",
-            "Pause",
-            "E-Stop",
-            "Cyl Up",
-            "Cyl Down",
-            "Suction ON",
-            "Suction OFF",
-            "Touch Start",
-            "T1 Teach",
-            "Machine Lock"
-        };
         /// <summary>
         /// Builds the comm-port record (type 0x0B): three header bytes, then the protocol port and
         /// the trace port as 32-bit big-endian words. That is 3 + 4 + 4 = 11 bytes.

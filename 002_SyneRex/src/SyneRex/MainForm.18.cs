@@ -1,10 +1,7 @@
 using Dalbezo.Accounts;
-using SyneRex.Data;
 using VelnetraOpcUaServer;
 using Microsoft.Win32;
-using MvCameraControl;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -812,7 +809,7 @@ namespace SyneRex
 
         private void UpdateJogDisplays(int x, int y, int z, int r)
         {
-            TaskEditorForm taskEditor = _taskEditorWindow;
+            TaskEditorFloatingForm taskEditor = _taskEditorWindow;
             taskEditor?.JogControl.SetPosition(x, y, z, r);
         }
 

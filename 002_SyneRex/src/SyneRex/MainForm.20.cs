@@ -1,13 +1,9 @@
-using MvCameraControl;
 using System.Buffers.Binary;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using SyneRex.Output;
 using SyneRex.Updates;
-using static SyneRex.XmlLanguage;
-using SyneRex.Host;
 
 namespace SyneRex
 {

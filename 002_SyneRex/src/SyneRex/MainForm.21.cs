@@ -21,7 +21,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using Dalbezo.Accounts;
-using Dalbezo.Accounts.Clients;
 using OpenCvSharp;
 
 namespace SyneRex
@@ -48,7 +47,7 @@ namespace SyneRex
             var active = banks.Count == 0 ? default : banks.Aggregate((left, right) => IsGenerationNewer(right.Header.Generation, left.Header.Generation) ? right : left);
             // Unchanged means the same source image length, the same source CRC and byte-identical
             // compressed JSON. A difference in any one of them forces a new bank to be written.
-            if (banks.Count != 0 && active.Header.SourceImageSize == sourceImage.Length && active.Header.SourceCrc32 == sourceCrc && active.Json.AsSpan().SequenceEqual(json))
+            if (banks.Count != 0 && active.Header.SourceImageSize == sourceImage.Length && active.Header.SourceCrc32 == sourceCrc && active.Payload.AsSpan().SequenceEqual(json))
             {
                 SetMcuSaveStage(LocalText("文本未变化", "Text unchanged"));
                 return true;

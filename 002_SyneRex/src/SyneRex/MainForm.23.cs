@@ -10,15 +10,9 @@ namespace SyneRex
     public partial class MainForm : Form
     {
         #region MCU login / machine-access lock
-        private enum MachineAccessState : byte
-        {
-            Normal = 0,
-            Locked = 1,
-            PendingNone = 255
-        }
-
         private enum MachineAccessPhase
         {
+            Idle,
             Disconnected,
             Checking,
             Verified,
@@ -26,37 +20,6 @@ namespace SyneRex
             SyncFailed,
             Failed,
             Unsupported
-        }
-
-        private sealed class MachineAccessSnapshot
-        {
-            public MachineAccessState Active { get; }
-            public MachineAccessState Pending { get; }
-            public uint ActiveRevision { get; }
-            public uint PendingRevision { get; }
-
-            public MachineAccessSnapshot(MachineAccessState active,
-                                         MachineAccessState pending,
-                                         uint activeRevision,
-                                         uint pendingRevision)
-            {
-                Active = active;
-                Pending = pending;
-                ActiveRevision = activeRevision;
-                PendingRevision = pendingRevision;
-            }
-        }
-
-        private sealed class MachineAccessExpectedState
-        {
-            public MachineAccessState State { get; }
-            public uint Revision { get; }
-
-            public MachineAccessExpectedState(MachineAccessState state, uint revision)
-            {
-                State = state;
-                Revision = revision;
-            }
         }
 
         private bool MachineAccessAllowsNewMotion

@@ -15,7 +15,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Dalbezo.Accounts;
 using Dalbezo.Data;
-using Dalbezo.Motion;
 using Microsoft.Win32;
 using OpenCvSharp;
 

@@ -12,10 +12,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
 using Dalbezo.Data;
-using SyneRex.Accounts;
-using SyneRex.Compiler;
-using SyneRex.Device;
-using SyneRex.Motion;
 using Microsoft.VisualBasic;
 using OpenCvSharp;
 
@@ -26,6 +22,7 @@ namespace SyneRex
     {
         private string BuildProgramOperationSummary(ProgramOperationRowModel model)
         {
+            _operationSummaryContext.model = model;
             // Unknown operation types return an empty summary rather than throwing. Each case's
             // fallback literals only supply display defaults for absent fields and do not change
             // the model.

@@ -22,11 +22,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Dalbezo.Accounts;
 using Dalbezo.Data;
-using MvCameraControl;
 using OpenCvSharp;
-using Dalbezo.Motion;
-using Dalbezo.Motion.UI;
-using SyneRex.Host.Services;
 using Microsoft.Data.Sqlite;
 using Npgsql;
 

@@ -15,7 +15,6 @@ using System.Net.WebSockets;
 using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using System.Diagnostics;
-using MvCameraControl;
 using OpenCvSharp;
 
 namespace SyneRex

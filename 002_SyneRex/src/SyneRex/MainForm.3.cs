@@ -14,7 +14,6 @@ using Microsoft.VisualBasic;
 
 using System.Drawing.Imaging;
 using OpenCvSharp;
-using SyneRex.Models;
 
 
 namespace SyneRex

@@ -22,16 +22,7 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Dalbezo.Accounts.LocalAccount;
-using Dalbezo.Accounts.Permissions;
-using Dalbezo.Accounts.SessionState;
-using Dalbezo.Accounts.Users;
-using Dalbezo.PoseData.PosePoints;
-using Dalbezo.PoseData.PoseRois;
-using Dalbezo.Motion.Core;
-using Dalbezo.Data.Persistence;
 using Microsoft.Data.Sqlite;
-using MvCameraControl;
 using OpenCvSharp;
 
 namespace SyneRex
@@ -214,7 +205,12 @@ namespace SyneRex
             /// silently changes which port a stored byte selects.
             /// </summary>
             Rs485_2 = 4,
-            Ttl2 = 3
+            Ttl2 = 3,
+            Uart1 = Clear,
+            Uart2 = Rs485_1,
+            Uart3 = Ttl,
+            Uart4 = Rs485_2,
+            Uart5 = Ttl2
         }
 
         // UART names follow the MTGM v3.0 electrical/board port convention.

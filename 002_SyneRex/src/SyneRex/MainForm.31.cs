@@ -19,13 +19,7 @@ using Microsoft.VisualBasic;
 using System.Data.Common;
 using Dalbezo.Data;
 using Dalbezo.Accounts;
-using Dalbezo.Motion.Common;
-using Dalbezo.Motion.Controller;
-using MvCameraControl;
-using Evt = MvCameraControl.EvtCallBackInfo;
 using OpenCvSharp;
-using Mv = MvCameraControl;
-using SdkC = PLC_API; // SDK
 using Sp = System.IO.Ports.SerialPort;
 
 namespace SyneRex

@@ -243,7 +243,7 @@ namespace SyneRex
 
                     // If system scope was requested and the source had no system settings, they
                     // are read from the controller when one is connected.
-                    if (request.Scope == ProgramWorkspaceScope.System && !model.SystemSettings.HasValue && (serial?.IsConnected ?? false))
+                    if (request.Scope == ProgramDataScope.Machine && !model.SystemSettings.HasValue && (serial?.IsConnected ?? false))
                     {
                         model.SystemSettings = ReadWorkspaceMcuConfiguration();
                     }

@@ -4,9 +4,6 @@ using System.Buffers.Binary;
 using System.Drawing;
 using System.Text.Json;
 using System.Runtime.Versioning;
-using SyneRex.Hardware;
-using SyneRex.Lazer;
-using SyneRex.NUV100;
 using SyneRex.Updates;
 using Microsoft.Win32;
 using Microsoft.VisualBasic.Devices;
@@ -15,23 +12,11 @@ using OpenCvSharp;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.NetworkInformation;
-using Dalbezo.Motion.Core.Security;
-using Dalbezo.Motion.Core.Accounts;
 
 namespace SyneRex;
 
 public partial class MainForm : Form
 {
-    private enum MachineAccessPhase
-    {
-        Disconnected,
-        Checking,
-        Verified,
-        OfflineUsingPersistedState,
-        Failed,
-        Unsupported
-    }
-
     private enum MachineAccessState : byte
     {
         Normal,
@@ -42,27 +27,6 @@ public partial class MainForm : Form
         PendingNone = byte.MaxValue
     }
 
-    private enum ManualFirmwareHardwareVariantPolicy
-    {
-        Reject,
-        Allow,
-        ConfirmUnknownConnection,
-        ConfirmPhysicalHardwareMismatch
-    }
-
-    /// <summary>
-    /// Uart4 and Uart5 map to 4 and 3, not their order. These byte values are what the record
-    /// carries, so they must not be renumbered.
-    /// </summary>
-    private enum MtgmCommPort : byte
-    {
-        Uart1 = 0,
-        Uart2 = 1,
-        Uart3 = 2,
-        Uart4 = 4,
-        Uart5 = 3
-    }
-
     private enum ProgramSlotUiState
     {
         Empty,
@@ -70,7 +34,9 @@ public partial class MainForm : Form
         Running,
         Paused,
         Done,
-        Error
+        Error,
+        Idle = Stopped,
+        None = -1
     }
 
     private enum ProjectTextObjectType : byte

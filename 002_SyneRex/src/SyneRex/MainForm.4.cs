@@ -1,8 +1,3 @@
-using BelvorixPLCController.Camera;
-using BelvorixPLCController.Native.Mv3dRgbd;
-using BelvorixPLCController.SerialCommon;
-using BelvorixPLCController.Vision;
-using Dalbezo.Data.Postgres;
 using System;
 using System.Buffers;
 using System.Buffers.Binary;
@@ -405,6 +400,7 @@ public partial class MainForm : System.Windows.Forms.Form {
             return string.Empty;
         }
         var sections = new List<string>();
+        _accelerationDiagnosticContext.config = config;
         AppendInterpolationTableWarning(LocalText("直线插补", "Linear Interpolation"), config.EndRateHz, config.AccelerationStepsPerS2, sections);
         AppendInterpolationTableWarning(LocalText("圆弧插补", "Arc Interpolation"), config.ArcMaxRateHz, config.ArcAccelerationStepsPerS2, sections);
         if (sections.Count == 0) {

@@ -6,7 +6,6 @@ using System.Drawing.Drawing2D;
 using System.IO.Compression;
 using System.IO.Ports;
 using System.Windows.Forms;
-using MvCameraControl;
 using OpenCvSharp;
 using Dalbezo.Accounts;
 
@@ -14,7 +13,6 @@ namespace SyneRex
 {
     public partial class MainForm : Form
     {
-        private readonly AffineData affineData = new AffineData();
         private readonly Dictionary<string, Action> buttonClickHandlers = new Dictionary<string, Action>();
 
         /// <summary>

@@ -3,15 +3,8 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Dalbezo.Accounts;
-using SyneRex.Services;
-using MvCameraControlWrapper;
 using OpenCvSharp;
-using Deemeter.IO;
 using Dalbezo.Data;
-using Dalbezo.Host;
-using Dalbezo.Motion.Core;
-using ProfessionalStrandStripPlc;
-using ProfessionalStrandStripPlc.Models;
 
 namespace SyneRex
 {

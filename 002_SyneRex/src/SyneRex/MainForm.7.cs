@@ -23,27 +23,9 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using OpenCvSharp;
-using Dalbezo.Accounts.Authentication;
 using Dalbezo.Data;
-using Dalbezo.Data.Diagnostics;
-using Dalbezo.Data.Error;
-using Dalbezo.Data.Plc.Torque;
-using Dalbezo.Motion.Core.Diagnostics;
-using Dalbezo.Motion.Core.Plc;
-using Dalbezo.Motion.Data.Database;
-using Dalbezo.Motion.Data.Diagnostics;
-using Dalbezo.Motion.Data.PowerBackup;
-using Dalbezo.Motion.Data.Teaching;
-using Dalbezo.Motion.Input;
 using Microsoft.Win32;
-using MvCameraControl;
 using Npgsql;
-using SyneRex.Acs;
-using SyneRex.Motion;
-using SyneRex.Plc;
-using SyneRex.Runtime;
-using SyneRex.ServoTeach;
-using SyneRex.Services;
 
 namespace SyneRex;
 

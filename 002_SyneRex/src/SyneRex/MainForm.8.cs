@@ -10,12 +10,6 @@ using Dalbezo.Data;
 using Microsoft.Data.Sqlite;
 using Npgsql;
 using OpenCvSharp;
-using SyneRex.Hmi;
-using SyneRex.Hardware;
-using SyneRex.Hardware.Cameras;
-using SyneRex.Input;
-using SyneRex.Pipeline;
-using SyneRex.Vision;
 
 namespace SyneRex;
 

@@ -1,11 +1,3 @@
-using SyneRex.HAL.Models;
-using SyneRex.HAL.Services;
-using SyneRex.Services;
-using SyneRex.Services.FlowControl;
-using SyneRex.Services.ProgramEditor;
-using SyneRex.Services.Protocol;
-using SyneRex.Modules.Programs;
-using SyneRex.Panels;
 using SyneRex.Updates;
 using OpenCvSharp;
 using System;
@@ -18,19 +10,11 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using MvCamCtrl.NET;
-using HAL;
-using SyneRex.UI;
-using SyneRex.US.Services;
-using SyneRex.UI.Math;
-using SyneRex.Core;
-using SyneRex.US.Modules.ProductionSystem.IO;
-using Dalbezo.Host.Diagnostics;
 using Dalbezo.Data;
 using Dalbezo.Accounts;
 using System.ComponentModel.Design;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using VideoCapthousePixelFormats = OpenCvSharp.VideoCaptureProperties;
-using SystemFileOperationsPanel = SyneRex.Panels.FileOperationsPanel;
 namespace SyneRex
 {
     public partial class MainForm : Form

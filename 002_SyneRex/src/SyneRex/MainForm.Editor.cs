@@ -4,27 +4,6 @@ namespace SyneRex
 {
     partial class MainForm
     {
-        private const int VACUUM_Y_IO_INDEX = 18;
-        private const int ProgramVariableCount = 20;
-        private const string ProgramSystemCountVariableText = "system_count";
-        private DisplayNameConfig displayNames = new();
-        private const uint ProgramTimerMaxPresetMs = int.MaxValue;
-        private const string ProgramRunMotorModeContinuous = "continuous";
-        private const string ProgramRunMotorModeFixedPulses = "fixed_pulses";
-        private const string ProgramRunMotorModeContinuousText = "连续模式";
-        private const string ProgramRunMotorModeFixedPulsesText = "固定脉冲模式";
-        private const string ProgramXStateCloseText = "XSTATE_CLOSE";
-        private readonly List<ProgramSlotModel> _programSlots = new();
-        private readonly List<ProgramPointFileItem> _programPoints = new();
-        private readonly HashSet<int> _programLabelMismatchSlots = new();
-        private readonly Dictionary<int, HashSet<int>> _programLabelMismatchRowsBySlot = new();
-        private readonly HashSet<int> _programPointLabelMismatchRows = new();
-        private int _activeProgramIndex;
-        private bool _programSlotSwitching;
-        private readonly List<ProgramModeCompatibilityIssue> _programModeCompatibilityIssues = new();
-        private bool _programModeCompatibilityBlocked;
-        private bool _programModeCompatibilityPromptShowing;
-
         /// <summary>
         /// Upgrades one step in place to the current parameter layout: legacy keys are moved to
         /// their new names, missing keys get defaults, and keys the step type no longer uses are

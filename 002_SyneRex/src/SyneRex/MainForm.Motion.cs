@@ -1,4 +1,3 @@
-using SyneRex.Models;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

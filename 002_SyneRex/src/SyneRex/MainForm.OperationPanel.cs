@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Dalbezo.Motion.Core;
 
 namespace SyneRex;
 
@@ -275,7 +274,7 @@ public partial class MainForm
         _treeProgramTypes.DragOver += ProgramOperationTreeDragOver;
         _treeProgramTypes.DragDrop += ProgramOperationTreeDragDrop;
         _treeProgramTypes.NodeMouseClick += ProgramOperationTreeNodeMouseClick;
-        _treeProgramTypes.NodeMouseDoubleClick += ProgramOperationTreeNodeMouseDoubleClick;
+        _treeProgramTypes.NodeMouseDoubleClick += ProgramTypeTree_NodeMouseDoubleClick;
         InitializeProgramFunctionContextMenu();
         _treeProgramTypes.BringToFront();
         ApplyOperationGroupFilter();

@@ -4,9 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
-using SyneRex.Data;
-using SyneRex.Domain.Program.Steps;
-using SyneRex.Domain.Program;
 
 namespace SyneRex;
 

@@ -1,4 +1,3 @@
-using SyneRex.CleanParameters;
 using System;
 using System.Collections;
 using System.Collections.Generic;

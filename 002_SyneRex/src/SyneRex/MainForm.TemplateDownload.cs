@@ -1,4 +1,3 @@
-using SyneRex.TaskExecutionWindow;
 using System.Text.Json;
 using System.Windows.Forms;
 using Dalbezo.Accounts;

@@ -2,8 +2,6 @@ using System.Buffers.Binary;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Dalbezo.Accounts;
-using Dalbezo.McuNetwork;
-using SyneRex.TaskExecutionWindow;
 
 namespace SyneRex;
 

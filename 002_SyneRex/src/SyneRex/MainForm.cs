@@ -1,6 +1,4 @@
-using SyneRex.Native;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using OpenCvSharp.Flann;
 using System.Net.Http;
 using System.Text;
@@ -8,7 +6,6 @@ using System.Text.Json;
 using Dalbezo.Accounts;
 using System.Diagnostics;
 using System.Linq;
-using Dalbezo.Motion.Core;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Drawing.Drawing2D;
@@ -16,11 +13,8 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using Velnetra.EspProvisioningTool.Updates;
 using SyneRex.Updates;
-using Dalbezo.Lan;
 using Npgsql;
-using SyneRex.Vision;
 using Dalbezo.Data;
-using System.Runtime.InteropServices.JavaScript;
 using Clipboard = System.Windows.Forms.Clipboard;
 using Color = System.Drawing.Color;
 using ColorDialog = System.Windows.Forms.ColorDialog;
@@ -36,7 +30,7 @@ using System.Threading.Tasks;
 namespace SyneRex;
 public partial class MainForm : Form
 {
-    private AffineData affineData;
+    private AffineData affineData = new AffineData();
     /// <summary>
     /// Ordinary commands wait 2 s. Configuration writes, homing and reinitialization get 10 s, 30 s
     /// and 120 s respectively.
@@ -71,7 +65,6 @@ public partial class MainForm : Form
     private const int AXIS_MAX_X = 31360;
     private const int AXIS_MAX_Y = 31360;
     private const int AXIS_MAX_Z = 10240;
-    private Dictionary<string, Action> buttonClickHandlers;
     private bool _updatingMaintainedOperationButton;
     private bool _homeCommandInFlight;
     private DateTime _homeCommandStartedUtc;

@@ -1,5 +1,3 @@
-using Dalbezo.Data.Motion;
-using Dalbezo.Motion.Core;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -10,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
-using CMD_ID_LONG = Dalbezo.Motion.Core.MotionCommandId;
 
 namespace SyneRex;
 

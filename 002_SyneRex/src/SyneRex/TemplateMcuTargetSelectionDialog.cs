@@ -1,4 +1,3 @@
-using Dalbezo.MotionPLC.HostSettings;
 
 namespace SyneRex;
 

@@ -1,0 +1,225 @@
+using System.Text.Json.Nodes;
+
+namespace SyneRex;
+
+// Members of MainForm that its files call and that stood nowhere: the closure contexts of the
+// lifted local functions in MainForm.31.cs with the names their callers use, renamed constants,
+// calls to methods that nothing else called, and members whose behaviour a later issue writes
+// (they throw "pending: <issue>" until then).
+public partial class MainForm
+{
+    private const int HEARTBEAT_CONFIG_OWNER_OFFSET = HEARTBEAT_SYSTEM_MODE_OFFSET + 1;
+    private const int ROI_MAX_INDEX = (int)OffsetIdCount - 1;
+    private const CMD_ID_LONG CMD_ID_PROGRAM_STOP = CMD_ID_LONG.CMD_PROGRAM_STOP;
+    private const byte APP_CMD_SYSTEM_REINITIALIZE = 49;
+    private const byte APP_CMD_PROGRAM_OP = (byte)CMD_ID_LONG.CONFIG_READ;
+    private const byte APP_SUBCMD_TASK_TIMER_QUERY = (byte)ProgramOpApi.QueryTaskTimers;
+    private const byte PROGRAM_ACTION_UNSUPPORTED = 0xFF;
+
+    private bool _editorDraftSaveInProgress;
+    private readonly HostMachineUserDataStore _hostMachineUserDataStore = new();
+    private readonly ProgramOperationCoordinator _programCoordinator = new();
+
+    #region Closure contexts of the lifted local functions (MainForm.31.cs)
+
+    private struct ProgramParamGridContext
+    {
+        public ProgramOperationRowModel model;
+    }
+
+    private struct OperationSummaryContext
+    {
+        public ProgramOperationRowModel model;
+    }
+
+    private struct AccelerationDiagnosticContext
+    {
+        public MotionSystemConfigModel config;
+        public List<string> sections;
+    }
+
+    // Set by AddProgramParamRowsForModel, BuildProgramOperationSummary and
+    // BuildAccelerationTableWarning for the local functions they call.
+    private ProgramParamGridContext _programParamGridContext;
+    private OperationSummaryContext _operationSummaryContext;
+    private AccelerationDiagnosticContext _accelerationDiagnosticContext;
+
+    private string ProgramModelValue(ProgramOperationRowModel model, string name, string fallback) => GetProgramParam(model, name, fallback);
+    private void AddProgramParamRow(string name, string value, string? parameterKey = null) => AddProgramParamTextRow(name, value, parameterKey, ref _programParamGridContext);
+    private void AddProgramParamCombo(string displayName, string parameterKey, string value, string[] options) => AddProgramParamComboRow(displayName, parameterKey, value, options, ref _programParamGridContext);
+    private void AddProgramParamCombo(string name, string value, string[] options) => AddProgramParamComboRowSameKey(name, value, options, ref _programParamGridContext);
+    private void AddProgramParamPointCombo(string name, string value, string[] options) => AddProgramParamComboRowSameKey(name, value, options, ref _programParamGridContext);
+    private void AddProgramIndexerTargetRow(string displayName, string parameterKey, string value, string[] options) => AddEditableProgramParamComboRow(displayName, parameterKey, value, options, ref _programParamGridContext);
+    private void AddProgramSpeedRow(string displayName, string parameterKey) => AddProgramDefaultOrCurrentRow(displayName, parameterKey, ref _programParamGridContext);
+    private void AddProgramParamMotorIndexRow(string defaultValue) => AddProgramHomeModeRow(defaultValue, ref _programParamGridContext);
+    private void AddProgramParamRequestRoiRow(string parameterKey, bool includeNoCompensation, string defaultValue) => AddCompensationIdRow(parameterKey, includeNoCompensation, defaultValue, ref _programParamGridContext);
+    private void EnsureMultiAxisTaskPointRequirement() => AddOptionalCompensationIdRow(ref _programParamGridContext);
+
+    private string GetOptionalOperationField(string name, string fallback = "0") => GetSummaryParam(name, fallback, ref _operationSummaryContext);
+    private string FormatProgramLabeledValue(string zh, string en, string value) => FormatSummaryItem(zh, en, value, ref _operationSummaryContext);
+    private static string RequireJoin(params string[] values) => JoinSummaryItems(values);
+    private string FormatProgramUnitValue(string value, string unit) => FormatSummaryValueWithUnit(value, unit, ref _operationSummaryContext);
+    private string RequireProgramDelayParameterText(string name, string zh, string en, string unit = "", string fallback = "0") => FormatSummaryParam(name, zh, en, unit, fallback, ref _operationSummaryContext);
+    private string RequireProgramDecimalParameterText(string name = "compensation_id", string fallback = NoCompensationIdText) => FormatSummaryCompensation(name, fallback, ref _operationSummaryContext);
+    private string BuildProgramLocationRefSummary() => FormatSummaryPoint(ref _operationSummaryContext);
+    private string BuildProgramMotorSummary() => FormatSummaryMotor(ref _operationSummaryContext);
+    private string RequireProgramPositiveDecimalParameterText(string name = "acceleration_steps_s2", string zh = "加速度", string en = "Accel") => FormatSummaryAcceleration(name, zh, en, ref _operationSummaryContext);
+    private string BuildProgramXyzSummary(bool includeOptionalR = true) => FormatSummaryCoordinates(includeOptionalR, ref _operationSummaryContext);
+    private string GetProgramMotorMoveModeSummaryText() => FormatSummarySafeZ(ref _operationSummaryContext);
+    private string RequireProgramBinaryValueText(string valueName = "io_value", string fallback = "0") => FormatSummaryOutput(valueName, fallback, ref _operationSummaryContext);
+    private string BuildProgramConditionSummary() => FormatSummaryInputCondition(ref _operationSummaryContext);
+    private string BuildProgramFlowTargetSummary() => FormatSummaryJumpTarget(ref _operationSummaryContext);
+    private string BuildHomeAxisHeadlineText(string fallback) => FormatSummaryHomeMode(fallback, ref _operationSummaryContext);
+
+    private void AppendInterpolationTableWarning(string name, uint rate, uint acceleration, List<string> sections)
+    {
+        _accelerationDiagnosticContext.sections = sections;
+        ApplyAccelerationDiagnostic(name, rate, acceleration, ref _accelerationDiagnosticContext);
+    }
+
+    #endregion
+
+    #region Calls to methods that nothing else called
+
+    private void SetStatus(string text) => SetStatusWithSummary(text, CompactStatusText(text));
+    private string StartupText(string zh, string en) => LocalText(zh, en);
+    private Task LoadWorkspaceAsync(ProgramLoadRequest request) => LoadWorkspaceProgramAsync(request, false);
+    private bool CanManageUpdates() => HostAccountContext.HasPermission("MACHINE.CONFIGURE");
+    private void ShowManualUpdate() => _ = ShowManualUpdateAsync();
+    private void LogInfo(string message) => SerialLogger.Shared.Log("Update", message);
+    private void AppendRuntimeLog(string tag, string message) => SerialLogger.Shared.Log(tag, message);
+    private Task RunSystemReinitializeOperationAsync(bool emergencyStopFirst) => ExecuteSystemReinitializeAsync(serial, emergencyStopFirst);
+    private void btnSystemReinitializeClick() => _ = RunSystemReinitializeOperationAsync(false);
+    private void btnPhysicalMultiAxisResetClick() => _ = RunHomeCommandAsync();
+    private void btnClearSystemMonitorStatsClick() => ClearSystemMonitorStats();
+    private void btnProgramUsageStatFromMcuClick() => UpdateProgramUsageMonitorFromMcu();
+    private void btnGlobalVariablesReadClick() => RefreshGlobalVariablesFromMcu();
+    private void btnGlobalVariableWriteClick() => WriteSelectedGlobalVariableToMcu();
+    private void btnGlobalVariablesClearClick() => ClearGlobalVariablesOnMcu();
+    private void btnProgramApplyOffsetPlusClick() => ApplyProgramPointOffset(1);
+    private void btnProgramApplyOffsetMinusClick() => ApplyProgramPointOffset(-1);
+    private void btnProgramSaveToFileClick() => DownloadAllProgramSlotsToMcu();
+    private void btnProgramSaveSlotToLocalClick() => _ = SaveEditorDraftsAsync();
+
+    #endregion
+
+    #region Pending: M2 (designer)
+
+    private ButtonBase btnOperationSingleRun => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationRun => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationResume => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationPause => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationStop => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationSystemReset => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationSystemReinitialize => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationResetCount => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationRunPauseResume => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationPauseResume => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationEmergencyReset => throw new NotImplementedException("pending: M2");
+    private ButtonBase btnOperationEmergencyInitialize => throw new NotImplementedException("pending: M2");
+    private void InitIoStatusCheckBoxes() => throw new NotImplementedException("pending: M2");
+    private void BindYIoButtonsToArray() => throw new NotImplementedException("pending: M2");
+
+    #endregion
+
+    #region Pending: M3 (status, connection, start-up read, IO)
+
+    private void UpdateStartupLoadProgress(string stage, int percent, string? detail = null) => throw new NotImplementedException("pending: M3");
+    private static int ScaleProgress(int start, int end, int index, int count) => throw new NotImplementedException("pending: M3");
+    private void QueueStartupMcuLoad() => throw new NotImplementedException("pending: M3");
+    private void RunStartupMcuLoadWithProgress() => throw new NotImplementedException("pending: M3");
+    private void RefreshConnectionDurationStatus() => throw new NotImplementedException("pending: M3");
+    private void ClearStaleDisconnectedStatus() => throw new NotImplementedException("pending: M3");
+    private void SetTestPrecisionResultStatus(string text) => throw new NotImplementedException("pending: M3");
+    private void HideTestPrecisionResultStatus() => throw new NotImplementedException("pending: M3");
+    private Task<bool> WaitForMcuApplicationReadyAsync(SerialPortManager manager, int epoch) => throw new NotImplementedException("pending: M3");
+    private static uint ParseUInt32Be(byte b0, byte b1, byte b2, byte b3) => throw new NotImplementedException("pending: M3");
+    private static void WriteUInt32BE(byte[] buffer, ref int offset, uint value) => throw new NotImplementedException("pending: M3");
+    private static void WriteInt32BE(byte[] buffer, ref int offset, int value) => throw new NotImplementedException("pending: M3");
+    private int GetCurrentYOutputLimit() => throw new NotImplementedException("pending: M3");
+    private static bool CanUseYOutputIndex(int index, int outputCount) => throw new NotImplementedException("pending: M3");
+    private bool CanManuallyOperateYOutput(int index, int outputCount, bool interpolationMode) => throw new NotImplementedException("pending: M3");
+    private bool CanOperateMotorButton(int index) => throw new NotImplementedException("pending: M3");
+
+    #endregion
+
+    #region Pending: M4 (program, point table and configuration transfer)
+
+    private static List<ProgramSlotModel> CreateDefaultProgramSlots() => throw new NotImplementedException("pending: M4");
+    private static bool IsProgramSlotEmptyRead(string error) => throw new NotImplementedException("pending: M4");
+    private bool TryBuildProgramRecordStream(ProgramSlotModel slot, out List<byte> stream, out int pointTableOffset, out int pointCount, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TryAppendProgramPointTable(List<byte> buffer, ProgramSlotModel slot, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TryParseProgramPointTable(byte[] data, int offset, uint length, List<ProgramPointFileItem> points, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TryParseProgramSlotImage(byte[] image, out ProgramSlotModel slot, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TryReadProgramSlotImageBytes(int slot, out byte[] image, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TryReadProgramSlotImage(int slot, out ProgramSlotModel model, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TryReadProgramSlotImageWithRetry(int slot, out ProgramSlotModel model, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TrySendProgramSlotImage(int slot, byte[] image) => throw new NotImplementedException("pending: M4");
+    private bool TryVerifyProgramSlotImage(int slot, byte[] image, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TryReadGlobalPointTableImageBytes(out byte[] image, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TrySendGlobalPointTableImage(byte[] image) => throw new NotImplementedException("pending: M4");
+    private bool TryVerifyGlobalPointTableImage(byte[] image, out string error) => throw new NotImplementedException("pending: M4");
+    private bool SendMotionSystemConfig(MotionSystemConfigModel config, out string error) => throw new NotImplementedException("pending: M4");
+    private bool TryReadMotionSystemConfigInputs(out MotionSystemConfigModel config, out string error) => throw new NotImplementedException("pending: M4");
+    private void PreserveIndependentMotorSettings(ref MotionSystemConfigModel config) => throw new NotImplementedException("pending: M4");
+    private bool ConfirmMotionSystemConfigOverwrite() => throw new NotImplementedException("pending: M4");
+
+    #endregion
+
+    #region Pending: M5 (program editor)
+
+    private string GetSystemModeDisplayName(bool interpolation) => throw new NotImplementedException("pending: M5");
+    private void RefreshRoiComboColumns() => throw new NotImplementedException("pending: M5");
+
+    #endregion
+
+    #region Pending: M6 (run control)
+
+    private void btnProgramRunSingleClick() => throw new NotImplementedException("pending: M6");
+    private void btnProgramRunPauseClick() => throw new NotImplementedException("pending: M6");
+    private void btnProgramRunStopPrimaryClick() => throw new NotImplementedException("pending: M6");
+    private void btnSystemResetClick() => throw new NotImplementedException("pending: M6");
+    private void btnTaskPageResetCountClick() => throw new NotImplementedException("pending: M6");
+    private void btnPhysicalSingleRunClick() => throw new NotImplementedException("pending: M6");
+    private void btnPhysicalRunClick() => throw new NotImplementedException("pending: M6");
+    private void btnPhysicalResumeClick() => throw new NotImplementedException("pending: M6");
+    private void btnPhysicalRunPauseResumeClick() => throw new NotImplementedException("pending: M6");
+    private void btnPhysicalPauseResumeClick() => throw new NotImplementedException("pending: M6");
+    private void btnSystemPauseClick() => throw new NotImplementedException("pending: M6");
+    private void btnSystemStopClick() => throw new NotImplementedException("pending: M6");
+    private void btnProgramGeneratePointMatrixClick() => throw new NotImplementedException("pending: M6");
+    private void btnProgramSetCurrentPointClick() => throw new NotImplementedException("pending: M6");
+    private void btnProgramMoveToSelectedPointClick() => throw new NotImplementedException("pending: M6");
+    private void BindPhysicalTwoStateButtonEvents() => throw new NotImplementedException("pending: M6");
+    private bool ExecuteSystemStop() => throw new NotImplementedException("pending: M6");
+    private bool TaskTimerPanelVisible => throw new NotImplementedException("pending: M6");
+    private void AppendProgramLog(string text, MotionProgramLogKind kind) => throw new NotImplementedException("pending: M6");
+
+    #endregion
+
+    #region Pending: M7 (workspace, drafts, section templates)
+
+    private void SaveMachineConfiguration<T>(string section, T value) => throw new NotImplementedException("pending: M7");
+    private void DeleteMachineConfiguration(string section) => throw new NotImplementedException("pending: M7");
+    private void PrepareWorkspaceDisplayNames(JsonObject actual, JsonObject? defaults) => throw new NotImplementedException("pending: M7");
+    private void RefreshWorkspaceEditingState() => throw new NotImplementedException("pending: M7");
+    private void btnProgramLoadSlotFromLocalClick() => throw new NotImplementedException("pending: M7");
+    private void SavePointMatrixTemplate() => throw new NotImplementedException("pending: M7");
+    private void LoadPointMatrixTemplate() => throw new NotImplementedException("pending: M7");
+    private void SaveDisplayNameTemplate() => throw new NotImplementedException("pending: M7");
+    private void LoadDisplayNameTemplate() => throw new NotImplementedException("pending: M7");
+    private void SaveSelectedMotionSectionTemplate() => throw new NotImplementedException("pending: M7");
+
+    #endregion
+
+    #region Pending: V1 (vision)
+
+    private void SaveRoiTemplate() => throw new NotImplementedException("pending: V1");
+    private void LoadRoiTemplate() => throw new NotImplementedException("pending: V1");
+    private void SaveAffineTemplate() => throw new NotImplementedException("pending: V1");
+    private void LoadAffineTemplate() => throw new NotImplementedException("pending: V1");
+    private void SavePixelRatioTemplate() => throw new NotImplementedException("pending: V1");
+    private void LoadPixelRatioTemplate() => throw new NotImplementedException("pending: V1");
+
+    #endregion
+}
