@@ -1019,7 +1019,7 @@ namespace SyneRex
         {
             timerId = 0;
             timeout = false;
-            var parts = (text ?? string.Empty).Trim().Split('.', StringSplitOptions.TrimEntries);
+            var parts = (text ?? string.Empty).Trim().Split('.').Select(part => part.Trim()).ToArray();
             if (parts.Length != 2 || !TryParseProgramTimerId(parts[0], out timerId))
             {
                 return false;

@@ -512,9 +512,9 @@ internal sealed partial class MachineManagementForm : Form
                     }
                     Activate();
                 },
-                machineId: selected.LocalMachineId ?? selected.MachineId,
+                backendMachineId: selected.LocalMachineId ?? selected.MachineId,
                 mcuUid: selected.McuUniqueId,
-                route: selected.ActiveRoute,
+                accessRoute: selected.ActiveRoute,
                 connectionEndpoint: IsPhysicalConnection(leasedConnection)
                     ? leasedConnection.ProtocolManager.CurrentPortName
                       ?? leasedConnection.RemoteEndpoint

@@ -53,7 +53,7 @@ namespace SyneRex
             {
                 return false;
             }
-            ProgramFileModel projectModel = BuildProgramFileModel(systemConfig, includeDisplayNames: true);
+            ProgramFileModel projectModel = BuildProgramFileModel(systemConfig);
             if (!TryValidateProgramSlotsBeforeStorage(Enumerable.Range(0, 11), out string validationError))
             {
                 AppMessageBox.Show(this, validationError, "整机任务参数检查", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -78,7 +78,7 @@ namespace SyneRex
             {
                 return false;
             }
-            if (confirmDownload && projectModel.Points.Count == 0 && !ConfirmDownloadWillClearMcuConfigs("点阵"))
+            if (confirmDownload && projectModel.Points.Count == 0 && !ConfirmDownloadWillClearMcuConfigs(new[] { "点阵" }))
             {
                 return false;
             }
@@ -97,7 +97,7 @@ namespace SyneRex
             {
                 return false;
             }
-            if (!DownloadProgramPointsToMcu(confirmEmptyOverwrite: false))
+            if (!DownloadProgramPointsToMcu(confirmEmptyPointTable: false))
             {
                 return false;
             }
@@ -153,7 +153,7 @@ return true;
 }
 private bool SaveProgramPointsSectionToConfigDefaultAndMcu()
 {
-return DownloadProgramPointsToMcu(confirmEmptyOverwrite: true);
+return DownloadProgramPointsToMcu(confirmEmptyPointTable: true);
 }
 private static string SerializeProgramFileModel(ProgramFileModel model)
 {

@@ -718,8 +718,7 @@ namespace SyneRex
 
             InsertProgramOperationRow(
                 dgvProgramSequence.Rows.Count,
-                CreateSelectedProgramOperationModel(operationType),
-                markModified: true);
+                CreateSelectedProgramOperationModel(operationType));
         }
 
         private void InsertSelectedProgramOperationAbove()
@@ -740,8 +739,7 @@ namespace SyneRex
             var insertIndex = dgvProgramSequence.CurrentCell?.RowIndex ?? dgvProgramSequence.Rows.Count;
             InsertProgramOperationRow(
                 insertIndex,
-                CreateSelectedProgramOperationModel(operationType),
-                markModified: true);
+                CreateSelectedProgramOperationModel(operationType));
         }
 
         private bool CanInsertOperationInCurrentEditor(string operationType)

@@ -180,7 +180,7 @@ public partial class MainForm : Form
             return;
         }
 
-        RecordMcuBackup("DisplayNames", CloneDisplayNameConfig(displayNames), saveToDatabase: false);
+        RecordMcuBackup("DisplayNames", CloneDisplayNameConfig(displayNames), writeMirror: false);
         SetStatus(LocalText("数据字典已从 MCU 读取", "Dictionary read from MCU"));
     }
 

@@ -134,7 +134,7 @@ namespace SyneRex
                 ProgramDataScope.Points => Array.Empty<int>(),
                 _ => Enumerable.Range(0, 11),
             };
-            if (!ConfirmAndTruncateProjectTextRemarks(slots, replacePersistedSlots: request.Scope != ProgramDataScope.Task)) return false;
+            if (!ConfirmAndTruncateProjectTextRemarks(slots, includePoints: request.Scope != ProgramDataScope.Task)) return false;
             if (request.Scope != ProgramDataScope.Points && !TryValidateProgramSlotsBeforeStorage(slots, out configError))
             {
                 AppMessageBox.Show(this, configError);
@@ -153,7 +153,7 @@ namespace SyneRex
                     && !ProgramWorkspace.DefaultTaskName(name, slot))
                     displayNames.Programs[key] = name.Trim();
             }
-            var model = BuildProgramFileModel(config, includeDisplayNames: true);
+            var model = BuildProgramFileModel(config);
             if (request.Download)
             {
                 if (request.Scope != ProgramDataScope.Points
@@ -175,7 +175,7 @@ namespace SyneRex
             var exitFailed = false;
             await using var progress = BeginWorkspaceProgress(
                 AppLocalization.Text("保存和下发", "Save and download"),
-                buttonSave: true);
+                completeDatabase: true);
             try
             {
                 ReportMcuDatabaseWait(AppLocalization.Text("正在保存机器程序", "Saving machine program"), 0, 1);
@@ -234,9 +234,9 @@ namespace SyneRex
                     // write and an optional exit can follow in the same session.
                     var ok = request.Scope switch
                     {
-                        ProgramDataScope.Task => DownloadActiveProgramSlotToMcu(confirmClear: false, exitConfigMode: false),
-                        ProgramDataScope.Points => DownloadProgramPointsToMcu(exitConfigMode: false),
-                        _ => SaveConfigDefaultToFileAndMcu(exitConfigMode: false),
+                        ProgramDataScope.Task => DownloadActiveProgramSlotToMcu(confirmEmptySlot: false),
+                        ProgramDataScope.Points => DownloadProgramPointsToMcu(),
+                        _ => SaveConfigDefaultToFileAndMcu(),
                     };
                     if (!ok) throw new IOException(GetSerialSyncErrorText());
                     // The data dictionary is written after the program download succeeds, which
@@ -308,7 +308,7 @@ namespace SyneRex
             // With no changes, replacing the workspace goes ahead without a prompt. Yes saves the
             // whole machine in closing mode, No discards, and any other result cancels.
             if (!HasChangesForLocalTemplate()) return true;
-            using var dialog = new ProgramCloseDialog(templateEditor: false);
+            using var dialog = new ProgramCloseDialog(template: false);
             return dialog.ShowDialog(this) switch
             {
                 DesktopDialogResult.Yes => await ShowWorkspaceSaveAsync(ProgramDataScope.Machine, closing: true),
@@ -371,7 +371,7 @@ namespace SyneRex
             IReadOnlyList<ProgramDifference>? differences = null;
             await using (var progress = BeginWorkspaceProgress(
                 AppLocalization.Text("一致性检查", "Consistency check"),
-                buttonSave: false))
+                completeDatabase: false))
             {
                 try
                 {

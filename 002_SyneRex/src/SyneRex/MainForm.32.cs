@@ -261,7 +261,8 @@ namespace SyneRex
             uint[] Values,
             uint[] Presets,
             byte[] States,
-            DateTime ReadAt);
+            DateTime ReadAt,
+            int Slot = -1);
 
         /// <summary>
         /// Supports both dispose styles; only the async path completes the workspace database, and

@@ -25,9 +25,9 @@ namespace SyneRex
                 // The controller is read only while no program transfer and no other I/O operation
                 // is in progress. Otherwise attempted stays false and the hint reports a busy link
                 // rather than a failure.
-                if (!System.Threading.Volatile.Read(in _programTransferBusy) && System.Threading.Volatile.Read(in _ioOperationDepth) is 0)
+                if (!System.Threading.Volatile.Read(ref _programTransferBusy) && System.Threading.Volatile.Read(ref _ioOperationDepth) is 0)
                 {
-                    ok = manager.TryReadTaskTimers((byte)slot, ref payload, ref attempted, ref unsupported);
+                    ok = manager.TryReadTaskTimers((byte)slot, out payload, out attempted, out unsupported);
                 }
             }
             catch (System.Exception)
@@ -77,11 +77,11 @@ namespace SyneRex
                         _taskTimerUnsupported = true;
                         // An unsupported controller clears the displayed values and sets a flag
                         // the rest of the form can consult.
-                        ResetTaskTimerValues(zeroDetected: false);
+                        ResetTaskTimerValues(false);
                         _taskTimerHint.Text = LocalText("请更新 MCU 固件以查看任务定时器。", "Update MCU firmware to view task timers.");
                         return;
                     }
-                    ResetTaskTimerValues(zeroDetected: false);
+                    ResetTaskTimerValues(false);
                     // Any cached snapshot for the slot is kept, and the hint tells the user
                     // whether older data exists.
                     _taskTimerHint.Text = _taskTimerSnapshots.ContainsKey(slot) ? LocalText("读取失败，保留上次读数。", "Read failed; previous snapshot retained.") : LocalText("读取失败，请重试。", "Read failed; please retry.");
@@ -117,7 +117,7 @@ namespace SyneRex
             UpdateWorkspaceActionStates();
             SerialPortManager connection = serial;
             int startupEpoch = _mcuStartupEpoch;
-            await using (WorkspaceProgressScope progress = BeginWorkspaceProgress(AppLocalization.Text("加载程序", "Load program"), indeterminate: false))
+            await using (WorkspaceProgressScope progress = BeginWorkspaceProgress(AppLocalization.Text("加载程序", "Load program")))
             {
                 try
                 {

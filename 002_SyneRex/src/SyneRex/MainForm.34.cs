@@ -206,7 +206,7 @@ internal sealed class ConfigurationModeKeepAlive : System.ComponentModel.Compone
     {
         // Runs on a thread-pool thread every second. Skip the tick if disposal has begun or a
         // previous renewal is still running, so a slow renewal never overlaps the next one.
-        if (System.Threading.Volatile.Read(in _active) == 0 || System.Threading.Interlocked.CompareExchange(ref _sending, 1, 0) != 0)
+        if (System.Threading.Volatile.Read(ref _active) == 0 || System.Threading.Interlocked.CompareExchange(ref _sending, 1, 0) != 0)
         {
             return;
         }
@@ -214,7 +214,7 @@ internal sealed class ConfigurationModeKeepAlive : System.ComponentModel.Compone
         {
             // Checked again after taking the flag, because Dispose may have cleared it between the
             // first check and the exchange.
-            if (System.Threading.Volatile.Read(in _active) != 0)
+            if (System.Threading.Volatile.Read(ref _active) != 0)
             {
                 _renew();
             }

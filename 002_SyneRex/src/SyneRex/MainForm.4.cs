@@ -231,7 +231,7 @@ public partial class MainForm : System.Windows.Forms.Form {
     }
 
     private void btnInstructionTestReadClick() {
-        ActivateProgramTestSlot(updateUi: false);
+        ActivateProgramTestSlot(showProgramEditor: false);
         if (ReadActiveProgramSlotFromMcu()) {
             LoadInstructionTestSlotIntoGrid();
         }
@@ -243,11 +243,11 @@ public partial class MainForm : System.Windows.Forms.Form {
             return;
         }
         ActivateProgramTestSlotFromMonitorGrid();
-        DownloadActiveProgramSlotToMcu(syncProgramNamePanels: true, updatePixelFilterCompensationUpload: true);
+        DownloadActiveProgramSlotToMcu();
     }
 
     private void btnInstructionTestLoadLocalClick() {
-        ActivateProgramTestSlot(updateUi: false);
+        ActivateProgramTestSlot(showProgramEditor: false);
         if (LoadActiveProgramSlotFromLocal()) {
             LoadInstructionTestSlotIntoGrid();
         }
@@ -300,19 +300,19 @@ public partial class MainForm : System.Windows.Forms.Form {
     }
 
     private void btnInstructionTestPauseClick() {
-        ActivateProgramTestSlot(updateUi: false);
+        ActivateProgramTestSlot(showProgramEditor: false);
         btnProgramRunPauseClick();
         LoadInstructionTestSlotIntoGrid();
     }
 
     private void btnInstructionTestResumeClick() {
-        ActivateProgramTestSlot(updateUi: false);
+        ActivateProgramTestSlot(showProgramEditor: false);
         btnProgramRunSingleClick();
         LoadInstructionTestSlotIntoGrid();
     }
 
     private void btnInstructionTestStopClick() {
-        ActivateProgramTestSlot(updateUi: false);
+        ActivateProgramTestSlot(showProgramEditor: false);
         btnProgramRunStopPrimaryClick();
         LoadInstructionTestSlotIntoGrid();
     }
@@ -447,7 +447,7 @@ public partial class MainForm : System.Windows.Forms.Form {
                     SetStatus("单任务模板未保存：指令参数不满足条件");
                     return;
                 }
-                using (var dialog = new ProgramTemplateSaveDialog($"{_connectedMachineDisplayName}-{GetProgramSlotDisplayName(_activeProgramIndex)}-{DateTime.Now:yyyyMMdd}", includeSystemSettings: false)) {
+                using (var dialog = new ProgramTemplateSaveDialog($"{_connectedMachineDisplayName}-{GetProgramSlotDisplayName(_activeProgramIndex)}-{DateTime.Now:yyyyMMdd}", allowSystemSettings: false)) {
                     if (dialog.ShowDialog(this) != DialogResult.OK) return;
                     // The model is round-tripped through JSON. Clone keeps the root element valid
                     // after the document is disposed.
@@ -514,7 +514,7 @@ public partial class MainForm : System.Windows.Forms.Form {
         if (!TryCreateHostTemplateStore(out client)) return false;
         using (client) {
             try {
-                using var dialog = new ProgramTemplateSaveDialog($"{_connectedMachineDisplayName}-完整程序-{DateTime.Now:yyyyMMdd}", includeSystemSettings: true);
+                using var dialog = new ProgramTemplateSaveDialog($"{_connectedMachineDisplayName}-完整程序-{DateTime.Now:yyyyMMdd}", allowSystemSettings: true);
                 // Existing templates are listed so that the dialog can offer to overwrite one,
                 // including the template currently open.
                 dialog.SetExistingTemplates(client.LoadTemplates(WholeMachineTemplateScope), _openedTemplateId);
@@ -531,7 +531,7 @@ public partial class MainForm : System.Windows.Forms.Form {
                     }
                     configuration = currentConfiguration;
                 }
-                var model = BuildProgramFileModel(configuration, includePixelPulseRatio: true);
+                var model = BuildProgramFileModel(configuration, includeHostMachineConfiguration: true);
                 if (!TryValidateProgramSlotsBeforeStorage(Enumerable.Range(0, 11), out string validationMessage)) {
                     AppMessageBox.Show(this, validationMessage, "整机程序参数检查", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     SetStatus("整机模板未保存：指令参数不满足条件");

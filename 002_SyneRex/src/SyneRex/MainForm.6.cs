@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using Dalbezo.Accounts;
 using OpenCvSharp;
+using Size = System.Drawing.Size;
 using Dalbezo.Data;
 
 namespace SyneRex
@@ -417,7 +418,7 @@ namespace SyneRex
                     : _savedMotionSystemConfig;
                 return JsonSerializer.Serialize(new
                 {
-                    Programs = BuildProgramFileModel(config, includeEmptyPrograms: true),
+                    Programs = BuildProgramFileModel(config),
                     SystemParameters = CaptureSystemParameterText(tabControlSystemModeSettings),
                     Roi = CaptureGridConfiguration(dgvRoi),
                     Matrix = CaptureGridConfiguration(dgvMatrixPoints),

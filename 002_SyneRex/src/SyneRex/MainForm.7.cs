@@ -23,6 +23,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using OpenCvSharp;
+using Point = System.Drawing.Point;
+using Size = System.Drawing.Size;
 using Dalbezo.Data;
 using Microsoft.Win32;
 using Npgsql;

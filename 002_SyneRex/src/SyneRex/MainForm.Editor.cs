@@ -729,7 +729,7 @@ namespace SyneRex
         /// incompatible step. Any issue blocks running and downloading. Returns true when there are
         /// no issues.
         /// </summary>
-        private bool RefreshProgramModeCompatibilityState(bool saveCurrentEditor, bool? interpolationModeOverride = null)
+        private bool RefreshProgramModeCompatibilityState(bool saveCurrentEditor = false, bool? interpolationModeOverride = null)
         {
             // While a slot switch is in progress, the editor is not saved back, so the outgoing
             // editor content cannot overwrite the wrong slot.

@@ -15,6 +15,8 @@ public partial class MainForm
     private const byte APP_CMD_PROGRAM_OP = (byte)CMD_ID_LONG.CONFIG_READ;
     private const byte APP_SUBCMD_TASK_TIMER_QUERY = (byte)ProgramOpApi.QueryTaskTimers;
     private const byte PROGRAM_ACTION_UNSUPPORTED = 0xFF;
+    // TryParseTaskTimerSnapshot takes exactly 52 bytes: header (0x11, 1, slot, 4) and four 12-byte timers.
+    private const int TaskTimerSnapshotExtendedPayloadLength = 52;
 
     private bool _editorDraftSaveInProgress;
     private readonly HostMachineUserDataStore _hostMachineUserDataStore = new();
@@ -46,10 +48,10 @@ public partial class MainForm
 
     private string ProgramModelValue(ProgramOperationRowModel model, string name, string fallback) => GetProgramParam(model, name, fallback);
     private void AddProgramParamRow(string name, string value, string? parameterKey = null) => AddProgramParamTextRow(name, value, parameterKey, ref _programParamGridContext);
-    private void AddProgramParamCombo(string displayName, string parameterKey, string value, string[] options) => AddProgramParamComboRow(displayName, parameterKey, value, options, ref _programParamGridContext);
-    private void AddProgramParamCombo(string name, string value, string[] options) => AddProgramParamComboRowSameKey(name, value, options, ref _programParamGridContext);
-    private void AddProgramParamPointCombo(string name, string value, string[] options) => AddProgramParamComboRowSameKey(name, value, options, ref _programParamGridContext);
-    private void AddProgramIndexerTargetRow(string displayName, string parameterKey, string value, string[] options) => AddEditableProgramParamComboRow(displayName, parameterKey, value, options, ref _programParamGridContext);
+    private int AddProgramParamCombo(string displayName, string parameterKey, string value, string[] options) => AddProgramParamComboRow(displayName, parameterKey, value, options, ref _programParamGridContext);
+    private int AddProgramParamCombo(string name, string value, string[] options) => AddProgramParamComboRowSameKey(name, value, options, ref _programParamGridContext);
+    private int AddProgramParamPointCombo(string name, string value, string[] options) => AddProgramParamComboRowSameKey(name, value, options, ref _programParamGridContext);
+    private int AddProgramIndexerTargetRow(string displayName, string parameterKey, string value, string[] options) => AddEditableProgramParamComboRow(displayName, parameterKey, value, options, ref _programParamGridContext);
     private void AddProgramSpeedRow(string displayName, string parameterKey) => AddProgramDefaultOrCurrentRow(displayName, parameterKey, ref _programParamGridContext);
     private void AddProgramParamMotorIndexRow(string defaultValue) => AddProgramHomeModeRow(defaultValue, ref _programParamGridContext);
     private void AddProgramParamRequestRoiRow(string parameterKey, bool includeNoCompensation, string defaultValue) => AddCompensationIdRow(parameterKey, includeNoCompensation, defaultValue, ref _programParamGridContext);
@@ -138,7 +140,7 @@ public partial class MainForm
     private static void WriteInt32BE(byte[] buffer, ref int offset, int value) => throw new NotImplementedException("pending: M3");
     private int GetCurrentYOutputLimit() => throw new NotImplementedException("pending: M3");
     private static bool CanUseYOutputIndex(int index, int outputCount) => throw new NotImplementedException("pending: M3");
-    private bool CanManuallyOperateYOutput(int index, int outputCount, bool interpolationMode) => throw new NotImplementedException("pending: M3");
+    private static bool CanManuallyOperateYOutput(int index, int outputCount, bool interpolationMode) => throw new NotImplementedException("pending: M3");
     private bool CanOperateMotorButton(int index) => throw new NotImplementedException("pending: M3");
 
     #endregion
@@ -201,7 +203,7 @@ public partial class MainForm
 
     private void SaveMachineConfiguration<T>(string section, T value) => throw new NotImplementedException("pending: M7");
     private void DeleteMachineConfiguration(string section) => throw new NotImplementedException("pending: M7");
-    private void PrepareWorkspaceDisplayNames(JsonObject actual, JsonObject? defaults) => throw new NotImplementedException("pending: M7");
+    private static void PrepareWorkspaceDisplayNames(JsonObject actual, JsonObject? defaults) => throw new NotImplementedException("pending: M7");
     private void RefreshWorkspaceEditingState() => throw new NotImplementedException("pending: M7");
     private void btnProgramLoadSlotFromLocalClick() => throw new NotImplementedException("pending: M7");
     private void SavePointMatrixTemplate() => throw new NotImplementedException("pending: M7");
@@ -220,6 +222,7 @@ public partial class MainForm
     private void LoadAffineTemplate() => throw new NotImplementedException("pending: V1");
     private void SavePixelRatioTemplate() => throw new NotImplementedException("pending: V1");
     private void LoadPixelRatioTemplate() => throw new NotImplementedException("pending: V1");
+    private void UserVisionControl_OnGetLastestCvCenter(int x, int y, Rectangle roi, OpenCvSharp.Mat image) => throw new NotImplementedException("pending: V1");
 
     #endregion
 }

@@ -106,7 +106,7 @@ namespace SyneRex
             _lastMachinePortName = portName;
             hasHeartbeatIoSnapshot = false;
             ClearIoStatusUI();
-            RefreshYOutputCapabilityUi(forceLayout: true);
+            RefreshYOutputCapabilityUi(force: true);
             UpdateMachineConnectionStatus(true, portName);
             // Heartbeat state starts unknown here. The first received frame records it and clears
             // any stale lost-connection status.
@@ -197,7 +197,7 @@ namespace SyneRex
             _compactErrorSignature = string.Empty;
             ResetTaskTimerValues(true);
             ClearIoStatusUI();
-            RefreshYOutputCapabilityUi(forceLayout: true);
+            RefreshYOutputCapabilityUi(force: true);
             // No route selection is authoritative after disconnect.
             UpdateMachineConnectionStatus(false, null);
             UpdateHeartbeatStatus(false);
@@ -715,13 +715,13 @@ namespace SyneRex
             // A progress display is shown only when function debug is active, because restoring
             // the original slot may take time.
             using var cleanupProgress = _functionDebugActive
-                ? BeginWorkspaceProgress(LocalText("关闭 HOST", "Closing HOST"), cancelable: false)
+                ? BeginWorkspaceProgress(LocalText("关闭 HOST", "Closing HOST"))
                 : null;
             StopConfigModeKeepAlive();
             // Function debug must end, restoring the original task, while the serial link is still
             // open. That is why this comes before the handlers are detached and the port is
             // closed.
-            EndFunctionStandaloneDebug(restoreOriginalIfActive: true);
+            EndFunctionStandaloneDebug(restoreSlot10: true);
 
             // Cancel the staged-update version poll.
             _updateCheckLifetime.Cancel();

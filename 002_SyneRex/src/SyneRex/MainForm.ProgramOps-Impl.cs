@@ -84,7 +84,7 @@ namespace SyneRex
                 }
                 SetStatus($"{GetProgramSlotStatusName(_activeProgramIndex)}已下载到MCU");
                 SaveProjectTextRecoveryBackup("download-task");
-                RefreshProgramModeCompatibilityState(allowRemote: false);
+                RefreshProgramModeCompatibilityState();
                 return true;
             }
             finally
@@ -149,7 +149,7 @@ namespace SyneRex
                 {
                     RecordMcuBackup("DisplayNames", CloneDisplayNameConfig(displayNames), false);
                 }
-                RefreshProgramModeCompatibilityState(allowRemote: false);
+                RefreshProgramModeCompatibilityState();
                 SaveProjectTextRecoveryBackup("read-task");
                 SetStatus($"{GetProgramSlotStatusName(_activeProgramIndex)}已从MCU读取");
                 return true;

@@ -469,7 +469,7 @@ namespace SyneRex
             {
                 // Debugging is ended and controls are restored before the edit fields are reset.
                 // Then the grid is reloaded with the active slot's main operations.
-                EndFunctionStandaloneDebug(restoreActiveSnapshot: true);
+                EndFunctionStandaloneDebug(restoreSlot10: true);
                 SetFunctionEditorStorageButtonsEnabled(true);
                 RestoreProgramEditorControls();
                 _functionEditorForm = null;

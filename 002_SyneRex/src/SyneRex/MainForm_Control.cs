@@ -407,7 +407,7 @@ public partial class MainForm
             }
             if (IsProgramRunOrStepCommand(cmd))
             {
-                  bool compatible = RefreshProgramModeCompatibilityState(clearWhenCompatible: true);
+                  bool compatible = RefreshProgramModeCompatibilityState();
                   if (!compatible)
                   {
                         SetStatus(LocalText(

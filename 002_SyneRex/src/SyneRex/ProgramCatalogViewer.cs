@@ -38,7 +38,7 @@ internal sealed class ProgramCatalogViewer : Form
                 // The integer Tag identifies task tabs. The raw data tab has no Tag, which
                 // disables single-task saving while it is selected.
                 var page = new TabPage($"Task {index}") { Tag = index };
-                var editor = new ServerProgramViewer(entry.Name, index, slotData, editable: false)
+                var editor = new ServerProgramViewer(entry.Name, index, slotData)
                 {
                     TopLevel = false,
                     FormBorderStyle = FormBorderStyle.None,
