@@ -11,7 +11,7 @@ public partial class MainForm
     private const int HEARTBEAT_CONFIG_OWNER_OFFSET = HEARTBEAT_SYSTEM_MODE_OFFSET + 1;
     private const int ROI_MAX_INDEX = (int)OffsetIdCount - 1;
     private const CMD_ID_LONG CMD_ID_PROGRAM_STOP = CMD_ID_LONG.CMD_PROGRAM_STOP;
-    private const byte APP_CMD_SYSTEM_REINITIALIZE = 49;
+    private const byte APP_CMD_SYSTEM_REINITIALIZE = (byte)CMD_ID_LONG.SYSTEM_REINITIALIZE;
     private const byte APP_CMD_PROGRAM_OP = (byte)CMD_ID_LONG.CONFIG_READ;
     private const byte APP_SUBCMD_TASK_TIMER_QUERY = (byte)ProgramOpApi.QueryTaskTimers;
     private const byte PROGRAM_ACTION_UNSUPPORTED = 0xFF;

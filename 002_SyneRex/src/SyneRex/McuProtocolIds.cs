@@ -36,6 +36,8 @@ public enum MotionCommandId : byte
     LOAD_PROGRAM_DATA = 20,
     LOAD_PROJECT = 21,
     LOAD_PROJECT_TEXT = 22,
+    CLR_SYSTEM_MONITOR_STATS = 28,
+    MCU_INFO = 29,
     MOTOR_TEST_RUN = 23,           // mainform.Config.Motors
     MOTOR_TEST_STOP = 24,          // mainform.Config.Motors
     POINT_ST_CMD = 25,
@@ -47,15 +49,25 @@ public enum MotionCommandId : byte
     RESUME = 0x25,                 // run-start id next to pause
     SYSTEM_RESET = 0x26,           // MachineRuntimeSession, MainForm.2 ApplySystemResetCommandResult
     SYSTEM_RESET_STARTED = 0x27,   // sent by the MCU (SerialPortManager, MainForm.2)
+    GET_ERROR_LIST = 40,
     ACK_ERROR = 41,                // MainForm.28/.Firmware continue or end after an alarm
     ENTER_CONFIG_MODE = 0x2A,      // SerialPortManager
     EXIT_CONFIG_MODE = 0x2B,       // SerialPortManager, MainForm.PointMatrixTemplates
+    GET_SYSTEM_MONITOR_STATS = 44,
+    FIRMWARE_INFO = 45,            // McuFirmwareUpdater: running application version
+    ENTER_BOOTLOADER = 46,         // McuFirmwareUpdater
     QUERY_MACHINE_ACCESS = 47,     // MainForm.23
+    SYSTEM_REINITIALIZE = 49,
     PORT_ROLE_QUERY = 0x32,        // SerialPortManager, simulator
     CONTROLLED_STOP = 0x33,        // MachineRuntimeSession, simulator
     WIFI_PROVISIONING = 52,        // MachineRuntimeSession
     REQUEST_HOST_REGISTER = 61,    // MachineRuntimeSession
-    BOOTLOADER_PROBE = 0x70,       // SerialPortManager
+    BOOT_INFO = 0x70,              // SerialPortManager, McuFirmwareUpdater (0x70-0x75)
+    BOOT_BEGIN = 0x71,
+    BOOT_DATA = 0x72,
+    BOOT_FINISH = 0x73,
+    BOOT_ABORT = 0x74,
+    BOOT_RUN = 0x75,
 }
 
 /// <summary>System mode byte of the heartbeat (offset 85); a raw value above MODE_CONFIG is invalid.</summary>
@@ -107,10 +119,10 @@ public enum DENY_REASON : byte
 /// <summary>Error and monitor commands (MainForm.18).</summary>
 public enum Command : byte
 {
-    GET_ERROR_LIST = 40,
+    GET_ERROR_LIST = MotionCommandId.GET_ERROR_LIST,
     ACK_ERROR = MotionCommandId.ACK_ERROR,
-    GET_SYSTEM_MONITOR_STATS = 44,
-    CLR_SYSTEM_MONITOR_STATS = 45,
+    GET_SYSTEM_MONITOR_STATS = MotionCommandId.GET_SYSTEM_MONITOR_STATS,
+    CLR_SYSTEM_MONITOR_STATS = MotionCommandId.CLR_SYSTEM_MONITOR_STATS,
 }
 
 public enum PktId : byte
@@ -126,7 +138,7 @@ public enum UartCommand : byte
 
 public enum MCU_COMMAND : byte
 {
-    MCU_CMD_GET_MCU_INFO = 46,
+    MCU_CMD_GET_MCU_INFO = MotionCommandId.MCU_INFO,
 }
 
 /// <summary>Sub-commands of MCU_CMD_GET_MCU_INFO; the reply echoes the sub-command first (MainForm.20).</summary>
