@@ -180,3 +180,11 @@ public enum MotionProgramLogKind
     Response,
     Error,
 }
+
+/// <summary>Bootloader session state: byte 1 of the BOOT_INFO reply (McuFirmwareUpdater).</summary>
+public enum FirmwareUpdateSessionState : byte
+{
+    Idle = 0,
+    Receiving = 1,
+    ImageCommitted = 2,
+}
