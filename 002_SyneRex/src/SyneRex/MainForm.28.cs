@@ -855,7 +855,7 @@ namespace SyneRex
                 (long)heartbeatTotalCount);
             HostTelemetry.Shared.Report(
                 "mcu_connection_succeeded",
-                attributes: new Dictionary<string, object?>
+                metadata: new Dictionary<string, object?>
                 {
                     ["port_name"] = portName,
                     ["mcu_uid_available"] =
@@ -883,7 +883,7 @@ namespace SyneRex
             _hasReportedTelemetryErrorSequence = false;
             HostTelemetry.Shared.Report(
                 "mcu_disconnected",
-                attributes: new Dictionary<string, object?>
+                metadata: new Dictionary<string, object?>
                 {
                     ["port_name"] = portName
                 });
