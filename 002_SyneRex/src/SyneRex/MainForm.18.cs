@@ -1,5 +1,4 @@
 using Dalbezo.Accounts;
-using VelnetraOpcUaServer;
 using Microsoft.Win32;
 using OpenCvSharp;
 using System;

@@ -1,4 +1,3 @@
-using Velnetra.MotionPlc;
 namespace SyneRex;
 
 public partial class MainForm

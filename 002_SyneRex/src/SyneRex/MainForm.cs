@@ -11,7 +11,6 @@ using System.ComponentModel;
 using System.Drawing.Drawing2D;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
-using Velnetra.EspProvisioningTool.Updates;
 using SyneRex.Updates;
 using Npgsql;
 using Dalbezo.Data;
