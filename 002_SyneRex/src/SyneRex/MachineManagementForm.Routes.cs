@@ -1,11 +1,10 @@
 namespace SyneRex;
 
+// Moved from MachineManagementForm.5.cs: the controller window (MainForm.Motion) calls it too, and
+// comes into the build before the machine list does.
 internal sealed partial class MachineManagementForm : Form
 {
-    /// <summary>
-    /// Label of the direct route through one MCU UART, e.g. "直连(Uart2)"; the controller window
-    /// shows the English form "Direct(Uart2)" (MainForm.Motion).
-    /// </summary>
-    internal static string FormatDirectRoute(byte? mcuUartPortId) =>
-        $"直连({SerialPortManager.FormatMcuUartPort(mcuUartPortId ?? (byte)255).Replace("UART", "Uart")})";
+        internal static string FormatDirectRoute(byte? portId) =>
+            "直连(" + SerialPortManager.FormatMcuUartPort(
+                portId ?? 255).Replace("UART", "Uart") + ")";
 }
