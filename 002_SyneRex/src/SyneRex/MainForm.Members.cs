@@ -102,6 +102,7 @@ public partial class MainForm
     private void btnProgramApplyOffsetMinusClick() => ApplyProgramPointOffset(-1);
     private void btnProgramSaveToFileClick() => DownloadAllProgramSlotsToMcu();
     private void btnProgramSaveSlotToLocalClick() => _ = SaveEditorDraftsAsync();
+    private static List<ProgramSlotModel> CreateDefaultProgramSlots() => Enumerable.Range(0, ProgramSlotCount).Select(_ => CreateDefaultProgramSlotModel()).ToList();
 
     #endregion
 
@@ -147,7 +148,6 @@ public partial class MainForm
 
     #region Pending: M4 (program, point table and configuration transfer)
 
-    private static List<ProgramSlotModel> CreateDefaultProgramSlots() => throw new NotImplementedException("pending: M4");
     private static bool IsProgramSlotEmptyRead(string error) => throw new NotImplementedException("pending: M4");
     private bool TryBuildProgramRecordStream(ProgramSlotModel slot, out List<byte> stream, out int pointTableOffset, out int pointCount, out string error) => throw new NotImplementedException("pending: M4");
     private bool TryAppendProgramPointTable(List<byte> buffer, ProgramSlotModel slot, out string error) => throw new NotImplementedException("pending: M4");
