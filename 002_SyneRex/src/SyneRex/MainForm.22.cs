@@ -654,7 +654,8 @@ namespace SyneRex
             }
         }
 
-        private int LayoutPixels(int value) => LogicalToDeviceUnits(value);
+        // Mono has no Control.LogicalToDeviceUnits: the layout is in 96-dpi pixels.
+        private int LayoutPixels(int value) => value;
 
         private void LayoutResponsiveProgramPage()
         {

@@ -106,22 +106,53 @@ public partial class MainForm
 
     #endregion
 
-    #region Pending: M2 (designer)
+    #region Designer companions (M2)
 
-    private ButtonBase btnOperationSingleRun => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationRun => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationResume => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationPause => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationStop => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationSystemReset => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationSystemReinitialize => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationResetCount => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationRunPauseResume => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationPauseResume => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationEmergencyReset => throw new NotImplementedException("pending: M2");
-    private ButtonBase btnOperationEmergencyInitialize => throw new NotImplementedException("pending: M2");
-    private void InitIoStatusCheckBoxes() => throw new NotImplementedException("pending: M2");
-    private void BindYIoButtonsToArray() => throw new NotImplementedException("pending: M2");
+    // The operation buttons live on the task window, which may swap a button for a latched one
+    // (ApplyOperationButtonTypes): each use looks the current instance up by name.
+    private ButtonBase btnOperationSingleRun => GetOperationButton(nameof(btnOperationSingleRun));
+    private ButtonBase btnOperationRun => GetOperationButton(nameof(btnOperationRun));
+    private ButtonBase btnOperationResume => GetOperationButton(nameof(btnOperationResume));
+    private ButtonBase btnOperationPause => GetOperationButton(nameof(btnOperationPause));
+    private ButtonBase btnOperationStop => GetOperationButton(nameof(btnOperationStop));
+    private ButtonBase btnOperationSystemReset => GetOperationButton(nameof(btnOperationSystemReset));
+    private ButtonBase btnOperationSystemReinitialize => GetOperationButton(nameof(btnOperationSystemReinitialize));
+    private ButtonBase btnOperationResetCount => GetOperationButton(nameof(btnOperationResetCount));
+    private ButtonBase btnOperationRunPauseResume => GetOperationButton(nameof(btnOperationRunPauseResume));
+    private ButtonBase btnOperationPauseResume => GetOperationButton(nameof(btnOperationPauseResume));
+    private ButtonBase btnOperationEmergencyReset => GetOperationButton(nameof(btnOperationEmergencyReset));
+    private ButtonBase btnOperationEmergencyInitialize => GetOperationButton(nameof(btnOperationEmergencyInitialize));
+
+    private ButtonBase GetOperationButton(string name) =>
+        _taskEditorWindow?.GetOperationButton(name)
+        ?? _operationPanelForm?.OperationButtons.FirstOrDefault(button => button.Name == name);
+
+    private void InitIoStatusCheckBoxes()
+    {
+        CheckBox[] inputs =
+        [
+            checkBoxX0, checkBoxX1, checkBoxX2, checkBoxX3, checkBoxX4, checkBoxX5, checkBoxX6, checkBoxX7,
+            checkBoxX8, checkBoxX9, checkBoxX10, checkBoxX11, checkBoxX12, checkBoxX13, checkBoxX14, checkBoxX15,
+            checkBoxX16, checkBoxX17, checkBoxX18, checkBoxX19, checkBoxX20, checkBoxX21, checkBoxX22, checkBoxX23,
+            checkBoxX24, checkBoxX25, checkBoxX26, checkBoxX27, checkBoxX28, checkBoxX29, checkBoxX30, checkBoxX31,
+            checkBoxX32, checkBoxX33, checkBoxX34, checkBoxX35, checkBoxX36, checkBoxX37, checkBoxX38, checkBoxX39
+        ];
+        Array.Copy(inputs, xStateCheckBoxes, inputs.Length);
+    }
+
+    /// <summary>The board shows Y0-Y23 and M0-M7; Y24-Y31 stay without a button.</summary>
+    private void BindYIoButtonsToArray()
+    {
+        Button[] outputs =
+        [
+            buttonY0, buttonY1, buttonY2, buttonY3, buttonY4, buttonY5, buttonY6, buttonY7,
+            buttonY8, buttonY9, buttonY10, buttonY11, buttonY12, buttonY13, buttonY14, buttonY15,
+            buttonY16, buttonY17, buttonY18, buttonY19, buttonY20, buttonY21, buttonY22, buttonY23
+        ];
+        Array.Copy(outputs, yStateButtons, outputs.Length);
+        Button[] motors = [buttonM0, buttonM1, buttonM2, buttonM3, buttonM4, buttonM5, buttonM6, buttonM7];
+        Array.Copy(motors, motorStateButtons, motors.Length);
+    }
 
     #endregion
 
