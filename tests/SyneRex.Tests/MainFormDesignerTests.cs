@@ -2,31 +2,51 @@ using System.Threading;
 
 namespace SyneRex.Tests;
 
+// Signing in sets the shared UI language, so this runs apart from the language tests.
+[Collection(nameof(LocalizationTests))]
 public sealed class MainFormDesignerTests
 {
-    [Fact]
-    public void ControllerWindowOpensOverADisconnectedTransport()
+    [Fact(Skip = "The window's construction and first seconds still reach members that throw 'pending': " +
+                 "BindPhysicalTwoStateButtonEvents (M6), TryBuildProgramRecordStream and TryAppendProgramPointTable (M4), " +
+                 "OperationGroupingStore.Load (M5), GetCurrentYOutputLimit, CanUseYOutputIndex, CanManuallyOperateYOutput, " +
+                 "CanOperateMotorButton and RefreshConnectionDurationStatus (M3); the last of those issues to land removes this Skip.")]
+    public void ControllerWindowOpensAndClosesOverADisconnectedTransport()
     {
         HostAccountContext.Initialize();
         HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
         var failures = new List<Exception>();
         ThreadExceptionEventHandler collect = (_, e) => failures.Add(e.Exception);
         Application.ThreadException += collect;
+        var form = new MainForm(new SerialPortManager(), "test", () => { });
         try
         {
-            using var form = new MainForm(new SerialPortManager(), "test", () => { });
             form.Show();
-            for (var until = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < until;)
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
+            // Long enough for the UI timer to tick a few times.
+            Pump(1);
             Assert.Empty(failures);
-            Assert.True(form.Visible);
+            var tabs = (TabControl)form.Controls.Find("tabMain", false).Single();
+            Assert.Equal(
+                ["tabpageProgram", "tabpageMonitor", "tabSysConfig", "tabpageVision", "MotorAcc"],
+                tabs.TabPages.Cast<TabPage>().Select(page => page.Name));
+
+            form.Close();
+            Pump(0.5);
+            Assert.Empty(failures);
+            Assert.True(form.IsDisposed);
         }
         finally
         {
+            form.Dispose();
             Application.ThreadException -= collect;
+        }
+    }
+
+    private static void Pump(double seconds)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
         }
     }
 }

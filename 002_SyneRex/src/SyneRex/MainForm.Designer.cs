@@ -221,6 +221,7 @@ public partial class MainForm
         // ---- Monitor page ----
         groupBoxGlobalVariables = Add(tabpageMonitor, new GroupBox(), nameof(groupBoxGlobalVariables), "全局变量", 8, 8, 760, 116);
         dgvGlobalVariables = Add(groupBoxGlobalVariables, new DataGridView(), nameof(dgvGlobalVariables), null, 6, 22, 630, 88);
+        dgvGlobalVariables.AllowUserToAddRows = false;
         btnGlobalVariablesRead = Add(groupBoxGlobalVariables, new Button(), nameof(btnGlobalVariablesRead), "读取", 657, 20, 104, 27);
         btnGlobalVariableWrite = Add(groupBoxGlobalVariables, new Button(), nameof(btnGlobalVariableWrite), "写入选中", 657, 51, 104, 27);
         btnGlobalVariablesClear = Add(groupBoxGlobalVariables, new Button(), nameof(btnGlobalVariablesClear), "全部清零", 657, 82, 104, 27);
@@ -313,11 +314,14 @@ public partial class MainForm
         btnClearSystemMonitorStats = Add(tabpageMonitor, new Button(), nameof(btnClearSystemMonitorStats), null, 935, 8, 110, 30);
         groupBoxProgramUsage = Add(tabpageMonitor, new GroupBox(), nameof(groupBoxProgramUsage), null, 785, 44, 465, 318);
         dgvProgramUsage = Docked(groupBoxProgramUsage, new DataGridView(), nameof(dgvProgramUsage), DockStyle.Fill);
+        dgvProgramUsage.AllowUserToAddRows = false;
         lblProgramUsageTotal = Docked(groupBoxProgramUsage, new Label(), nameof(lblProgramUsageTotal), DockStyle.Bottom);
         groupBoxPulseIsrStats = Add(tabpageMonitor, new GroupBox(), nameof(groupBoxPulseIsrStats), null, 785, 374, 465, 104);
         dgvPulseIsrStats = Docked(groupBoxPulseIsrStats, new DataGridView(), nameof(dgvPulseIsrStats), DockStyle.Fill);
+        dgvPulseIsrStats.AllowUserToAddRows = false;
         groupBoxTaskStackStats = Add(tabpageMonitor, new GroupBox(), nameof(groupBoxTaskStackStats), null, 785, 490, 465, 186);
         dgvTaskStackStats = Docked(groupBoxTaskStackStats, new DataGridView(), nameof(dgvTaskStackStats), DockStyle.Fill);
+        dgvTaskStackStats.AllowUserToAddRows = false;
 
         // Hidden by InitializeMachineAccessUi; kept for the access state it renders.
         groupBoxMachineAccessStatus = Add(tabpageMonitor, new GroupBox(), nameof(groupBoxMachineAccessStatus), "机器访问", 8, 576, 465, 130);
@@ -549,6 +553,7 @@ public partial class MainForm
         btnSaveSAccTableToFile = Add(groupBox14, new Button(), nameof(btnSaveSAccTableToFile), "保存", 220, 118, 100, 26);
         groupBox17 = Docked(splitContainer11.Panel2, new GroupBox(), nameof(groupBox17), DockStyle.Fill, "S 曲线表");
         dgvSAccTable = Docked(groupBox17, new DataGridView(), nameof(dgvSAccTable), DockStyle.Fill);
+        dgvSAccTable.AllowUserToAddRows = false;
 
         splitContainer12 = Split(splitContainer10.Panel2, new SplitContainer(), nameof(splitContainer12), Orientation.Horizontal, 200);
         groupBox15 = Docked(splitContainer12.Panel1, new GroupBox(), nameof(groupBox15), DockStyle.Fill, "C 曲线参数");
@@ -568,6 +573,7 @@ public partial class MainForm
         btnSaveCAccTableToFile = Add(groupBox15, new Button(), nameof(btnSaveCAccTableToFile), "保存", 220, 118, 100, 26);
         groupBox18 = Docked(splitContainer12.Panel2, new GroupBox(), nameof(groupBox18), DockStyle.Fill, "C 曲线表");
         dgvCAccTable = Docked(groupBox18, new DataGridView(), nameof(dgvCAccTable), DockStyle.Fill);
+        dgvCAccTable.AllowUserToAddRows = false;
 
         // ---- The window itself ----
         Name = nameof(MainForm);

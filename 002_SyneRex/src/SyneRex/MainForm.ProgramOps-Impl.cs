@@ -348,6 +348,10 @@ namespace SyneRex
 
         private void UpdateProgramUsageMonitor()
         {
+            // Mono's DataGridView.Dispose clears its rows and raises RowsRemoved, which lands here
+            // while the window's grids are being disposed.
+            if (Disposing)
+                return;
             var points = GetProgramPointSnapshotForUsage();
             for (var i = 0; i < 11; i++)
             {
