@@ -38,6 +38,7 @@ public enum MotionCommandId : byte
     LOAD_PROJECT_TEXT = 22,
     CLR_SYSTEM_MONITOR_STATS = 28,
     MCU_INFO = 29,
+    GET_SYSTEM_MONITOR_STATS = 30,
     MOTOR_TEST_RUN = 23,           // mainform.Config.Motors
     MOTOR_TEST_STOP = 24,          // mainform.Config.Motors
     POINT_ST_CMD = 25,
@@ -53,7 +54,7 @@ public enum MotionCommandId : byte
     ACK_ERROR = 41,                // MainForm.28/.Firmware continue or end after an alarm
     ENTER_CONFIG_MODE = 0x2A,      // SerialPortManager
     EXIT_CONFIG_MODE = 0x2B,       // SerialPortManager, MainForm.PointMatrixTemplates
-    GET_SYSTEM_MONITOR_STATS = 44,
+    CONFIG_MODE_KEEPALIVE = 44,    // MainForm.SequenceProgram keep-alive, owner byte
     FIRMWARE_INFO = 45,            // McuFirmwareUpdater: running application version
     ENTER_BOOTLOADER = 46,         // McuFirmwareUpdater
     QUERY_MACHINE_ACCESS = 47,     // MainForm.23
@@ -161,17 +162,25 @@ public enum MTGM_AXIS : uint
 public enum DATA_TYPE : byte
 {
     MOTION_SPEED = 0x06,           // MainForm.17 TryApplyMotorSpeedConfigPayload
+    MOTION_BASE = 0x07,            // MainForm.17 RequestMotorSpeedConfigFromMcu
+    MOTION_RATE_LIMIT = 0x09,      // MainForm.17
+    MACHINE_MODE = 0x0A,           // MainForm.17, SerialPortManager.ProbeApplicationReadiness
     COMM_PORT = 0x0B,              // MainForm.17 SendCommPortConfig
     SYSTEM_BUTTON = 0x0C,          // MainForm.17 SendSystemButtonConfig
     MOTOR_DEFAULT_RATE = 0x0D,     // MainForm.17 SendRunMotorDefaultRateConfig
+    PROJECT_TEXT = 0x0E,           // MainForm.25/.26 project text chunks
     HOME_PROFILE = 0x0F,           // MainForm.17 TryApplyHomeProfilePayload
     ROI_CONFIG = 0x14,
 }
 
-/// <summary>Program operations under CONFIG_READ; SerialPortManager.TryReadTaskTimers sends 0x11 and the slot.</summary>
+/// <summary>Program operations under CONFIG_READ; SerialPortManager.TryReadTaskTimers sends 0x11 and the slot.
+/// The payload layouts of the image reads are in stubs/mcu/McuWireLayout.cs (the MCU stand-in).</summary>
 public enum ProgramOpApi : byte
 {
+    QueryFeatureFlags = 0x10,      // MainForm.27/.TimerTask capability query 16
     QueryTaskTimers = 0x11,
+    ReadProgramSlotImage = 0x12,   // chunked reads of the program slot and point table images
+    ReadPointTableImage = 0x13,
 }
 
 public enum MotionProgramLogKind
