@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 
 namespace SyneRex;
@@ -199,10 +200,52 @@ public partial class MainForm
 
     #endregion
 
-    #region Pending: M5 (program editor)
+    #region Program editor (M5)
 
-    private string GetSystemModeDisplayName(bool interpolation) => throw new NotImplementedException("pending: M5");
-    private void RefreshRoiComboColumns() => throw new NotImplementedException("pending: M5");
+    private string GetSystemModeDisplayName(bool interpolation) =>
+        interpolation ? LocalText("插补模式", "Interpolation Mode") : LocalText("非插补模式", "Non-Interpolation Mode");
+
+    // The ROI id combos of the parameter grid are built from roiList when the grid is filled.
+    private void RefreshRoiComboColumns() => RefreshProgramParamGrid();
+
+    /// <summary>Appends N points evenly spaced from the start to the end XY (Z and R 0).</summary>
+    private void btnProgramGeneratePointMatrixClick()
+    {
+        if (!int.TryParse(txtProgramPointStartX.Text.Trim(), out int startX)
+            || !int.TryParse(txtProgramPointStartY.Text.Trim(), out int startY)
+            || !int.TryParse(txtProgramPointEndX.Text.Trim(), out int endX)
+            || !int.TryParse(txtProgramPointEndY.Text.Trim(), out int endY)
+            || nudProgramPointCount.Value < 1)
+        {
+            AppMessageBox.Show(LocalText("点阵输入错误", "Invalid point matrix input"));
+            return;
+        }
+        int count = (int)nudProgramPointCount.Value;
+        int firstInsertedIndex = dgvProgramPoints.Rows.Count;
+        _programPointGridLoading = true;
+        try
+        {
+            for (int i = 0; i < count; i++)
+            {
+                // The first point is the start and the last the end; one point is the start.
+                double step = count == 1 ? 0 : (double)i / (count - 1);
+                int x = startX + (int)Math.Round((endX - startX) * step, MidpointRounding.AwayFromZero);
+                int y = startY + (int)Math.Round((endY - startY) * step, MidpointRounding.AwayFromZero);
+                dgvProgramPoints.Rows.Add(string.Empty, string.Empty, x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture), "0", "0");
+            }
+            RenumberProgramPointRows();
+        }
+        finally
+        {
+            _programPointGridLoading = false;
+        }
+        dgvProgramPoints.ClearSelection();
+        for (int i = firstInsertedIndex; i < dgvProgramPoints.Rows.Count; i++)
+            dgvProgramPoints.Rows[i].Selected = true;
+        SaveProgramPointsFromUi();
+        UpdateProgramUsageMonitor();
+        SetStatus(LocalText($"已生成 {count} 个点位", $"Generated {count} points"));
+    }
 
     #endregion
 
@@ -220,7 +263,6 @@ public partial class MainForm
     private void btnPhysicalPauseResumeClick() => throw new NotImplementedException("pending: M6");
     private void btnSystemPauseClick() => throw new NotImplementedException("pending: M6");
     private void btnSystemStopClick() => throw new NotImplementedException("pending: M6");
-    private void btnProgramGeneratePointMatrixClick() => throw new NotImplementedException("pending: M6");
     private void btnProgramSetCurrentPointClick() => throw new NotImplementedException("pending: M6");
     private void btnProgramMoveToSelectedPointClick() => throw new NotImplementedException("pending: M6");
     private void BindPhysicalTwoStateButtonEvents() => throw new NotImplementedException("pending: M6");
