@@ -13,7 +13,7 @@ public class ProgramEditorTests
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     private const string NeedsM3 = "pending M3: the Y output options read GetCurrentYOutputLimit";
-    private const string NeedsM4 = "pending M4: the point usage monitor builds the point table (TryAppendProgramPointTable)";
+    private const string NeedsWindow = "pending M2 (the window's controls) and M4 (the point usage monitor builds the point table)";
 
     private static Type Nested(string name) => typeof(MainForm).GetNestedType(name, Any)!;
 
@@ -219,24 +219,36 @@ public class ProgramEditorTests
         Assert.Equal(new[] { "0,100,200,-5,0", "1,0,1,2,3", "2,7,7,7,7" }, PointRows(grid));
     }
 
-    [Fact(Skip = NeedsM4)]
+    [Fact(Skip = NeedsWindow)]
     public void GeneratedPointsRunEvenlyFromStartToEndAfterTheExistingOnes()
     {
-        MainForm form = NewEditor(false);
+        HostAccountContext.Initialize();
+        HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
+        using var form = new MainForm(HostCentralDatabase.Shared.EnsureEmptyProgramTemplate(), () => { }, _ => { });
+        form.Show();
+        Application.DoEvents();
         var grid = (DataGridView)Get(form, "dgvProgramPoints")!;
-        grid.Rows.Add("P", "0", "1", "1", "1", "1");
-        SetText(form, ("txtProgramPointStartX", "0"), ("txtProgramPointStartY", "100"), ("txtProgramPointEndX", "10"), ("txtProgramPointEndY", "-100"));
-        Set(form, "nudProgramPointCount", new NumericUpDown { Value = 4 });
+        grid.Rows.Add("P", "", "1", "1", "1", "1");
+        foreach (var (field, text) in new[] { ("txtProgramPointStartX", "0"), ("txtProgramPointStartY", "100"), ("txtProgramPointEndX", "10"), ("txtProgramPointEndY", "-100") })
+            ((TextBox)Get(form, field)!).Text = text;
+        ((NumericUpDown)Get(form, "nudProgramPointCount")!).Value = 4;
 
-        Call(form, "btnProgramGeneratePointMatrixClick");
-        Assert.Equal(new[] { "0,1,1,1,1", "1,0,100,0,0", "2,3,33,0,0", "3,7,-33,0,0", "4,10,-100,0,0" }, PointRows(grid));
+        ((Button)form.Controls.Find("btnProgramGeneratePointMatrix", true).Single()).PerformClick();
+        Assert.Equal(new[] { "0,1,1,1,1", "1,0,100,0,0", "2,3,33,0,0", "3,7,-33,0,0", "4,10,-100,0,0" }, PointRows(grid).Skip(grid.Rows.Count - 5));
         // The point list the MCU image is built from holds the new points too.
-        Assert.Equal(5, ((System.Collections.IList)Get(form, "_programPoints")!).Count);
+        Assert.Equal(grid.Rows.Count, ((System.Collections.IList)Get(form, "_programPoints")!).Count);
     }
 
     [Fact]
     public void FunctionEditorClosesOnlyWhenTheOwnerAcceptsTheName()
     {
+        // The task editor window's buttons stay usable while the dialog is open.
+        using var tool = new TaskEditorFloatingForm();
+        var append = new Button();
+        int appended = 0;
+        append.Click += (_, _) => appended++;
+        tool.Controls.Add(append);
+        tool.Show();
         using var editor = new FunctionEditorForm();
         editor.Configure(2, 5, "夹取", english: true);
         var accepted = new List<string>();
@@ -247,6 +259,7 @@ public class ProgramEditorTests
             var nameBox = editor.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<TextBox>().Single();
             var save = editor.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().First(button => button.Text == "Save");
             Assert.Equal("夹取", nameBox.Text);
+            append.PerformClick();
             save.PerformClick();
             Assert.Equal(DialogResult.None, editor.DialogResult);
             nameBox.Text = "Pick";
@@ -256,6 +269,7 @@ public class ProgramEditorTests
 
         Assert.Equal(DialogResult.OK, editor.ShowDialog());
         Assert.Equal(new[] { "夹取", "Pick" }, accepted);
+        Assert.Equal(1, appended);
         Assert.Equal("Task 2 · Function F5", editor.Text);
     }
 
