@@ -9,11 +9,14 @@ namespace SyneRex.Tests;
 /// operation grouping store. The editor methods run on a MainForm built without its constructor,
 /// holding only the grids and fields they use.
 /// </summary>
+// The window test signs in, which sets the shared UI language, so this runs apart from the language tests.
+[Collection(nameof(LocalizationTests))]
 public class ProgramEditorTests
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     private const string NeedsM3 = "pending M3: the Y output options read GetCurrentYOutputLimit";
-    private const string NeedsWindow = "pending M2 (the window's controls) and M4 (the point usage monitor builds the point table)";
+    private const string NeedsWindow = "the window's construction still reaches members that throw 'pending' (MainFormDesignerTests), " +
+        "and the point usage monitor builds the point table (TryAppendProgramPointTable, M4)";
 
     private static Type Nested(string name) => typeof(MainForm).GetNestedType(name, Any)!;
 
