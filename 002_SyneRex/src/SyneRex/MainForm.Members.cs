@@ -163,7 +163,6 @@ public partial class MainForm
     private static int ScaleProgress(int start, int end, int index, int count) => throw new NotImplementedException("pending: M3");
     private void QueueStartupMcuLoad() => throw new NotImplementedException("pending: M3");
     private void RunStartupMcuLoadWithProgress() => throw new NotImplementedException("pending: M3");
-    private void RefreshConnectionDurationStatus() => throw new NotImplementedException("pending: M3");
     private void ClearStaleDisconnectedStatus() => throw new NotImplementedException("pending: M3");
     private void SetTestPrecisionResultStatus(string text) => throw new NotImplementedException("pending: M3");
     private void HideTestPrecisionResultStatus() => throw new NotImplementedException("pending: M3");
@@ -171,10 +170,6 @@ public partial class MainForm
     private static uint ParseUInt32Be(byte b0, byte b1, byte b2, byte b3) => throw new NotImplementedException("pending: M3");
     private static void WriteUInt32BE(byte[] buffer, ref int offset, uint value) => throw new NotImplementedException("pending: M3");
     private static void WriteInt32BE(byte[] buffer, ref int offset, int value) => throw new NotImplementedException("pending: M3");
-    private int GetCurrentYOutputLimit() => throw new NotImplementedException("pending: M3");
-    private static bool CanUseYOutputIndex(int index, int outputCount) => throw new NotImplementedException("pending: M3");
-    private static bool CanManuallyOperateYOutput(int index, int outputCount, bool interpolationMode) => throw new NotImplementedException("pending: M3");
-    private bool CanOperateMotorButton(int index) => throw new NotImplementedException("pending: M3");
 
     #endregion
 
@@ -265,7 +260,6 @@ public partial class MainForm
     private void btnSystemStopClick() => throw new NotImplementedException("pending: M6");
     private void btnProgramSetCurrentPointClick() => throw new NotImplementedException("pending: M6");
     private void btnProgramMoveToSelectedPointClick() => throw new NotImplementedException("pending: M6");
-    private void BindPhysicalTwoStateButtonEvents() => throw new NotImplementedException("pending: M6");
     private bool ExecuteSystemStop() => throw new NotImplementedException("pending: M6");
     private bool TaskTimerPanelVisible => throw new NotImplementedException("pending: M6");
     private void AppendProgramLog(string text, MotionProgramLogKind kind) => throw new NotImplementedException("pending: M6");

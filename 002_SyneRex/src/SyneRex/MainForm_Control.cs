@@ -102,6 +102,10 @@ public partial class MainForm
             {
                   checkBox.Checked = anyPaused;
             }
+            if (btnOperationEmergencyReset is CheckBox emergencyResetCheckBox)
+            {
+                  emergencyResetCheckBox.Checked = emergencyResetLatched;
+            }
             if (btnSystemReset != null)
             {
                   btnSystemReset.Text = T("Control.btnSystemReset.Text");
