@@ -176,8 +176,6 @@ public partial class MainForm
     #region Pending: M4 (program, point table and configuration transfer)
 
     private static bool IsProgramSlotEmptyRead(string error) => throw new NotImplementedException("pending: M4");
-    private bool TryBuildProgramRecordStream(ProgramSlotModel slot, out List<byte> stream, out int pointTableOffset, out int pointCount, out string error) => throw new NotImplementedException("pending: M4");
-    private bool TryAppendProgramPointTable(List<byte> buffer, ProgramSlotModel slot, out string error) => throw new NotImplementedException("pending: M4");
     private bool TryParseProgramPointTable(byte[] data, int offset, uint length, List<ProgramPointFileItem> points, out string error) => throw new NotImplementedException("pending: M4");
     private bool TryParseProgramSlotImage(byte[] image, out ProgramSlotModel slot, out string error) => throw new NotImplementedException("pending: M4");
     private bool TryReadProgramSlotImageBytes(int slot, out byte[] image, out string error) => throw new NotImplementedException("pending: M4");
