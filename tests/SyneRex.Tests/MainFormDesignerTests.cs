@@ -6,10 +6,7 @@ namespace SyneRex.Tests;
 [Collection(nameof(LocalizationTests))]
 public sealed class MainFormDesignerTests
 {
-    [Fact(Skip = "The window's construction and first seconds still reach members that throw 'pending': " +
-                 "BindPhysicalTwoStateButtonEvents (M6), TryBuildProgramRecordStream and TryAppendProgramPointTable (M4), " +
-                 "OperationGroupingStore.Load (M5), GetCurrentYOutputLimit, CanUseYOutputIndex, CanManuallyOperateYOutput, " +
-                 "CanOperateMotorButton and RefreshConnectionDurationStatus (M3); the last of those issues to land removes this Skip.")]
+    [Fact]
     public void ControllerWindowOpensAndClosesOverADisconnectedTransport()
     {
         HostAccountContext.Initialize();

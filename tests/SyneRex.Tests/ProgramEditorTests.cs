@@ -14,9 +14,6 @@ namespace SyneRex.Tests;
 public class ProgramEditorTests
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-    private const string NeedsM3 = "pending M3: the Y output options read GetCurrentYOutputLimit";
-    private const string NeedsWindow = "the window's construction still reaches members that throw 'pending' (MainFormDesignerTests), " +
-        "and the point usage monitor builds the point table (TryAppendProgramPointTable, M4)";
 
     private static Type Nested(string name) => typeof(MainForm).GetNestedType(name, Any)!;
 
@@ -127,14 +124,14 @@ public class ProgramEditorTests
     [InlineData("OFFSET_COMPENSATION", "axis:Axis=X | roi_id:补偿ID=0", "axis:Axis=X | roi_id:Offset ID=0")]
     [InlineData("JUMP", "target_mark:目标 Mark=", "target_mark:Target Mark=")]
     [InlineData("CALL_FUNCTION", "function_id:函数=0", "function_id:Function=0")]
-    [InlineData("IO_WRITE", "io_index:Y输出=Y0 | io_value:操作=闭合 | delay_ms:延时（毫秒）=0", "io_index:Y Output=Y0 | io_value:Action=Close | delay_ms:Delay (ms)=0", Skip = NeedsM3)]
-    [InlineData("RUN_INDEXER", "target:对象=M0 | input_index:感应器=X0", "target:Target=M0 | input_index:Sensor=X0", Skip = NeedsM3)]
+    [InlineData("IO_WRITE", "io_index:Y输出=Y0 | io_value:操作=闭合 | delay_ms:延时（毫秒）=0", "io_index:Y Output=Y0 | io_value:Action=Close | delay_ms:Delay (ms)=0")]
+    [InlineData("RUN_INDEXER", "target:对象=M0 | input_index:感应器=X0", "target:Target=M0 | input_index:Sensor=X0")]
     [InlineData("PICK", "point_index=0 | safe_z=0 | io_index:Y输出=Y18 | io_value:IO状态=闭合 | io_delay_ms:IO延时ms=100",
-        "point_index=0 | safe_z=0 | io_index:Y Output=Y18 | io_value:IO State=Close | io_delay_ms:IO Delay ms=100", Skip = NeedsM3)]
+        "point_index=0 | safe_z=0 | io_index:Y Output=Y18 | io_value:IO State=Close | io_delay_ms:IO Delay ms=100")]
     [InlineData("JUMP_IF_INPUT", "input_index:输入值1=X0 | compare_source:输入值2=XSTATE_CLOSE | condition:条件== | target_mark:跳转=本行",
-        "input_index:Input Value 1=X0 | compare_source:Input Value 2=XSTATE_CLOSE | condition:Condition== | target_mark:Target=本行", Skip = NeedsM3)]
+        "input_index:Input Value 1=X0 | compare_source:Input Value 2=XSTATE_CLOSE | condition:Condition== | target_mark:Target=本行")]
     [InlineData("WAIT_FOR_SIGNAL", "input_index:输入值1=X0 | compare_source:输入值2=XSTATE_CLOSE | condition:条件== | timeout_ms:超时(ms)=0 | timeout_output:超时输出=Y4 | timeout_error_code:错误码=",
-        "input_index:Input Value 1=X0 | compare_source:Input Value 2=XSTATE_CLOSE | condition:Condition== | timeout_ms:Timeout (ms)=0 | timeout_output:Timeout Output=Y4 | timeout_error_code:Error Code=", Skip = NeedsM3)]
+        "input_index:Input Value 1=X0 | compare_source:Input Value 2=XSTATE_CLOSE | condition:Condition== | timeout_ms:Timeout (ms)=0 | timeout_output:Timeout Output=Y4 | timeout_error_code:Error Code=")]
     public void ParameterRowsFollowTheOperationType(string type, string chinese, string english)
     {
         Assert.Equal(chinese, ParameterRows(false, type));
@@ -222,7 +219,7 @@ public class ProgramEditorTests
         Assert.Equal(new[] { "0,100,200,-5,0", "1,0,1,2,3", "2,7,7,7,7" }, PointRows(grid));
     }
 
-    [Fact(Skip = NeedsWindow)]
+    [Fact]
     public void GeneratedPointsRunEvenlyFromStartToEndAfterTheExistingOnes()
     {
         HostAccountContext.Initialize();

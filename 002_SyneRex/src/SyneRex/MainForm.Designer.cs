@@ -74,6 +74,7 @@ public partial class MainForm
 
         groupBoxProgramTypes = Add(tabpageProgram, new GroupBox(), nameof(groupBoxProgramTypes), "指令", 8, 106, 200, 240);
         treeProgramTypes = Add(groupBoxProgramTypes, new TreeView(), nameof(treeProgramTypes), null, 10, 24, 180, 200);
+        treeProgramTypes.AllowDrop = true;
         // The operation tree took the place of this list (FitGroupGrid places only the tree); the
         // list stays as the fallback source of the selected operation type.
         dgvProgramTypes = Add(groupBoxProgramTypes, new DataGridView(), nameof(dgvProgramTypes), null, 10, 24, 180, 200);
