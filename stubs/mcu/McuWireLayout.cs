@@ -106,7 +106,7 @@ internal static class McuWireLayout
         _ => 0,
     };
 
-    // ---- Program slot and point table images (host side pending: M4). The sizes are MainForm.cs
+    // ---- Program slot and point table images (host: MainForm.ProgramImage). The sizes are MainForm.cs
     // ProgramOpSlotMaxImageSize, ProgramPointTableMaxImageSize, ProgramOpChunkDataMaxLen and
     // ProgramOpReadChunkDataMaxLen.
     //   write: LOAD_PROGRAM (slot image) / LOAD_PROGRAM_DATA (point table, slot byte 0)
@@ -119,6 +119,7 @@ internal static class McuWireLayout
     internal const int PointTableMaximum = 4096;
     internal const int WriteChunkMaximum = 71;
     internal const int ImageWriteHeaderBytes = 8;
+    internal const byte FunctionRecord = 41;
 
     // ---- Flash fingerprints (MainForm.20): MCU_INFO [MCU_INFO_FEATURE_MASK] answers [1, 1, mask];
     // MCU_INFO [MCU_INFO_FLASH_IMAGE_SIGNATURE, kind, index] answers [2, kind, index, size BE16,
@@ -142,14 +143,15 @@ internal static class McuWireLayout
     internal const byte RunRepeat = 2;
     internal const byte AllSlots = 0xFF;
 
-    /// <summary>Records of a program slot image: a 20-byte header whose uint32 LE at 8 counts the bytes
-    /// after it, then records whose byte 1 is their length (MainForm.27, MainForm.TimerTask).</summary>
+    /// <summary>Rows of a program slot image's task: a 20-byte header whose uint32 LE at 8 counts the
+    /// bytes after it, then records whose byte 1 is their length (MainForm.27, MainForm.TimerTask);
+    /// the task's rows end where the first function record (op 41, MainForm.ProgramImage) begins.</summary>
     internal static int CountProgramRecords(byte[] image)
     {
         if (image.Length < 20) return 0;
         long end = Math.Min(image.Length, 20L + BinaryPrimitives.ReadUInt32LittleEndian(image.AsSpan(8)));
         int count = 0;
-        for (int offset = 20; offset + 4 <= end && image[offset + 1] >= 4; offset += image[offset + 1])
+        for (int offset = 20; offset + 4 <= end && image[offset + 1] >= 4 && image[offset] != FunctionRecord; offset += image[offset + 1])
             count++;
         return count;
     }

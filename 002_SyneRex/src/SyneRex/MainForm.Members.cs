@@ -173,26 +173,6 @@ public partial class MainForm
 
     #endregion
 
-    #region Pending: M4 (program, point table and configuration transfer)
-
-    private static bool IsProgramSlotEmptyRead(string error) => throw new NotImplementedException("pending: M4");
-    private bool TryParseProgramPointTable(byte[] data, int offset, uint length, List<ProgramPointFileItem> points, out string error) => throw new NotImplementedException("pending: M4");
-    private bool TryParseProgramSlotImage(byte[] image, out ProgramSlotModel slot, out string error) => throw new NotImplementedException("pending: M4");
-    private bool TryReadProgramSlotImageBytes(int slot, out byte[] image, out string error) => throw new NotImplementedException("pending: M4");
-    private bool TryReadProgramSlotImage(int slot, out ProgramSlotModel model, out string error) => throw new NotImplementedException("pending: M4");
-    private bool TryReadProgramSlotImageWithRetry(int slot, out ProgramSlotModel model, out string error) => throw new NotImplementedException("pending: M4");
-    private bool TrySendProgramSlotImage(int slot, byte[] image) => throw new NotImplementedException("pending: M4");
-    private bool TryVerifyProgramSlotImage(int slot, byte[] image, out string error) => throw new NotImplementedException("pending: M4");
-    private bool TryReadGlobalPointTableImageBytes(out byte[] image, out string error) => throw new NotImplementedException("pending: M4");
-    private bool TrySendGlobalPointTableImage(byte[] image) => throw new NotImplementedException("pending: M4");
-    private bool TryVerifyGlobalPointTableImage(byte[] image, out string error) => throw new NotImplementedException("pending: M4");
-    private bool SendMotionSystemConfig(MotionSystemConfigModel config, out string error) => throw new NotImplementedException("pending: M4");
-    private bool TryReadMotionSystemConfigInputs(out MotionSystemConfigModel config, out string error) => throw new NotImplementedException("pending: M4");
-    private void PreserveIndependentMotorSettings(ref MotionSystemConfigModel config) => throw new NotImplementedException("pending: M4");
-    private bool ConfirmMotionSystemConfigOverwrite() => throw new NotImplementedException("pending: M4");
-
-    #endregion
-
     #region Program editor (M5)
 
     private string GetSystemModeDisplayName(bool interpolation) =>
