@@ -418,14 +418,14 @@ namespace SyneRex
                     : _savedMotionSystemConfig;
                 return JsonSerializer.Serialize(new
                 {
-                    Programs = BuildProgramFileModel(config),
+                    Program = BuildProgramFileModel(config),
                     SystemParameters = CaptureSystemParameterText(tabControlSystemModeSettings),
                     Roi = CaptureGridConfiguration(dgvRoi),
                     Matrix = CaptureGridConfiguration(dgvMatrixPoints),
-                    Instruction = CaptureGridConfiguration(dgvInstructionTestSequence),
-                    SAccTable = CaptureGridConfiguration(dgvSAccTable),
-                    CAccTable = CaptureGridConfiguration(dgvCAccTable),
-                    AffineData = affineData
+                    InstructionTest = CaptureGridConfiguration(dgvInstructionTestSequence),
+                    SAcceleration = CaptureGridConfiguration(dgvSAccTable),
+                    CAcceleration = CaptureGridConfiguration(dgvCAccTable),
+                    Affine = affineData
                 }, new JsonSerializerOptions { IncludeFields = true });
             }
             catch

@@ -332,9 +332,6 @@ public partial class MainForm
         lblMachineAccessDetail = Add(groupBoxMachineAccessStatus, new Label(), nameof(lblMachineAccessDetail), null, 10, 92, 440, 32);
         btnMachineAccessRefresh = Add(groupBoxMachineAccessStatus, new Button(), nameof(btnMachineAccessRefresh), "刷新", 350, 20, 100, 26);
         btnMachineAccessRefresh.Click += btnMachineAccessRefresh_Click;
-        btnReadMotorSpeedConfig.Click += btnReadMotorSpeedConfig_Click;
-        btnSaveMotorSpeedConfig.Click += btnSaveMotorSpeedConfig_Click;
-        btnSwitchSystemMode.Click += btnSwitchSystemMode_Click;
 
         // ---- Settings page ----
         tabControlSystemModeSettings = Add(tabSysConfig, new TabControl(), nameof(tabControlSystemModeSettings), null, 10, 10, 900, 600);
@@ -586,6 +583,9 @@ public partial class MainForm
         StartPosition = FormStartPosition.CenterScreen;
         Load += MainForm_Load;
         FormClosing += MainForm_FormClosing;
+        btnReadMotorSpeedConfig.Click += btnReadMotorSpeedConfig_Click;
+        btnSaveMotorSpeedConfig.Click += btnSaveMotorSpeedConfig_Click;
+        btnSwitchSystemMode.Click += btnSwitchSystemMode_Click;
         ResumeLayout(false);
         PerformLayout();
 
