@@ -47,7 +47,10 @@ public sealed class ProgramTransferTests
             {
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
                 {
-                    Dialogs.Add(string.Join(" ", dialog.Controls.Cast<Control>().Select(control => control.Text)));
+                    // Mono's message box draws its text: it is one of the form's own string fields.
+                    Dialogs.Add(string.Join(" ", dialog.Controls.Cast<Control>().Select(control => control.Text)
+                        .Concat(dialog.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                            .Where(field => field.FieldType == typeof(string)).Select(field => (string?)field.GetValue(dialog)))));
                     dialog.DialogResult = dialog.Controls.Cast<Control>().Any(control => control.Text is "Yes" or "是" or "&Yes") ? DialogResult.Yes : DialogResult.OK;
                 }
             };
@@ -322,5 +325,89 @@ public sealed class ProgramTransferTests
         var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Nested("ProgramPointFileItem")))!;
         foreach (object item in items) list.Add(item);
         return list;
+    }
+
+    [Fact(Skip = "Reading all tasks reaches UpdateStartupLoadProgress and ScaleProgress (M3); M3 removes this Skip.")]
+    public void AllTasksPointsAndDictionaryDownloadedToTheStandInAreReadBack()
+    {
+        using var standIn = new StandIn();
+        using var window = new Window(standIn.Host);
+        var slots = (System.Collections.IList)Get(window.Form, "_programSlots")!;
+        slots[0] = Slot([Labelled(Operation("IO_WRITE"), "on"), Operation("END")]);
+        slots[7] = Slot([Operation("HOME"), Operation("SAFE_MOVE_POINT"), Operation("END")]);
+        slots[10] = Slot([Operation("DELAY_MS"), Operation("END")]);
+        Call(window.Form, "LoadProgramSlotIntoUi", 0);
+        Call(window.Form, "ReplaceProgramPoints", CastList([Point(5, 6, 7, 8)]));
+        Call(window.Form, "LoadProgramPointsIntoUi");
+        object names = Get(window.Form, "displayNames")!;
+        var x = (Dictionary<string, string>)names.GetType().GetProperty("X")!.GetValue(names)!;
+        string key = x.Keys.First();
+        x[key] = "Door";
+
+        Assert.True(window.Run<bool>("DownloadAllProgramSlotsToMcu", false), string.Join(" / ", window.Dialogs));
+        Assert.True(window.Run<bool>("DownloadProgramPointsToMcu", false), string.Join(" / ", window.Dialogs));
+        string[] tasks = Enumerable.Range(0, 11).Select(slot => Describe(window.Form, slot)).ToArray();
+        for (int slot = 0; slot < 11; slot++)
+            slots[slot] = Call(null, "CreateDefaultProgramSlotModel");
+        Call(window.Form, "LoadProgramSlotIntoUi", 0);
+        Call(window.Form, "ReplaceProgramPoints", CastList([]));
+        Call(window.Form, "LoadProgramPointsIntoUi");
+        x[key] = "changed";
+
+        Assert.True(window.Run<bool>("ReadAllProgramSlotsFromMcu", false, false), string.Join(" / ", window.Dialogs));
+        Assert.Equal(tasks, Enumerable.Range(0, 11).Select(slot => Describe(window.Form, slot)).ToArray());
+        object point = Assert.Single(((System.Collections.IEnumerable)Get(window.Form, "_programPoints")!).Cast<object>());
+        Assert.Equal(8, point.GetType().GetProperty("R")!.GetValue(point));
+        Assert.True((bool)Get(window.Form, "_lastMcuDictionaryReadOk")!);
+        names = Get(window.Form, "displayNames")!;
+        Assert.Equal("Door", ((Dictionary<string, string>)names.GetType().GetProperty("X")!.GetValue(names)!)[key]);
+        Assert.Empty(window.Dialogs);
+    }
+
+    private static void Click(MainForm form, string button)
+    {
+        var tabs = (TabControl)Get(form, "tabMain")!;
+        tabs.SelectedTab = (TabPage)Get(form, "tabSysConfig")!;
+        Call(form, "ApplyConfigurationModeUiLock");
+        Pump(0.1);
+        ((Button)Get(form, button)!).PerformClick();
+        // Replies reach the window through its message loop.
+        Pump(0.5);
+    }
+
+
+    [Fact(Skip = "The configuration records reach WriteUInt32BE and ParseUInt32Be (M3); M3 removes this Skip.")]
+    public void SystemConfigurationIsDownloadedReadBackAndRefusedOutOfRange()
+    {
+        using var standIn = new StandIn();
+        using var window = new Window(standIn.Host);
+        var startRate = (TextBox)Get(window.Form, "txtMotorStartRate")!;
+        var multiAxis = (RadioButton)Get(window.Form, "radioButtonMultiAxisInterpolationMode")!;
+        int MotionWrites() => standIn.Log.Count(line => line.StartsWith("0x03 07-01-00-", StringComparison.Ordinal));
+        Click(window.Form, "btnReadMotorSpeedConfig");
+        Assert.Equal("400", startRate.Text);
+
+        startRate.Text = "500";
+        Click(window.Form, "btnSaveMotorSpeedConfig");
+        Assert.Equal(1, MotionWrites());
+        startRate.Text = "777";
+        Click(window.Form, "btnReadMotorSpeedConfig");
+        Assert.Equal("500", startRate.Text);
+
+        // The mode switch is downloaded at once and read back.
+        Assert.False(multiAxis.Checked);
+        Click(window.Form, "btnSwitchSystemMode");
+        Assert.Equal(2, MotionWrites());
+        Assert.True(multiAxis.Checked);
+        Set(window.Form, "_confirmedMcuInterpolationMode", null);
+        ((RadioButton)Get(window.Form, "radioButtonGeneralMode")!).Checked = true;
+        Click(window.Form, "btnReadMotorSpeedConfig");
+        Assert.True(multiAxis.Checked);
+
+        window.Dialogs.Clear();
+        startRate.Text = "0";
+        Click(window.Form, "btnSaveMotorSpeedConfig");
+        Assert.Equal(2, MotionWrites());
+        Assert.Contains(window.Dialogs, text => text.Contains("1-4294967295"));
     }
 }
