@@ -2,7 +2,6 @@ using System.IO.Ports;
 using System.Drawing.Drawing2D;
 using Dalbezo.Accounts;
 using Dalbezo.Data;
-using MvCameraControl;
 
 namespace SyneRex;
 

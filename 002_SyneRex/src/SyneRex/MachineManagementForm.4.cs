@@ -138,14 +138,14 @@ internal sealed partial class MachineManagementForm : Form
 
     internal static bool IsRegisteredBluetoothConnection(
         IMachineChannelConnection connection,
-        IReadOnlySet<string> registeredMacAddresses)
+        ISet<string> registeredMacAddresses)
     {
         return IsRegisteredBluetoothMac(connection.PeerMacAddress, registeredMacAddresses);
     }
 
     internal static bool IsRegisteredBluetoothMac(
         string? peerMacAddress,
-        IReadOnlySet<string> registeredMacAddresses)
+        ISet<string> registeredMacAddresses)
     {
         var mac = MachineFarmRepository.NormalizeBluetoothMac(peerMacAddress);
         // A MAC that fails normalization is never treated as registered.

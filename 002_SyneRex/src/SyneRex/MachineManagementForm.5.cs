@@ -492,7 +492,7 @@ namespace SyneRex
                 // Re-run identity/path arbitration at the single user-committed point.
                 if (!selectionMachineId.HasValue ||
                     !_service.TrySelectActiveConnection(selectionMachineId.Value,
-                        selectedChoice.Connection, ref selectionReason))
+                        selectedChoice.Connection, out selectionReason))
                 {
                     AppMessageBox.Show(this, selectionReason, "选择 MCU 连接",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);

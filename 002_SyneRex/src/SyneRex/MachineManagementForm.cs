@@ -154,17 +154,17 @@ internal sealed partial class MachineManagementForm : Form
                 // The two primary buttons get a fixed size. Every other button sizes itself to its
                 // text but is held to the shared height below.
                 button.AutoSize = !twoColumnButtons.Contains(button);
-                button.Margin = new Padding(0, 0, LogicalToDeviceUnits(6), 0);
+                button.Margin = new Padding(0, 0, ScaleToDpi(6), 0);
             }
             // The two primary buttons share one size: at least 170 logical px wide or the wider of
             // their preferred widths, and at least 32 logical px tall or the tallest button's
             // preferred height.
             var primarySize = new Size(
                 Math.Max(
-                    LogicalToDeviceUnits(170),
+                    ScaleToDpi(170),
                     twoColumnButtons.Max(button => button.GetPreferredSize(Size.Empty).Width)),
                 Math.Max(
-                    LogicalToDeviceUnits(32),
+                    ScaleToDpi(32),
                     buttons.Max(button => button.GetPreferredSize(Size.Empty).Height)));
             foreach (var button in buttons)
             {
@@ -181,17 +181,17 @@ internal sealed partial class MachineManagementForm : Form
             var secondaryButtons = buttons.Skip(1).ToArray();
             // The 32 logical px leave room for the form's padding. Max(1, …) keeps the scale
             // divisor positive.
-            var available = Math.Max(1, ClientSize.Width - LogicalToDeviceUnits(32));
+            var available = Math.Max(1, ClientSize.Width - ScaleToDpi(32));
             // The open-host button has a fixed size rather than AutoSize, so its preferred width
             // is not used. The width it was just given is used instead.
             var widths = secondaryButtons.Select(button => button == _openHostButton
                 ? primarySize.Width
                 : button.GetPreferredSize(Size.Empty).Width).ToArray();
-            var margin = LogicalToDeviceUnits(6);
+            var margin = ScaleToDpi(6);
             // When the row would overflow, the gaps are halved first so the buttons lose less
             // width to scaling.
             if (widths.Sum() + margin * secondaryButtons.Length > available)
-                margin = LogicalToDeviceUnits(3);
+                margin = ScaleToDpi(3);
             // Min(1, …) means buttons only ever shrink. For example, with 1000 px available, ten
             // buttons and preferred widths summing to 1200, the margin drops to 3, scale is (1000
             // − 30) / 1200 ≈ 0.808, and a 150 px button becomes floor(121.2) = 121 px.
@@ -542,7 +542,7 @@ internal sealed partial class MachineManagementForm : Form
     {
         // The snapshot is rebuilt from the latest metadata on every call, so live probe state is
         // merged in even when the metadata has not changed.
-        _machineRowsSnapshot = _service.SnapshotFarmRowsFromMetadata(_machineMetadata);
+        _machineRowsSnapshot = WithRoutePreferences(_service.SnapshotFarmRowsFromMetadata(_machineMetadata));
         ApplyMachineRows(_machineRowsSnapshot);
     }
 }
