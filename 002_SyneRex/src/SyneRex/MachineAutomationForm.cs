@@ -52,6 +52,11 @@ internal sealed class MachineAutomationForm : Form
             _rows.EndEdit();
             _program.Name = _name.Text;
             _program.Enabled = _enabled.Checked;
+            // Mono's combo cell stores the machine's shown name rather than its id (the
+            // ValueMember); the name is turned back into the id here.
+            var machines = (List<KeyValuePair<string, string>>)((DataGridViewComboBoxColumn)_rows.Columns[nameof(MachineAutomationRow.MachineId)]!).DataSource;
+            foreach (var row in _programRows.Where(row => machines.All(choice => choice.Key != row.MachineId)))
+                row.MachineId = machines.FirstOrDefault(choice => choice.Value == row.MachineId).Key ?? row.MachineId;
             _program.Rows = _programRows.ToList();
             return _program;
         }
@@ -144,9 +149,20 @@ internal sealed class MachineAutomationForm : Form
             _status.Text = $"第{eventArgs.RowIndex + 1}行：{eventArgs.Exception?.Message}";
             eventArgs.ThrowException = false;
         };
+        // Mono shows a combo cell's value, not its DisplayMember: the machine column shows names here.
+        _rows.CellFormatting += (_, eventArgs) =>
+        {
+            if (eventArgs.ColumnIndex == machine.Index && eventArgs.Value is string id
+                && ((List<KeyValuePair<string, string>>)machine.DataSource).FirstOrDefault(choice => choice.Key == id).Value is { } name)
+            {
+                eventArgs.Value = name;
+                eventArgs.FormattingApplied = true;
+            }
+        };
+        _rows.EditingControlShowing += (_, eventArgs) => AppLocalization.ExcludeText(eventArgs.Control);
         _rows.RowPostPaint += (_, eventArgs) => TextRenderer.DrawText(eventArgs.Graphics,
             (eventArgs.RowIndex + 1).ToString(), Font, new Point(eventArgs.RowBounds.Left + 8, eventArgs.RowBounds.Top + 4),
-            _rows.RowHeadersDefaultCellStyle.ForeColor);
+            ForeColor);
     }
 
     private void AddTextColumn(string property, string header, int width)
@@ -164,6 +180,8 @@ internal sealed class MachineAutomationForm : Form
             DisplayStyle = DataGridViewComboBoxDisplayStyle.DropDownButton
         };
         column.Items.AddRange(values.Cast<object>().ToArray());
+        // The stored values are the engine's names; a translated text would be saved in their place.
+        AppLocalization.ExcludeCellText(column);
         _rows.Columns.Add(column);
         return column;
     }

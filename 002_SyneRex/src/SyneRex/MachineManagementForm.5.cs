@@ -43,7 +43,7 @@ namespace SyneRex
             // duplicate of itself and its MAC would be discarded.
             Dictionary<string, IMachineChannelConnection> routes = snapshot
                 .SelectMany(static row => row.AvailableConnections ?? [])
-                .Distinct(ReferenceEqualityComparer.Instance)
+                .Distinct<IMachineChannelConnection>(ReferenceEqualityComparer.Instance)
                 .Where(IsBluetoothRecoveryTransport)
                 .Select(static connection => new
                 {
@@ -114,7 +114,7 @@ namespace SyneRex
                 (machine.AvailableConnections ?? [])
                 .Where(IsBluetoothRecoveryTransport)
                 .Where(ExactRecoveryRoute)
-                .Distinct(ReferenceEqualityComparer.Instance)
+                .Distinct<IMachineChannelConnection>(ReferenceEqualityComparer.Instance)
                 .Take(2)
                 .ToArray();
             return exactRouteOwners.Length == 1 ? exactRouteOwners[0] : null;

@@ -220,6 +220,10 @@ internal sealed partial class MachineManagementForm : Form
         };
         Shown += async (_, _) =>
         {
+            // Mono keeps a docked multiline TextBox one line high until its parent lays out again
+            // once the handles exist.
+            _receiveBox.Parent?.PerformLayout();
+            _logBox.Parent?.PerformLayout();
             UpdateMachineActionButtonSizes();
             RefreshMachineRows();
             _refreshTimer.Start();
