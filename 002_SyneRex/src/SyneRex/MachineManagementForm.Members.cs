@@ -181,7 +181,7 @@ internal sealed partial class MachineManagementForm : Form
         _routeButton.Click += (_, _) => ShowRouteMenu();
         _renameMachineButton.Click += (_, _) => RenameSelectedMachine();
         _approveButton.Click += async (_, _) => await ApproveSelectedMachineAsync();
-        _rejectButton.Click += (_, _) => RejectSelectedMachine();
+        _rejectButton.Click += (_, _) => RejectMachine(SelectedRow());
         _forgetButton.Click += (_, _) => ForgetSelectedMachine();
         _automationButton.Click += (_, _) => OpenAutomationCenter();
         _databaseButton.Click += (_, _) => OpenDatabaseManagement();
@@ -350,86 +350,105 @@ internal sealed partial class MachineManagementForm : Form
     {
         var row = SelectedRow();
         if (row?.PendingConnection is not { } pending || row.MachineId.HasValue || string.IsNullOrWhiteSpace(row.McuUniqueId)) return;
-        var name = AskMachineName("添加机器", pending.DisplayName);
-        if (name is null) return;
+        if (AskMachineName("添加机器", pending.DisplayName) is not { } name) return;
         _approveButton.Enabled = false;
         try
         {
+            await ApproveMachineAsync(row, name);
+        }
+        catch (Exception ex)
+        {
+            AppMessageBox.Show(this, "添加失败：" + ex.Message, "添加机器", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            RefreshMachineRows();
+        }
+    }
+
+    internal async Task ApproveMachineAsync(MachineFarmRow row, string name)
+    {
+        var pending = row.PendingConnection!;
+        try
+        {
             await Task.Run(() => _service.Approve(pending, name));
-            AppendLog(pending.IsApproved
-                ? $"{name}：已添加（MCU ID {row.McuUniqueId}）。"
-                : $"{name}：批准已保存，等待通道完成连接。");
         }
         catch (Exception ex)
         {
             AppendLog(name + "：添加失败：" + ex.Message);
-            AppMessageBox.Show(this, "添加失败：" + ex.Message, "添加机器", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            throw;
         }
+        AppendLog(pending.IsApproved
+            ? $"{name}：已添加（MCU ID {row.McuUniqueId}）。"
+            : $"{name}：批准已保存，等待通道完成连接。");
         RefreshMachineRows();
     }
 
-    private void RejectSelectedMachine()
+    internal void RejectMachine(MachineFarmRow? row)
     {
-        var row = SelectedRow();
         if (row?.PendingConnection is not { } pending || row.MachineId.HasValue) return;
         pending.Reject();
         AppendLog(pending.DisplayName + "：连接已拒绝。");
         RefreshMachineRows();
     }
 
-    /// <summary>
-    /// Deletes ("删除") an approved machine (its approval and every channel's trust) and closes its
-    /// links, or forgets the trust of a serial port whose MCU has not identified itself.
-    /// </summary>
     private void ForgetSelectedMachine()
     {
         var row = SelectedRow();
-        if (row is null) return;
-        if (AppMessageBox.Show(this, $"确定删除机器“{row.DisplayName}”？\r\n删除后该机器需要重新添加。", "删除",
+        if (row is null || AppMessageBox.Show(this, $"确定删除机器“{row.DisplayName}”？\r\n删除后该机器需要重新添加。", "删除",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         try
         {
-            if (row.MachineId is { } machineId && row.State != ManagedMachineState.UnknownMachine)
-            {
-                _approvals.RemoveMachine(machineId);
-                foreach (var connection in _service.Snapshot().Where(connection => connection.MachineId == machineId))
-                    connection.Reject();
-            }
-            else
-            {
-                foreach (var connection in (row.AvailableConnections ?? []).Where(connection =>
-                             connection.State == ManagedMachineState.UnknownMachine && IsPhysicalConnection(connection)))
-                {
-                    _approvals.Remove(connection.ChannelType, connection.DeviceId);
-                    connection.Reject();
-                }
-            }
-            _routePreferences.Remove(RouteIdentity(row));
-            SaveRoutePreferences();
-            AppendLog(row.DisplayName + "：已删除。");
+            ForgetMachine(row);
         }
         catch (Exception ex)
         {
             AppMessageBox.Show(this, "删除失败：" + ex.Message, "删除", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
+    }
+
+    /// <summary>
+    /// Deletes ("删除") an approved machine (its approval and every channel's trust) and closes its
+    /// links, or forgets the trust of a serial port whose MCU has not identified itself.
+    /// </summary>
+    internal void ForgetMachine(MachineFarmRow row)
+    {
+        if (row.MachineId is { } machineId && row.State != ManagedMachineState.UnknownMachine)
+        {
+            _approvals.RemoveMachine(machineId);
+            foreach (var connection in _service.Snapshot().Where(connection => connection.MachineId == machineId))
+                connection.Reject();
+        }
+        else
+        {
+            foreach (var connection in (row.AvailableConnections ?? []).Where(connection =>
+                         connection.State == ManagedMachineState.UnknownMachine && IsPhysicalConnection(connection)))
+            {
+                _approvals.Remove(connection.ChannelType, connection.DeviceId);
+                connection.Reject();
+            }
+        }
+        _routePreferences.Remove(RouteIdentity(row));
+        SaveRoutePreferences();
+        AppendLog(row.DisplayName + "：已删除。");
         RefreshMachineRows();
     }
 
     private void RenameSelectedMachine()
     {
         var row = SelectedRow();
-        if (row?.MachineId is not { } machineId) return;
-        var name = AskMachineName("修改机器名称", row.DisplayName);
-        if (name is null || name == row.DisplayName) return;
+        if (row?.MachineId is null || AskMachineName("修改机器名称", row.DisplayName) is not { } name || name == row.DisplayName) return;
         try
         {
-            _approvals.RenameMachine(machineId, name);
-            AppendLog($"{row.DisplayName}：已改名为 {name}。");
+            RenameMachine(row, name);
         }
         catch (Exception ex)
         {
             AppMessageBox.Show(this, ex.Message, "修改机器名称", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
+    }
+
+    internal void RenameMachine(MachineFarmRow row, string name)
+    {
+        _approvals.RenameMachine(row.MachineId!.Value, name);
+        AppendLog($"{row.DisplayName}：已改名为 {name}。");
         RefreshMachineRows();
     }
 

@@ -1,0 +1,294 @@
+using System.Diagnostics;
+using System.Net;
+using System.Reflection;
+using Dalbezo.Accounts;
+
+namespace SyneRex.Tests;
+
+/// <summary>
+/// The machine list window (MachineManagementForm) over the real hub and simulators, the automation
+/// editor, user management and the permission-gated buttons, and the list's rules.
+/// </summary>
+public sealed class MachineManagementTests
+{
+    [Fact]
+    public void ListShowsRowsByFilterAndDoubleClickFollowsApproval()
+    {
+        Guid id = Guid.NewGuid();
+        Assert.Equal(
+            [true, true, true, true, false, true, true, true, false],
+            new[] { MachineListFilter.All, MachineListFilter.ApprovedOnly, MachineListFilter.WithMcuIdOnly }
+                .SelectMany(filter => new[]
+                {
+                    MachineManagementForm.MatchesMachineFilter(id, "UID1", filter),
+                    MachineManagementForm.MatchesMachineFilter(null, "UID1", filter),
+                    MachineManagementForm.MatchesMachineFilter(id, " ", filter),
+                }));
+        Assert.False(MachineManagementForm.ShouldDisplayMachineRow(ManagedMachineState.Rejected, null, "UID1"));
+        Assert.True(MachineManagementForm.ShouldDisplayMachineRow(ManagedMachineState.Rejected, id, "UID1"));
+
+        Assert.Equal(MachineRowDoubleClickAction.OpenHost, MachineManagementForm.ResolveMachineRowDoubleClick(id, ManagedMachineState.Offline));
+        Assert.Equal(MachineRowDoubleClickAction.ShowPendingDetails, MachineManagementForm.ResolveMachineRowDoubleClick(null, ManagedMachineState.PendingApproval));
+        Assert.Equal(MachineRowDoubleClickAction.None, MachineManagementForm.ResolveMachineRowDoubleClick(null, ManagedMachineState.Rejected));
+    }
+
+    [Fact]
+    public void RssiSortOrdersSignalsByStrengthAfterRowsWithoutOne()
+    {
+        var compare = (Func<object, object, int>)Delegate.CreateDelegate(typeof(Func<object, object, int>),
+            typeof(MachineManagementForm).GetMethod("CompareRssiValues", BindingFlags.Static | BindingFlags.NonPublic)!);
+        var cells = new List<object> { "-45 dBm", "—", MachineManagementForm.FormatRssi(-80), "-9 dBm", MachineManagementForm.FormatRssi(null) };
+
+        cells.Sort((left, right) => compare(left, right));
+
+        Assert.Equal(["—", "—", "-80 dBm", "-45 dBm", "-9 dBm"], cells);
+    }
+
+    [Fact]
+    public void ListTakesSimulatorsApprovesRenamesFiltersControlsRejectsAndForgets()
+    {
+        using var ui = new UiThread();
+        string folder = TestFolders.Create();
+        int port = PostgresCluster.FreePort();
+        var approvals = new MachineApprovalStore(new MachineFarmRepository(folder));
+        var form = new MachineManagementForm(approvals, new HostListenerSettings { Port = port, SerialPorts = ["/dev/ttyACM69"] });
+        var simulators = new List<MachineClientSimulator>();
+        try
+        {
+            form.Show();
+            var grid = Find<DataGridView>(form).Single();
+            simulators.Add(ConnectSimulator(port, 1));
+            simulators.Add(ConnectSimulator(port, 2));
+            PumpUntil(() => Rows(grid).Count(row => row.State == ManagedMachineState.PendingApproval) == 2);
+            var first = Rows(grid).Single(row => row.McuUniqueId == simulators[0].McuUniqueIdHex);
+            Select(grid, first);
+            Assert.Equal((true, true, false), (ButtonVisible(form, "添加"), ButtonVisible(form, "拒绝连接"), ButtonVisible(form, "删除")));
+
+            Pump(form.ApproveMachineAsync(first, "Press A"));
+            PumpUntil(() => Rows(grid).Any(row => row.DisplayName == "Press A" && row.State == ManagedMachineState.Online));
+            var approved = Rows(grid).Single(row => row.DisplayName == "Press A");
+            Select(grid, approved);
+            Assert.Equal((false, true), (ButtonVisible(form, "添加"), ButtonVisible(form, "删除")));
+            form.RenameMachine(approved, "Press A1");
+            PumpUntil(() => Rows(grid).Any(row => row.MachineId == approved.MachineId && row.DisplayName == "Press A1"));
+
+            Radio(form, "已添加").Checked = true;
+            PumpUntil(() => Rows(grid).Count == 1);
+            Radio(form, "有 MCU ID").Checked = true;
+            PumpUntil(() => Rows(grid).Count == 2);
+
+            GridAction(form, grid, approved, "stop");
+            PumpUntil(() => Rows(grid).Single(row => row.MachineId == approved.MachineId).OperatingState == MachineOperatingState.Stopped);
+            GridAction(form, grid, approved, "emergency");
+            PumpUntil(() => Rows(grid).Single(row => row.MachineId == approved.MachineId).OperatingState == MachineOperatingState.EmergencyStopped);
+
+            form.RejectMachine(Rows(grid).Single(row => row.MachineId is null));
+            PumpUntil(() => Rows(grid).Count == 1);
+
+            form.ForgetMachine(Rows(grid).Single());
+            PumpUntil(() => Rows(grid).Count == 0);
+            Assert.Empty(approvals.LoadApprovedMachines());
+        }
+        finally
+        {
+            form.Close();
+            form.Dispose();
+            foreach (var simulator in simulators) simulator.DisposeAsync().AsTask().Wait();
+            TestFolders.Delete(folder);
+        }
+    }
+
+    [Fact]
+    public void AutomationProgramEditedSavedAndRunAgainstASimulator()
+    {
+        using var ui = new UiThread();
+        string folder = TestFolders.Create();
+        var service = new MachineTcpListenerService(new MachineApprovalStore(new MachineFarmRepository(folder)), new HostListenerSettings());
+        MachineClientSimulator? simulator = null;
+        try
+        {
+            Pump(service.StartAsync(IPAddress.Loopback, 0, false));
+            simulator = ConnectSimulator(service.ListeningPort, 3);
+            PumpUntil(() => service.SnapshotFarmRows().Any(row => row.PendingConnection is not null && row.McuUniqueId == simulator.McuUniqueIdHex));
+            service.Approve(service.SnapshotFarmRows().Single().PendingConnection!, "Press C");
+            Guid machineId = service.SnapshotFarmRows().Single().MachineId!.Value;
+            using var form = new MachineAutomationForm(service, new MachineAutomationRepository(folder));
+            form.Show();
+            Find<TextBox>(form).Single().Text = "Pause C";
+            var rows = (System.ComponentModel.BindingList<MachineAutomationRow>)Find<DataGridView>(form).Single().DataSource!;
+            // As Mono's combo cell leaves it: the machine's shown name in place of its id.
+            rows[0].Instruction = MachineAutomationInstructions.MachinePause;
+            rows[0].MachineId = "Press C";
+            rows.Add(new MachineAutomationRow());
+
+            Pump(form.RunAsync());
+
+            Assert.Equal(MachineOperatingState.Paused, SimulatorState(simulator));
+            string database = Path.Combine(folder, "machine_farm.db");
+            Assert.Contains(machineId.ToString("D"), (string)TestFolders.Scalar(database, "SELECT ProgramJson FROM FarmPrograms WHERE Name = 'Pause C'")!);
+            Assert.Equal("Completed", TestFolders.Scalar(database, "SELECT Result FROM FarmProgramRuns"));
+        }
+        finally
+        {
+            simulator?.DisposeAsync().AsTask().Wait();
+            service.DisposeAsync().AsTask().Wait();
+            TestFolders.Delete(folder);
+        }
+    }
+
+    [Fact]
+    public void AUserCreatedWithARoleSignsInAndTheButtonsFollowItsPermissions()
+        => RunWithOwnDataFolder(nameof(AUserCreatedWithARoleSignsInAndTheButtonsFollowItsPermissions), () =>
+        {
+            using var ui = new UiThread();
+            HostAccountContext.Initialize();
+            var accounts = HostAccountContext.Service;
+            var administrator = accounts.Authenticate(UserAccountService.BuiltInAdministratorName, UserAccountService.InitialAdministratorPassword).User!;
+            HostAccountContext.SetCurrentUser(administrator);
+            using (var users = new UserManagementForm(accounts, administrator))
+                users.CreateUser("operator1", "op-pass", [accounts.ListRoles().Single(role => role.Code == BuiltInAccountRoles.OperatorCode).RoleId]);
+            int port = PostgresCluster.FreePort();
+
+            using (var form = new MachineManagementForm(new MachineApprovalStore(), new HostListenerSettings { Port = port }))
+            {
+                form.Show();
+                var grid = Find<DataGridView>(form).Single();
+                var simulator = ConnectSimulator(port, 4);
+                PumpUntil(() => Rows(grid).Any(row => row.PendingConnection is not null));
+                Select(grid, Rows(grid).Single());
+                Assert.Equal((true, true, true), (ButtonEnabled(form, "用户管理"), ButtonEnabled(form, "添加"), ButtonEnabled(form, "联动程序")));
+                Pump(form.ApproveMachineAsync(Rows(grid).Single(), "Press D"));
+                form.Close();
+                simulator.DisposeAsync().AsTask().Wait();
+            }
+
+            Assert.Equal(AuthenticationStatus.InvalidCredentials, accounts.Authenticate("operator1", "wrong").Status);
+            HostAccountContext.SetCurrentUser(accounts.Authenticate("operator1", "op-pass").User!);
+            port = PostgresCluster.FreePort();
+            using (var form = new MachineManagementForm(new MachineApprovalStore(), new HostListenerSettings { Port = port }))
+            {
+                form.Show();
+                var grid = Find<DataGridView>(form).Single();
+                var simulator = ConnectSimulator(port, 4);
+                PumpUntil(() => Rows(grid).Any(row => row.State == ManagedMachineState.Online));
+                Select(grid, Rows(grid).Single());
+                Assert.False(ButtonVisible(form, "用户管理"));
+                Assert.Equal((true, false, false, false), (ButtonEnabled(form, "连接并加载程序"), ButtonEnabled(form, "修改机器名称"),
+                    ButtonEnabled(form, "删除"), ButtonEnabled(form, "联动程序")));
+                form.Close();
+                simulator.DisposeAsync().AsTask().Wait();
+            }
+        });
+
+    /// <summary>
+    /// Runs the body in a test host of its own whose data folder (SYNEREX_DATA_DIR, read once per
+    /// process) is a new folder with database.json for a PostgreSQL cluster of its own, as the host
+    /// has at start.
+    /// </summary>
+    private static void RunWithOwnDataFolder(string test, Action body)
+    {
+        if (Environment.GetEnvironmentVariable("SYNEREX_OWN_DATA_RUN") == "1")
+        {
+            body();
+            return;
+        }
+        using var cluster = new PostgresCluster();
+        string folder = TestFolders.Create();
+        try
+        {
+            cluster.Settings().Save(folder);
+            var start = new ProcessStartInfo("dotnet",
+                $"test \"{Path.Combine(AppContext.BaseDirectory, Path.GetFileName(typeof(MachineManagementTests).Assembly.Location))}\" --filter \"FullyQualifiedName={typeof(MachineManagementTests).FullName}.{test}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.EnvironmentVariables["SYNEREX_DATA_DIR"] = folder;
+            start.EnvironmentVariables["SYNEREX_OWN_DATA_RUN"] = "1";
+            using var process = Process.Start(start)!;
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0 && output.Contains("Passed:     1"), output + error.Result);
+        }
+        finally
+        {
+            TestFolders.Delete(folder);
+        }
+    }
+
+    private static MachineClientSimulator ConnectSimulator(int port, int sequence)
+    {
+        // The window starts its listener once shown.
+        for (int attempt = 0; ; attempt++)
+        {
+            var connecting = MachineClientSimulator.ConnectAsync(IPAddress.Loopback, port, sequence);
+            try
+            {
+                Pump(connecting);
+                return connecting.Result;
+            }
+            catch (Exception) when (attempt < 50)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    private static void GridAction(Form form, DataGridView grid, MachineFarmRow machine, string column)
+    {
+        int rowIndex = grid.Rows.Cast<DataGridViewRow>().Single(row => ((MachineFarmRow)row.Tag!).MachineId == machine.MachineId).Index;
+        Pump((Task)typeof(MachineManagementForm).GetMethod("HandleMachineGridActionAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(form, [new DataGridViewCellEventArgs(grid.Columns[column]!.Index, rowIndex)])!);
+    }
+
+    private static MachineOperatingState SimulatorState(MachineClientSimulator simulator)
+        => (MachineOperatingState)typeof(MachineClientSimulator)
+            .GetField("_operatingState", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(simulator)!;
+
+    private static List<MachineFarmRow> Rows(DataGridView grid)
+        => grid.Rows.Cast<DataGridViewRow>().Select(row => (MachineFarmRow)row.Tag!).ToList();
+
+    private static void Select(DataGridView grid, MachineFarmRow machine)
+    {
+        grid.ClearSelection();
+        grid.Rows.Cast<DataGridViewRow>().Single(row => ((MachineFarmRow)row.Tag!).Key == machine.Key).Selected = true;
+        Application.DoEvents();
+    }
+
+    private static RadioButton Radio(Form form, string text) => Find<RadioButton>(form).Single(radio => radio.Text == text);
+
+    private static bool ButtonVisible(Form form, string text) => Find<Button>(form).Single(button => button.Text == text).Visible;
+
+    private static bool ButtonEnabled(Form form, string text)
+        => Find<Button>(form).Single(button => button.Text == text) is { Visible: true, Enabled: true };
+
+    private static void Pump(Task task, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
+    {
+        PumpUntil(() => task.IsCompleted, 40, line);
+        task.GetAwaiter().GetResult();
+    }
+
+    private static void PumpUntil(Func<bool> condition, int seconds = 20, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); !condition(); Thread.Sleep(20))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out waiting at line " + line);
+            Application.DoEvents();
+        }
+    }
+
+    /// <summary>Continues the windows' awaits on this thread, which Pump runs, as the host's message loop does.</summary>
+    private sealed class UiThread : IDisposable
+    {
+        private readonly SynchronizationContext? _previous = SynchronizationContext.Current;
+
+        internal UiThread() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+
+        public void Dispose() => SynchronizationContext.SetSynchronizationContext(_previous);
+    }
+
+    private static IEnumerable<T> Find<T>(Control root) where T : Control =>
+        root.Controls.Cast<Control>().SelectMany(child => (child is T match ? [match] : Enumerable.Empty<T>()).Concat(Find<T>(child)));
+}
