@@ -46,8 +46,8 @@ public sealed class MachineManagementTests
 
     [Fact]
     public void ListTakesSimulatorsApprovesRenamesFiltersControlsRejectsAndForgets()
+        => RunInHostProcess(nameof(ListTakesSimulatorsApprovesRenamesFiltersControlsRejectsAndForgets), false, () =>
     {
-        using var ui = new UiThread();
         string folder = TestFolders.Create();
         int port = PostgresCluster.FreePort();
         var approvals = new MachineApprovalStore(new MachineFarmRepository(folder));
@@ -96,12 +96,12 @@ public sealed class MachineManagementTests
             foreach (var simulator in simulators) simulator.DisposeAsync().AsTask().Wait();
             TestFolders.Delete(folder);
         }
-    }
+    });
 
     [Fact]
     public void AutomationProgramEditedSavedAndRunAgainstASimulator()
+        => RunInHostProcess(nameof(AutomationProgramEditedSavedAndRunAgainstASimulator), false, () =>
     {
-        using var ui = new UiThread();
         string folder = TestFolders.Create();
         var service = new MachineTcpListenerService(new MachineApprovalStore(new MachineFarmRepository(folder)), new HostListenerSettings());
         MachineClientSimulator? simulator = null;
@@ -134,14 +134,13 @@ public sealed class MachineManagementTests
             service.DisposeAsync().AsTask().Wait();
             TestFolders.Delete(folder);
         }
-    }
+    });
 
     [Fact]
     public void AUserCreatedWithARoleSignsInAndTheButtonsFollowItsPermissions()
-        => RunWithOwnDataFolder(nameof(AUserCreatedWithARoleSignsInAndTheButtonsFollowItsPermissions), () =>
+        => RunInHostProcess(nameof(AUserCreatedWithARoleSignsInAndTheButtonsFollowItsPermissions), true, () =>
         {
-            using var ui = new UiThread();
-            HostAccountContext.Initialize();
+                HostAccountContext.Initialize();
             var accounts = HostAccountContext.Service;
             var administrator = accounts.Authenticate(UserAccountService.BuiltInAdministratorName, UserAccountService.InitialAdministratorPassword).User!;
             HostAccountContext.SetCurrentUser(administrator);
@@ -181,22 +180,25 @@ public sealed class MachineManagementTests
         });
 
     /// <summary>
-    /// Runs the body in a test host of its own whose data folder (SYNEREX_DATA_DIR, read once per
-    /// process) is a new folder with database.json for a PostgreSQL cluster of its own, as the host
-    /// has at start.
+    /// Runs the body in a test host process of its own, as the host runs: its windows on the
+    /// process's first UI thread (Mono posts every window's awaits there) and, with a database, a
+    /// data folder of its own (SYNEREX_DATA_DIR, read once per process) holding database.json for a
+    /// PostgreSQL cluster of its own.
     /// </summary>
-    private static void RunWithOwnDataFolder(string test, Action body)
+    private static void RunInHostProcess(string test, bool withDatabase, Action body)
     {
-        if (Environment.GetEnvironmentVariable("SYNEREX_OWN_DATA_RUN") == "1")
+        if (Environment.GetEnvironmentVariable("SYNEREX_OWN_HOST_RUN") == "1")
         {
+            // A window left waiting on a message box would hold the run for ever.
+            using var watchdog = new System.Threading.Timer(_ => Environment.Exit(3), null, 180_000, Timeout.Infinite);
             body();
             return;
         }
-        using var cluster = new PostgresCluster();
+        using var cluster = withDatabase ? new PostgresCluster() : null;
         string folder = TestFolders.Create();
         try
         {
-            cluster.Settings().Save(folder);
+            cluster?.Settings().Save(folder);
             var start = new ProcessStartInfo("dotnet",
                 $"test \"{Path.Combine(AppContext.BaseDirectory, Path.GetFileName(typeof(MachineManagementTests).Assembly.Location))}\" --filter \"FullyQualifiedName={typeof(MachineManagementTests).FullName}.{test}\"")
             {
@@ -205,12 +207,12 @@ public sealed class MachineManagementTests
                 RedirectStandardError = true,
             };
             start.EnvironmentVariables["SYNEREX_DATA_DIR"] = folder;
-            start.EnvironmentVariables["SYNEREX_OWN_DATA_RUN"] = "1";
+            start.EnvironmentVariables["SYNEREX_OWN_HOST_RUN"] = "1";
             using var process = Process.Start(start)!;
+            var output = process.StandardOutput.ReadToEndAsync();
             var error = process.StandardError.ReadToEndAsync();
-            string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            Assert.True(process.ExitCode == 0 && output.Contains("Passed:     1"), output + error.Result);
+            Assert.True(process.ExitCode == 0 && output.Result.Contains("Passed:     1"), output.Result + error.Result);
         }
         finally
         {
@@ -277,16 +279,6 @@ public sealed class MachineManagementTests
             Assert.True(DateTime.UtcNow < deadline, "timed out waiting at line " + line);
             Application.DoEvents();
         }
-    }
-
-    /// <summary>Continues the windows' awaits on this thread, which Pump runs, as the host's message loop does.</summary>
-    private sealed class UiThread : IDisposable
-    {
-        private readonly SynchronizationContext? _previous = SynchronizationContext.Current;
-
-        internal UiThread() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-
-        public void Dispose() => SynchronizationContext.SetSynchronizationContext(_previous);
     }
 
     private static IEnumerable<T> Find<T>(Control root) where T : Control =>
