@@ -84,7 +84,6 @@ public partial class MainForm
 
     #region Calls to methods that nothing else called
 
-    private void SetStatus(string text) => SetStatusWithSummary(text, CompactStatusText(text));
     private string StartupText(string zh, string en) => LocalText(zh, en);
     private Task LoadWorkspaceAsync(ProgramLoadRequest request) => LoadWorkspaceProgramAsync(request, false);
     private bool CanManageUpdates() => HostAccountContext.HasPermission("MACHINE.CONFIGURE");
@@ -141,7 +140,8 @@ public partial class MainForm
         Array.Copy(inputs, xStateCheckBoxes, inputs.Length);
     }
 
-    /// <summary>The board shows Y0-Y23 and M0-M7; Y24-Y31 stay without a button.</summary>
+    /// <summary>The board shows Y0-Y23 and M0-M7 (Y24-Y31 stay without a button); a click switches
+    /// the output or the motor test.</summary>
     private void BindYIoButtonsToArray()
     {
         Button[] outputs =
@@ -153,23 +153,17 @@ public partial class MainForm
         Array.Copy(outputs, yStateButtons, outputs.Length);
         Button[] motors = [buttonM0, buttonM1, buttonM2, buttonM3, buttonM4, buttonM5, buttonM6, buttonM7];
         Array.Copy(motors, motorStateButtons, motors.Length);
+        for (int index = 0; index < outputs.Length; index++)
+        {
+            int output = index;
+            outputs[index].Click += (_, _) => ToggleYOutput(output);
+        }
+        for (int index = 0; index < motors.Length; index++)
+        {
+            int motor = index;
+            motors[index].Click += (_, _) => ToggleMotorTest(motor);
+        }
     }
-
-    #endregion
-
-    #region Pending: M3 (status, connection, start-up read, IO)
-
-    private void UpdateStartupLoadProgress(string stage, int percent, string? detail = null) => throw new NotImplementedException("pending: M3");
-    private static int ScaleProgress(int start, int end, int index, int count) => throw new NotImplementedException("pending: M3");
-    private void QueueStartupMcuLoad() => throw new NotImplementedException("pending: M3");
-    private void RunStartupMcuLoadWithProgress() => throw new NotImplementedException("pending: M3");
-    private void ClearStaleDisconnectedStatus() => throw new NotImplementedException("pending: M3");
-    private void SetTestPrecisionResultStatus(string text) => throw new NotImplementedException("pending: M3");
-    private void HideTestPrecisionResultStatus() => throw new NotImplementedException("pending: M3");
-    private Task<bool> WaitForMcuApplicationReadyAsync(SerialPortManager manager, int epoch) => throw new NotImplementedException("pending: M3");
-    private static uint ParseUInt32Be(byte b0, byte b1, byte b2, byte b3) => throw new NotImplementedException("pending: M3");
-    private static void WriteUInt32BE(byte[] buffer, ref int offset, uint value) => throw new NotImplementedException("pending: M3");
-    private static void WriteInt32BE(byte[] buffer, ref int offset, int value) => throw new NotImplementedException("pending: M3");
 
     #endregion
 
@@ -228,7 +222,6 @@ public partial class MainForm
     private void btnProgramRunPauseClick() => throw new NotImplementedException("pending: M6");
     private void btnProgramRunStopPrimaryClick() => throw new NotImplementedException("pending: M6");
     private void btnSystemResetClick() => throw new NotImplementedException("pending: M6");
-    private void btnTaskPageResetCountClick() => throw new NotImplementedException("pending: M6");
     private void btnPhysicalSingleRunClick() => throw new NotImplementedException("pending: M6");
     private void btnPhysicalRunClick() => throw new NotImplementedException("pending: M6");
     private void btnPhysicalResumeClick() => throw new NotImplementedException("pending: M6");
