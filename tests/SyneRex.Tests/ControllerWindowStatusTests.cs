@@ -109,6 +109,12 @@ public sealed class ControllerWindowStatusTests
         Assert.False(window.Find<CheckBox>("checkBoxX3").Checked);
         Assert.Equal("MCU: OFF", window.StatusItem("tsLblMcuMode").Text);
         Assert.DoesNotMatch(@"\d\d:\d\d:\d\d$", window.StatusItem("tsLblHeartbeat").Text);
+        string dropped = window.StatusItem("tsLblStatus").ToolTipText;
+
+        // A heartbeat after the drop takes the stale disconnected status away.
+        window.Manager.FeedExternalData(Heartbeat(0, ulong.MaxValue, 0, 0, 0, 0));
+        Pump(0.2);
+        Assert.NotEqual(dropped, window.StatusItem("tsLblStatus").ToolTipText);
     }
 
     [Fact]

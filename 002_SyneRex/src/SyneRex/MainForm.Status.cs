@@ -19,10 +19,10 @@ public partial class MainForm
         SetStatusWithSummary(text, CompactStatusText(text));
     }
 
-    /// <summary>A heartbeat after a drop replaces the "Link OFF" status that the drop left.</summary>
+    /// <summary>A heartbeat after a drop replaces the disconnected status that the drop left.</summary>
     private void ClearStaleDisconnectedStatus()
     {
-        if (tsLblStatus.Text == "Link OFF")
+        if (tsLblStatus.Text == "Link OFF" || tsLblStatus.Text == CompactStatusText(StartupText("机器已断开", "Machine disconnected")))
             SetStatus(StartupText("机器连接成功", "Machine connected"));
     }
 
