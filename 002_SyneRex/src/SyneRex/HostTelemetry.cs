@@ -58,7 +58,7 @@ internal sealed class HostTelemetry : IDisposable
         string mcuUniqueId,
         CancellationToken cancellationToken)
     {
-        if (_disposed || !_settings.Enabled)
+        if (_disposed)
             return MachineAccessFetchResult.Failed("机器状态服务未配置");
         // The UID must be exactly 24 characters. Other lengths are rejected before any request is
         // built.
