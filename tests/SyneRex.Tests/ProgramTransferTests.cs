@@ -327,7 +327,7 @@ public sealed class ProgramTransferTests
         return list;
     }
 
-    [Fact(Skip = "Reading all tasks reaches UpdateStartupLoadProgress and ScaleProgress (M3); M3 removes this Skip.")]
+    [Fact]
     public void AllTasksPointsAndDictionaryDownloadedToTheStandInAreReadBack()
     {
         using var standIn = new StandIn();
@@ -376,7 +376,7 @@ public sealed class ProgramTransferTests
     }
 
 
-    [Fact(Skip = "The configuration records reach WriteUInt32BE and ParseUInt32Be (M3); M3 removes this Skip.")]
+    [Fact]
     public void SystemConfigurationIsDownloadedReadBackAndRefusedOutOfRange()
     {
         using var standIn = new StandIn();
