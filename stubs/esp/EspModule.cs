@@ -109,6 +109,29 @@ internal sealed class EspModule : IDisposable
         }
     }
 
+    /// <summary>A hardware reset (the MCU's reset line): what is in RAM goes, the saved profile stays;
+    /// about a second later the firmware has booted and rejoins its saved network.</summary>
+    public void Restart()
+    {
+        int run;
+        lock (_sync)
+        {
+            LeaveNetwork();
+            _staged = null;
+            _input.Clear();
+            _wifiStatus = WifiIdle;
+            _lastTestWifiStatus = _failureReason = 0;
+            run = _testRun;
+        }
+        Log?.Invoke("restarting");
+        Task.Delay(1000).ContinueWith(_ =>
+        {
+            lock (_sync)
+                if (run == _testRun)
+                    RejoinSavedNetwork();
+        });
+    }
+
     public void Dispose()
     {
         _maintain.Dispose();
@@ -378,14 +401,17 @@ internal sealed class EspModule : IDisposable
             return new byte[] { (byte)(server.Enabled ? 1 : 0), (byte)server.Port, (byte)(server.Port >> 8), (byte)host.Length }.Concat(host);
         }).ToArray();
 
-    private void Reply(byte type, params byte[] value)
+    private void Reply(byte type, params byte[] value) => _toUart(Frame(type, value));
+
+    /// <summary>One TLV frame (a request or a reply: the layout is the same both ways).</summary>
+    internal static byte[] Frame(byte type, params byte[] value)
     {
         byte[] body = [1, type, (byte)value.Length, (byte)(value.Length >> 8), .. value];
         ushort crc = Crc16(body);
-        _toUart([0xA5, 0x5A, .. body, (byte)crc, (byte)(crc >> 8)]);
+        return [0xA5, 0x5A, .. body, (byte)crc, (byte)(crc >> 8)];
     }
 
-    private static ushort Crc16(byte[] data)
+    internal static ushort Crc16(byte[] data)
     {
         ushort crc = 0xFFFF;
         foreach (byte value in data)

@@ -62,6 +62,14 @@ public enum MotionCommandId : byte
     PORT_ROLE_QUERY = 0x32,        // SerialPortManager, simulator
     CONTROLLED_STOP = 0x33,        // MachineRuntimeSession, simulator
     WIFI_PROVISIONING = 52,        // MachineRuntimeSession
+    ESP_TUNNEL = 0x35,             // SerialPortManager.ExchangeEspTunnel: ops 00 uart, 01 bytes, 02 poll, 03 release
+    WIRELESS_STATUS = 0x36,        // SerialPortManager.ReadMcuWirelessStatus
+    NETWORK_PROFILE_READ = 0x37,   // SerialPortManager.ReadMcuNetworkProfile
+    NETWORK_PROFILE_BEGIN = 0x38,  // SerialPortManager.SaveMcuNetworkProfile (0x38-0x3B)
+    NETWORK_PROFILE_CHUNK = 0x39,
+    NETWORK_PROFILE_COMMIT = 0x3A,
+    NETWORK_PROFILE_ABORT = 0x3B,
+    ESP_RESET = 0x3C,              // SerialPortManager.ResetEspViaMcu, "LYXR"
     REQUEST_HOST_REGISTER = 61,    // MachineRuntimeSession
     BOOT_INFO = 0x70,              // SerialPortManager, McuFirmwareUpdater (0x70-0x75)
     BOOT_BEGIN = 0x71,

@@ -101,7 +101,7 @@ namespace Velnetra.EspProvisioningTool
         /// </summary>
         private async Task ConnectSerialAsync(CancellationToken token)
         {
-            var uart = new UartChoice(3, "UART5（ESP 串口 / ESP UART）");
+            var uart = new UartChoice(_candidatePorts!()[0], "UART5（ESP 串口 / ESP UART）");
             var client = new EspSerialProvisioningClient();
             client.DiagnosticLineReceived += AppendEspDiagnosticLine;
             try
