@@ -55,6 +55,7 @@ internal sealed class EspModule : IDisposable
     private (bool Enabled, ushort Port, string Host)[] _saved = [NoServer, NoServer];
     private (bool Enabled, ushort Port, string Host)[]? _staged;
     private TcpClient? _tcp;
+    private int _serverConnections;
 
     public EspModule(Action<byte[]> toUart)
     {
@@ -69,6 +70,9 @@ internal sealed class EspModule : IDisposable
 
     /// <summary>A faulty bridge: the first byte of every chunk from TCP never reaches the UART.</summary>
     public bool DropRelayByte { get; set; }
+
+    /// <summary>Server connections made so far: the MCU's side of the UART sees a new one come up.</summary>
+    public int ServerConnections => Volatile.Read(ref _serverConnections);
 
     public void FromUart(byte[] data)
     {
@@ -321,6 +325,7 @@ internal sealed class EspModule : IDisposable
             return false;
         }
         _tcp = tcp;
+        Interlocked.Increment(ref _serverConnections);
         Log?.Invoke($"TCP connected to {host}:{port}");
         new Thread(() => RelayToUart(tcp)) { IsBackground = true }.Start();
         return true;

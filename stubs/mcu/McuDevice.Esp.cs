@@ -40,7 +40,7 @@ internal sealed partial class McuDevice
     private int _espTicks;
     private byte[]? _espStatus;   // the last TLV 0x86 value, null when the ESP did not answer
     private byte[]? _espProfile;  // the last TLV 0x93 value
-    private bool _espServerConnected;
+    private int _espConnectionsAnnounced;
     private NetworkProfile? _profile;
     private uint _profileRevision, _appliedRevision, _failedRevision;
     private ProfileSave? _profileSave;
@@ -103,7 +103,7 @@ internal sealed partial class McuDevice
                 // PD7: only while the board is stopped and the tunnel is free; the ESP's flash stays.
                 if (!p.SequenceEqual("LYXR"u8.ToArray()) || _tunnelOpen || AnyTaskActive()) return Fail;
                 _esp.Restart();
-                _applying = _espServerConnected = _espLink!.ProtocolConnected = false;
+                _applying = _espLink!.ProtocolConnected = false;
                 return Ok();
             default:
                 return Fail;
@@ -169,15 +169,19 @@ internal sealed partial class McuDevice
     }
 
     /// <summary>Every few heartbeats while the tunnel is free: the ESP's state, the MCU ID reported
-    /// on its server connection, and a saved profile not yet applied.</summary>
+    /// on each new server connection of the ESP, and a saved profile not yet applied.</summary>
     private void TickEsp()
     {
         if (_esp is null || _tunnelOpen || _mode != Mode.Application || ++_espTicks % EspCheckTicks != 0) return;
         ReadEsp();
         bool connected = _espProfile is { Length: > 1 } && (_espProfile[1] & 0x10) != 0;
-        if (connected && !_espServerConnected) AnnounceIdentity(_espLink!);
         if (!connected) _espLink!.ProtocolConnected = false;
-        _espServerConnected = connected;
+        else if (_esp.ServerConnections != _espConnectionsAnnounced)
+        {
+            _espConnectionsAnnounced = _esp.ServerConnections;
+            _espLink!.ProtocolConnected = false;
+            AnnounceIdentity(_espLink);
+        }
         if (_profile is not null && _profileRevision != _appliedRevision && _profileRevision != _failedRevision)
             ApplyProfile(_profile);
     }

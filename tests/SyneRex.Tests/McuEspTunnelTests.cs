@@ -31,9 +31,16 @@ public sealed class McuEspTunnelTests
         Assert.Equal((21, 1, 3, 0x02 | 0x04, 0), (status.Length, status[0], status[2], status[3], status[5]));
         Assert.Equal([127, 0, 0, 1], status.Skip(8).Take(4));
 
+        // A failed test leaves the ESP off the network with its error (phase 4, error 2) until the reset.
+        await client.ConnectViaMcuAsync(host.ExchangeEspTunnel, 3, Timeout);
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            client.ConfigureWifiAsync("Line3-AP", "not-the-password", TimeSpan.FromSeconds(10), Timeout, commit: false));
+        await client.DisposeAsync();
+        status = host.ReadMcuWirelessStatus();
+        Assert.Equal((4, 0, 2), (status[2], status[3], status[6]));
+
         host.ResetEspViaMcu();
-        Assert.Equal(0, host.ReadMcuWirelessStatus()[3] & 0x02);
-        await Until(() => (host.ReadMcuWirelessStatus()[3] & 0x04) != 0);
+        await Until(() => host.ReadMcuWirelessStatus() is var after && (after[2], after[3], after[6]) == (3, 0x02 | 0x04, 0));
     }
 
     [Fact]

@@ -464,6 +464,10 @@ public partial class MainForm : Form
         _resetWifi = CreateMcuActionButton("WiFi 重置", Color.FromArgb(160, 102, 35));
         _resetWifi.AutoSize = false; _resetWifi.Dock = DockStyle.Fill;
         wifiLayoutPanel.Controls.Add(_resetWifi, 3, 4);
+        // Mono's table layout keeps a cell for a hidden control: the progress bar leaves the reset button's cell;
+        // and Mono draws no caption taller than the button, which fills the 26-pixel row without margins.
+        wifiLayoutPanel.SetColumnSpan(progressBar, 2);
+        _resetWifi.Margin = new Padding(4, 0, 4, 0);
 
         _saveWifi = CreateMcuActionButton("保存 Wi-Fi", Color.FromArgb(36, 126, 82));
         wifiLayoutPanel.Controls.Add(_saveWifi, 2, 5);
