@@ -99,6 +99,8 @@ internal sealed class ProgramTemplateSaveDialog : Form {
         // row stays.
         DataGridViewRow? emptyRow = _templates.Rows.Cast<DataGridViewRow>().FirstOrDefault(row => (row.Tag as WorkspaceTemplateChoice)?.Id == ProgramWorkspace.EmptyTemplateId);
         if (emptyRow is not null) _templates.CurrentCell = emptyRow.Cells[0];
+        // Mono's grid makes its first row current once shown, so the empty template is made current again then.
+        if (emptyRow is not null) Shown += (_, _) => _templates.CurrentCell = emptyRow.Cells[0];
         ShowChoiceDescription();
     }
     private void ShowChoiceDescription() {
