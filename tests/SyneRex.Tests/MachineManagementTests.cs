@@ -179,46 +179,8 @@ public sealed class MachineManagementTests
             }
         });
 
-    /// <summary>
-    /// Runs the body in a test host process of its own, as the host runs: its windows on the
-    /// process's first UI thread (Mono posts every window's awaits there) and, with a database, a
-    /// data folder of its own (SYNEREX_DATA_DIR, read once per process) holding database.json for a
-    /// PostgreSQL cluster of its own.
-    /// </summary>
-    private static void RunInHostProcess(string test, bool withDatabase, Action body)
-    {
-        if (Environment.GetEnvironmentVariable("SYNEREX_OWN_HOST_RUN") == "1")
-        {
-            // A window left waiting on a message box would hold the run for ever.
-            using var watchdog = new System.Threading.Timer(_ => Environment.Exit(3), null, 180_000, Timeout.Infinite);
-            body();
-            return;
-        }
-        using var cluster = withDatabase ? new PostgresCluster() : null;
-        string folder = TestFolders.Create();
-        try
-        {
-            cluster?.Settings().Save(folder);
-            var start = new ProcessStartInfo("dotnet",
-                $"test \"{Path.Combine(AppContext.BaseDirectory, Path.GetFileName(typeof(MachineManagementTests).Assembly.Location))}\" --filter \"FullyQualifiedName={typeof(MachineManagementTests).FullName}.{test}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            start.EnvironmentVariables["SYNEREX_DATA_DIR"] = folder;
-            start.EnvironmentVariables["SYNEREX_OWN_HOST_RUN"] = "1";
-            using var process = Process.Start(start)!;
-            var output = process.StandardOutput.ReadToEndAsync();
-            var error = process.StandardError.ReadToEndAsync();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0 && output.Result.Contains("Passed:     1"), output.Result + error.Result);
-        }
-        finally
-        {
-            TestFolders.Delete(folder);
-        }
-    }
+    private static void RunInHostProcess(string test, bool withDatabase, Action body) =>
+        OwnHostProcess.Run(typeof(MachineManagementTests), test, body, withDatabase);
 
     private static MachineClientSimulator ConnectSimulator(int port, int sequence)
     {

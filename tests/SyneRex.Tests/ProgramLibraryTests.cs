@@ -310,42 +310,8 @@ public sealed class ProgramLibraryTests
         return (machine, whole, task);
     }
 
-    /// <summary>
-    /// Runs the body in a test host process of its own, as the host runs: windows on the process's
-    /// first UI thread, and a data folder of its own (SYNEREX_DATA_DIR is read once per process).
-    /// </summary>
-    private static void InOwnProcess(string test, Action body)
-    {
-        if (Environment.GetEnvironmentVariable("SYNEREX_OWN_HOST_RUN") == "1")
-        {
-            // A dialog left unanswered would hold the run for ever.
-            using var watchdog = new System.Threading.Timer(_ => Environment.Exit(3), null, 120_000, Timeout.Infinite);
-            body();
-            return;
-        }
-        string folder = TestFolders.Create();
-        try
-        {
-            var start = new ProcessStartInfo("dotnet",
-                $"test \"{Path.Combine(AppContext.BaseDirectory, Path.GetFileName(typeof(ProgramLibraryTests).Assembly.Location))}\" --filter \"FullyQualifiedName={typeof(ProgramLibraryTests).FullName}.{test}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            start.EnvironmentVariables["SYNEREX_DATA_DIR"] = folder;
-            start.EnvironmentVariables["SYNEREX_OWN_HOST_RUN"] = "1";
-            using var process = Process.Start(start)!;
-            var error = process.StandardError.ReadToEndAsync();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0 && output.Contains("Passed:     1"), output + error.Result);
-        }
-        finally
-        {
-            TestFolders.Delete(folder);
-        }
-    }
+    private static void InOwnProcess(string test, Action body) =>
+        OwnHostProcess.Run(typeof(ProgramLibraryTests), test, body, watchdogSeconds: 120);
 
     /// <summary>
     /// Answers the modal dialogs that the windows open, in order and by title, as a user would. A
