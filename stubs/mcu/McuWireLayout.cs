@@ -132,27 +132,57 @@ internal static class McuWireLayout
     // output 4, timer control 8, wait error codes 16 (MainForm.27, MainForm.TimerTask).
     internal const byte ProgramFeatureFlags = 1 | 4 | 8 | 16;
 
-    // ---- Program control (host side pending: M6).
+    // ---- Program control (host: MainForm.RunControl, MainForm.4).
     //   RUN [slot, mode]: mode 1 runs once, 2 repeats (MainForm.cs PROGRAM_RUN_ALL_MODE_SINGLE /
-    //       _CONTINUOUS); slot 0xFF runs every kept slot 0..9.
+    //       _CONTINUOUS); slot 0xFF runs every kept slot 0..9. Refused (DENY_MOTOR_NOT_IDLE) while
+    //       a motor test runs, as STEP is.
     //   STEP [slot, row BE32] answers [done, next row BE32] (MainForm.4).
-    //   CMD_PROGRAM_STOP [slot] (MainForm.4); PROGRAM_STOP_ALL, SHORT_PAUSE, RESUME, RUN_OR_RESUME,
-    //   CONTROLLED_STOP, EMERGENCY_STOP, SYSTEM_RESET, SYSTEM_REINITIALIZE: [].
+    //   SHORT_PAUSE, RESUME: [slot] for one task, [] for all; RESUME is busy while an error is active.
+    //   CMD_PROGRAM_STOP [slot] (MainForm.4); PROGRAM_STOP_ALL, RUN_OR_RESUME, CONTROLLED_STOP,
+    //   EMERGENCY_STOP, SYSTEM_RESET, SYSTEM_REINITIALIZE: [].
     //   OUTPUT_6_SET [Y index, value]: 0 close, 1 open, 2 toggle (MainForm.cs IO_SWITCH_*).
+    //   ACK_ERROR [action, …] (MainForm.18/.28/.Firmware): 2 ends all tasks, 1 and 3 continue.
+    //   Errors go in the heartbeat's compact error summary: byte 76 is 0, bytes 77..84 hold the
+    //   active codes (0 = none); GET_ERROR_LIST stays empty (MainForm.18).
+    //   Notice TEST_PRECISION [motor, 0, cycles BE16, done BE16, pulses BE32, early, compensated
+    //   (count BE16, average BE32, maximum BE32 each), exact count BE16] (MainForm.15).
+    //   CONFIG_READ [QueryTaskTimers, slot] answers [0x11, 1, slot, 4, 4 × (index, state, 0, 0,
+    //   value LE32, preset LE32)]; state 1 timing, 3 expired, 4 paused, 8 stopped (MainForm.28).
     internal const byte RunOnce = 1;
     internal const byte RunRepeat = 2;
     internal const byte AllSlots = 0xFF;
+    internal const int InputCount = 40;
+    internal const byte ConditionTimeoutCode = 1;   // MainForm.cs ERROR_CODE_LEGACY_CONDITION_TIMEOUT
+    internal const byte TimersPerTask = 4;
+    internal const byte TimerTiming = 1, TimerExpired = 3, TimerPaused = 4, TimerStopped = 8;
+
+    // Task records the stand-in acts on (op codes of MainForm.ProgramImage): precision test [19, 12,
+    // 0, 0, motor, 0, cycles LE16, pulses LE32]; timer start [43, 12, 0, 0, timer, 0, 0, 0, preset
+    // LE32] and control [52, …, timer, action]; conditional wait [51, 20, 0, 0, input, compare
+    // source, condition, parameter, value LE32, timeout ms LE32, output, error code, 0, 0].
+    internal const byte PrecisionTestRecord = 19;
+    internal const byte TimerStartRecord = 43;
+    internal const byte SignalWaitRecord = 51;
+    internal const byte TimerControlRecord = 52;
 
     /// <summary>Rows of a program slot image's task: a 20-byte header whose uint32 LE at 8 counts the
     /// bytes after it, then records whose byte 1 is their length (MainForm.27, MainForm.TimerTask);
     /// the task's rows end where the first function record (op 41, MainForm.ProgramImage) begins.</summary>
     internal static int CountProgramRecords(byte[] image)
     {
-        if (image.Length < 20) return 0;
-        long end = Math.Min(image.Length, 20L + BinaryPrimitives.ReadUInt32LittleEndian(image.AsSpan(8)));
         int count = 0;
-        for (int offset = 20; offset + 4 <= end && image[offset + 1] >= 4 && image[offset] != FunctionRecord; offset += image[offset + 1])
+        while (RecordOffset(image, count) >= 0)
             count++;
         return count;
+    }
+
+    /// <summary>Where the task's record <paramref name="row"/> starts in the image, -1 past its last.</summary>
+    internal static int RecordOffset(byte[] image, int row)
+    {
+        if (image.Length < 20 || row < 0) return -1;
+        long end = Math.Min(image.Length, 20L + BinaryPrimitives.ReadUInt32LittleEndian(image.AsSpan(8)));
+        for (int offset = 20; offset + 4 <= end && image[offset + 1] >= 4 && image[offset] != FunctionRecord; offset += image[offset + 1], row--)
+            if (row == 0) return offset + image[offset + 1] <= end ? offset : -1;
+        return -1;
     }
 }

@@ -151,6 +151,7 @@ public void BindMyButtons()
     // point, or AddButton throws.
     BindOperationPanelButtons();
     AddButton("btnProgramRunSingleStep", btnProgramRunSingleStepClick, "单步运行");
+    BindInstructionTestButtons();
 }
 
 private void BindOperationPanelButtons()

@@ -13,15 +13,9 @@ public partial class MainForm
     private const int ROI_MAX_INDEX = (int)OffsetIdCount - 1;
     private const CMD_ID_LONG CMD_ID_PROGRAM_STOP = CMD_ID_LONG.CMD_PROGRAM_STOP;
     private const byte APP_CMD_SYSTEM_REINITIALIZE = (byte)CMD_ID_LONG.SYSTEM_REINITIALIZE;
-    private const byte APP_CMD_PROGRAM_OP = (byte)CMD_ID_LONG.CONFIG_READ;
-    private const byte APP_SUBCMD_TASK_TIMER_QUERY = (byte)ProgramOpApi.QueryTaskTimers;
-    private const byte PROGRAM_ACTION_UNSUPPORTED = 0xFF;
-    // TryParseTaskTimerSnapshot takes exactly 52 bytes: header (0x11, 1, slot, 4) and four 12-byte timers.
-    private const int TaskTimerSnapshotExtendedPayloadLength = 52;
 
     private bool _editorDraftSaveInProgress;
     private readonly HostMachineUserDataStore _hostMachineUserDataStore = new();
-    private readonly ProgramOperationCoordinator _programCoordinator = new();
 
     #region Closure contexts of the lifted local functions (MainForm.31.cs)
 
@@ -213,27 +207,6 @@ public partial class MainForm
         UpdateProgramUsageMonitor();
         SetStatus(LocalText($"已生成 {count} 个点位", $"Generated {count} points"));
     }
-
-    #endregion
-
-    #region Pending: M6 (run control)
-
-    private void btnProgramRunSingleClick() => throw new NotImplementedException("pending: M6");
-    private void btnProgramRunPauseClick() => throw new NotImplementedException("pending: M6");
-    private void btnProgramRunStopPrimaryClick() => throw new NotImplementedException("pending: M6");
-    private void btnSystemResetClick() => throw new NotImplementedException("pending: M6");
-    private void btnPhysicalSingleRunClick() => throw new NotImplementedException("pending: M6");
-    private void btnPhysicalRunClick() => throw new NotImplementedException("pending: M6");
-    private void btnPhysicalResumeClick() => throw new NotImplementedException("pending: M6");
-    private void btnPhysicalRunPauseResumeClick() => throw new NotImplementedException("pending: M6");
-    private void btnPhysicalPauseResumeClick() => throw new NotImplementedException("pending: M6");
-    private void btnSystemPauseClick() => throw new NotImplementedException("pending: M6");
-    private void btnSystemStopClick() => throw new NotImplementedException("pending: M6");
-    private void btnProgramSetCurrentPointClick() => throw new NotImplementedException("pending: M6");
-    private void btnProgramMoveToSelectedPointClick() => throw new NotImplementedException("pending: M6");
-    private bool ExecuteSystemStop() => throw new NotImplementedException("pending: M6");
-    private bool TaskTimerPanelVisible => throw new NotImplementedException("pending: M6");
-    private void AppendProgramLog(string text, MotionProgramLogKind kind) => throw new NotImplementedException("pending: M6");
 
     #endregion
 
