@@ -141,7 +141,8 @@ internal static class McuWireLayout
     //   CMD_PROGRAM_STOP [slot] (MainForm.4); PROGRAM_STOP_ALL, RUN_OR_RESUME, CONTROLLED_STOP,
     //   EMERGENCY_STOP, SYSTEM_RESET, SYSTEM_REINITIALIZE: [].
     //   OUTPUT_6_SET [Y index, value]: 0 close, 1 open, 2 toggle (MainForm.cs IO_SWITCH_*).
-    //   ACK_ERROR [action, …] (MainForm.18/.28/.Firmware): 2 ends all tasks, 1 and 3 continue.
+    //   ACK_ERROR [action, …] (MainForm.18/.28/.Firmware): 2 ends all tasks, 1 and 3 continue; a
+    //   stop (any of the stops above) ends the alarms with the tasks.
     //   Errors go in the heartbeat's compact error summary: byte 76 is 0, bytes 77..84 hold the
     //   active codes (0 = none); GET_ERROR_LIST stays empty (MainForm.18).
     //   Notice TEST_PRECISION [motor, 0, cycles BE16, done BE16, pulses BE32, early, compensated

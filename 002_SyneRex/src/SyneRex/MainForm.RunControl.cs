@@ -46,7 +46,7 @@ public partial class MainForm
                 SetStatus(slotName + LocalText("继续运行", " resumed"));
             }
             else
-                SetStatus(slotName + GetCommandFailureStatusText("继续运行失败", " resume failed"));
+                ReportProgramCommandFailure(slotName + "继续运行失败: ", slotName + " resume failed: ");
             return;
         }
         if (SendProgramControlCommand(CMD_ID_LONG.RUN, [(byte)slotIndex, PROGRAM_RUN_ALL_MODE_SINGLE]))
@@ -55,7 +55,7 @@ public partial class MainForm
                 SetStatus(slotName + LocalText("运行中", " running"));
         }
         else
-            SetStatus(slotName + GetCommandFailureStatusText("运行失败: 系统忙或任务不可执行", " run failed: system busy or task not runnable"));
+            ReportProgramCommandFailure(slotName + "运行失败: ", slotName + " run failed: ");
     }
 
     private void btnProgramRunPauseClick()
@@ -73,7 +73,7 @@ public partial class MainForm
             SetStatus(slotName + LocalText("已暂停", " paused"));
         }
         else
-            SetStatus(slotName + GetCommandFailureStatusText("暂停失败", " pause failed"));
+            ReportProgramCommandFailure(slotName + "暂停失败: ", slotName + " pause failed: ");
     }
 
     private void btnProgramRunStopPrimaryClick()
@@ -89,7 +89,7 @@ public partial class MainForm
             SetStatus(slotName + LocalText("已停机", " stopped"));
         }
         else
-            SetStatus(slotName + GetCommandFailureStatusText("停机失败", " stop failed"));
+            ReportProgramCommandFailure(slotName + "停机失败: ", slotName + " stop failed: ");
     }
 
     #endregion
@@ -112,7 +112,7 @@ public partial class MainForm
         string action = mode == PROGRAM_RUN_ALL_MODE_SINGLE ? LocalText("单次运行", "Single run") : LocalText("连续运行", "Continuous run");
         if (!SendProgramControlCommand(CMD_ID_LONG.RUN, [AllProgramSlots, mode]))
         {
-            SetStatus(action + LocalText("失败: ", " failed: ") + GetSerialSyncErrorText());
+            ReportProgramCommandFailure(action + "失败: ", action + " failed: ");
             return;
         }
         int count = MarkAllProgramSlotsRunning();
@@ -125,7 +125,7 @@ public partial class MainForm
         if (!CheckPhysicalEmergencyStopBeforeRun()) return;
         if (!SendProgramControlCommand(CMD_ID_LONG.RESUME))
         {
-            SetStatus(GetCommandFailureStatusText("继续运行失败", "Resume failed"));
+            ReportProgramCommandFailure("继续运行失败: ", "Resume failed: ");
             return;
         }
         for (int slot = 0; slot < 11; slot++)
@@ -138,7 +138,7 @@ public partial class MainForm
     {
         if (!SendProgramControlCommand(CMD_ID_LONG.SHORT_PAUSE))
         {
-            SetStatus(GetCommandFailureStatusText("暂停失败", "Pause failed"));
+            ReportProgramCommandFailure("暂停失败: ", "Pause failed: ");
             return;
         }
         for (int slot = 0; slot < 11; slot++)
@@ -175,7 +175,7 @@ public partial class MainForm
     {
         if (!SendProgramControlCommand(CMD_ID_LONG.PROGRAM_STOP_ALL))
         {
-            SetStatus(GetCommandFailureStatusText("停机失败", "Stop failed"));
+            ReportProgramCommandFailure("停机失败: ", "Stop failed: ");
             return false;
         }
         RequestAllProgramSlotStopStates(ProgramSlotUiState.Stopped, true);
@@ -196,9 +196,10 @@ public partial class MainForm
             return;
         }
         if (!CheckHomeTasksStopped()) return;
-        SetStatus(SendProgramControlCommand(CMD_ID_LONG.SYSTEM_RESET)
-            ? LocalText("系统复位命令已执行，MCU 正在重启", "System reset executed; the MCU is restarting")
-            : GetCommandFailureStatusText("系统复位失败", "System reset failed"));
+        if (SendProgramControlCommand(CMD_ID_LONG.SYSTEM_RESET))
+            SetStatus(LocalText("系统复位命令已执行，MCU 正在重启", "System reset executed; the MCU is restarting"));
+        else
+            ReportProgramCommandFailure("系统复位失败: ", "System reset failed: ");
     }
 
     #endregion
@@ -237,12 +238,23 @@ public partial class MainForm
         payload[offset++] = 15;
         WriteInt32BE(payload, ref offset, x);
         WriteInt32BE(payload, ref offset, y);
-        SetStatus(SendProgramControlCommand(CMD_ID_LONG.MOVE_TO, payload)
-            ? LocalText($"正在移动到 P{row.Index} ({x}, {y})", $"Moving to P{row.Index} ({x}, {y})")
-            : GetCommandFailureStatusText("移动失败", "Move failed"));
+        if (SendProgramControlCommand(CMD_ID_LONG.MOVE_TO, payload))
+            SetStatus(LocalText($"正在移动到 P{row.Index} ({x}, {y})", $"Moving to P{row.Index} ({x}, {y})"));
+        else
+            ReportProgramCommandFailure("移动失败: ", "Move failed: ");
     }
 
     #endregion
+
+    /// <summary>
+    /// A refused or failed command: the MCU's reason, the link's lock or busy state. With the link
+    /// down SendProgramControlCommand has already said so.
+    /// </summary>
+    private void ReportProgramCommandFailure(string zh, string en)
+    {
+        if (serial is { IsPortOpen: true, IsConnected: true })
+            SetStatus(LocalText(zh, en) + GetSerialSyncErrorText());
+    }
 
     /// <summary>The instruction-test group's buttons (task slot 10).</summary>
     private void BindInstructionTestButtons()
