@@ -244,6 +244,12 @@ public sealed class RunControlTests
         Assert.True(window.Get<bool>("_programEmergencyResetLatched"));
         window.Click("btnOperationEmergencyReset");
         AssertSent(window, Frame(MotionCommandId.EMERGENCY_STOP), Frame(MotionCommandId.SYSTEM_RESET));
+
+        // 多轴复位 homes every axis at once in the multi-axis interpolation mode.
+        window.Get<RadioButton>("radioButtonMultiAxisInterpolationMode").Checked = true;
+        window.Click("btnTaskPageMultiAxisReset");
+        Until(() => window.Mcu!.Commands.Any(frame => frame.Command == (byte)MotionCommandId.HOME));
+        AssertSent(window, Frame(MotionCommandId.HOME));
     }
 
     [Fact]
