@@ -1,17 +1,20 @@
 using System.Collections.Concurrent;
+using System.IO.Hashing;
 using SyneRex.McuStand;
+using SyneRex.Stubs;
 using SyneRex.Updates;
 
 namespace SyneRex.Tests;
 
-/// <summary>The MCU firmware upgrade through the bootloader, against the MCU stand-in.</summary>
+/// <summary>The MCU firmware update (McuFirmwareUpdateForm, McuFirmwareUpdater) against the MCU
+/// stand-in's bootloader, and the rules a firmware image must pass first.</summary>
 public sealed class McuFirmwareUpgradeTests
 {
     [Fact]
-    public async Task FirmwareIsFlashedThroughTheBootloaderAndTheNewVersionRuns()
+    public async Task SignedFirmwareIsDownloadedFlashedAfterAFailedVerifyAndItsVersionRuns()
     {
         var toHost = new BlockingCollection<byte[]>();
-        using var mcu = new McuDevice(new McuDevice.Options { FirmwareVersion = "1.0" }, toHost.Add);
+        using var mcu = new McuDevice(new McuDevice.Options { FirmwareVersion = "1.0", CorruptFirstImage = true }, toHost.Add);
         var host = new SerialPortManager(0, "stand-in", "TCP stand-in", () => true, mcu.Receive);
         var feeder = new Thread(() =>
         {
@@ -20,31 +23,116 @@ public sealed class McuFirmwareUpgradeTests
         }) { IsBackground = true };
         feeder.Start();
         mcu.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
-        string folder = Path.Combine(Path.GetTempPath(), "mcu-upgrade-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
+        string release = TestFolders.Create();
+        string name = $"app_24Y_V4.20_{Guid.NewGuid():N}.bin";
         try
         {
-            // An application image for 0x08008000: stack pointer in SRAM, a Thumb reset vector inside it.
-            var image = new byte[1001];
-            new Random(7).NextBytes(image);
-            BitConverter.GetBytes(0x20008000u).CopyTo(image, 0);
-            BitConverter.GetBytes(0x08008101u).CopyTo(image, 4);
-            string file = Path.Combine(folder, "app.bin");
-            File.WriteAllBytes(file, image);
+            byte[] image = ApplicationImage(1001);
+            File.WriteAllBytes(Path.Combine(release, name), image);
+            using var server = new UpdateServerStandIn(release);
+            Directory.CreateDirectory(AppPaths.UpdatesDirectory); // as the host's start does
+            var package = new FirmwareUpdatePackage
+            {
+                Url = $"https://127.0.0.1:{server.Port}/stable/{name}", SizeBytes = image.Length, Version = "4.20",
+                Sha256 = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(image)).Replace("-", ""),
+                Crc32 = Crc32.HashToUInt32(image).ToString("X8"), HardwareVariant = "24Y",
+            };
+            var check = new UpdateCheckResult { IsOnline = true, Manifest = new UpdateManifest { McuFirmware = package } };
             Assert.Equal("1.0", await McuFirmwareUpdater.QueryApplicationVersionAsync(host, CancellationToken.None));
 
-            var package = await McuFirmwareUpdater.InspectLocalApplicationAsync(file, "v2.1", CancellationToken.None);
-            var result = await McuFirmwareUpdater.UpgradeAsync(host, file, package, null, CancellationToken.None,
-                McuFirmwareRunningVersionPolicy.RequireMatch);
+            // The stand-in stores the first image with a flipped byte: FINISH is refused, the
+            // record is aborted and the image is sent again from its start.
+            using var form = new McuFirmwareUpdateForm(host, check, package);
+            form.Show();
+            Button close = form.Controls.OfType<Button>().Single();
+            for (var until = DateTime.UtcNow.AddSeconds(60); !close.Enabled && DateTime.UtcNow < until;)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
 
-            Assert.Equal((true, "2.1", true), (result.SessionReadyAfterUpgrade, result.RunningVersion, result.RunningVersionMatchesTarget));
+            string outcome = form.Controls.OfType<Label>().Single().Text;
+            Assert.True(form.UpgradeSucceeded, outcome);
+            Assert.Equal((true, "4.20"), (form.SessionReadyAfterUpgrade, form.RunningVersion));
             Assert.False(host.IsBootloaderMode);
             Assert.Equal(mcu.UidHex, host.McuUniqueId);
         }
         finally
         {
             toHost.CompleteAdding();
-            Directory.Delete(folder, true);
+            File.Delete(AppPaths.GetUpdatePath(name));
+            TestFolders.Delete(release);
         }
+    }
+
+    [Fact]
+    public void FirmwareFileNamesNameTheirVariantOnlyByWholeTokensAndCarryTheirVersion()
+    {
+        Assert.Equal(MCU_HARDWARE_VARIANT.Legacy24Y, MainForm.DetectFirmwareHardwareVariant(null, "app_24Y_V4.20.bin"));
+        Assert.Equal(MCU_HARDWARE_VARIANT.Dalbezo32Y, MainForm.DetectFirmwareHardwareVariant("", "/fw/app-Dalbezo-4.20.bin"));
+        // Only the URL's path counts; a token glued to others, a lone leading Dalbezo, or both
+        // markers at once name no variant.
+        Assert.Equal(MCU_HARDWARE_VARIANT.Unknown, MainForm.DetectFirmwareHardwareVariant(null, "https://h/fw/app.bin?model=24Y"));
+        Assert.Equal(MCU_HARDWARE_VARIANT.Unknown, MainForm.DetectFirmwareHardwareVariant(null, "app24Yv4.bin"));
+        Assert.Equal(MCU_HARDWARE_VARIANT.Unknown, MainForm.DetectFirmwareHardwareVariant(null, "Dalbezo_app.bin"));
+        Assert.Equal(MCU_HARDWARE_VARIANT.Unknown, MainForm.DetectFirmwareHardwareVariant(null, "app_24Y_32Y.bin"));
+        // A declared variant wins over an unmarked name and conflicts with a marked one.
+        Assert.Equal(MCU_HARDWARE_VARIANT.Dalbezo32Y, MainForm.DetectFirmwareHardwareVariant("32Y", "app.bin"));
+        Assert.Equal(MCU_HARDWARE_VARIANT.Unknown, MainForm.DetectFirmwareHardwareVariant("32Y", "app_24Y.bin"));
+
+        Assert.Equal("4.20", MainForm.FirmwareFileNameVersion.Match("app_24Y_V4.20").Groups["version"].Value);
+        Assert.Equal("1.2.3.4", MainForm.FirmwareFileNameVersion.Match("1.2.3.4-app").Groups["version"].Value);
+        Assert.DoesNotMatch(MainForm.FirmwareFileNameVersion, "app_24Y_build4");
+        Assert.DoesNotMatch(MainForm.FirmwareFileNameVersion, "appV4.20");
+    }
+
+    [Fact]
+    public async Task OnlyAnApplicationImageOfTheRightSizeAndCrcIsWritten()
+    {
+        string folder = TestFolders.Create();
+        try
+        {
+            string Write(string file, byte[] bytes)
+            {
+                string path = Path.Combine(folder, file);
+                File.WriteAllBytes(path, bytes);
+                return path;
+            }
+
+            byte[] image = ApplicationImage(2050);
+            string application = Write("app.bin", image);
+            FirmwareUpdatePackage package = await McuFirmwareUpdater.InspectLocalApplicationAsync(application, " v4.20", CancellationToken.None);
+            Assert.Equal(("4.20", 2050L, Crc32.HashToUInt32(image).ToString("X8")), (package.Version, package.SizeBytes, package.Crc32));
+
+            await Assert.ThrowsAsync<InvalidDataException>(() =>
+                McuFirmwareUpdater.InspectLocalApplicationAsync(application, "4", CancellationToken.None));
+            await Assert.ThrowsAsync<InvalidDataException>(() => McuFirmwareUpdater.InspectLocalApplicationAsync(
+                Write("big.bin", ApplicationImage(294_913)), "4.20", CancellationToken.None));
+            // A bootloader image starts at 0x08000000: its reset vector lies before the application.
+            byte[] bootloader = ApplicationImage(2050);
+            BitConverter.GetBytes(0x08000101u).CopyTo(bootloader, 4);
+            await Assert.ThrowsAsync<InvalidDataException>(() => McuFirmwareUpdater.InspectLocalApplicationAsync(
+                Write("boot.bin", bootloader), "4.20", CancellationToken.None));
+
+            // A file that changed after it was checked is refused before anything is sent.
+            image[100] ^= 1;
+            File.WriteAllBytes(application, image);
+            await Assert.ThrowsAsync<InvalidDataException>(() => McuFirmwareUpdater.UpgradeAsync(
+                new SerialPortManager(), application, package, null, CancellationToken.None, McuFirmwareRunningVersionPolicy.ReportMismatch));
+        }
+        finally
+        {
+            TestFolders.Delete(folder);
+        }
+    }
+
+    /// <summary>An application image for 0x08008000: stack pointer in SRAM, a Thumb reset vector inside it.</summary>
+    private static byte[] ApplicationImage(int length)
+    {
+        var image = new byte[length];
+        new Random(7).NextBytes(image);
+        BitConverter.GetBytes(0x20008000u).CopyTo(image, 0);
+        BitConverter.GetBytes(0x08008101u).CopyTo(image, 4);
+        return image;
     }
 }

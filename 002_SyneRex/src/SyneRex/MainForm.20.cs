@@ -249,6 +249,11 @@ namespace SyneRex
 
         #endregion
 
+        // Takes a version of 2 to 4 dot-separated numbers from the file name, with an optional
+        // V and separated by start, end, '-', '_' or space; "app_V1.2.3" gives "1.2.3".
+        internal static readonly Regex FirmwareFileNameVersion = new(
+            @"(?i)(?:^|[-_ ])V?(?<version>[0-9]+\.[0-9]+(?:\.[0-9]+){0,2})(?:$|[-_ ])");
+
         internal static bool CanStartManualFirmwareUpdate(
             SerialPortManager manager,
             bool recoveryMode)
@@ -334,11 +339,7 @@ namespace SyneRex
                     true))
                 return;
 
-            // Takes a version of 2 to 4 dot-separated numbers from the file name, with an optional
-            // V and separated by start, end, '-', '_' or space; "app_V1.2.3" gives "1.2.3".
-            Match versionMatch = Regex.Match(
-                Path.GetFileNameWithoutExtension(fileDialog.FileName),
-                @"(?i)(?:^|[-_ ])V?(?<version>[0-9]+\.[0-9]+(?:\.[0-9]+){0,2})(?:$|[-_ ])");
+            Match versionMatch = FirmwareFileNameVersion.Match(Path.GetFileNameWithoutExtension(fileDialog.FileName));
             string currentHostVersion = typeof(MainForm).Assembly
                 .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
                 .InformationalVersion
