@@ -7,7 +7,7 @@ namespace SyneRex
         private void ApplyConfigurationModeUiLock()
         {
             bool mcuConfigOwned = HostOwnsConfigurationModeForUi();
-            bool hasConfigPermission = CanEditConfigurationData();
+            bool hasConfigPermission = HostAccountContext.HasUiPermission("MACHINE.CONFIGURE");
             // With configuration rights, template editor mode unlocks editing without the host
             // owning configuration mode. Writes to the controller below still require ownership.
             bool editingModifiedProgram = _templateEditorMode && hasConfigPermission;
