@@ -14,7 +14,7 @@ public sealed class McuFirmwareUpgradeTests
     public async Task SignedFirmwareIsDownloadedFlashedAfterAFailedVerifyAndItsVersionRuns()
     {
         var toHost = new BlockingCollection<byte[]>();
-        using var mcu = new McuDevice(new McuDevice.Options { FirmwareVersion = "1.0", CorruptFirstImage = true }, toHost.Add);
+        using var mcu = new McuDevice(new McuDevice.Options { FirmwareVersion = "1.0", CorruptImages = 1 }, toHost.Add);
         var host = new SerialPortManager(0, "stand-in", "TCP stand-in", () => true, mcu.Receive);
         var feeder = new Thread(() =>
         {
