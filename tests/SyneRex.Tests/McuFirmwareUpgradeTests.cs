@@ -10,8 +10,10 @@ namespace SyneRex.Tests;
 /// stand-in's bootloader, and the rules a firmware image must pass first.</summary>
 public sealed class McuFirmwareUpgradeTests
 {
+    // In a host process of its own: the form's awaits continue on the process's first UI thread.
     [Fact]
-    public async Task SignedFirmwareIsDownloadedFlashedAfterAFailedVerifyAndItsVersionRuns()
+    public void SignedFirmwareIsDownloadedFlashedAfterAFailedVerifyAndItsVersionRuns() => OwnHostProcess.Run(
+        typeof(McuFirmwareUpgradeTests), nameof(SignedFirmwareIsDownloadedFlashedAfterAFailedVerifyAndItsVersionRuns), () =>
     {
         var toHost = new BlockingCollection<byte[]>();
         using var mcu = new McuDevice(new McuDevice.Options { FirmwareVersion = "1.0", CorruptImages = 1 }, toHost.Add);
@@ -38,7 +40,7 @@ public sealed class McuFirmwareUpgradeTests
                 Crc32 = Crc32.HashToUInt32(image).ToString("X8"), HardwareVariant = "24Y",
             };
             var check = new UpdateCheckResult { IsOnline = true, Manifest = new UpdateManifest { McuFirmware = package } };
-            Assert.Equal("1.0", await McuFirmwareUpdater.QueryApplicationVersionAsync(host, CancellationToken.None));
+            Assert.Equal("1.0", Task.Run(() => McuFirmwareUpdater.QueryApplicationVersionAsync(host, CancellationToken.None)).Result);
 
             // The stand-in stores the first image with a flipped byte: FINISH is refused, the
             // record is aborted and the image is sent again from its start.
@@ -63,7 +65,7 @@ public sealed class McuFirmwareUpgradeTests
             File.Delete(AppPaths.GetUpdatePath(name));
             TestFolders.Delete(release);
         }
-    }
+    }, watchdogSeconds: 120);
 
     [Fact]
     public void FirmwareFileNamesNameTheirVariantOnlyByWholeTokensAndCarryTheirVersion()
