@@ -149,13 +149,17 @@ internal sealed class HostCentralDatabase
 
     internal void SaveConfiguration<T>(string section, T value) => Save(string.Empty, section, value);
 
-    internal void DeleteConfiguration(string section)
+    internal void DeleteConfiguration(string section) => Delete(string.Empty, section);
+
+    internal void DeleteOwnedConfiguration(Guid ownerId, string section) => Delete(ownerId.ToString("D"), section);
+
+    private void Delete(string ownerId, string section)
     {
         lock (_sync)
         {
             using DatabaseConnection connection = Open();
-            Execute(connection, null, "DELETE FROM HostConfiguration WHERE OwnerId='' AND Section=$section;",
-                ("$section", section));
+            Execute(connection, null, "DELETE FROM HostConfiguration WHERE OwnerId=$owner AND Section=$section;",
+                ("$owner", ownerId), ("$section", section));
         }
     }
 
@@ -420,6 +424,24 @@ internal sealed class HostCentralDatabase
             reader => new HostConfigurationTemplate(Guid.Parse(reader.GetString(0)), section, reader.GetString(1), reader.GetString(2),
                 ParseJson(reader.GetString(3)), ParseTime(reader.GetString(4))),
             ("$section", section));
+
+    /// <summary>Stores a new template of one configuration section (points, dictionary, a motion section …).</summary>
+    internal HostConfigurationTemplate SaveConfigurationTemplate(string section, string name, string description, JsonElement data)
+    {
+        Guid templateId = Guid.NewGuid();
+        string now = Now();
+        name = RequireName(name);
+        lock (_sync)
+        {
+            using DatabaseConnection connection = Open();
+            Execute(connection, null,
+                "INSERT INTO ConfigurationTemplates(TemplateId,Section,Name,Description,DataJson,CreatedAtUtc) VALUES($id,$section,$name,$description,$json,$now);",
+                ("$id", templateId.ToString("D")), ("$section", section), ("$name", name), ("$description", description ?? ""),
+                ("$json", data.GetRawText()), ("$now", now));
+        }
+
+        return new HostConfigurationTemplate(templateId, section, name, description ?? "", data.Clone(), ParseTime(now));
+    }
 
     internal void DeleteTemplate(Guid templateId)
     {

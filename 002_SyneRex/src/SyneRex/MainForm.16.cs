@@ -173,6 +173,7 @@ namespace SyneRex
             // The baseline is replaced only after the controls are filled, so the dirty indicators
             // compare the UI against this same normalized config. Pass false to show a config
             // without treating it as saved.
+            _shownMotionSystemConfig = config;
             if (updateSavedBaseline)
                 _savedMotionSystemConfig = config;
             UpdateMotionSystemDirtyIndicators();

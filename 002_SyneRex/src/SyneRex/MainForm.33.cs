@@ -253,6 +253,7 @@ namespace SyneRex
                     _workspaceDataLoaded = _startupMcuProgramsReadOk = true;
                     _serverEditorReady = true;
                     _editorSessionEpoch++;
+                    BeginInvoke(new Action(RefreshWorkspaceEditingState));
                     // Loading a template after startup leaves the baseline untouched. The applied
                     // template then counts as unsaved changes.
                     if (initial || request.Source != ProgramLoadSource.Template)

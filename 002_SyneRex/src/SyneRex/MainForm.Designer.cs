@@ -586,6 +586,8 @@ public partial class MainForm
         btnReadMotorSpeedConfig.Click += btnReadMotorSpeedConfig_Click;
         btnSaveMotorSpeedConfig.Click += btnSaveMotorSpeedConfig_Click;
         btnSwitchSystemMode.Click += btnSwitchSystemMode_Click;
+        btnLoadMotorSpeedConfigFromFile.Click += (_, _) => LoadSelectedMotionSectionTemplate();
+        btnSaveMotorSpeedConfigToFile.Click += (_, _) => SaveSelectedMotionSectionTemplate();
         ResumeLayout(false);
         PerformLayout();
 

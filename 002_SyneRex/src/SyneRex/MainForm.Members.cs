@@ -210,21 +210,6 @@ public partial class MainForm
 
     #endregion
 
-    #region Pending: M7 (workspace, drafts, section templates)
-
-    private void SaveMachineConfiguration<T>(string section, T value) => throw new NotImplementedException("pending: M7");
-    private void DeleteMachineConfiguration(string section) => throw new NotImplementedException("pending: M7");
-    private static void PrepareWorkspaceDisplayNames(JsonObject actual, JsonObject? defaults) => throw new NotImplementedException("pending: M7");
-    private void RefreshWorkspaceEditingState() => throw new NotImplementedException("pending: M7");
-    private void btnProgramLoadSlotFromLocalClick() => throw new NotImplementedException("pending: M7");
-    private void SavePointMatrixTemplate() => throw new NotImplementedException("pending: M7");
-    private void LoadPointMatrixTemplate() => throw new NotImplementedException("pending: M7");
-    private void SaveDisplayNameTemplate() => throw new NotImplementedException("pending: M7");
-    private void LoadDisplayNameTemplate() => throw new NotImplementedException("pending: M7");
-    private void SaveSelectedMotionSectionTemplate() => throw new NotImplementedException("pending: M7");
-
-    #endregion
-
     #region Pending: V1 (vision)
 
     private void SaveRoiTemplate() => throw new NotImplementedException("pending: V1");

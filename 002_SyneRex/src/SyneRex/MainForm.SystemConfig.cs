@@ -10,8 +10,9 @@ public partial class MainForm
 {
     private bool TryReadMotionSystemConfigInputs(out MotionSystemConfigModel config, out string error)
     {
-        // What the tab has no control for (ports, axis rate limits, reset rate) stays as last saved.
-        config = _savedMotionSystemConfig ?? CreateDefaultMotionSystemConfig();
+        // What the tab has no control for (ports, axis rate limits, reset rate) stays as last shown
+        // in the tab (read from the MCU, loaded from the database or a template, or saved).
+        config = _shownMotionSystemConfig ?? _savedMotionSystemConfig ?? CreateDefaultMotionSystemConfig();
         NormalizeMotorDefaultRates(ref config);
         NormalizeHomeProfiles(ref config);
         if (!TryReadConfigUInt(txtMotorStartRate, lblMotorStartRate, 1, ref config.StartRateHz, out error)

@@ -1071,7 +1071,7 @@ public partial class MainForm : Form
     private readonly List<Action> _mcuSaveDatabaseWrites = [];
     private bool _mcuSaveDatabaseInProgress;
     private bool _mcuSaveTransferBusyAtStart;
-    private Task _mcuSaveCompletion;
+    private Task _mcuSaveCompletion = Task.CompletedTask;
     private bool _mcuSaveDatabaseSucceeded;
     private int _mcuStartupEpoch;
     private Task<bool> _mcuApplicationReadyTask;

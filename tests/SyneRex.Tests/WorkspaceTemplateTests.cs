@@ -1,0 +1,340 @@
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Reflection;
+using System.Text.Json;
+using System.Threading;
+using SyneRex.McuStand;
+
+namespace SyneRex.Tests;
+
+/// <summary>
+/// The controller window's workspace in the central database (M7): templates of each kind saved
+/// from the window and loaded back, the blank-workspace rule, drafts kept and restored, and the
+/// consistency check between the database and the MCU stand-in.
+/// </summary>
+// Signing in sets the shared UI language, so this runs apart from the language tests.
+[Collection(nameof(LocalizationTests))]
+public sealed class WorkspaceTemplateTests : IDisposable
+{
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    // Everything these tests store carries this tag in its name, so it can be removed afterwards.
+    private readonly string _tag = "m7-" + Guid.NewGuid().ToString("N")[..8];
+
+    public void Dispose()
+    {
+        var database = HostCentralDatabase.Shared;
+        foreach (var template in database.LoadTemplates("Project").Concat(database.LoadTemplates("Slot")).Where(t => t.Name.StartsWith(_tag, StringComparison.Ordinal)))
+            database.DeleteTemplate(template.TemplateId);
+        TestFolders.Scalar(database.DatabasePath, $"DELETE FROM ConfigurationTemplates WHERE Name LIKE '{_tag}%';");
+    }
+
+    private static object? Call(object? target, string name, params object?[] args) =>
+        typeof(MainForm).GetMethods(Any).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(target, args);
+
+    private static object? Get(object target, string field) => typeof(MainForm).GetField(field, Any)!.GetValue(target);
+
+    private static void Set(object target, string field, object? value) => typeof(MainForm).GetField(field, Any)!.SetValue(target, value);
+
+    private static Type Nested(string name) => typeof(MainForm).GetNestedType(name, Any)!;
+
+    private static void Pump(double seconds)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>
+    /// A signed-in controller window. Its dialogs are answered: a template dialog saves under, or
+    /// picks, <see cref="TemplateName"/>; a question is answered <see cref="Answer"/>; texts are kept.
+    /// </summary>
+    private sealed class Window : IDisposable
+    {
+        internal readonly MainForm Form;
+        internal readonly List<string> Dialogs = new();
+        internal readonly List<string> Differences = new();
+        internal string TemplateName = "";
+        internal string Answer = "Yes";
+        private readonly System.Windows.Forms.Timer _dialogs = new() { Interval = 50 };
+
+        internal Window(SerialPortManager manager, Guid? machine = null, string? mcuUid = null)
+        {
+            HostAccountContext.Initialize();
+            HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
+            Form = new MainForm(manager, "test", () => { }, machine, mcuUid);
+            _dialogs.Tick += (_, _) =>
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+                {
+                    var controls = dialog.Controls.Cast<Control>().ToList();
+                    Dialogs.Add(string.Join(" ", controls.Select(control => control.Text)
+                        .Concat(dialog.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                            .Where(field => field.FieldType == typeof(string)).Select(field => (string?)field.GetValue(dialog)))));
+                    if (dialog is ProgramConsistencyForm)
+                        Differences.AddRange(controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>()
+                            .Select(row => string.Join(" | ", row.Cells.Cast<DataGridViewCell>().Select(cell => cell.Value))));
+                    if (dialog is ProgramTemplateSaveDialog)
+                    {
+                        TextBox name = controls.OfType<TextBox>().First();
+                        if (name.ReadOnly)
+                        {
+                            DataGridView grid = controls.OfType<DataGridView>().Single();
+                            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[0].Value == TemplateName).Cells[0];
+                        }
+                        else
+                            name.Text = TemplateName;
+                        ((Button)dialog.AcceptButton).PerformClick();
+                    }
+                    else
+                        dialog.DialogResult = controls.Any(control => control.Text is "Yes" or "是" or "&Yes")
+                            ? Answer == "Yes" ? DialogResult.Yes : DialogResult.No
+                            : DialogResult.OK;
+                }
+            };
+            _dialogs.Start();
+            Form.Show();
+            Pump(0.5);
+        }
+
+        internal void Run(string method, params object?[] args) => Call(Form, method, args);
+
+        public void Dispose()
+        {
+            _dialogs.Dispose();
+            Set(Form, "_workspaceCloseApproved", true);
+            Form.Close();
+            Form.Dispose();
+        }
+    }
+
+    private static object Operation(string type, string label)
+    {
+        object model = Call(null, "CreateDefaultProgramOperationModel", type)!;
+        model.GetType().GetProperty("Label")!.SetValue(model, label);
+        return model;
+    }
+
+    private static object Slot(params object[] operations)
+    {
+        object slot = Activator.CreateInstance(Nested("ProgramSlotModel"), true)!;
+        var list = (IList)slot.GetType().GetProperty("Operations")!.GetValue(slot)!;
+        foreach (object operation in operations) list.Add(operation);
+        return slot;
+    }
+
+    private static string Describe(MainForm form, int slot) => string.Join(" ",
+        ((IEnumerable)((IList)Get(form, "_programSlots")!)[slot]!.GetType().GetProperty("Operations")!.GetValue(((IList)Get(form, "_programSlots")!)[slot]!)!)
+            .Cast<object>().Select(operation => operation.GetType().GetProperty("Type")!.GetValue(operation) + ":" + operation.GetType().GetProperty("Label")!.GetValue(operation)));
+
+    private static void SetPoints(MainForm form, params (string Label, int X)[] points)
+    {
+        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Nested("ProgramPointFileItem")))!;
+        foreach (var (label, x) in points)
+        {
+            object point = Activator.CreateInstance(Nested("ProgramPointFileItem"), true)!;
+            point.GetType().GetProperty("Label")!.SetValue(point, label);
+            point.GetType().GetProperty("X")!.SetValue(point, x);
+            list.Add(point);
+        }
+        Call(form, "ReplaceProgramPoints", list);
+        Call(form, "LoadProgramPointsIntoUi");
+    }
+
+    private static string Points(MainForm form) => string.Join(" ", ((IEnumerable)Get(form, "_programPoints")!).Cast<object>()
+        .Select(point => point.GetType().GetProperty("Label")!.GetValue(point) + "@" + point.GetType().GetProperty("X")!.GetValue(point)));
+
+    private static Dictionary<string, string> InputNames(MainForm form)
+    {
+        object names = Get(form, "displayNames")!;
+        return (Dictionary<string, string>)names.GetType().GetProperty("X")!.GetValue(names)!;
+    }
+
+    private static void ShowTask(MainForm form, int slot)
+    {
+        Set(form, "_activeProgramIndex", slot);
+        Call(form, "LoadProgramSlotIntoUi", slot);
+    }
+
+    [Fact]
+    public void EachTemplateKindSavedFromTheWindowComesBackEqual()
+    {
+        using var window = new Window(new SerialPortManager());
+        MainForm form = window.Form;
+        var slots = (IList)Get(form, "_programSlots")!;
+
+        // Whole machine: the tasks and the points.
+        slots[1] = Slot(Operation("DELAY_MS", "wait"), Operation("END", ""));
+        SetPoints(form, ("A", 100), ("B", 200));
+        ShowTask(form, 1);
+        window.TemplateName = _tag + "-machine";
+        Assert.True((bool)Call(form, "SaveWholeMachineTemplate")!, string.Join(" / ", window.Dialogs));
+        slots[1] = Call(null, "CreateDefaultProgramSlotModel");
+        SetPoints(form);
+        window.Run("ReadProjectFromBackend");
+        Assert.Equal("DELAY_MS:wait END:", Describe(form, 1));
+        Assert.Equal("A@100 B@200", Points(form));
+
+        // One task, saved from task 1 and loaded into task 4.
+        window.TemplateName = _tag + "-task";
+        ShowTask(form, 1);
+        window.Run("BackupActiveProgramSlotToBackend");
+        ShowTask(form, 4);
+        window.Run("ReadActiveProgramSlotFromBackend");
+        Assert.Equal("DELAY_MS:wait END:", Describe(form, 4));
+
+        // The point matrix.
+        window.TemplateName = _tag + "-points";
+        window.Run("SavePointMatrixTemplate");
+        SetPoints(form, ("C", 5));
+        window.Run("LoadPointMatrixTemplate");
+        Assert.Equal("A@100 B@200", Points(form));
+
+        // The data dictionary.
+        InputNames(form)["X3"] = "Door";
+        window.TemplateName = _tag + "-dictionary";
+        window.Run("SaveDisplayNameTemplate");
+        InputNames(form)["X3"] = "Window";
+        window.Run("LoadDisplayNameTemplate");
+        Assert.Equal("Door", InputNames(form)["X3"]);
+
+        // A motion section: its values come back, a value of another section keeps its edit.
+        var tabs = (TabControl)Get(form, "tabControlSystemModeSettings")!;
+        tabs.SelectedTab = (TabPage)Get(form, "tabPageMultiAxisModeSettings")!;
+        var startRate = (TextBox)Get(form, "txtMotorStartRate")!;
+        var button = ((Array)Call(form, "GetPhysicalButtonInputCombos")!).Cast<ComboBox>().First();
+        startRate.Text = "500";
+        window.TemplateName = _tag + "-interpolation";
+        window.Run("SaveSelectedMotionSectionTemplate");
+        startRate.Text = "700";
+        button.SelectedIndex = (button.SelectedIndex + 1) % button.Items.Count;
+        int edited = button.SelectedIndex;
+        window.Run("LoadSelectedMotionSectionTemplate");
+        Assert.Equal("500", startRate.Text);
+        Assert.Equal(edited, button.SelectedIndex);
+
+        Assert.DoesNotContain(window.Dialogs, text => text.Contains("失败") || text.Contains("failed"));
+    }
+
+    [Fact]
+    public void WorkspaceWithOnlyDefaultDictionaryNamesIsBlank()
+    {
+        object model = Activator.CreateInstance(Nested("ProgramFileModel"), true)!;
+        bool Blank() => (bool)Call(null, "IsWorkspaceBlank", model)!;
+        object names = Nested("DisplayNameConfig").GetMethod("CreateDefault", Any)!.Invoke(null, null)!;
+        model.GetType().GetProperty("DisplayNames")!.SetValue(model, names);
+        Assert.True(Blank());
+
+        // An error code whose English text differs from its default is content.
+        var codes = (IDictionary)names.GetType().GetProperty("ErrorCodes")!.GetValue(names)!;
+        object code = codes["2"]!;
+        code.GetType().GetProperty("En")!.SetValue(code, "Jammed");
+        Assert.False(Blank());
+        code.GetType().GetProperty("En")!.SetValue(code, "Task execution error");
+        Assert.True(Blank());
+
+        ((Dictionary<string, string>)names.GetType().GetProperty("Y")!.GetValue(names)!)["Y2"] = "Lamp";
+        Assert.False(Blank());
+    }
+
+    /// <summary>The MCU stand-in behind a host transport, on the host's USB-serial UART.</summary>
+    private sealed class StandIn : IDisposable
+    {
+        private readonly BlockingCollection<byte[]> _toHost = new();
+        internal readonly McuDevice Mcu;
+        internal readonly SerialPortManager Host;
+
+        internal StandIn()
+        {
+            Mcu = new McuDevice(new McuDevice.Options(), _toHost.Add);
+            Host = new SerialPortManager(0, "stand-in", "TCP stand-in", () => true, Mcu.Receive);
+            new Thread(() =>
+            {
+                foreach (byte[] bytes in _toHost.GetConsumingEnumerable())
+                    Host.FeedExternalData(bytes);
+            }) { IsBackground = true }.Start();
+            Mcu.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
+        }
+
+        public void Dispose()
+        {
+            _toHost.CompleteAdding();
+            Mcu.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A window on the connected stand-in, once it has read the machine from the MCU on opening and
+    /// settled the drafts the database holds for it.
+    /// </summary>
+    private static Window Opened(StandIn standIn, Guid machine)
+    {
+        standIn.Host.MarkExternalConnected(standIn.Mcu.UidHex, McuWireLayout.HostSerialUartPort);
+        var window = new Window(standIn.Host, machine, standIn.Mcu.UidHex);
+        for (var until = DateTime.UtcNow.AddSeconds(20); !(bool)Get(window.Form, "_draftsLoaded")! && DateTime.UtcNow < until;) Pump(0.05);
+        Assert.True((bool)Get(window.Form, "_workspaceDataLoaded")!, string.Join(" / ", window.Dialogs));
+        return window;
+    }
+
+    [Fact(Skip = "The window reads the machine on opening through QueueStartupMcuLoad (M3); M7 removes this Skip once M3 is on main.")]
+    public async Task DraftSavedInOneWindowIsRestoredInTheNextAfterAsking()
+    {
+        using var standIn = new StandIn();
+        Guid machine = Guid.NewGuid();
+        try
+        {
+            using (var first = Opened(standIn, machine))
+            {
+                Assert.DoesNotContain(first.Dialogs, text => text.Contains("未下发的编辑草稿"));
+                ((IList)Get(first.Form, "_programSlots")!)[0] = Slot(Operation("DELAY_MS", "draft"), Operation("END", ""));
+                ShowTask(first.Form, 0);
+                var save = (Task<bool>)Call(first.Form, "SaveEditorDraftsAsync")!;
+                while (!save.IsCompleted) Pump(0.05);
+                Assert.True(await save, string.Join(" / ", first.Dialogs));
+            }
+            Assert.Contains(HostCentralDatabase.Shared.LoadDrafts(machine), draft => draft.Component == "Slot:0" && draft.Data.HasValue);
+
+            using var next = Opened(standIn, machine);
+            Assert.Contains(next.Dialogs, text => text.Contains("未下发的编辑草稿"));
+            Assert.Equal("DELAY_MS:draft END:", Describe(next.Form, 0));
+        }
+        finally
+        {
+            foreach (var draft in HostCentralDatabase.Shared.LoadDrafts(machine))
+                HostCentralDatabase.Shared.DeleteDraft(machine, draft.Component);
+        }
+    }
+
+    [Fact(Skip = "The window reads the machine on opening through QueueStartupMcuLoad (M3); M7 removes this Skip once M3 is on main.")]
+    public async Task ConsistencyCheckListsWhereTheDatabaseProgramDiffersFromTheMcu()
+    {
+        using var standIn = new StandIn();
+        Guid machine = new MachineFarmRepository().ApproveMachine(_tag, standIn.Mcu.UidHex).MachineId;
+        try
+        {
+            using var window = Opened(standIn, machine);
+            // The window saves what it read to the database; then the database's task 3 is changed.
+            var save = (Task<bool>)Call(window.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, false))!;
+            while (!save.IsCompleted) Pump(0.05);
+            Assert.True(await save, string.Join(" / ", window.Dialogs));
+            HostCentralDatabase.Shared.SaveComponents(machine, new Dictionary<string, string>
+            {
+                ["Slot:3"] = """{"ProgramIndex":3,"Name":"Task 3","Operations":[{"Type":"DELAY_MS","Mark":"","Label":"","Parameters":{"delay_ms":"40"}}],"Functions":[]}"""
+            }, "test");
+            var check = (Task)Call(window.Form, "CheckWorkspaceConsistencyAsync")!;
+            while (!check.IsCompleted) Pump(0.05);
+            await check;
+            Pump(0.3);
+            Assert.True(window.Differences.Count > 0, string.Join(" / ", window.Dialogs));
+            Assert.All(window.Differences, row => Assert.StartsWith("Slot:3 | ", row));
+            Assert.Contains("Slot:3 | Operations[1].Type | DELAY_MS | END", window.Differences);
+        }
+        finally
+        {
+            new MachineFarmRepository().RemoveMachineApproval(machine);
+            TestFolders.Scalar(HostCentralDatabase.Shared.DatabasePath,
+                $"DELETE FROM MachineComponents WHERE MachineId='{machine:D}'; DELETE FROM MachineProjects WHERE MachineId='{machine:D}';");
+        }
+    }
+}
