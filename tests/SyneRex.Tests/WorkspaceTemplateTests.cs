@@ -14,18 +14,23 @@ namespace SyneRex.Tests;
 /// </summary>
 // Signing in sets the shared UI language, so this runs apart from the language tests.
 [Collection(nameof(LocalizationTests))]
-public sealed class WorkspaceTemplateTests : IDisposable
+public sealed class WorkspaceTemplateTests
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-    // Everything these tests store carries this tag in its name, so it can be removed afterwards.
-    private readonly string _tag = "m7-" + Guid.NewGuid().ToString("N")[..8];
 
-    public void Dispose()
+    // The windows' awaits run on the process's first UI thread, and the database is the child's own.
+    private static void InOwnProcess(string test, Action body) => OwnHostProcess.Run(typeof(WorkspaceTemplateTests), test, body, watchdogSeconds: 120);
+
+    private static void Finish(Task task)
     {
-        var database = HostCentralDatabase.Shared;
-        foreach (var template in database.LoadTemplates("Project").Concat(database.LoadTemplates("Slot")).Where(t => t.Name.StartsWith(_tag, StringComparison.Ordinal)))
-            database.DeleteTemplate(template.TemplateId);
-        TestFolders.Scalar(database.DatabasePath, $"DELETE FROM ConfigurationTemplates WHERE Name LIKE '{_tag}%';");
+        while (!task.IsCompleted) Pump(0.05);
+        task.GetAwaiter().GetResult();
+    }
+
+    private static T Finish<T>(Task<T> task)
+    {
+        Finish((Task)task);
+        return task.Result;
     }
 
     private static object? Call(object? target, string name, params object?[] args) =>
@@ -158,7 +163,7 @@ public sealed class WorkspaceTemplateTests : IDisposable
     }
 
     [Fact]
-    public void EachTemplateKindSavedFromTheWindowComesBackEqual()
+    public void EachTemplateKindSavedFromTheWindowComesBackEqual() => InOwnProcess(nameof(EachTemplateKindSavedFromTheWindowComesBackEqual), () =>
     {
         using var window = new Window(new SerialPortManager());
         MainForm form = window.Form;
@@ -168,7 +173,7 @@ public sealed class WorkspaceTemplateTests : IDisposable
         slots[1] = Slot(Operation("DELAY_MS", "wait"), Operation("END", ""));
         SetPoints(form, ("A", 100), ("B", 200));
         ShowTask(form, 1);
-        window.TemplateName = _tag + "-machine";
+        window.TemplateName = "m7-machine";
         Assert.True((bool)Call(form, "SaveWholeMachineTemplate")!, string.Join(" / ", window.Dialogs));
         slots[1] = Call(null, "CreateDefaultProgramSlotModel");
         SetPoints(form);
@@ -177,7 +182,7 @@ public sealed class WorkspaceTemplateTests : IDisposable
         Assert.Equal("A@100 B@200", Points(form));
 
         // One task, saved from task 1 and loaded into task 4.
-        window.TemplateName = _tag + "-task";
+        window.TemplateName = "m7-task";
         ShowTask(form, 1);
         window.Run("BackupActiveProgramSlotToBackend");
         ShowTask(form, 4);
@@ -185,7 +190,7 @@ public sealed class WorkspaceTemplateTests : IDisposable
         Assert.Equal("DELAY_MS:wait END:", Describe(form, 4));
 
         // The point matrix.
-        window.TemplateName = _tag + "-points";
+        window.TemplateName = "m7-points";
         window.Run("SavePointMatrixTemplate");
         SetPoints(form, ("C", 5));
         window.Run("LoadPointMatrixTemplate");
@@ -193,7 +198,7 @@ public sealed class WorkspaceTemplateTests : IDisposable
 
         // The data dictionary.
         InputNames(form)["X3"] = "Door";
-        window.TemplateName = _tag + "-dictionary";
+        window.TemplateName = "m7-dictionary";
         window.Run("SaveDisplayNameTemplate");
         InputNames(form)["X3"] = "Window";
         window.Run("LoadDisplayNameTemplate");
@@ -205,7 +210,7 @@ public sealed class WorkspaceTemplateTests : IDisposable
         var startRate = (TextBox)Get(form, "txtMotorStartRate")!;
         var button = ((Array)Call(form, "GetPhysicalButtonInputCombos")!).Cast<ComboBox>().First();
         startRate.Text = "500";
-        window.TemplateName = _tag + "-interpolation";
+        window.TemplateName = "m7-interpolation";
         window.Run("SaveSelectedMotionSectionTemplate");
         startRate.Text = "700";
         button.SelectedIndex = (button.SelectedIndex + 1) % button.Items.Count;
@@ -215,7 +220,7 @@ public sealed class WorkspaceTemplateTests : IDisposable
         Assert.Equal(edited, button.SelectedIndex);
 
         Assert.DoesNotContain(window.Dialogs, text => text.Contains("失败") || text.Contains("failed"));
-    }
+    });
 
     [Fact]
     public void WorkspaceWithOnlyDefaultDictionaryNamesIsBlank()
@@ -277,64 +282,42 @@ public sealed class WorkspaceTemplateTests : IDisposable
         return window;
     }
 
-    [Fact(Skip = "The window reads the machine on opening through QueueStartupMcuLoad (M3); M7 removes this Skip once M3 is on main.")]
-    public async Task DraftSavedInOneWindowIsRestoredInTheNextAfterAsking()
+    [Fact]
+    public void DraftSavedInOneWindowIsRestoredInTheNextAfterAsking() => InOwnProcess(nameof(DraftSavedInOneWindowIsRestoredInTheNextAfterAsking), () =>
     {
         using var standIn = new StandIn();
         Guid machine = Guid.NewGuid();
-        try
+        using (var first = Opened(standIn, machine))
         {
-            using (var first = Opened(standIn, machine))
-            {
-                Assert.DoesNotContain(first.Dialogs, text => text.Contains("未下发的编辑草稿"));
-                ((IList)Get(first.Form, "_programSlots")!)[0] = Slot(Operation("DELAY_MS", "draft"), Operation("END", ""));
-                ShowTask(first.Form, 0);
-                var save = (Task<bool>)Call(first.Form, "SaveEditorDraftsAsync")!;
-                while (!save.IsCompleted) Pump(0.05);
-                Assert.True(await save, string.Join(" / ", first.Dialogs));
-            }
-            Assert.Contains(HostCentralDatabase.Shared.LoadDrafts(machine), draft => draft.Component == "Slot:0" && draft.Data.HasValue);
-
-            using var next = Opened(standIn, machine);
-            Assert.Contains(next.Dialogs, text => text.Contains("未下发的编辑草稿"));
-            Assert.Equal("DELAY_MS:draft END:", Describe(next.Form, 0));
+            Assert.DoesNotContain(first.Dialogs, text => text.Contains("未下发的编辑草稿"));
+            ((IList)Get(first.Form, "_programSlots")!)[0] = Slot(Operation("DELAY_MS", "draft"), Operation("END", ""));
+            ShowTask(first.Form, 0);
+            Assert.True(Finish((Task<bool>)Call(first.Form, "SaveEditorDraftsAsync")!), string.Join(" / ", first.Dialogs));
         }
-        finally
-        {
-            foreach (var draft in HostCentralDatabase.Shared.LoadDrafts(machine))
-                HostCentralDatabase.Shared.DeleteDraft(machine, draft.Component);
-        }
-    }
+        Assert.Contains(HostCentralDatabase.Shared.LoadDrafts(machine), draft => draft.Component == "Slot:0" && draft.Data.HasValue);
 
-    [Fact(Skip = "The window reads the machine on opening through QueueStartupMcuLoad (M3); M7 removes this Skip once M3 is on main.")]
-    public async Task ConsistencyCheckListsWhereTheDatabaseProgramDiffersFromTheMcu()
+        using var next = Opened(standIn, machine);
+        Assert.Contains(next.Dialogs, text => text.Contains("未下发的编辑草稿"));
+        Assert.Equal("DELAY_MS:draft END:", Describe(next.Form, 0));
+    });
+
+    [Fact]
+    public void ConsistencyCheckListsWhereTheDatabaseProgramDiffersFromTheMcu() => InOwnProcess(nameof(ConsistencyCheckListsWhereTheDatabaseProgramDiffersFromTheMcu), () =>
     {
         using var standIn = new StandIn();
-        Guid machine = new MachineFarmRepository().ApproveMachine(_tag, standIn.Mcu.UidHex).MachineId;
-        try
+        Guid machine = new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId;
+        using var window = Opened(standIn, machine);
+        // The window saves what it read to the database; then the database's task 3 is changed.
+        Assert.True(Finish((Task<bool>)Call(window.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, false))!),
+            string.Join(" / ", window.Dialogs));
+        HostCentralDatabase.Shared.SaveComponents(machine, new Dictionary<string, string>
         {
-            using var window = Opened(standIn, machine);
-            // The window saves what it read to the database; then the database's task 3 is changed.
-            var save = (Task<bool>)Call(window.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, false))!;
-            while (!save.IsCompleted) Pump(0.05);
-            Assert.True(await save, string.Join(" / ", window.Dialogs));
-            HostCentralDatabase.Shared.SaveComponents(machine, new Dictionary<string, string>
-            {
-                ["Slot:3"] = """{"ProgramIndex":3,"Name":"Task 3","Operations":[{"Type":"DELAY_MS","Mark":"","Label":"","Parameters":{"delay_ms":"40"}}],"Functions":[]}"""
-            }, "test");
-            var check = (Task)Call(window.Form, "CheckWorkspaceConsistencyAsync")!;
-            while (!check.IsCompleted) Pump(0.05);
-            await check;
-            Pump(0.3);
-            Assert.True(window.Differences.Count > 0, string.Join(" / ", window.Dialogs));
-            Assert.All(window.Differences, row => Assert.StartsWith("Slot:3 | ", row));
-            Assert.Contains("Slot:3 | Operations[1].Type | DELAY_MS | END", window.Differences);
-        }
-        finally
-        {
-            new MachineFarmRepository().RemoveMachineApproval(machine);
-            TestFolders.Scalar(HostCentralDatabase.Shared.DatabasePath,
-                $"DELETE FROM MachineComponents WHERE MachineId='{machine:D}'; DELETE FROM MachineProjects WHERE MachineId='{machine:D}';");
-        }
-    }
+            ["Slot:3"] = """{"ProgramIndex":3,"Name":"Task 3","Operations":[{"Type":"DELAY_MS","Mark":"","Label":"","Parameters":{"delay_ms":"40"}}],"Functions":[]}"""
+        }, "test");
+        Finish((Task)Call(window.Form, "CheckWorkspaceConsistencyAsync")!);
+        Pump(0.3);
+        Assert.True(window.Differences.Count > 0, string.Join(" / ", window.Dialogs));
+        Assert.All(window.Differences, row => Assert.StartsWith("Slot:3 | ", row));
+        Assert.Contains("Slot:3 | Operations[1].Type | DELAY_MS | END", window.Differences);
+    });
 }
