@@ -186,4 +186,11 @@ internal static class McuWireLayout
             if (row == 0) return offset + image[offset + 1] <= end ? offset : -1;
         return -1;
     }
+
+    // ---- Vision compensation (host: MainForm.3). A running task that reaches REQUEST_ROI_OFFSET (op 8,
+    // ROI id uint32 LE at 4 of the record, MainForm.Operation.Serialization) sends ROI_OFFSET_REQUEST
+    // [slot, ROI id BE32] unasked (type 0x05); the host answers with ROI_OFFSET [1, 1, requested ROI
+    // BE32, ROI BE32, dX BE32, dY BE32, dA×10 BE32] (pulses; ROI 0 and zeros when it has no offset).
+    internal const byte RoiOffsetRequestRecord = 8;
+    internal const int RoiOffsetBytes = 22;
 }

@@ -218,7 +218,6 @@ public partial class MainForm
     private void LoadAffineTemplate() => throw new NotImplementedException("pending: V1");
     private void SavePixelRatioTemplate() => throw new NotImplementedException("pending: V1");
     private void LoadPixelRatioTemplate() => throw new NotImplementedException("pending: V1");
-    private void UserVisionControl_OnGetLastestCvCenter(int x, int y, Rectangle roi, OpenCvSharp.Mat image) => throw new NotImplementedException("pending: V1");
 
     #endregion
 }

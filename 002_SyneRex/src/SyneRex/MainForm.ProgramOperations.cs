@@ -502,6 +502,7 @@ namespace SyneRex
             InitDisplayNameUi();
             ApplyDisplayNames();
             LoadPixelPulseRatio();
+            InitPixelPulseRatioUi();
             InitSystemButtonConfigUi();
             // The motion UI is first filled from defaults; later loads may update it.
             UpdateMotionSystemUi(CreateDefaultMotionSystemConfig(), true);
