@@ -138,6 +138,7 @@ public sealed class VisionWindowTests : IDisposable
         internal readonly FakeMcu Mcu;
         internal readonly MainForm Form;
         internal readonly List<string> Dialogs = new();
+        internal string TemplateName = "";
         private readonly System.Windows.Forms.Timer _dialogs = new() { Interval = 50 };
 
         internal Window()
@@ -163,9 +164,24 @@ public sealed class VisionWindowTests : IDisposable
             {
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
                 {
+                    var controls = dialog.Controls.Cast<Control>().ToList();
                     Dialogs.Add(string.Join(" ", dialog.GetType().GetFields(Any).Where(field => field.FieldType == typeof(string))
-                        .Select(field => (string?)field.GetValue(dialog)).Concat(dialog.Controls.Cast<Control>().Select(control => control.Text))));
-                    dialog.DialogResult = DialogResult.OK;
+                        .Select(field => (string?)field.GetValue(dialog)).Concat(controls.Select(control => control.Text))));
+                    if (dialog is ProgramTemplateSaveDialog)
+                    {
+                        // A save is named TemplateName; a load picks the template of that name.
+                        TextBox name = controls.OfType<TextBox>().First();
+                        if (name.ReadOnly)
+                        {
+                            DataGridView list = controls.OfType<DataGridView>().Single();
+                            list.CurrentCell = list.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[0].Value == TemplateName).Cells[0];
+                        }
+                        else
+                            name.Text = TemplateName;
+                        ((Button)dialog.AcceptButton).PerformClick();
+                    }
+                    else
+                        dialog.DialogResult = controls.Any(control => control.Text is "Yes" or "是" or "&Yes") ? DialogResult.Yes : DialogResult.OK;
                 }
             };
             _dialogs.Start();
@@ -408,4 +424,45 @@ public sealed class VisionWindowTests : IDisposable
         window.Heartbeat(1200, 3400);
         Assert.Equal(("1200", "3400"), (Part<Label>("lblXValue").Text, Part<Label>("lblYValue").Text));
     }
+
+    /// <summary>In a test host process of its own: the templates go to that process's own data folder.</summary>
+    [Fact]
+    public void RoiAffineAndRatioTemplatesComeBack() => OwnHostProcess.Run(typeof(VisionWindowTests), nameof(RoiAffineAndRatioTemplatesComeBack), () =>
+    {
+        using var window = new Window();
+        window.EnableVision(Frame("a", 100, 100));
+        window.Drag(new Rectangle(80, 80, 170, 100));
+        window.Click("btnAddRoi");
+        DataGridView points = window.Find<DataGridView>("dgvMatrixPoints");
+        // The grid keeps the rows that have a vision X.
+        window.Click("btnAddVxy");
+        points.Rows[0].Cells["Wx"].Value = 12.5;
+        var pixels = (TextBox)window.Get("txtRatioPixels")!;
+        var pulses = (TextBox)window.Get("txtRatioPulses")!;
+        (pixels.Text, pulses.Text) = ("100", "250");
+        foreach (string kind in new[] { "Roi", "Affine", "PixelRatio" })
+        {
+            window.TemplateName = "v1-" + kind;
+            window.Call("Save" + kind + "Template");
+        }
+
+        window.Click("btnDeleteRoi");
+        window.Click("btnClearMatrixToZero");
+        (pixels.Text, pulses.Text) = ("1", "1");
+        Assert.Empty(window.Rois);
+
+        window.TemplateName = "v1-Roi";
+        window.Click("btnLoadRoiFromFile");
+        VisionROIDefine roi = Assert.Single(window.Rois);
+        Assert.Equal((0, "PCBROI", new Rectangle(80, 80, 170, 100), RoiShapeType.Rectangle),
+            (roi.Id, roi.Name, new Rectangle(roi.X, roi.Y, roi.Width, roi.Height), roi.Rule.ExpectedShape));
+        window.TemplateName = "v1-Affine";
+        window.Click("btnLoadAffineFromFile");
+        Assert.Equal((160d, 12.5), (Convert.ToDouble(points.Rows[0].Cells["Vx"].Value), Convert.ToDouble(points.Rows[0].Cells["Wx"].Value)));
+        // The ratio's load button stands on the hidden calibration page.
+        window.TemplateName = "v1-PixelRatio";
+        window.Call("LoadPixelRatioTemplate");
+        Assert.Equal(("100.0000", "250.0000"), (pixels.Text, pulses.Text));
+        Assert.DoesNotContain(window.Dialogs, text => text.Contains("失败") || text.Contains("failed"));
+    });
 }

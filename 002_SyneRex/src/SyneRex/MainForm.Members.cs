@@ -209,15 +209,4 @@ public partial class MainForm
     }
 
     #endregion
-
-    #region Pending: V1 (vision)
-
-    private void SaveRoiTemplate() => throw new NotImplementedException("pending: V1");
-    private void LoadRoiTemplate() => throw new NotImplementedException("pending: V1");
-    private void SaveAffineTemplate() => throw new NotImplementedException("pending: V1");
-    private void LoadAffineTemplate() => throw new NotImplementedException("pending: V1");
-    private void SavePixelRatioTemplate() => throw new NotImplementedException("pending: V1");
-    private void LoadPixelRatioTemplate() => throw new NotImplementedException("pending: V1");
-
-    #endregion
 }
