@@ -191,13 +191,6 @@ public enum ProgramOpApi : byte
     ReadPointTableImage = 0x13,
 }
 
-public enum MotionProgramLogKind
-{
-    Request,
-    Response,
-    Error,
-}
-
 /// <summary>Bootloader session state: byte 1 of the BOOT_INFO reply (McuFirmwareUpdater).</summary>
 public enum FirmwareUpdateSessionState : byte
 {
