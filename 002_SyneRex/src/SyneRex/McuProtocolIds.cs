@@ -178,7 +178,6 @@ public enum DATA_TYPE : byte
     MOTOR_DEFAULT_RATE = 0x0D,     // MainForm.17 SendRunMotorDefaultRateConfig
     PROJECT_TEXT = 0x0E,           // MainForm.25/.26 project text chunks
     HOME_PROFILE = 0x0F,           // MainForm.17 TryApplyHomeProfilePayload
-    ROI_CONFIG = 0x14,
 }
 
 /// <summary>Program operations under CONFIG_READ; SerialPortManager.TryReadTaskTimers sends 0x11 and the slot.
