@@ -261,8 +261,7 @@ namespace SyneRex
             uint[] Values,
             uint[] Presets,
             byte[] States,
-            DateTime ReadAt,
-            int Slot = -1);
+            DateTime ReadAt);
 
         /// <summary>
         /// Supports both dispose styles; only the async path completes the workspace database, and
