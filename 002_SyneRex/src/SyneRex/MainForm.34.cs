@@ -35,8 +35,7 @@ public partial class MainForm : Form
         Paused,
         Done,
         Error,
-        Idle = Stopped,
-        None = -1
+        Idle = Stopped
     }
 
     private enum ProjectTextObjectType : byte
