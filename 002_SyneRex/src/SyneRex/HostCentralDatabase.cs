@@ -155,12 +155,7 @@ internal sealed class HostCentralDatabase
 
     private void Delete(string ownerId, string section)
     {
-        lock (_sync)
-        {
-            using DatabaseConnection connection = Open();
-            Execute(connection, null, "DELETE FROM HostConfiguration WHERE OwnerId=$owner AND Section=$section;",
-                ("$owner", ownerId), ("$section", section));
-        }
+        Execute("DELETE FROM HostConfiguration WHERE OwnerId=$owner AND Section=$section;", ("$owner", ownerId), ("$section", section));
     }
 
     internal bool TryLoadOwnedConfiguration<T>(Guid ownerId, string section, [MaybeNullWhen(false)] out T value) =>
@@ -192,16 +187,12 @@ internal sealed class HostCentralDatabase
     private void Save<T>(string ownerId, string section, T value)
     {
         string json = JsonSerializer.Serialize(value, JsonOptions);
-        lock (_sync)
-        {
-            using DatabaseConnection connection = Open();
-            Execute(connection, null,
-                """
-                INSERT INTO HostConfiguration(OwnerId,Section,DataJson,UpdatedAtUtc) VALUES($owner,$section,$json,$now)
-                ON CONFLICT(OwnerId,Section) DO UPDATE SET DataJson=excluded.DataJson,UpdatedAtUtc=excluded.UpdatedAtUtc;
-                """,
-                ("$owner", ownerId), ("$section", section), ("$json", json), ("$now", Now()));
-        }
+        Execute(
+            """
+            INSERT INTO HostConfiguration(OwnerId,Section,DataJson,UpdatedAtUtc) VALUES($owner,$section,$json,$now)
+            ON CONFLICT(OwnerId,Section) DO UPDATE SET DataJson=excluded.DataJson,UpdatedAtUtc=excluded.UpdatedAtUtc;
+            """,
+            ("$owner", ownerId), ("$section", section), ("$json", json), ("$now", Now()));
     }
 
     /// <summary>Keeps at most maximumPendingCount events, dropping the oldest.</summary>
@@ -243,19 +234,13 @@ internal sealed class HostCentralDatabase
             reader => new PersistedMachineAccessState(reader.GetInt64(0) != 0, (uint)reader.GetInt64(1), ParseTime(reader.GetString(2))),
             ("$uid", NormalizeUid(mcuUid))).FirstOrDefault();
 
-    internal void SaveMachineAccessState(string mcuUid, bool isLocked, uint revision)
-    {
-        lock (_sync)
-        {
-            using DatabaseConnection connection = Open();
-            Execute(connection, null,
-                """
-                INSERT INTO MachineAccessStates(McuUid,IsLocked,Revision,UpdatedAtUtc) VALUES($uid,$locked,$revision,$now)
-                ON CONFLICT(McuUid) DO UPDATE SET IsLocked=excluded.IsLocked,Revision=excluded.Revision,UpdatedAtUtc=excluded.UpdatedAtUtc;
-                """,
-                ("$uid", NormalizeUid(mcuUid)), ("$locked", isLocked ? 1 : 0), ("$revision", (long)revision), ("$now", Now()));
-        }
-    }
+    internal void SaveMachineAccessState(string mcuUid, bool isLocked, uint revision) =>
+        Execute(
+            """
+            INSERT INTO MachineAccessStates(McuUid,IsLocked,Revision,UpdatedAtUtc) VALUES($uid,$locked,$revision,$now)
+            ON CONFLICT(McuUid) DO UPDATE SET IsLocked=excluded.IsLocked,Revision=excluded.Revision,UpdatedAtUtc=excluded.UpdatedAtUtc;
+            """,
+            ("$uid", NormalizeUid(mcuUid)), ("$locked", isLocked ? 1 : 0), ("$revision", (long)revision), ("$now", Now()));
 
     /// <summary>The id the machine farm gave this MCU; throws when the MCU is not known.</summary>
     internal Guid FindMachineIdByUid(string mcuUid)
@@ -383,15 +368,9 @@ internal sealed class HostCentralDatabase
         }
     }
 
-    internal void DeleteDraft(Guid machineId, string component)
-    {
-        lock (_sync)
-        {
-            using DatabaseConnection connection = Open();
-            Execute(connection, null, "DELETE FROM EditorDrafts WHERE MachineId=$id AND Component=$component;",
-                ("$id", machineId.ToString("D")), ("$component", component));
-        }
-    }
+    internal void DeleteDraft(Guid machineId, string component) =>
+        Execute("DELETE FROM EditorDrafts WHERE MachineId=$id AND Component=$component;",
+            ("$id", machineId.ToString("D")), ("$component", component));
 
     internal HostProgramTemplate? LoadWorkspaceTemplate(Guid templateId) =>
         Query(TemplateColumns + " WHERE TemplateId=$id;", ReadTemplate, ("$id", templateId.ToString("D"))).FirstOrDefault();
@@ -401,12 +380,7 @@ internal sealed class HostCentralDatabase
     {
         if (LoadWorkspaceTemplate(ProgramWorkspace.EmptyTemplateId) is { } existing) return existing;
         string json = ProgramWorkspace.EmptyProject().ToJsonString();
-        lock (_sync)
-        {
-            using DatabaseConnection connection = Open();
-            InsertTemplate(connection, ProgramWorkspace.EmptyTemplateId, "EMPTY", "空白模板", "", "Project", null, false, null, "", "", json, "INSERT OR IGNORE");
-        }
-
+        InsertTemplate(ProgramWorkspace.EmptyTemplateId, "EMPTY", "空白模板", "", "Project", null, false, null, "", "", json, "INSERT OR IGNORE");
         return LoadWorkspaceTemplate(ProgramWorkspace.EmptyTemplateId)!;
     }
 
@@ -431,15 +405,9 @@ internal sealed class HostCentralDatabase
         Guid templateId = Guid.NewGuid();
         string now = Now();
         name = RequireName(name);
-        lock (_sync)
-        {
-            using DatabaseConnection connection = Open();
-            Execute(connection, null,
-                "INSERT INTO ConfigurationTemplates(TemplateId,Section,Name,Description,DataJson,CreatedAtUtc) VALUES($id,$section,$name,$description,$json,$now);",
-                ("$id", templateId.ToString("D")), ("$section", section), ("$name", name), ("$description", description ?? ""),
-                ("$json", data.GetRawText()), ("$now", now));
-        }
-
+        Execute("INSERT INTO ConfigurationTemplates(TemplateId,Section,Name,Description,DataJson,CreatedAtUtc) VALUES($id,$section,$name,$description,$json,$now);",
+            ("$id", templateId.ToString("D")), ("$section", section), ("$name", name), ("$description", description ?? ""),
+            ("$json", data.GetRawText()), ("$now", now));
         return new HostConfigurationTemplate(templateId, section, name, description ?? "", data.Clone(), ParseTime(now));
     }
 
@@ -447,11 +415,7 @@ internal sealed class HostCentralDatabase
     {
         if (templateId == ProgramWorkspace.EmptyTemplateId)
             throw new InvalidOperationException("内置空白模板不能删除。");
-        lock (_sync)
-        {
-            using DatabaseConnection connection = Open();
-            Execute(connection, null, "DELETE FROM ProgramTemplates WHERE TemplateId=$id;", ("$id", templateId.ToString("D")));
-        }
+        Execute("DELETE FROM ProgramTemplates WHERE TemplateId=$id;", ("$id", templateId.ToString("D")));
     }
 
     internal IReadOnlyList<HostProgramTemplate> LoadTemplates(string scope) =>
@@ -461,13 +425,8 @@ internal sealed class HostCentralDatabase
         Guid? sourceMachineId, string sourceMachineName, string sourceMcuUid, JsonElement data)
     {
         Guid templateId = Guid.NewGuid();
-        lock (_sync)
-        {
-            using DatabaseConnection connection = Open();
-            InsertTemplate(connection, templateId, "T-" + templateId.ToString("N")[..8].ToUpperInvariant(), RequireName(name), description ?? "",
-                scope, slotIndex, includesSystemSettings, sourceMachineId, sourceMachineName ?? "", sourceMcuUid ?? "", data.GetRawText(), "INSERT");
-        }
-
+        InsertTemplate(templateId, "T-" + templateId.ToString("N")[..8].ToUpperInvariant(), RequireName(name), description ?? "",
+            scope, slotIndex, includesSystemSettings, sourceMachineId, sourceMachineName ?? "", sourceMcuUid ?? "", data.GetRawText(), "INSERT");
         return LoadWorkspaceTemplate(templateId)!;
     }
 
@@ -610,12 +569,7 @@ internal sealed class HostCentralDatabase
     {
         Directory.CreateDirectory(BackupDirectory);
         string path = Path.Combine(BackupDirectory, $"machine_farm-{DateTime.Now:yyyyMMdd-HHmmss-fff}.db");
-        lock (_sync)
-        {
-            using DatabaseConnection connection = Open();
-            Execute(connection, null, "VACUUM INTO $path;", ("$path", path));
-        }
-
+        Execute("VACUUM INTO $path;", ("$path", path));
         return path;
     }
 
@@ -705,11 +659,11 @@ internal sealed class HostCentralDatabase
             ("$id", id), ("$version", projectVersion), ("$source", source), ("$now", now), ("$user", user));
     }
 
-    private static void InsertTemplate(DatabaseConnection connection, Guid templateId, string publicId, string name, string description, string scope,
+    private void InsertTemplate(Guid templateId, string publicId, string name, string description, string scope,
         int? slotIndex, bool includesSystemSettings, Guid? sourceMachineId, string sourceMachineName, string sourceMcuUid, string json, string insert)
     {
         string now = Now();
-        Execute(connection, null,
+        Execute(
             insert + """
              INTO ProgramTemplates(TemplateId,PublicId,Name,Description,Scope,SlotIndex,IncludesSystemSettings,SourceMachineId,
                 SourceMachineName,SourceMcuUid,Crc32,DataJson,CreatedAtUtc,CreatedBy,UpdatedAtUtc)
@@ -767,6 +721,15 @@ internal sealed class HostCentralDatabase
     /// <summary>Rows of a table, 0 when another store has not created it yet.</summary>
     private static int Count(DatabaseConnection connection, string table) =>
         TableExists(connection, table) ? Convert.ToInt32(Scalar(connection, null, $"SELECT COUNT(*) FROM \"{table}\";")) : 0;
+
+    private void Execute(string sql, params (string Name, object? Value)[] parameters)
+    {
+        lock (_sync)
+        {
+            using DatabaseConnection connection = Open();
+            Execute(connection, null, sql, parameters);
+        }
+    }
 
     private static int Execute(DatabaseConnection connection, System.Data.Common.DbTransaction? transaction, string sql,
         params (string Name, object? Value)[] parameters)
