@@ -99,6 +99,9 @@ internal sealed class HostCentralDatabase
                SourceMachineName,SourceMcuUid,Crc32,DataJson,CreatedAtUtc,CreatedBy,PublicId
         FROM ProgramTemplates
         """;
+    /// <summary>The columns ReadTemplateEntry reads, in its order.</summary>
+    private const string TemplateEntryColumns =
+        "SELECT TemplateId,Scope,PublicId,Name,SourceMachineName,SourceMcuUid,SlotIndex,UpdatedAtUtc,Description FROM ProgramTemplates";
     private const string PointsTemplateSection = "Program.Points";
     private const string IntegrityNotChecked = "未检查";
     private static readonly Lazy<HostCentralDatabase> SharedInstance = new(() => new HostCentralDatabase(AppPaths.DataDirectory));
@@ -494,8 +497,7 @@ internal sealed class HostCentralDatabase
                         reader.IsDBNull(4) ? reader.GetString(2) : reader.GetString(4), reader.GetString(2), reader.GetString(1), null,
                         ParseTime(reader.IsDBNull(6) ? reader.GetString(3) : reader.GetString(6)), reader.GetString(5), reader.GetInt64(7) != 0)));
             entries.AddRange(Query(connection,
-                "SELECT TemplateId,Scope,PublicId,Name,SourceMachineName,SourceMcuUid,SlotIndex,UpdatedAtUtc,Description FROM ProgramTemplates ORDER BY Scope,Name;",
-                ReadTemplateEntry));
+                TemplateEntryColumns + " ORDER BY Scope,Name;", ReadTemplateEntry));
             return entries;
         }
     }
@@ -539,8 +541,7 @@ internal sealed class HostCentralDatabase
             }
 
             if (changed == 0) throw new InvalidOperationException("模板已被删除，请刷新列表。");
-            return Query(connection,
-                "SELECT TemplateId,Scope,PublicId,Name,SourceMachineName,SourceMcuUid,SlotIndex,UpdatedAtUtc,Description FROM ProgramTemplates WHERE TemplateId=$id;",
+            return Query(connection, TemplateEntryColumns + " WHERE TemplateId=$id;",
                 ReadTemplateEntry, ("$id", entry.OwnerId.ToString("D"))).Single();
         }
     }
