@@ -544,6 +544,10 @@ namespace SyneRex
             return prefix;
         }
 
+        internal static string FormatDirectRoute(byte? portId) =>
+            "直连(" + SerialPortManager.FormatMcuUartPort(
+                portId ?? 255).Replace("UART", "Uart") + ")";
+
         internal static bool IsHostRouteSelectableState(ManagedMachineState state) =>
             state is ManagedMachineState.OnlineReady or ManagedMachineState.Loading;
 
