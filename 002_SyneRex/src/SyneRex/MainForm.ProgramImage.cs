@@ -324,7 +324,7 @@ public partial class MainForm
                     error = $"{LocalText("读取失败", "read failed")} ({result.Count}/{Math.Max(total, 0)}): {GetSerialSyncErrorText()}";
                     return false;
                 }
-                var size = response.Length >= 7 ? (response[2] << 8) | response[3] : -1;
+                var size = response.Length >= 7 ? ParseUInt16Be(response[2], response[3]) : -1;
                 var count = response.Length >= 7 ? response[6] : 0;
                 if (size == 0 && result.Count == 0 && count == 0 && response[0] == (byte)sub && response[1] == (byte)index)
                 {
@@ -332,7 +332,7 @@ public partial class MainForm
                     return false;
                 }
                 if (size <= 0 || response[0] != (byte)sub || response[1] != (byte)index || size > maximum
-                    || (total >= 0 && total != size) || ((response[4] << 8) | response[5]) != result.Count
+                    || (total >= 0 && total != size) || ParseUInt16Be(response[4], response[5]) != result.Count
                     || response.Length != 7 + count || result.Count + count > size || count == 0)
                 {
                     error = LocalText("MCU 读取响应无效", "Invalid MCU read response");
