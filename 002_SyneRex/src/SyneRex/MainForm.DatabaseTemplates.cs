@@ -89,7 +89,6 @@ public partial class MainForm
             return;
         ReplaceProgramPoints(model.Points);
         LoadProgramPointsIntoUi();
-        UpdateProgramUsageMonitor();
         SetStatus(LocalText($"已加载点阵模板“{name}”：{_programPoints.Count} 点；尚未下载到 MCU",
             $"Point template \"{name}\" loaded: {_programPoints.Count} points; not downloaded to the MCU"));
     }
