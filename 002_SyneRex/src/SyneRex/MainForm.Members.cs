@@ -1,12 +1,10 @@
 using System.Globalization;
-using System.Text.Json.Nodes;
 
 namespace SyneRex;
 
 // Members of MainForm that its files call and that stood nowhere: the closure contexts of the
 // lifted local functions in MainForm.31.cs with the names their callers use, renamed constants,
-// calls to methods that nothing else called, and members whose behaviour a later issue writes
-// (until then they throw NotImplementedException naming that issue).
+// calls to methods that nothing else called, and the members the issues wrote here.
 public partial class MainForm
 {
     private const int HEARTBEAT_CONFIG_OWNER_OFFSET = HEARTBEAT_SYSTEM_MODE_OFFSET + 1;
