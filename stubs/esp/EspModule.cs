@@ -385,7 +385,7 @@ internal sealed class EspModule : IDisposable
         Reply(0x91);
     }
 
-    private static (bool Enabled, ushort Port, string Host)[]? DecodeServers(byte[] value)
+    internal static (bool Enabled, ushort Port, string Host)[]? DecodeServers(byte[] value)
     {
         var servers = new (bool, ushort, string)[2];
         int offset = 0;
@@ -399,7 +399,7 @@ internal sealed class EspModule : IDisposable
         return offset == value.Length ? servers : null;
     }
 
-    private static byte[] EncodeServers((bool Enabled, ushort Port, string Host)[] servers) =>
+    internal static byte[] EncodeServers((bool Enabled, ushort Port, string Host)[] servers) =>
         servers.SelectMany(server =>
         {
             byte[] host = Encoding.UTF8.GetBytes(server.Host);

@@ -204,18 +204,12 @@ internal sealed partial class McuDevice
         if (state is not (4 or 5)) return;
         _applying = false;
         bool saved = state == 4 && AskEsp(0x0D, 0x8F) is not null
-            && AskEsp(0x09, 0x8B, [.. Server((profile.Servers & 1) != 0, profile.Port, profile.Host),
-                .. Server((profile.Servers & 2) != 0, profile.RemotePort, profile.RemoteHost)]) is not null
+            && AskEsp(0x09, 0x8B, EspModule.EncodeServers([((profile.Servers & 1) != 0, profile.Port, profile.Host),
+                ((profile.Servers & 2) != 0, profile.RemotePort, profile.RemoteHost)])) is not null
             && AskEsp(0x05, 0x87) is not null;
         if (saved) _appliedRevision = _profileRevision;
         else _failedRevision = _profileRevision;
         Log?.Invoke($"profile revision {_profileRevision} {(saved ? "applied to" : "refused by")} the ESP");
-    }
-
-    private static byte[] Server(bool enabled, ushort port, string host)
-    {
-        byte[] name = Encoding.UTF8.GetBytes(host);
-        return [enabled ? (byte)1 : (byte)0, (byte)port, (byte)(port >> 8), (byte)name.Length, .. name];
     }
 
     /// <summary>0x36: [1, 0, phase, flags, 0, server state, last error, 0, ESP IPv4, revision BE32,
@@ -244,13 +238,8 @@ internal sealed partial class McuDevice
     }
 
     /// <summary>Whether the saved servers of a TLV 0x93 profile enable one.</summary>
-    private static bool AnyServerSaved(byte[] profile)
-    {
-        int offset = 11 + profile[9] + profile[10];
-        for (int server = 0; server < 2 && offset + 4 <= profile.Length; server++, offset += 4 + profile[offset + 3])
-            if (profile[offset] != 0) return true;
-        return false;
-    }
+    private static bool AnyServerSaved(byte[] profile) =>
+        EspModule.DecodeServers(profile.Skip(11 + profile[9] + profile[10]).ToArray())?.Any(server => server.Enabled) == true;
 
     /// <summary>0x37: [1, saved, password saved, servers, revision BE32, SSID length, host length,
     /// remote host length, channel, BSSID valid, BSSID, port BE16, remote port BE16, SSID, host,
