@@ -21,7 +21,7 @@ public sealed class EspProvisioningTests
     {
         var tunnel = new EspTunnel();
         await using var server = new TcpBridgeTestServer();
-        int port = FreePort();
+        int port = PostgresCluster.FreePort();
         server.Start(IPAddress.Loopback, port);
         var client = new EspSerialProvisioningClient();
 
@@ -132,7 +132,7 @@ public sealed class EspProvisioningTests
     public async Task Test_server_counts_and_sends_per_client_and_stops()
     {
         await using var server = new TcpBridgeTestServer();
-        int port = FreePort();
+        int port = PostgresCluster.FreePort();
         server.Start(IPAddress.Loopback, port);
         Assert.Throws<InvalidOperationException>(() => server.Start(IPAddress.Loopback, port));
         var received = new List<(TcpBridgeClientInfo Client, byte[] Data)>();
@@ -158,15 +158,6 @@ public sealed class EspProvisioningTests
         Assert.Empty(server.GetClients());
         Assert.Equal(0, await stream.ReadAsync(buffer, 0, 3));
         await Assert.ThrowsAsync<InvalidOperationException>(() => server.SendAsync(info.Id, [1], Timeout));
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private static async Task Until(Func<bool> condition)
