@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using SyneRex.McuStand;
+
 namespace SyneRex.Tests;
 
 /// <summary>
@@ -80,5 +83,35 @@ internal sealed class FakeMcu
         }
         if (replies.Count > 0)
             _send(replies.SelectMany(reply => reply).ToArray());
+    }
+}
+
+/// <summary>The MCU stand-in behind a host transport, on the host's USB-serial UART; its log lines
+/// are kept. <paramref name="beforeLinkUp"/> wires what else the board needs before it links up.</summary>
+internal sealed class McuStandIn : IDisposable
+{
+    private readonly BlockingCollection<byte[]> _toHost = new();
+    internal readonly McuDevice Mcu;
+    internal readonly SerialPortManager Host;
+    internal readonly ConcurrentQueue<string> Log = new();
+
+    internal McuStandIn(McuDevice.Options? options = null, Action<McuStandIn>? beforeLinkUp = null)
+    {
+        Mcu = new McuDevice(options ?? new McuDevice.Options(), _toHost.Add);
+        Host = new SerialPortManager(0, "stand-in", "TCP stand-in", () => true, Mcu.Receive);
+        Mcu.Log += Log.Enqueue;
+        new Thread(() =>
+        {
+            foreach (byte[] bytes in _toHost.GetConsumingEnumerable())
+                Host.FeedExternalData(bytes);
+        }) { IsBackground = true }.Start();
+        beforeLinkUp?.Invoke(this);
+        Mcu.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
+    }
+
+    public void Dispose()
+    {
+        _toHost.CompleteAdding();
+        Mcu.Dispose();
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
 using SyneRex.McuStand;
@@ -99,17 +98,12 @@ public sealed class McuEspTunnelTests
 
     private static (SerialPortManager Host, McuDevice Mcu) Board()
     {
-        var toHost = new BlockingCollection<byte[]>();
-        var mcu = new McuDevice(new McuDevice.Options { HeartbeatMs = 50 }, toHost.Add);
-        var host = new SerialPortManager(0, "stand-in", "TCP stand-in", () => true, mcu.Receive) { PhysicalSerialCheck = () => true };
-        new Thread(() =>
+        var board = new McuStandIn(new McuDevice.Options { HeartbeatMs = 50 }, standIn =>
         {
-            foreach (byte[] bytes in toHost.GetConsumingEnumerable())
-                host.FeedExternalData(bytes);
-        }) { IsBackground = true }.Start();
-        mcu.AttachEsp();
-        mcu.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
-        return (host, mcu);
+            standIn.Host.PhysicalSerialCheck = () => true;
+            standIn.Mcu.AttachEsp();
+        });
+        return (board.Host, board.Mcu);
     }
 
     private static async Task Until(Func<bool> condition)

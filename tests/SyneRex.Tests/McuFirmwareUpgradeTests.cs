@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.IO.Hashing;
 using SyneRex.McuStand;
 using SyneRex.Stubs;
@@ -15,16 +14,8 @@ public sealed class McuFirmwareUpgradeTests
     public void SignedFirmwareIsDownloadedFlashedAfterAFailedVerifyAndItsVersionRuns() => OwnHostProcess.Run(
         typeof(McuFirmwareUpgradeTests), nameof(SignedFirmwareIsDownloadedFlashedAfterAFailedVerifyAndItsVersionRuns), () =>
     {
-        var toHost = new BlockingCollection<byte[]>();
-        using var mcu = new McuDevice(new McuDevice.Options { FirmwareVersion = "1.0", CorruptImages = 1 }, toHost.Add);
-        var host = new SerialPortManager(0, "stand-in", "TCP stand-in", () => true, mcu.Receive);
-        var feeder = new Thread(() =>
-        {
-            foreach (byte[] bytes in toHost.GetConsumingEnumerable())
-                host.FeedExternalData(bytes);
-        }) { IsBackground = true };
-        feeder.Start();
-        mcu.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
+        using var standIn = new McuStandIn(new McuDevice.Options { FirmwareVersion = "1.0", CorruptImages = 1 });
+        var (host, mcu) = (standIn.Host, standIn.Mcu);
         string release = TestFolders.Create();
         string name = $"app_24Y_V4.20_{Guid.NewGuid():N}.bin";
         try
@@ -61,7 +52,6 @@ public sealed class McuFirmwareUpgradeTests
         }
         finally
         {
-            toHost.CompleteAdding();
             File.Delete(AppPaths.GetUpdatePath(name));
             TestFolders.Delete(release);
         }

@@ -253,34 +253,6 @@ public sealed class ProgramTransferTests
         Assert.Contains((string)args[2]!, new[] { "MCU 回读内容与下发内容不一致", "The MCU's image differs from the one sent" });
     }
 
-    /// <summary>The MCU stand-in behind a host transport, on the host's USB-serial UART.</summary>
-    private sealed class StandIn : IDisposable
-    {
-        private readonly BlockingCollection<byte[]> _toHost = new();
-        internal readonly McuDevice Mcu;
-        internal readonly SerialPortManager Host;
-        internal readonly ConcurrentQueue<string> Log = new();
-
-        internal StandIn()
-        {
-            Mcu = new McuDevice(new McuDevice.Options(), _toHost.Add);
-            Host = new SerialPortManager(0, "stand-in", "TCP stand-in", () => true, Mcu.Receive);
-            Mcu.Log += Log.Enqueue;
-            new Thread(() =>
-            {
-                foreach (byte[] bytes in _toHost.GetConsumingEnumerable())
-                    Host.FeedExternalData(bytes);
-            }) { IsBackground = true }.Start();
-            Mcu.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
-        }
-
-        public void Dispose()
-        {
-            _toHost.CompleteAdding();
-            Mcu.Dispose();
-        }
-    }
-
     private static object Labelled(object operation, string label)
     {
         operation.GetType().GetProperty("Label")!.SetValue(operation, label);
@@ -294,7 +266,7 @@ public sealed class ProgramTransferTests
     [Fact]
     public void CurrentTaskAndPointTableDownloadedToTheStandInReadBackEqual()
     {
-        using var standIn = new StandIn();
+        using var standIn = new McuStandIn();
         using var window = new Window(standIn.Host);
         var slots = (System.Collections.IList)Get(window.Form, "_programSlots")!;
         slots[2] = Slot([Labelled(Operation("MOVE_XYZR"), "start"), Operation("TIMER_START"), Labelled(Operation("DELAY_MS"), "wait"), Operation("END")]);
@@ -330,7 +302,7 @@ public sealed class ProgramTransferTests
     [Fact]
     public void AllTasksPointsAndDictionaryDownloadedToTheStandInAreReadBack()
     {
-        using var standIn = new StandIn();
+        using var standIn = new McuStandIn();
         using var window = new Window(standIn.Host);
         var slots = (System.Collections.IList)Get(window.Form, "_programSlots")!;
         slots[0] = Slot([Labelled(Operation("IO_WRITE"), "on"), Operation("END")]);
@@ -379,7 +351,7 @@ public sealed class ProgramTransferTests
     [Fact]
     public void SystemConfigurationIsDownloadedReadBackAndRefusedOutOfRange()
     {
-        using var standIn = new StandIn();
+        using var standIn = new McuStandIn();
         using var window = new Window(standIn.Host);
         var startRate = (TextBox)Get(window.Form, "txtMotorStartRate")!;
         var multiAxis = (RadioButton)Get(window.Form, "radioButtonMultiAxisInterpolationMode")!;

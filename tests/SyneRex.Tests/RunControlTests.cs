@@ -386,27 +386,13 @@ public sealed class RunControlTests
         Assert.Empty(window.Sent());
     }
 
-    /// <summary>The MCU stand-in behind the host's transport (the host's USB-serial UART).</summary>
-    private static SerialPortManager StandIn(out McuDevice mcu)
-    {
-        var toHost = new System.Collections.Concurrent.BlockingCollection<byte[]>();
-        var device = new McuDevice(new McuDevice.Options { HeartbeatMs = 100 }, toHost.Add);
-        var host = new SerialPortManager(0, "stand-in", "TCP stand-in", () => true, device.Receive);
-        new Thread(() =>
-        {
-            foreach (byte[] bytes in toHost.GetConsumingEnumerable())
-                host.FeedExternalData(bytes);
-        }) { IsBackground = true }.Start();
-        device.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
-        mcu = device;
-        return host;
-    }
-
     [Fact]
     public void TimedOutWaitRaisesTheAlarmItsDialogContinuesAndTheTimersRun()
     {
-        using var window = new Window(StandIn(out McuDevice mcu));
-        using var _ = mcu;
+        var standIn = new McuStandIn(new McuDevice.Options { HeartbeatMs = 100 });
+        using var window = new Window(standIn.Host);
+        using var _ = standIn;
+        McuDevice mcu = standIn.Mcu;
         var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
         mcu.Log += log.Enqueue;
         window.Set("_mcuSystemMode", SYSTEM_MODE.MODE_CONFIG);

@@ -243,37 +243,11 @@ public sealed class WorkspaceTemplateTests
         Assert.False(Blank());
     }
 
-    /// <summary>The MCU stand-in behind a host transport, on the host's USB-serial UART.</summary>
-    private sealed class StandIn : IDisposable
-    {
-        private readonly BlockingCollection<byte[]> _toHost = new();
-        internal readonly McuDevice Mcu;
-        internal readonly SerialPortManager Host;
-
-        internal StandIn()
-        {
-            Mcu = new McuDevice(new McuDevice.Options(), _toHost.Add);
-            Host = new SerialPortManager(0, "stand-in", "TCP stand-in", () => true, Mcu.Receive);
-            new Thread(() =>
-            {
-                foreach (byte[] bytes in _toHost.GetConsumingEnumerable())
-                    Host.FeedExternalData(bytes);
-            }) { IsBackground = true }.Start();
-            Mcu.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
-        }
-
-        public void Dispose()
-        {
-            _toHost.CompleteAdding();
-            Mcu.Dispose();
-        }
-    }
-
     /// <summary>
     /// A window on the connected stand-in, once it has read the machine from the MCU on opening and
     /// settled the drafts the database holds for it.
     /// </summary>
-    private static Window Opened(StandIn standIn, Guid machine)
+    private static Window Opened(McuStandIn standIn, Guid machine)
     {
         standIn.Host.MarkExternalConnected(standIn.Mcu.UidHex, McuWireLayout.HostSerialUartPort);
         var window = new Window(standIn.Host, machine, standIn.Mcu.UidHex);
@@ -285,7 +259,7 @@ public sealed class WorkspaceTemplateTests
     [Fact]
     public void DraftSavedInOneWindowIsRestoredInTheNextAfterAsking() => InOwnProcess(nameof(DraftSavedInOneWindowIsRestoredInTheNextAfterAsking), () =>
     {
-        using var standIn = new StandIn();
+        using var standIn = new McuStandIn();
         Guid machine = Guid.NewGuid();
         using (var first = Opened(standIn, machine))
         {
@@ -304,7 +278,7 @@ public sealed class WorkspaceTemplateTests
     [Fact]
     public void ConsistencyCheckListsWhereTheDatabaseProgramDiffersFromTheMcu() => InOwnProcess(nameof(ConsistencyCheckListsWhereTheDatabaseProgramDiffersFromTheMcu), () =>
     {
-        using var standIn = new StandIn();
+        using var standIn = new McuStandIn();
         Guid machine = new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId;
         using var window = Opened(standIn, machine);
         // The window saves what it read to the database; then the database's task 3 is changed.
