@@ -56,6 +56,13 @@ internal sealed class FakeMcu
             ? [Frame(0x02, command, ackStatus), Frame(0x03, [command, status, .. payload])]
             : [Frame(0x02, command, ackStatus)];
 
+    /// <summary>The run interlock reads the e-stop button configuration: this answers none assigned
+    /// (33-byte layout) and hands every other command to <paramref name="otherwise"/> (else ACK_OK and an empty RES_OK).</summary>
+    internal static Func<byte, byte[], byte[][]> NoEStopButtons(Func<byte, byte[], byte[][]>? otherwise = null) =>
+        (command, parameters) => command == 0x04 && parameters is [0x0C, ..]
+            ? Reply(command, 0, [0x0C, .. new byte[32]])
+            : otherwise?.Invoke(command, parameters) ?? Reply(command, 0, []);
+
     internal void Accept(byte[] bytes)
     {
         var replies = new List<byte[]>();

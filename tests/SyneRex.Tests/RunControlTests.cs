@@ -32,10 +32,7 @@ public sealed class RunControlTests
             if (manager == null)
             {
                 (Manager, Mcu) = FakeMcu.Attach();
-                // The run interlock reads the e-stop button configuration: none assigned (33 bytes).
-                Mcu.Handler = (command, parameters) => command == 0x04 && parameters is [0x0C, ..]
-                    ? FakeMcu.Reply(command, 0, [0x0C, .. new byte[32]])
-                    : Reply(command, parameters);
+                Mcu.Handler = FakeMcu.NoEStopButtons((command, parameters) => Reply(command, parameters));
             }
             else
                 Manager = manager;

@@ -146,10 +146,7 @@ public sealed class VisionWindowTests : IDisposable
             HostAccountContext.Initialize();
             HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
             (Manager, Mcu) = FakeMcu.Attach();
-            // The run interlock reads the e-stop button configuration: none assigned (33-byte layout).
-            Mcu.Handler = (command, parameters) => command == 0x04 && parameters is [0x0C, ..]
-                ? FakeMcu.Reply(command, 0, [0x0C, .. new byte[32]])
-                : FakeMcu.Reply(command, 0, []);
+            Mcu.Handler = FakeMcu.NoEStopButtons();
             Form = new MainForm(Manager, "test", () => { });
             Form.Show();
             Set("_startupMcuLoadStarted", true);
