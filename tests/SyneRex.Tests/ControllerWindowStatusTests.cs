@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Threading;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -20,8 +21,7 @@ public sealed class ControllerWindowStatusTests
 
         internal Window()
         {
-            HostAccountContext.Initialize();
-            HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
+            SignInBuiltIn();
             (Manager, Mcu) = FakeMcu.Attach();
             Mcu.Handler = FakeMcu.NoEStopButtons();
             Form = new MainForm(Manager, "test", () => { });
@@ -55,15 +55,6 @@ public sealed class ControllerWindowStatusTests
             Form.Close();
             Form.Dispose();
             HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
-        }
-    }
-
-    private static void Pump(double seconds)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
         }
     }
 

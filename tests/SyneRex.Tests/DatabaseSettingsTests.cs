@@ -1,5 +1,6 @@
 using Dalbezo.Data;
 using Npgsql;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -116,7 +117,4 @@ public sealed class DatabaseSettingsTests : IClassFixture<PostgresCluster>, IDis
         Assert.Equal($"127.0.0.1:{_cluster.Port}", saved.PreferredEndpoint!.Address);
         Assert.False(string.IsNullOrEmpty(saved.DatabaseInstanceId));
     }
-
-    private static IEnumerable<T> Find<T>(Control root) where T : Control =>
-        root.Controls.Cast<Control>().SelectMany(child => (child is T match ? [match] : Enumerable.Empty<T>()).Concat(Find<T>(child)));
 }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using Dalbezo.Accounts;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -242,7 +243,4 @@ public sealed class MachineManagementTests
             Application.DoEvents();
         }
     }
-
-    private static IEnumerable<T> Find<T>(Control root) where T : Control =>
-        root.Controls.Cast<Control>().SelectMany(child => (child is T match ? [match] : Enumerable.Empty<T>()).Concat(Find<T>(child)));
 }

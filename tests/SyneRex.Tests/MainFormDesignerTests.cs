@@ -1,4 +1,5 @@
 using System.Threading;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -9,8 +10,7 @@ public sealed class MainFormDesignerTests
     [Fact]
     public void ControllerWindowOpensAndClosesOverADisconnectedTransport()
     {
-        HostAccountContext.Initialize();
-        HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
+        SignInBuiltIn();
         var failures = new List<Exception>();
         ThreadExceptionEventHandler collect = (_, e) => failures.Add(e.Exception);
         Application.ThreadException += collect;
@@ -35,15 +35,6 @@ public sealed class MainFormDesignerTests
         {
             form.Dispose();
             Application.ThreadException -= collect;
-        }
-    }
-
-    private static void Pump(double seconds)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.Serialization;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -13,17 +14,6 @@ namespace SyneRex.Tests;
 [Collection(nameof(LocalizationTests))]
 public class ProgramEditorTests
 {
-    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
-    private static Type Nested(string name) => typeof(MainForm).GetNestedType(name, Any)!;
-
-    private static object? Call(object target, string name, params object?[] args) =>
-        typeof(MainForm).GetMethods(Any).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(target, args);
-
-    private static object? Get(object target, string field) => typeof(MainForm).GetField(field, Any)!.GetValue(target);
-
-    private static void Set(object target, string field, object? value) => typeof(MainForm).GetField(field, Any)!.SetValue(target, value);
-
     private static DataGridView Grid(MainForm form, string field, params string[] columns)
     {
         var grid = new DataGridView { AllowUserToAddRows = false };
@@ -222,8 +212,7 @@ public class ProgramEditorTests
     [Fact]
     public void GeneratedPointsRunEvenlyFromStartToEndAfterTheExistingOnes()
     {
-        HostAccountContext.Initialize();
-        HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
+        SignInBuiltIn();
         using var form = new MainForm(HostCentralDatabase.Shared.EnsureEmptyProgramTemplate(), () => { }, _ => { });
         form.Show();
         Application.DoEvents();

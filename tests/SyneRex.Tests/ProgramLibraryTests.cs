@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalbezo.Accounts;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -388,8 +389,5 @@ public sealed class ProgramLibraryTests
         button.PerformClick();
         Application.DoEvents();
     }
-
-    private static IEnumerable<T> Find<T>(Control root) where T : Control =>
-        root.Controls.Cast<Control>().SelectMany(child => (child is T match ? [match] : Enumerable.Empty<T>()).Concat(Find<T>(child)));
 }
 

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Threading;
 using SyneRex.McuStand;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -14,17 +15,6 @@ namespace SyneRex.Tests;
 [Collection(nameof(LocalizationTests))]
 public sealed class ProgramTransferTests
 {
-    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
-    private static object? Call(object? target, string name, params object?[] args) =>
-        typeof(MainForm).GetMethods(Any).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(target, args);
-
-    private static object? Get(object target, string field) => typeof(MainForm).GetField(field, Any)!.GetValue(target);
-
-    private static void Set(object target, string field, object? value) => typeof(MainForm).GetField(field, Any)!.SetValue(target, value);
-
-    private static Type Nested(string name) => typeof(MainForm).GetNestedType(name, Any)!;
-
     /// <summary>A controller window on <paramref name="manager"/>, connected and holding the
     /// configuration mode; the dialogs it opens are answered Yes/OK and their texts kept.</summary>
     private sealed class Window : IDisposable
@@ -35,8 +25,7 @@ public sealed class ProgramTransferTests
 
         internal Window(SerialPortManager manager)
         {
-            HostAccountContext.Initialize();
-            HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
+            SignInBuiltIn();
             Form = new MainForm(manager, "test", () => { });
             Form.Show();
             Pump(0.5);
@@ -47,11 +36,8 @@ public sealed class ProgramTransferTests
             {
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
                 {
-                    // Mono's message box draws its text: it is one of the form's own string fields.
-                    Dialogs.Add(string.Join(" ", dialog.Controls.Cast<Control>().Select(control => control.Text)
-                        .Concat(dialog.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
-                            .Where(field => field.FieldType == typeof(string)).Select(field => (string?)field.GetValue(dialog)))));
-                    dialog.DialogResult = dialog.Controls.Cast<Control>().Any(control => control.Text is "Yes" or "是" or "&Yes") ? DialogResult.Yes : DialogResult.OK;
+                    Dialogs.Add(string.Join(" ", dialog.Controls.Cast<Control>().Select(control => control.Text).Concat(StringFields(dialog))));
+                    dialog.DialogResult = AsksYesNo(dialog) ? DialogResult.Yes : DialogResult.OK;
                 }
             };
             _dialogs.Start();
@@ -64,15 +50,6 @@ public sealed class ProgramTransferTests
             _dialogs.Dispose();
             Form.Close();
             Form.Dispose();
-        }
-    }
-
-    private static void Pump(double seconds)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
         }
     }
 

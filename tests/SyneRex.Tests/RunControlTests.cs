@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Threading;
 using SyneRex.McuStand;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -13,8 +14,6 @@ namespace SyneRex.Tests;
 [Collection(nameof(LocalizationTests))]
 public sealed class RunControlTests
 {
-    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
     private sealed class Window : IDisposable
     {
         internal readonly SerialPortManager Manager;
@@ -27,8 +26,7 @@ public sealed class RunControlTests
         /// dialogs are answered with the button named <see cref="Answer"/> (else OK) and their texts kept.</summary>
         internal Window(SerialPortManager? manager = null)
         {
-            HostAccountContext.Initialize();
-            HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
+            SignInBuiltIn();
             if (manager == null)
             {
                 (Manager, Mcu) = FakeMcu.Attach();
@@ -55,10 +53,7 @@ public sealed class RunControlTests
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
                 {
                     var buttons = dialog.Controls.Find(Answer, true);
-                    // Mono's message box draws its text: it is one of the form's own string fields.
-                    Dialogs.Add(dialog.Text + ": " + string.Join(" ", Texts(dialog)
-                        .Concat(dialog.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
-                            .Where(field => field.FieldType == typeof(string)).Select(field => (string?)field.GetValue(dialog)))));
+                    Dialogs.Add(dialog.Text + ": " + string.Join(" ", Texts(dialog).Concat(StringFields(dialog))));
                     if (buttons.FirstOrDefault() is Button button) button.PerformClick();
                     else dialog.DialogResult = DialogResult.OK;
                 }
@@ -70,12 +65,11 @@ public sealed class RunControlTests
 
         internal string Answer { get; set; } = "continue";
 
-        internal T Get<T>(string field) => (T)typeof(MainForm).GetField(field, Any)!.GetValue(Form)!;
+        internal T Get<T>(string field) => (T)WindowDriver.Get(Form, field)!;
 
-        internal void Set(string field, object? value) => typeof(MainForm).GetField(field, Any)!.SetValue(Form, value);
+        internal void Set(string field, object? value) => WindowDriver.Set(Form, field, value);
 
-        internal object? Call(string name, params object?[] args) =>
-            typeof(MainForm).GetMethods(Any).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(Form, args);
+        internal object? Call(string name, params object?[] args) => WindowDriver.Call(Form, name, args);
 
         /// <summary>A button of the window or of its task editor window (the operation panel's).</summary>
         internal ButtonBase Button(string name) =>
@@ -120,15 +114,6 @@ public sealed class RunControlTests
         public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
 
         public override void Send(SendOrPostCallback callback, object? state) => control.Invoke(callback, state);
-    }
-
-    private static void Pump(double seconds)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
     }
 
     private static IEnumerable<string> Texts(Control control) =>

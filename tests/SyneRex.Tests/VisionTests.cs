@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using SyneRex.Common;
+using static SyneRex.Tests.WindowDriver;
 using Cv = OpenCvSharp;
 
 namespace SyneRex.Tests;
@@ -102,7 +103,6 @@ public sealed class VisionFeatureTests
 [Collection(nameof(LocalizationTests))]
 public sealed class VisionWindowTests : IDisposable
 {
-    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     private readonly string _folder = TestFolders.Create();
 
     public void Dispose()
@@ -121,15 +121,6 @@ public sealed class VisionWindowTests : IDisposable
         return path;
     }
 
-    private static void Pump(double seconds)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
     /// <summary>The controller window on a fake MCU, connected, holding the configuration mode, on
     /// the vision page; message boxes are answered and their texts kept.</summary>
     private sealed class Window : IDisposable
@@ -143,8 +134,7 @@ public sealed class VisionWindowTests : IDisposable
 
         internal Window()
         {
-            HostAccountContext.Initialize();
-            HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
+            SignInBuiltIn();
             (Manager, Mcu) = FakeMcu.Attach();
             Mcu.Handler = FakeMcu.NoEStopButtons();
             Form = new MainForm(Manager, "test", () => { });
@@ -165,20 +155,9 @@ public sealed class VisionWindowTests : IDisposable
                     Dialogs.Add(string.Join(" ", dialog.GetType().GetFields(Any).Where(field => field.FieldType == typeof(string))
                         .Select(field => (string?)field.GetValue(dialog)).Concat(controls.Select(control => control.Text))));
                     if (dialog is ProgramTemplateSaveDialog)
-                    {
-                        // A save is named TemplateName; a load picks the template of that name.
-                        TextBox name = controls.OfType<TextBox>().First();
-                        if (name.ReadOnly)
-                        {
-                            DataGridView list = controls.OfType<DataGridView>().Single();
-                            list.CurrentCell = list.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[0].Value == TemplateName).Cells[0];
-                        }
-                        else
-                            name.Text = TemplateName;
-                        ((Button)dialog.AcceptButton).PerformClick();
-                    }
+                        SaveOrPickTemplate(dialog, TemplateName);
                     else
-                        dialog.DialogResult = controls.Any(control => control.Text is "Yes" or "是" or "&Yes") ? DialogResult.Yes : DialogResult.OK;
+                        dialog.DialogResult = AsksYesNo(dialog) ? DialogResult.Yes : DialogResult.OK;
                 }
             };
             _dialogs.Start();
@@ -189,12 +168,11 @@ public sealed class VisionWindowTests : IDisposable
 
         internal T Find<T>(string name) where T : Control => (T)Form.Controls.Find(name, true).Single();
 
-        internal object? Get(string field) => typeof(MainForm).GetField(field, Any)!.GetValue(Form);
+        internal object? Get(string field) => WindowDriver.Get(Form, field);
 
-        internal void Set(string field, object? value) => typeof(MainForm).GetField(field, Any)!.SetValue(Form, value);
+        internal void Set(string field, object? value) => WindowDriver.Set(Form, field, value);
 
-        internal object? Call(string method, params object?[] args) =>
-            typeof(MainForm).GetMethods(Any).Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(Form, args);
+        internal object? Call(string method, params object?[] args) => WindowDriver.Call(Form, method, args);
 
         internal void Click(string name)
         {

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Threading;
 using SyneRex.McuStand;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -16,8 +17,6 @@ namespace SyneRex.Tests;
 [Collection(nameof(LocalizationTests))]
 public sealed class WorkspaceTemplateTests
 {
-    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
     // The windows' awaits run on the process's first UI thread, and the database is the child's own.
     private static void InOwnProcess(string test, Action body) => OwnHostProcess.Run(typeof(WorkspaceTemplateTests), test, body, watchdogSeconds: 120);
 
@@ -31,24 +30,6 @@ public sealed class WorkspaceTemplateTests
     {
         Finish((Task)task);
         return task.Result;
-    }
-
-    private static object? Call(object? target, string name, params object?[] args) =>
-        typeof(MainForm).GetMethods(Any).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(target, args);
-
-    private static object? Get(object target, string field) => typeof(MainForm).GetField(field, Any)!.GetValue(target);
-
-    private static void Set(object target, string field, object? value) => typeof(MainForm).GetField(field, Any)!.SetValue(target, value);
-
-    private static Type Nested(string name) => typeof(MainForm).GetNestedType(name, Any)!;
-
-    private static void Pump(double seconds)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
     }
 
     /// <summary>
@@ -66,34 +47,21 @@ public sealed class WorkspaceTemplateTests
 
         internal Window(SerialPortManager manager, Guid? machine = null, string? mcuUid = null)
         {
-            HostAccountContext.Initialize();
-            HostAccountContext.SetCurrentUser(HostAccountContext.Service.ListUsers().First(user => user.IsBuiltIn));
+            SignInBuiltIn();
             Form = new MainForm(manager, "test", () => { }, machine, mcuUid);
             _dialogs.Tick += (_, _) =>
             {
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
                 {
                     var controls = dialog.Controls.Cast<Control>().ToList();
-                    Dialogs.Add(string.Join(" ", controls.Select(control => control.Text)
-                        .Concat(dialog.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
-                            .Where(field => field.FieldType == typeof(string)).Select(field => (string?)field.GetValue(dialog)))));
+                    Dialogs.Add(string.Join(" ", controls.Select(control => control.Text).Concat(StringFields(dialog))));
                     if (dialog is ProgramConsistencyForm)
                         Differences.AddRange(controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>()
                             .Select(row => string.Join(" | ", row.Cells.Cast<DataGridViewCell>().Select(cell => cell.Value))));
                     if (dialog is ProgramTemplateSaveDialog)
-                    {
-                        TextBox name = controls.OfType<TextBox>().First();
-                        if (name.ReadOnly)
-                        {
-                            DataGridView grid = controls.OfType<DataGridView>().Single();
-                            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[0].Value == TemplateName).Cells[0];
-                        }
-                        else
-                            name.Text = TemplateName;
-                        ((Button)dialog.AcceptButton).PerformClick();
-                    }
+                        SaveOrPickTemplate(dialog, TemplateName);
                     else
-                        dialog.DialogResult = controls.Any(control => control.Text is "Yes" or "是" or "&Yes")
+                        dialog.DialogResult = AsksYesNo(dialog)
                             ? Answer == "Yes" ? DialogResult.Yes : DialogResult.No
                             : DialogResult.OK;
                 }
