@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.Serialization;
+using SyneRex.McuStand;
 using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
@@ -288,5 +289,57 @@ public class ProgramEditorTests
             HostCentralDatabase.Shared.DeleteConfiguration(section);
             if (hadStored) HostCentralDatabase.Shared.SaveConfiguration(section, stored);
         }
+    }
+
+    /// <summary>The current task's steps as Type(key=value,…), read from the rows' models.</summary>
+    private static string Steps(MainForm form) => string.Join(" ", ((DataGridView)Get(form, "dgvProgramSequence")!).Rows.Cast<DataGridViewRow>()
+        .Select(row => Call(form, "GetProgramOperationModel", row)!).Select(model => model.GetType().GetProperty("Type")!.GetValue(model) + "(" + string.Join(",",
+            ((Dictionary<string, string>)model.GetType().GetProperty("Parameters")!.GetValue(model)!).OrderBy(pair => pair.Key).Select(pair => pair.Key + "=" + pair.Value)) + ")"));
+
+    [Fact]
+    public void InsertedDeletedAndMovedStepsKeepTheirOwnParameters()
+    {
+        using var standIn = new McuStandIn();
+        using var window = new ProgramTransferTests.Window(standIn.Host);
+        MainForm form = window.Form;
+        var parameters = (DataGridView)Get(form, "dgvProgramParams")!;
+        void Delay(string value) => parameters.Rows.Cast<DataGridViewRow>().Single(row => Equals(row.Tag, "delay_ms")).Cells["colProgramParamValue"].Value = value;
+        Call(form, "InsertProgramOperationRow", 0, "IO_WRITE");
+        Delay("333");
+        string task = Steps(form), output = task.Substring(0, task.IndexOf(' '));
+
+        Call(form, "InsertProgramOperationRow", 0, "DELAY_MS");
+        Assert.Equal("DELAY_MS(delay_ms=100) " + task, Steps(form));
+        Delay("250");
+        Call(form, "DeleteSelectedProgramOperation");
+        Assert.Equal(task, Steps(form));
+        Call(form, "InsertProgramOperationRow", 0, "DELAY_MS");
+        Delay("250");
+        Call(form, "MoveSelectedProgramOperation", 1);
+        Assert.Equal(task.Insert(output.Length, " DELAY_MS(delay_ms=250)"), Steps(form));
+    }
+
+    [Fact]
+    public void DisplayNamesAreEditableInConfigurationModeButTheMotionModeRow()
+    {
+        using var standIn = new McuStandIn();
+        using var window = new ProgramTransferTests.Window(standIn.Host);
+        var tree = (TreeView)Get(window.Form, "treeDisplayNames")!;
+        var box = (TextBox)Get(window.Form, "txtSelectedDisplayName")!;
+        bool EditableAt(string key)
+        {
+            tree.SelectedNode = tree.Nodes.Cast<TreeNode>().SelectMany(group => group.Nodes.Cast<TreeNode>())
+                .First(node => node.Tag?.GetType().GetProperty("Key")!.GetValue(node.Tag) as string == key);
+            // The lock runs on every heartbeat.
+            Call(window.Form, "ApplyConfigurationModeUiLock");
+            return box.Enabled;
+        }
+
+        Assert.True(EditableAt("X3"));
+        box.Text = "Door";
+        Call(window.Form, "CommitSelectedDisplayName");
+        object names = Get(window.Form, "displayNames")!;
+        Assert.Equal("Door", ((Dictionary<string, string>)names.GetType().GetProperty("X")!.GetValue(names)!)["X3"]);
+        Assert.False(EditableAt("Variable19"));
     }
 }

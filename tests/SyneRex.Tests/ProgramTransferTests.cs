@@ -17,7 +17,7 @@ public sealed class ProgramTransferTests
 {
     /// <summary>A controller window on <paramref name="manager"/>, connected and holding the
     /// configuration mode; the dialogs it opens are answered Yes/OK and their texts kept.</summary>
-    private sealed class Window : IDisposable
+    internal sealed class Window : IDisposable
     {
         internal readonly MainForm Form;
         internal readonly List<string> Dialogs = new();

@@ -42,6 +42,9 @@ public partial class MainForm : Form
         // The index is clamped to [0, Rows.Count]; Count itself appends, so a caret of -1 or past
         // the end never throws.
         var insertIndex = Math.Max(0, Math.Min(rowIndex, dgvProgramSequence.Rows.Count));
+        // Pending parameter edits go to their step before the rows shift; the source index is
+        // stale once they have, so nothing is written through it until the grid is refreshed.
+        SyncProgramParamsFromGrid();
         dgvProgramSequence.Rows.Insert(
             insertIndex,
             new object?[]
@@ -53,6 +56,7 @@ public partial class MainForm : Form
                 "",
                 GetProgramOperationSize(model).ToString(),
             });
+        _programParamSourceRowIndex = -1;
         var row = dgvProgramSequence.Rows[insertIndex];
         // The Tag is the step model and the source of truth for this row; the cell values above
         // are display only and are refreshed from it next.
@@ -92,6 +96,8 @@ public partial class MainForm : Form
         }
 
         dgvProgramSequence.Rows.RemoveAt(idx);
+        // The grid may have been refilled from a row whose index the removal shifted.
+        _programParamSourceRowIndex = -1;
         RenumberProgramOperationRows();
         RefreshProgramParamGrid();
     }
@@ -128,6 +134,7 @@ public partial class MainForm : Form
         // Rows.Insert(values) copies only cell values, so the Tag holding the step model is
         // carried across by hand; without it the moved row would lose its parameters.
         dgvProgramSequence.Rows[destIdx].Tag = modelTag;
+        _programParamSourceRowIndex = -1;
         RenumberProgramOperationRows();
         SelectProgramOperationRow(destIdx);
         RefreshProgramParamGrid();

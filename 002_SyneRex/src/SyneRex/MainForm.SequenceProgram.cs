@@ -56,11 +56,11 @@ namespace SyneRex
             dgvRoi.ReadOnly = !programEditingAllowed;
             dgvMatrixPoints.ReadOnly = !programEditingAllowed;
             pgRoiRule.Enabled = programEditingAllowed;
-            // The name box needs editing rights and also a selected node tagged as a motion-mode
-            // display name. Any other selection keeps it disabled.
+            // The name box needs editing rights and a selected display-name node other than the
+            // read-only motion-mode row. Any other selection keeps it disabled.
             txtSelectedDisplayName.Enabled = programEditingAllowed
                 && treeDisplayNames.SelectedNode?.Tag is DisplayNameRowTag displayNameTag
-                && IsMotionModeDisplayNameTag(displayNameTag);
+                && !IsMotionModeDisplayNameTag(displayNameTag);
 
             Control[] configurationWriteButtons =
             {
