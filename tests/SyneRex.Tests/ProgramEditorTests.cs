@@ -342,4 +342,38 @@ public class ProgramEditorTests
         Assert.Equal("Door", ((Dictionary<string, string>)names.GetType().GetProperty("X")!.GetValue(names)!)["X3"]);
         Assert.False(EditableAt("Variable19"));
     }
+
+    /// <summary>Each commit of the edit raised CellValueChanged, whose handler committed it again
+    /// under Mono; a hang ends the test's own process.</summary>
+    [Fact]
+    public void PointsTypedIntoTheGridOrSetToTheCurrentPositionAreKept() => OwnHostProcess.Run(typeof(ProgramEditorTests),
+        nameof(PointsTypedIntoTheGridOrSetToTheCurrentPositionAreKept), () =>
+    {
+        using var standIn = new McuStandIn();
+        using var window = new ProgramTransferTests.Window(standIn.Host);
+        var grid = (DataGridView)Get(window.Form, "dgvProgramPoints")!;
+        var points = (System.Collections.IList)Get(window.Form, "_programPoints")!;
+        int X() => (int)points[0]!.GetType().GetProperty("X")!.GetValue(points[0])!;
+        void Type(string text)
+        {
+            grid.CurrentCell = grid.Rows[0].Cells["colProgramPointX"];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = text;
+        }
+        Call(window.Form, "AddProgramPointRow");
+        ((TabControl)Get(window.Form, "tabMain")!).SelectedTab = (TabPage)Get(window.Form, "tabpageProgram")!;
+        Call(window.Form, "ApplyConfigurationModeUiLock");
+
+        int changes = 0;
+        grid.CellValueChanged += (_, _) => changes++;
+        Type("123");
+        typeof(DataGridView).GetMethod("ProcessDialogKey", Any)!.Invoke(grid, [Keys.Enter]);
+        Assert.Equal(123, X());
+        // Mono raises it once more when the edit is committed again, and no more.
+        Assert.InRange(changes, 1, 2);
+        Type("7");
+        ((MachinePosition)Get(window.Form, "machinePos")!).X = 4567;
+        Call(window.Form, "btnProgramSetCurrentPointClick");
+        Assert.Equal(4567, X());
+    }, watchdogSeconds: 60);
 }

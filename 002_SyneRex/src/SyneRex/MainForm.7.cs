@@ -396,7 +396,17 @@ public partial class MainForm : Form
         }
 
         SaveProgramPointsFromUi();
-        UpdateProgramUsageMonitor();
+        // The usage monitor commits the grid's edit, on which Mono raises CellValueChanged again;
+        // the flag keeps that from coming back here without end.
+        _programPointGridLoading = true;
+        try
+        {
+            UpdateProgramUsageMonitor();
+        }
+        finally
+        {
+            _programPointGridLoading = false;
+        }
     }
 
     private void CommitProgramEditorEdits()

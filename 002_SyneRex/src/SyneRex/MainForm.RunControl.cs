@@ -215,6 +215,8 @@ public partial class MainForm
             AppMessageBox.Show(LocalText("请先选择任务点", "Select a task point first"));
             return;
         }
+        // A cell still being edited would otherwise commit its text over the position.
+        CommitProgramGridEdit(dgvProgramPoints);
         row.Cells[colProgramPointX.Name].Value = machinePos.X.ToString(CultureInfo.InvariantCulture);
         row.Cells[colProgramPointY.Name].Value = machinePos.Y.ToString(CultureInfo.InvariantCulture);
         row.Cells[colProgramPointZ.Name].Value = machinePos.Z.ToString(CultureInfo.InvariantCulture);
