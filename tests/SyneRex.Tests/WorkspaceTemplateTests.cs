@@ -45,8 +45,9 @@ public sealed class WorkspaceTemplateTests
         internal string Answer = "Yes";
         private readonly System.Windows.Forms.Timer _dialogs = new() { Interval = 50 };
 
-        internal Window(SerialPortManager manager, Guid? machine = null, string? mcuUid = null)
+        internal Window(SerialPortManager manager, Guid? machine = null, string? mcuUid = null, string answer = "Yes")
         {
+            Answer = answer;
             SignInBuiltIn();
             Form = new MainForm(manager, "test", () => { }, machine, mcuUid);
             _dialogs.Tick += (_, _) =>
@@ -215,10 +216,10 @@ public sealed class WorkspaceTemplateTests
     /// A window on the connected stand-in, once it has read the machine from the MCU on opening and
     /// settled the drafts the database holds for it.
     /// </summary>
-    private static Window Opened(McuStandIn standIn, Guid machine)
+    private static Window Opened(McuStandIn standIn, Guid machine, string answer = "Yes")
     {
         standIn.Host.MarkExternalConnected(standIn.Mcu.UidHex, McuWireLayout.HostSerialUartPort);
-        var window = new Window(standIn.Host, machine, standIn.Mcu.UidHex);
+        var window = new Window(standIn.Host, machine, standIn.Mcu.UidHex, answer);
         for (var until = DateTime.UtcNow.AddSeconds(20); !(bool)Get(window.Form, "_draftsLoaded")! && DateTime.UtcNow < until;) Pump(0.05);
         Assert.True((bool)Get(window.Form, "_workspaceDataLoaded")!, string.Join(" / ", window.Dialogs));
         return window;
@@ -241,6 +242,77 @@ public sealed class WorkspaceTemplateTests
         using var next = Opened(standIn, machine);
         Assert.Contains(next.Dialogs, text => text.Contains("未下发的编辑草稿"));
         Assert.Equal("DELAY_MS:draft END:", Describe(next.Form, 0));
+    });
+
+    [Fact]
+    public void DraftOfferedOnLeavingConfigurationModeIsRestoredOrDiscardedInTheNextWindow() => InOwnProcess(nameof(DraftOfferedOnLeavingConfigurationModeIsRestoredOrDiscardedInTheNextWindow), () =>
+    {
+        using var standIn = new McuStandIn();
+        Guid machine = Guid.NewGuid();
+        using (var first = Opened(standIn, machine))
+        {
+            first.Run("EnterMcuConfigMode");
+            Assert.True((bool)Call(first.Form, "HostOwnsConfigurationMode")!, string.Join(" / ", first.Dialogs));
+            ((IList)Get(first.Form, "_programSlots")!)[0] = Slot(Operation("DELAY_MS", "draft"), Operation("END", ""));
+            ShowTask(first.Form, 0);
+            // Leaving asks whether to keep the edit as a database draft; the window answers Yes.
+            Finish((Task)Call(first.Form, "ExitMcuConfigModeAsync")!);
+            Assert.Contains(first.Dialogs, text => text.Contains("数据库草稿"));
+        }
+        Assert.Contains(HostCentralDatabase.Shared.LoadDrafts(machine), draft => draft.Component == "Slot:0" && draft.Data.HasValue);
+
+        using (var restored = Opened(standIn, machine))
+        {
+            Assert.Contains(restored.Dialogs, text => text.Contains("未下发的编辑草稿"));
+            Assert.Equal("DELAY_MS:draft END:", Describe(restored.Form, 0));
+        }
+
+        using var discarded = Opened(standIn, machine, answer: "No");
+        Assert.Contains(discarded.Dialogs, text => text.Contains("未下发的编辑草稿"));
+        Assert.NotEqual("DELAY_MS:draft END:", Describe(discarded.Form, 0));
+        Assert.DoesNotContain(HostCentralDatabase.Shared.LoadDrafts(machine), draft => draft.Data.HasValue);
+    });
+
+    [Fact]
+    public void WholeMachineSaveKeepsTheVisionCalibrationForTheNextWindow() => InOwnProcess(nameof(WholeMachineSaveKeepsTheVisionCalibrationForTheNextWindow), () =>
+    {
+        using var standIn = new McuStandIn();
+        Guid machine = new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId;
+        using (var first = Opened(standIn, machine))
+        {
+            MainForm form = first.Form;
+            ((IList)Get(form, "roiList")!).Add(new VisionROIDefine
+            {
+                Id = 0, Name = "PCBROI", X = 80, Y = 80, Width = 170, Height = 100,
+                Rule = new DetectRule { ExpectedShape = RoiShapeType.Circle, MinArea = 1234 },
+            });
+            // Machine = [2 0 10; 0 3 -5] · vision, from exact point pairs.
+            var points = (DataGridView)Get(form, "dgvMatrixPoints")!;
+            (double X, double Y)[] vision = [(0, 0), (100, 0), (0, 100), (100, 100), (50, 20), (300, 200)];
+            for (int row = 0; row < vision.Length; row++)
+            {
+                points.Rows[row].Cells["Vx"].Value = vision[row].X;
+                points.Rows[row].Cells["Vy"].Value = vision[row].Y;
+                points.Rows[row].Cells["Mx"].Value = 2 * vision[row].X + 10;
+                points.Rows[row].Cells["My"].Value = 3 * vision[row].Y - 5;
+            }
+            ((TabControl)Get(form, "tabCalAffine")!).SelectedTab = (TabPage)Get(form, "tabpageV2M")!;
+            first.Run("btnCalAffineMatrixClick");
+            ((TextBox)Get(form, "txtRatioPixels")!).Text = "100";
+            ((TextBox)Get(form, "txtRatioPulses")!).Text = "250";
+            Assert.True(Finish((Task<bool>)Call(form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, false))!),
+                string.Join(" / ", first.Dialogs));
+        }
+
+        using var next = Opened(standIn, machine);
+        Assert.True(Finish((Task<bool>)Call(next.Form, "LoadWorkspaceProgramAsync", new ProgramLoadRequest(ProgramDataScope.Machine, ProgramLoadSource.Database), false)!),
+            string.Join(" / ", next.Dialogs));
+        VisionROIDefine roi = Assert.Single(((IEnumerable)Get(next.Form, "roiList")!).Cast<VisionROIDefine>());
+        Assert.Equal(("PCBROI", 170, RoiShapeType.Circle, 1234d), (roi.Name, roi.Width, roi.Rule.ExpectedShape, roi.Rule.MinArea));
+        var matrix = ((AffineData)Get(next.Form, "affineData")!).affineMatrixVtoM!;
+        Assert.All(matrix.SelectMany(row => row).Zip(new double[] { 2, 0, 10, 0, 3, -5 }, (actual, wanted) => actual - wanted), error => Assert.InRange(error, -1e-6, 1e-6));
+        Assert.Equal(300d, Convert.ToDouble(((DataGridView)Get(next.Form, "dgvMatrixPoints")!).Rows[5].Cells["Vx"].Value));
+        Assert.Equal(("100.0000", "250.0000"), (((TextBox)Get(next.Form, "txtRatioPixels")!).Text, ((TextBox)Get(next.Form, "txtRatioPulses")!).Text));
     });
 
     [Fact]

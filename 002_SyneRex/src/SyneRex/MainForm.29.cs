@@ -153,7 +153,10 @@ namespace SyneRex
                     && !ProgramWorkspace.DefaultTaskName(name, slot))
                     displayNames.Programs[key] = name.Trim();
             }
-            var model = BuildProgramFileModel(config);
+            // A Machine save also stores this host's vision calibration (ratio, ROIs, affine
+            // matrices): ProgramWorkspace.Components keeps those parts for that scope, and
+            // SaveHostMachineConfigurationToDatabase leaves them to this save while it runs.
+            var model = BuildProgramFileModel(config, includeHostMachineConfiguration: request.Scope == ProgramDataScope.Machine);
             if (request.Download)
             {
                 if (request.Scope != ProgramDataScope.Points

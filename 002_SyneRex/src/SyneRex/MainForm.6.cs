@@ -302,6 +302,8 @@ namespace SyneRex
                 AppMessageBox.Show("退出配置调试模式失败: " + GetSerialSyncErrorText());
                 return;
             }
+            // Compared while the entry snapshot still exists; it is cleared below.
+            bool changedInSession = HasConfigurationChangedSinceEntry();
 
             // Leaving configuration mode clears every piece of session state that
             // EnterMcuConfigMode set: owner, authorization, keep-alive, deadline (reset to
@@ -314,6 +316,22 @@ namespace SyneRex
             _configEntrySnapshot = null;
             UpdateMcuModeUi();
             SetStatus("已退出配置调试模式，机器运行权限已恢复");
+            // Edits made in this session that neither the MCU nor a draft holds yet may be kept as
+            // database drafts; the window opened next offers to restore or discard them. Without
+            // complete system parameters the editor cannot be captured for a draft at all.
+            bool unstored;
+            try { unstored = changedInSession && HasUnstoredEditorChanges(); }
+            catch (InvalidOperationException ex)
+            {
+                unstored = false;
+                SetEditorSaveStatus(LocalText("草稿未保存：", "Draft not saved: ") + ex.Message);
+            }
+            if (unstored && AppMessageBox.Show(this,
+                    LocalText("配置调试模式中的修改尚未下发 MCU。\r\n是否保存为数据库草稿？下次打开本窗口时可恢复或丢弃。",
+                        "Changes made in configuration mode are not on the MCU.\r\nSave them as a database draft? The next time this window opens they can be restored or discarded."),
+                    LocalText("保存数据库草稿", "Save database draft"),
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                await SaveEditorDraftsAsync();
         }
 
         private void UpdateMcuModeUi()
