@@ -3,7 +3,8 @@
 // network profile on the board (0x37; saved by 0x2A, 0x38-0x3B, 0x2B), which the board applies to
 // the ESP by TLV requests of its own while the tunnel is free, and restarts it (0x3C, the PD7 line).
 // Outside the tunnel the ESP's UART is a host link too: what the ESP's server sends over TCP are
-// host frames for this board, which reports its MCU ID there once the ESP is connected.
+// host frames for this board, which reports its MCU ID there once the ESP is connected; a
+// configuration session held there ends when that server connection is lost or replaced.
 // Layouts: the tunnel ops and the save session are SerialPortManager's; the 0x36 status, the 0x37
 // profile and the saved profile are the provisioning tool's (EspProvisioningTool/MainForm.4.cs
 // DescribeMcuWirelessStatus, ApplyMcuNetworkProfile, BuildMcuNetworkProfile).
@@ -175,11 +176,17 @@ internal sealed partial class McuDevice
         if (_esp is null || _tunnelOpen || _mode != Mode.Application || ++_espTicks % EspCheckTicks != 0) return;
         ReadEsp();
         bool connected = _espProfile is { Length: > 1 } && (_espProfile[1] & 0x10) != 0;
-        if (!connected) _espLink!.ProtocolConnected = false;
+        // A lost or new server connection is the ESP link going down: a configuration session on it ends.
+        if (!connected)
+        {
+            _espLink!.ProtocolConnected = false;
+            EndConfigSessionOf(_espLink, "the ESP's server connection went down");
+        }
         else if (_esp.ServerConnections != _espConnectionsAnnounced)
         {
             _espConnectionsAnnounced = _esp.ServerConnections;
             _espLink!.ProtocolConnected = false;
+            EndConfigSessionOf(_espLink, "the ESP's server connection was replaced");
             AnnounceIdentity(_espLink);
         }
         if (_profile is not null && _profileRevision != _appliedRevision && _profileRevision != _failedRevision)

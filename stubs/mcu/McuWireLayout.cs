@@ -17,7 +17,7 @@ internal static class McuWireLayout
     internal const int XInputOffset = 24;         // 8 bytes, bit i = X i released (a cleared bit is pressed)
     internal const int LongCommandOffset = 32;    // id of the long command in progress, then its state
     internal const int TaskStateOffset = 34;      // 11 bytes, low nibble task state, high nibble runner
-    internal const int SystemErrorOffset = 45;
+    internal const int SystemErrorOffset = 45;    // non-zero: a fault (MachineHeartbeatParser), as an e-stop until reset
     internal const int CounterOffset = 46;        // baseline int32 LE, then total int32 LE
     internal const int TaskRowOffset = 54;        // 11 × uint16 LE current row, 0xFFFF none
     internal const int ErrorSummaryOffset = 76;   // 0 = compact: 8 active error code bytes follow
@@ -32,6 +32,12 @@ internal static class McuWireLayout
     internal const byte TaskStopped = 0x05;
     internal const int TaskCount = 11;
     internal const int RunAllSlotCount = 10;      // a run of all tasks takes slots 0..9, not the test slot 10
+
+    /// <summary>The system error byte from EMERGENCY_STOP until SYSTEM_RESET (or SYSTEM_REINITIALIZE): the
+    /// host reads any non-zero value as Fault, for which the machine list offers 复位. SysErrorCode names
+    /// no e-stop code (1..11 are reserved); the controller window shows the byte only without the
+    /// error summary, which the stand-in always sends.</summary>
+    internal const byte EmergencyStopSystemError = 1;
 
     /// <summary>Config owner byte of the UART a host speaks on (MainForm.6 GetConnectedConfigOwner).</summary>
     internal static CONFIG_OWNER OwnerOfPort(byte port) => port switch

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Threading;
+using SyneRex.McuStand;
 using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
@@ -8,7 +9,8 @@ namespace SyneRex.Tests;
 /// The controller window over a fed transport: heartbeats drive the IO monitor, the MCU mode and
 /// the counters; the monitor's buttons, the configuration mode and the counter reset send their
 /// frames; the refusals send nothing. The start-up read (its own job, against the MCU stand-in)
-/// is kept out by marking it started.
+/// is kept out by marking it started. Against the MCU stand-in: a configuration session ends with
+/// the host that held it.
 /// </summary>
 [Collection(nameof(LocalizationTests))]
 public sealed class ControllerWindowStatusTests
@@ -16,14 +18,20 @@ public sealed class ControllerWindowStatusTests
     private sealed class Window : IDisposable
     {
         internal readonly SerialPortManager Manager;
-        internal readonly FakeMcu Mcu;
+        internal readonly FakeMcu? Mcu;
         internal readonly MainForm Form;
 
-        internal Window()
+        /// <summary>A window on a fed transport (FakeMcu), or on <paramref name="manager"/>.</summary>
+        internal Window(SerialPortManager? manager = null)
         {
             SignInBuiltIn();
-            (Manager, Mcu) = FakeMcu.Attach();
-            Mcu.Handler = FakeMcu.NoEStopButtons();
+            if (manager == null)
+            {
+                (Manager, Mcu) = FakeMcu.Attach();
+                Mcu.Handler = FakeMcu.NoEStopButtons();
+            }
+            else
+                Manager = manager;
             Form = new MainForm(Manager, "test", () => { });
             Form.Show();
             Find<TabControl>("tabMain").SelectedTab = Find<TabPage>("tabpageMonitor");
@@ -41,6 +49,13 @@ public sealed class ControllerWindowStatusTests
 
         internal ToolStripItem StatusItem(string name) => Find<StatusStrip>("statusStripMain").Items[name]!;
 
+        /// <summary>The status menu's 进入配置调试模式 and 退出配置调试模式 (after 系统配置和调试 and a separator).</summary>
+        internal (ToolStripItem Enter, ToolStripItem Exit) ConfigurationModeItems()
+        {
+            var menu = (ToolStripDropDownItem)StatusItem("statusMenu");
+            return (menu.DropDownItems[2], menu.DropDownItems[3]);
+        }
+
         internal void Click(string name)
         {
             Find<Button>(name).PerformClick();
@@ -48,7 +63,7 @@ public sealed class ControllerWindowStatusTests
         }
 
         internal (byte Command, byte[] Parameters)[] Sent(byte command) =>
-            Mcu.Commands.Where(item => item.Command == command).ToArray();
+            Mcu!.Commands.Where(item => item.Command == command).ToArray();
 
         public void Dispose()
         {
@@ -134,9 +149,7 @@ public sealed class ControllerWindowStatusTests
         window.Connect();
         window.Manager.FeedExternalData(Heartbeat(0, ulong.MaxValue, 0, 0, 0, 0));
         Pump(0.2);
-        var menu = (ToolStripDropDownItem)window.StatusItem("statusMenu");
-        // 菜单: 系统配置和调试, separator, 进入配置调试模式, 退出配置调试模式, …
-        ToolStripItem enter = menu.DropDownItems[2], exit = menu.DropDownItems[3];
+        var (enter, exit) = window.ConfigurationModeItems();
 
         enter.PerformClick();
         window.Manager.FeedExternalData(Heartbeat(0, ulong.MaxValue, 1, 1, 0, 0));
@@ -148,6 +161,44 @@ public sealed class ControllerWindowStatusTests
         Pump(0.2);
         Assert.Equal(new byte[] { 1 }, Assert.Single(window.Sent(0x2B)).Parameters);
         Assert.Equal("MCU: RUN", window.StatusItem("tsLblMcuMode").Text);
+    }
+
+    [Fact]
+    public void AConfigurationSessionEndsWithItsHostSoTheNextWindowEntersIt()
+    {
+        using var standIn = new McuStandIn(new McuDevice.Options { HeartbeatMs = 100 });
+        string Mode(Window window) => window.StatusItem("tsLblMcuMode").Text;
+
+        // A host enters the configuration mode; its keep-alives hold it past the board's timeout.
+        using (var first = new Window(standIn.Host))
+        {
+            first.Connect();
+            Assert.True(standIn.Host.SendCommandSync((byte)MotionCommandId.HANDSHAKE, [], 1000));
+            Until(() => first.ConfigurationModeItems().Enter.Enabled, 3);
+            first.ConfigurationModeItems().Enter.PerformClick();
+            Pump(4);
+            Assert.Equal(("MCU: CFG/U1", true), (Mode(first), first.ConfigurationModeItems().Exit.Enabled));
+            // It dies holding it: its serial line goes quiet, nothing is exited.
+            standIn.Host.MarkExternalDisconnected();
+        }
+
+        // The next window on that line sees the session end and enters the configuration mode itself.
+        using var next = new Window(standIn.Host);
+        next.Connect();
+        Until(() => next.ConfigurationModeItems().Enter.Enabled, 10);
+        Assert.True(next.ConfigurationModeItems().Enter.Enabled, Mode(next));
+        next.ConfigurationModeItems().Enter.PerformClick();
+        // The board's heartbeats confirm it (a run mode report just after entering is not believed).
+        Pump(1);
+        Assert.Equal(("MCU: CFG/U1", true), (Mode(next), next.ConfigurationModeItems().Exit.Enabled));
+
+        // A session whose link goes down (the Wi-Fi route's connection closing) ends with it,
+        // though the window's keep-alives go on.
+        standIn.Mcu.LinkDown();
+        standIn.Mcu.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
+        Assert.True(standIn.Host.SendCommandSync((byte)MotionCommandId.HANDSHAKE, [], 1000));
+        Until(() => Mode(next) == "MCU: RUN", 2);
+        Assert.Equal(("MCU: RUN", true), (Mode(next), next.ConfigurationModeItems().Enter.Enabled));
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using SyneRex.McuStand;
 
 namespace SyneRex.Tests;
@@ -119,6 +121,61 @@ internal sealed class McuStandIn : IDisposable
     public void Dispose()
     {
         _toHost.CompleteAdding();
+        Mcu.Dispose();
+    }
+}
+
+/// <summary>The MCU stand-in on the Wi-Fi route, as <c>McuStandIn.exe HOST PORT</c> runs it: a TCP
+/// client of the host's machine listener on 127.0.0.1:<paramref name="port"/>, on the ESP's UART,
+/// announcing its MCU ID. <paramref name="slotImage"/> is kept in program slot 0 before it connects.</summary>
+internal sealed class McuOnWifi : IDisposable
+{
+    private readonly TcpClient _client;
+    internal readonly McuDevice Mcu;
+
+    internal McuOnWifi(int port, byte[]? slotImage = null)
+    {
+        NetworkStream? stream = null;
+        Mcu = new McuDevice(new McuDevice.Options { Name = "wifi-" + port, HeartbeatMs = 200 }, bytes =>
+        {
+            try { stream?.Write(bytes, 0, bytes.Length); }
+            catch (Exception error) when (error is IOException or ObjectDisposedException) { }
+        });
+        if (slotImage is not null)
+            Mcu.Receive(FakeMcu.Frame(0x01, [(byte)MotionCommandId.LOAD_PROGRAM, 0, 1, 0, 0, (byte)slotImage.Length, 0, 0,
+                (byte)slotImage.Length, .. slotImage]));
+        // The host's window starts its listener once shown.
+        for (var until = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(100))
+        {
+            try
+            {
+                _client = new TcpClient();
+                _client.Connect(IPAddress.Loopback, port);
+                break;
+            }
+            catch (SocketException) when (DateTime.UtcNow < until)
+            {
+                _client.Close();
+            }
+        }
+        stream = _client.GetStream();
+        Mcu.LinkUp(McuWireLayout.BackendUartPort, announceIdentity: true);
+        new Thread(() =>
+        {
+            var buffer = new byte[512];
+            try
+            {
+                for (int count; (count = stream.Read(buffer, 0, buffer.Length)) > 0;)
+                    Mcu.Receive(buffer.Take(count).ToArray());
+            }
+            catch (Exception error) when (error is IOException or ObjectDisposedException) { }
+            Mcu.LinkDown();
+        }) { IsBackground = true }.Start();
+    }
+
+    public void Dispose()
+    {
+        _client.Close();
         Mcu.Dispose();
     }
 }

@@ -100,6 +100,56 @@ public sealed class MachineManagementTests
     });
 
     [Fact]
+    public void EmergencyStopOnTheMcuStandInTurnsToResetAndTheResetMachineRunsAndStopsAgain()
+        => RunInHostProcess(nameof(EmergencyStopOnTheMcuStandInTurnsToResetAndTheResetMachineRunsAndStopsAgain), false, () =>
+    {
+        string folder = TestFolders.Create();
+        int port = PostgresCluster.FreePort();
+        var form = new MachineManagementForm(new MachineApprovalStore(new MachineFarmRepository(folder)),
+            new HostListenerSettings { Port = port, SerialPorts = ["/dev/ttyACM69"] });
+        McuOnWifi? board = null;
+        try
+        {
+            form.Show();
+            var grid = Find<DataGridView>(form).Single();
+            // A task image of no rows: run, it repeats until stopped.
+            board = new McuOnWifi(port, new byte[20]);
+            PumpUntil(() => Rows(grid).Any(row => row.PendingConnection is not null && row.McuUniqueId == board.Mcu.UidHex));
+            Pump(form.ApproveMachineAsync(Rows(grid).Single(), "Board"));
+            MachineFarmRow Machine() => Rows(grid).Single(row => row.DisplayName == "Board");
+            string Button(string column) => (string)grid.Rows.Cast<DataGridViewRow>()
+                .Single(row => ((MachineFarmRow)row.Tag!).DisplayName == "Board").Cells[column].Value;
+            PumpUntil(() => Machine() is { State: ManagedMachineState.Online, OperatingState: MachineOperatingState.Idle });
+
+            // 急停: the board reports its fault, so the button offers 复位; 复位 leaves it idle.
+            GridAction(form, grid, Machine(), "emergency");
+            PumpUntil(() => Machine().OperatingState == MachineOperatingState.Fault);
+            Assert.Equal("复位", Button("emergency"));
+            GridAction(form, grid, Machine(), "emergency");
+            // Its heartbeats, not only the accepted command, say so (as for the run below).
+            WindowDriver.Pump(1);
+            Assert.Equal((MachineOperatingState.Idle, "急停"), (Machine().OperatingState, Button("emergency")));
+
+            // 运行 and 停机 work again (the stop waits for the board's heartbeat to say so). New runs
+            // need the machine's access verified, which a controller window opened on it does
+            // (MainForm.23 ApplyMachineAccessCommandGate): that window's part is played here.
+            ProtocolManager(form, Machine()).BlockNewMotionCommands = false;
+            GridAction(form, grid, Machine(), "runPause");
+            WindowDriver.Pump(1);
+            Assert.Equal(MachineOperatingState.Running, Machine().OperatingState);
+            GridAction(form, grid, Machine(), "stop");
+            PumpUntil(() => Machine().OperatingState == MachineOperatingState.Stopped);
+        }
+        finally
+        {
+            form.Close();
+            form.Dispose();
+            board?.Dispose();
+            TestFolders.Delete(folder);
+        }
+    });
+
+    [Fact]
     public void AutomationProgramEditedSavedAndRunAgainstASimulator()
         => RunInHostProcess(nameof(AutomationProgramEditedSavedAndRunAgainstASimulator), false, () =>
     {
@@ -206,6 +256,13 @@ public sealed class MachineManagementTests
         int rowIndex = grid.Rows.Cast<DataGridViewRow>().Single(row => ((MachineFarmRow)row.Tag!).MachineId == machine.MachineId).Index;
         Pump((Task)typeof(MachineManagementForm).GetMethod("HandleMachineGridActionAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(form, [new DataGridViewCellEventArgs(grid.Columns[column]!.Index, rowIndex)])!);
+    }
+
+    private static SerialPortManager ProtocolManager(MachineManagementForm form, MachineFarmRow machine)
+    {
+        object service = typeof(MachineManagementForm).GetField("_service", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+        var sessions = (System.Collections.IDictionary)service.GetType().GetField("_sessions", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(service)!;
+        return ((MachineRuntimeSession)sessions[machine.MachineId!.Value]!).ProtocolManager;
     }
 
     private static MachineOperatingState SimulatorState(MachineClientSimulator simulator)

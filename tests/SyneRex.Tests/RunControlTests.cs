@@ -135,13 +135,6 @@ public sealed class RunControlTests
     private static void AssertText(string actual, string zh, string en) =>
         Assert.True(actual.Contains(zh) || actual.Contains(en), actual);
 
-    /// <summary>Pumps until <paramref name="done"/> holds (the thread pool may be slow while other tests run).</summary>
-    private static void Until(Func<bool> done, double seconds = 5)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < until;)
-            Pump(0.05);
-    }
-
     private static (byte, byte[]) Frame(MotionCommandId command, params byte[] parameters) => ((byte)command, parameters);
 
     private static void AssertSent(Window window, params (byte Command, byte[] Parameters)[] expected) =>

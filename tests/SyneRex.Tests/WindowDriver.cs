@@ -21,6 +21,13 @@ internal static class WindowDriver
         }
     }
 
+    /// <summary>Pumps until <paramref name="done"/> holds or <paramref name="seconds"/> pass (the thread pool may be slow while other tests run).</summary>
+    internal static void Until(Func<bool> done, double seconds = 5)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < until;)
+            Pump(0.05);
+    }
+
     internal static void SignInBuiltIn()
     {
         HostAccountContext.Initialize();
