@@ -54,10 +54,11 @@ internal sealed class LocalComMachineConnection : IMachineChannelConnection, IAs
     public SerialPortManager ProtocolManager { get; }
 
     /// <summary>
-    /// Opens the port and looks for an MCU: a bootloader leaves the link without identity; an
-    /// application MCU is discovered and claimed for the HOST direct role, and goes Online at once
-    /// when its UID belongs to an approved machine. Null when the port can't be opened or nothing
-    /// answers.
+    /// Opens the port and looks for an MCU: a bootloader leaves the link without identity, but on a
+    /// port approved for a machine the link belongs to that machine (its firmware recovery route);
+    /// an application MCU is discovered and claimed for the HOST direct role, and goes Online at
+    /// once when its UID belongs to an approved machine. Null when the port can't be opened or
+    /// nothing answers.
     /// </summary>
     internal static LocalComMachineConnection? TryOpen(string portName, MachineApprovalStore approvals)
     {
@@ -69,6 +70,12 @@ internal sealed class LocalComMachineConnection : IMachineChannelConnection, IAs
         if (manager.TryDetectUnidentifiedBootloader())
         {
             connection.StatusDetail = "等待固件写入";
+            if (TryGetPortApproval(approvals, portName) is { } owner)
+            {
+                connection.MachineId = owner.MachineId;
+                connection.ChannelId = owner.ChannelId;
+                connection.DisplayName = owner.DisplayName;
+            }
             return connection;
         }
         if (!manager.TryRefreshMcuIdentity(ManagedMachineConnection.RegistrationCommandTimeoutMsFor(connection.ChannelType)))
@@ -76,19 +83,62 @@ internal sealed class LocalComMachineConnection : IMachineChannelConnection, IAs
             manager.ClosePort();
             return null;
         }
-        manager.MarkConnectedAfterDiscovery();
-        string uid = connection.McuUniqueId!;
-        if (approvals.TryRestoreApprovedLocalCom(portName, uid, out var approved, out _) && approved is not null)
+        connection.Identify(approvals);
+        return connection;
+    }
+
+    /// <summary>
+    /// A link opened on a board in its bootloader, once the board runs an application again (the
+    /// firmware written through it and the upgrader's handshake done, so its UID is known), takes
+    /// that identity as a link opened on an application would: Online under the approved machine
+    /// its UID belongs to, else pending approval. False while the board is still in its
+    /// bootloader, a firmware update runs, or the link has an identity already.
+    /// </summary>
+    internal bool TryIdentifyAfterBootloader(MachineApprovalStore approvals)
+    {
+        lock (_sync)
         {
-            connection.ApplyApproval(approved);
+            if (_closed != 0 || State != ManagedMachineState.AwaitingIdentity
+                || ProtocolManager is not { IsPortOpen: true, IsBootloaderMode: false, IsFirmwareUpdateInProgress: false }
+                || string.IsNullOrWhiteSpace(ProtocolManager.McuUniqueId))
+                return false;
+            Identify(approvals);
+        }
+        Log?.Invoke(this, "MCU 已运行用户程序：" + StatusDetail);
+        return true;
+    }
+
+    /// <summary>The approved machine whose HOST direct channel is this port; null when none is, or the store can't be read.</summary>
+    private static ApprovedMachineRecord? TryGetPortApproval(MachineApprovalStore approvals, string portName)
+    {
+        try
+        {
+            return approvals.TryGet(MachineFarmRepository.LocalComChannelType, portName, out var approved) ? approved : null;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>The MCU answered with its UID: Online when it belongs to an approved machine, else pending approval.</summary>
+    private void Identify(MachineApprovalStore approvals)
+    {
+        ProtocolManager.MarkConnectedAfterDiscovery();
+        string uid = McuUniqueId!;
+        if (approvals.TryRestoreApprovedLocalCom(DeviceId, uid, out var approved, out _) && approved is not null)
+        {
+            ApplyApproval(approved);
         }
         else
         {
-            connection.DisplayName = $"{uid} / HOST 直连 {portName}";
-            connection.State = ManagedMachineState.PendingApproval;
-            connection.StatusDetail = "待批准";
+            // A board that was not the port's machine: the link no longer belongs to it.
+            MachineId = null;
+            ChannelId = null;
+            DisplayName = $"{uid} / HOST 直连 {DeviceId}";
+            State = ManagedMachineState.PendingApproval;
+            StatusDetail = "待批准";
         }
-        return connection;
     }
 
     public void Approve(MachineApprovalStore approvals, string displayName)

@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using Dalbezo.Accounts;
+using SyneRex.McuStand;
+using SyneRex.Updates;
 using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
@@ -229,6 +231,91 @@ public sealed class MachineManagementTests
                 simulator.DisposeAsync().AsTask().Wait();
             }
         });
+
+    // A board left without its application (the MCU stand-in in its bootloader) behind a pty on the
+    // port approved for Press R: the machine's own row offers the firmware write, which opens the
+    // recovery window on that link; a local BIN written there brings Press R back online.
+    [Fact]
+    public void ABoardInItsBootloaderOnAMachinesPortIsRecoveredFromTheMachinesRow()
+        => OwnHostProcess.Run(typeof(MachineManagementTests), nameof(ABoardInItsBootloaderOnAMachinesPortIsRecoveredFromTheMachinesRow), () =>
+    {
+        using var pty = PtyLink.Create(50);
+        using var mcu = new McuDevice(new McuDevice.Options { Name = "recovery", StartInBootloader = true }, bytes =>
+        {
+            lock (pty) pty.ToHost(bytes);
+        });
+        new Thread(() =>
+        {
+            var buffer = new byte[4096];
+            int read;
+            try
+            {
+                while ((read = pty.FromHost.Read(buffer, 0, buffer.Length)) > 0)
+                    mcu.Receive(buffer.AsSpan(0, read).ToArray());
+            }
+            catch (Exception) { } // socat ended
+        }) { IsBackground = true }.Start();
+        mcu.LinkUp(McuWireLayout.HostSerialUartPort, announceIdentity: false);
+        string folder = TestFolders.Create();
+        string application = Path.Combine(folder, "app_32Y_V4.20.bin");
+        File.WriteAllBytes(application, McuFirmwareUpgradeTests.ApplicationImage(2050));
+        var approvals = new MachineApprovalStore(new MachineFarmRepository(folder));
+        approvals.Approve(MachineFarmRepository.LocalComChannelType, pty.Path, "Press R", mcu.UidHex);
+        SignInBuiltIn();
+        var form = new MachineManagementForm(approvals, new HostListenerSettings { Port = PostgresCluster.FreePort(), SerialPorts = [pty.Path] });
+        // The recovery window's dialogs: the BIN in its file dialog, Yes to its questions, and its
+        // update window closed once done.
+        string? written = null;
+        using var dialogs = new System.Windows.Forms.Timer { Interval = 50 };
+        dialogs.Tick += (_, _) =>
+        {
+            foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(open => open.Modal && open.DialogResult == DialogResult.None).ToList())
+            {
+                var controls = Find<Control>(dialog).ToList();
+                if (dialog is McuFirmwareUpdateForm update)
+                {
+                    if (!controls.OfType<Button>().Single().Enabled) continue;
+                    written = update.UpgradeSucceeded + " " + controls.OfType<Label>().Single().Text;
+                    dialog.DialogResult = DialogResult.OK;
+                }
+                else if (controls.OfType<Button>().FirstOrDefault(button => button.Text == "Open") is { } open)
+                {
+                    controls.OfType<ComboBox>().Single(box => box.GetType() == typeof(ComboBox) && box.DropDownStyle == ComboBoxStyle.DropDown).Text = application;
+                    open.PerformClick();
+                }
+                else
+                    dialog.DialogResult = AsksYesNo(dialog) ? DialogResult.Yes : DialogResult.OK;
+            }
+        };
+        try
+        {
+            form.Show();
+            var grid = Find<DataGridView>(form).Single();
+            PumpUntil(() => Rows(grid).Any(row => row.State == ManagedMachineState.FirmwareUpdateRequired));
+            var row = Rows(grid).Single();
+            Assert.Equal(("Press R", mcu.UidHex), (row.DisplayName, row.McuUniqueId));
+            Select(grid, row);
+            Assert.True(ButtonEnabled(form, "写入固件"));
+
+            dialogs.Start();
+            Find<Button>(form).Single(button => button.Text == "写入固件").PerformClick();
+            var recovery = Application.OpenForms.OfType<MainForm>().Single();
+            Assert.Contains("Press R · 固件恢复模式", recovery.Text);
+            PumpUntil(() => written is not null, 60);
+            Assert.StartsWith("True ", written);
+
+            PumpUntil(() => Rows(grid).Single() is { DisplayName: "Press R", State: ManagedMachineState.Online } back
+                            && ReferenceEquals(back.ActiveConnection?.ProtocolManager, Get(recovery, "serial")));
+            recovery.Close();
+        }
+        finally
+        {
+            dialogs.Stop();
+            form.Close();
+            form.Dispose();
+            TestFolders.Delete(folder);
+        }
+    }, withPtyShim: true);
 
     private static void RunInHostProcess(string test, bool withDatabase, Action body) =>
         OwnHostProcess.Run(typeof(MachineManagementTests), test, body, withDatabase);

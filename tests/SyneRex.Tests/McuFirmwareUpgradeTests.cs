@@ -1,4 +1,5 @@
 using System.IO.Hashing;
+using System.Reflection;
 using SyneRex.McuStand;
 using SyneRex.Stubs;
 using SyneRex.Updates;
@@ -36,15 +37,7 @@ public sealed class McuFirmwareUpgradeTests
             // The stand-in stores the first image with a flipped byte: FINISH is refused, the
             // record is aborted and the image is sent again from its start.
             using var form = new McuFirmwareUpdateForm(host, check, package);
-            form.Show();
-            Button close = form.Controls.OfType<Button>().Single();
-            for (var until = DateTime.UtcNow.AddSeconds(60); !close.Enabled && DateTime.UtcNow < until;)
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-
-            string outcome = form.Controls.OfType<Label>().Single().Text;
+            string outcome = RunToTheEnd(form);
             Assert.True(form.UpgradeSucceeded, outcome);
             Assert.Equal((true, "4.20"), (form.SessionReadyAfterUpgrade, form.RunningVersion));
             Assert.False(host.IsBootloaderMode);
@@ -56,6 +49,24 @@ public sealed class McuFirmwareUpgradeTests
             TestFolders.Delete(release);
         }
     }, watchdogSeconds: 120);
+
+    // A progress report (the download's last) is still queued when the check after it fails (the
+    // CRC): the window keeps the error.
+    [Fact]
+    public void AFailedUpdateShowsItsErrorNotAProgressReportQueuedBeforeIt() => OwnHostProcess.Run(
+        typeof(McuFirmwareUpgradeTests), nameof(AFailedUpdateShowsItsErrorNotAProgressReportQueuedBeforeIt), () =>
+    {
+        Func<IProgress<McuFirmwareProgress>, Task<McuFirmwareUpgradeResult>> upgrade = progress =>
+        {
+            progress.Report(new McuFirmwareProgress { Percent = 100, Message = "正在下载 MCU 固件 V1.4：100%" });
+            return Task.FromException<McuFirmwareUpgradeResult>(new InvalidDataException("MCU 固件 CRC32 与签名清单不一致。"));
+        };
+        using var form = (McuFirmwareUpdateForm)Activator.CreateInstance(typeof(McuFirmwareUpdateForm),
+            BindingFlags.Instance | BindingFlags.NonPublic, null, [upgrade], null)!;
+
+        Assert.Equal("MCU 固件升级失败：MCU 固件 CRC32 与签名清单不一致。", RunToTheEnd(form));
+        Assert.False(form.UpgradeSucceeded);
+    });
 
     [Fact]
     public void FirmwareFileNamesNameTheirVariantOnlyByWholeTokensAndCarryTheirVersion()
@@ -118,8 +129,23 @@ public sealed class McuFirmwareUpgradeTests
         }
     }
 
+    /// <summary>Shows the update window until its close button comes on (the update ended), then the
+    /// messages queued by then run too; the outcome line it shows.</summary>
+    private static string RunToTheEnd(McuFirmwareUpdateForm form)
+    {
+        form.Show();
+        Button close = form.Controls.OfType<Button>().Single();
+        for (var until = DateTime.UtcNow.AddSeconds(60); !close.Enabled && DateTime.UtcNow < until;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        WindowDriver.Pump(0.3);
+        return form.Controls.OfType<Label>().Single().Text;
+    }
+
     /// <summary>An application image for 0x08008000: stack pointer in SRAM, a Thumb reset vector inside it.</summary>
-    private static byte[] ApplicationImage(int length)
+    internal static byte[] ApplicationImage(int length)
     {
         var image = new byte[length];
         new Random(7).NextBytes(image);

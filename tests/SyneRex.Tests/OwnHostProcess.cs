@@ -6,11 +6,13 @@ namespace SyneRex.Tests;
 /// Runs a test's body in a test host process of its own, as the host runs: its windows on the
 /// process's first UI thread (Mono posts every window's awaits there) and a data folder of its own
 /// (SYNEREX_DATA_DIR is read once per process), holding database.json for a PostgreSQL cluster of
-/// its own when asked. A watchdog ends a child left waiting on a dialog.
+/// its own when asked, and the pty shim preloaded when asked (Mono then opens a socat pty as a
+/// serial port, see PtyLink). A watchdog ends a child left waiting on a dialog.
 /// </summary>
 internal static class OwnHostProcess
 {
-    internal static void Run(Type testClass, string test, Action body, bool withDatabase = false, int watchdogSeconds = 180)
+    internal static void Run(Type testClass, string test, Action body, bool withDatabase = false, int watchdogSeconds = 180,
+        bool withPtyShim = false)
     {
         if (Environment.GetEnvironmentVariable("SYNEREX_OWN_HOST_RUN") == "1")
         {
@@ -32,6 +34,8 @@ internal static class OwnHostProcess
             };
             start.EnvironmentVariables["SYNEREX_DATA_DIR"] = folder;
             start.EnvironmentVariables["SYNEREX_OWN_HOST_RUN"] = "1";
+            if (withPtyShim)
+                start.EnvironmentVariables["LD_PRELOAD"] = PtyLink.Shim();
             using var process = Process.Start(start)!;
             var error = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();

@@ -1,4 +1,5 @@
 using SyneRex.Updates;
+using static SyneRex.Tests.WindowDriver;
 
 namespace SyneRex.Tests;
 
@@ -63,4 +64,44 @@ public sealed class UpdateServiceTests : IDisposable
         Assert.Equal("更新服务器当前没有启用的版本。", none.Message);
         Assert.False(File.Exists(AppPaths.GetUpdatePath("update-cache.json")));
     }
+}
+
+/// <summary>The controller window's automatic update check against the update server stand-in.
+/// (A class of its own: this test runs in a process of its own, and the one above changes the
+/// environment of the process that starts it.)</summary>
+public sealed class AutomaticUpdateCheckTests
+{
+    // The window's schedule is run with no delay and a 200 ms interval in place of 15 s and 24 h;
+    // whether a round checks is still decided by the 24 h since the last check.
+    [Fact]
+    public void TheControllerWindowChecksByItselfOncePerInterval() => OwnHostProcess.Run(
+        typeof(AutomaticUpdateCheckTests), nameof(TheControllerWindowChecksByItselfOncePerInterval), () =>
+    {
+        using var release = new UpdateRelease("2.0.1");
+        Environment.SetEnvironmentVariable("SYNEREX_RELEASE_CATALOG_URL", release.Server.CatalogUrl);
+        SignInBuiltIn();
+        var window = new MainForm(FakeMcu.Attach().Manager, "test", () => { });
+        try
+        {
+            window.Show();
+            var badge = (ToolStripStatusLabel)Get(window, "_tsLblUpdateAvailable");
+            Call(window, "RunAutomaticUpdateCheckScheduleAsync", TimeSpan.Zero, TimeSpan.FromMilliseconds(200));
+            for (var until = DateTime.UtcNow.AddSeconds(30); !badge.Available && DateTime.UtcNow < until;)
+                Pump(0.05);
+            Assert.Equal((true, "Upd V2.0.1"), (badge.Available, badge.Text));
+            Assert.True(HostCentralDatabase.Shared.TryLoadConfiguration<DateTimeOffset>("Updates.LastAutomaticCheck", out var checkedAt));
+
+            // Checked: the next rounds leave the server alone.
+            badge.Available = false;
+            Pump(1.5);
+            Assert.False(badge.Available);
+            Assert.True(HostCentralDatabase.Shared.TryLoadConfiguration<DateTimeOffset>("Updates.LastAutomaticCheck", out var stillCheckedAt));
+            Assert.Equal(checkedAt, stillCheckedAt);
+        }
+        finally
+        {
+            window.Close();
+            window.Dispose();
+        }
+    });
 }

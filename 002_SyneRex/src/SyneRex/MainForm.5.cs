@@ -31,6 +31,7 @@ namespace SyneRex
                 AppLocalization.ExcludeCellText(col);
             }
             Shown += (_, _) => InitializeServerEditing();
+            Shown += (_, _) => _ = RunAutomaticUpdateCheckScheduleAsync(AutomaticUpdateCheckDelay, AutomaticUpdateCheckInterval);
             _btnProgramReadFromBackend.Click += (_, _) => ReadActiveProgramSlotFromBackend();
             _btnProgramBackupToBackend.Click += (_, _) => BackupActiveProgramSlotToBackend();
             _btnProjectReadFromBackend.Click += (_, _) => ReadProjectFromBackend();

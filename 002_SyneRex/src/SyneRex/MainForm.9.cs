@@ -197,6 +197,37 @@ namespace SyneRex
         }
 
         /// <summary>
+        /// The automatic update check's schedule, started when the window is shown: the first
+        /// attempt after <paramref name="delay"/>, then one every <paramref name="interval"/>, until
+        /// the window closes. Each attempt is still skipped unless the last check (from any window
+        /// or an earlier start) is an AutomaticUpdateCheckInterval old.
+        /// </summary>
+        private async Task RunAutomaticUpdateCheckScheduleAsync(TimeSpan delay, TimeSpan interval)
+        {
+            CancellationToken lifetime = _updateCheckLifetime.Token;
+            try
+            {
+                await Task.Delay(delay, lifetime);
+                while (!lifetime.IsCancellationRequested && !IsDisposed && !Disposing)
+                {
+                    try
+                    {
+                        await RunAutomaticUpdateCheckAsync();
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        LogInfo("Host升级监测（自动）：" + ex.Message);
+                    }
+                    await Task.Delay(interval, lifetime);
+                }
+            }
+            catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
+            {
+                // The window closed while the schedule waited.
+            }
+        }
+
+        /// <summary>
         /// Runs a background update check at most once per interval. The attempt time is saved
         /// before the network call, so a check that fails or hangs still counts and is not retried
         /// on every start.
