@@ -337,12 +337,9 @@ public sealed class VisionWindowTests : IDisposable
         Assert.Equal(40, window.ViewedFrame()!.GetPixel(225, 160).R);
     }
 
-    [Fact]
-    public void AffineMatricesFromExactPointPairsMapTheDrawnCentre()
+    /// <summary>Six point pairs of Machine = [2 0 10; 0 3 -5] · vision, exactly.</summary>
+    internal static void FillExactPointPairs(DataGridView points)
     {
-        using var window = new Window();
-        DataGridView points = window.Find<DataGridView>("dgvMatrixPoints");
-        // Machine = [2 0 10; 0 3 -5] · vision.
         (double X, double Y)[] vision = [(0, 0), (100, 0), (0, 100), (100, 100), (50, 20), (300, 200)];
         for (int row = 0; row < vision.Length; row++)
         {
@@ -351,6 +348,13 @@ public sealed class VisionWindowTests : IDisposable
             points.Rows[row].Cells["Mx"].Value = 2 * vision[row].X + 10;
             points.Rows[row].Cells["My"].Value = 3 * vision[row].Y - 5;
         }
+    }
+
+    [Fact]
+    public void AffineMatricesFromExactPointPairsMapTheDrawnCentre()
+    {
+        using var window = new Window();
+        FillExactPointPairs(window.Find<DataGridView>("dgvMatrixPoints"));
         TabControl directions = window.Find<TabControl>("tabCalAffine");
         directions.SelectedTab = window.Find<TabPage>("tabpageV2M");
         window.Click("btnCalAffineMatrix");

@@ -286,16 +286,7 @@ public sealed class WorkspaceTemplateTests
                 Id = 0, Name = "PCBROI", X = 80, Y = 80, Width = 170, Height = 100,
                 Rule = new DetectRule { ExpectedShape = RoiShapeType.Circle, MinArea = 1234 },
             });
-            // Machine = [2 0 10; 0 3 -5] · vision, from exact point pairs.
-            var points = (DataGridView)Get(form, "dgvMatrixPoints")!;
-            (double X, double Y)[] vision = [(0, 0), (100, 0), (0, 100), (100, 100), (50, 20), (300, 200)];
-            for (int row = 0; row < vision.Length; row++)
-            {
-                points.Rows[row].Cells["Vx"].Value = vision[row].X;
-                points.Rows[row].Cells["Vy"].Value = vision[row].Y;
-                points.Rows[row].Cells["Mx"].Value = 2 * vision[row].X + 10;
-                points.Rows[row].Cells["My"].Value = 3 * vision[row].Y - 5;
-            }
+            VisionWindowTests.FillExactPointPairs((DataGridView)Get(form, "dgvMatrixPoints")!);
             ((TabControl)Get(form, "tabCalAffine")!).SelectedTab = (TabPage)Get(form, "tabpageV2M")!;
             first.Run("btnCalAffineMatrixClick");
             ((TextBox)Get(form, "txtRatioPixels")!).Text = "100";
