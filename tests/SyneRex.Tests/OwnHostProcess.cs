@@ -7,7 +7,9 @@ namespace SyneRex.Tests;
 /// process's first UI thread (Mono posts every window's awaits there) and a data folder of its own
 /// (SYNEREX_DATA_DIR is read once per process), holding database.json for a PostgreSQL cluster of
 /// its own when asked, and the pty shim preloaded when asked (Mono then opens a socat pty as a
-/// serial port, see PtyLink). A watchdog ends a child left waiting on a dialog.
+/// serial port, see PtyLink), and a home folder of its own (Mono's file dialogs would start in a
+/// last folder that an earlier run remembered and has since deleted) that keeps the user's
+/// configuration folder (its trusted certificates). A watchdog ends a child left waiting on a dialog.
 /// </summary>
 internal static class OwnHostProcess
 {
@@ -34,6 +36,8 @@ internal static class OwnHostProcess
             };
             start.EnvironmentVariables["SYNEREX_DATA_DIR"] = folder;
             start.EnvironmentVariables["SYNEREX_OWN_HOST_RUN"] = "1";
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            start.EnvironmentVariables["HOME"] = Directory.CreateDirectory(Path.Combine(folder, "home")).FullName;
             if (withPtyShim)
                 start.EnvironmentVariables["LD_PRELOAD"] = PtyLink.Shim();
             using var process = Process.Start(start)!;
