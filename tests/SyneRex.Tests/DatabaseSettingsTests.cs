@@ -92,8 +92,9 @@ public sealed class DatabaseSettingsTests : IClassFixture<PostgresCluster>, IDis
         Assert.Equal(2, asked);
     }
 
+    // In a host process of its own: the dialog's awaits continue on the process's first UI thread.
     [Fact]
-    public void ConnectionDialogSavesAWorkingConnection()
+    public void ConnectionDialogSavesAWorkingConnection() => OwnHostProcess.Run(typeof(DatabaseSettingsTests), nameof(ConnectionDialogSavesAWorkingConnection), () =>
     {
         using var form = new DatabaseConnectionForm(_folder);
         form.Show();
@@ -116,5 +117,5 @@ public sealed class DatabaseSettingsTests : IClassFixture<PostgresCluster>, IDis
         DatabaseSettings saved = DatabaseSettings.Load(_folder);
         Assert.Equal($"127.0.0.1:{_cluster.Port}", saved.PreferredEndpoint!.Address);
         Assert.False(string.IsNullOrEmpty(saved.DatabaseInstanceId));
-    }
+    });
 }
