@@ -274,6 +274,46 @@ public sealed class WorkspaceTemplateTests
     });
 
     [Fact]
+    public void LeavingConfigurationModeAfterADownloadOffersNoDraft() => InOwnProcess(nameof(LeavingConfigurationModeAfterADownloadOffersNoDraft), () =>
+    {
+        using var standIn = new McuStandIn();
+        Guid machine = new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId;
+        static void EditDownloadAndLeave(Window window, Action edit)
+        {
+            window.Run("EnterMcuConfigMode");
+            edit();
+            // A user leaves a moment later, after the window has written the MCU's copy to the database.
+            Pump(1);
+            Finish((Task)Call(window.Form, "ExitMcuConfigModeAsync")!);
+            Assert.DoesNotContain(window.Dialogs, text => text.Contains("数据库草稿"));
+        }
+        static void DownloadStartRate(Window window, string rate)
+        {
+            ((TextBox)Get(window.Form, "txtMotorStartRate")!).Text = rate;
+            window.Run("ApplyMotorSpeedConfigFromUi");
+        }
+
+        // On the blank board: the system configuration's own download, then the whole machine's
+        // with a new step.
+        using (var first = Opened(standIn, machine))
+        {
+            EditDownloadAndLeave(first, () => DownloadStartRate(first, "500"));
+            EditDownloadAndLeave(first, () =>
+            {
+                ((IList)Get(first.Form, "_programSlots")!)[0] = Slot(Operation("DELAY_MS", "sent"), Operation("END", ""));
+                ShowTask(first.Form, 0);
+                ((TextBox)Get(first.Form, "txtMotorStartRate")!).Text = "600";
+                Assert.True(Finish((Task<bool>)Call(first.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, true))!),
+                    string.Join(" / ", first.Dialogs));
+            });
+        }
+        // On the board that now holds the program.
+        using var next = Opened(standIn, machine);
+        Assert.Equal("DELAY_MS:sent END:", Describe(next.Form, 0));
+        EditDownloadAndLeave(next, () => DownloadStartRate(next, "700"));
+    });
+
+    [Fact]
     public void WholeMachineSaveKeepsTheVisionCalibrationForTheNextWindow() => InOwnProcess(nameof(WholeMachineSaveKeepsTheVisionCalibrationForTheNextWindow), () =>
     {
         using var standIn = new McuStandIn();

@@ -91,6 +91,7 @@ namespace SyneRex
                 AppMessageBox.Show(this, error);
                 return false;
             }
+            RecordMcuBackup("SystemSettings", systemConfig);
             // Empty-slot and empty-point confirmations were already made above, so they are
             // suppressed here.
             if (!DownloadAllProgramSlotsToMcu(confirmEmptySlots: false))

@@ -593,6 +593,7 @@ namespace SyneRex
                 // The UI and baseline are refreshed only after a successful send, so a failed send
                 // keeps the form dirty.
                 UpdateMotionSystemUi(config);
+                RecordMcuBackup("SystemSettings", config);
                 // Vision runs only in CNC interpolation mode, even if the config enables it.
                 ApplyVisionEnabledRuntime(config.CncInterpolationEnabled && config.VisionEnabled);
                 SetStatus($"运动系统参数已保存: " +

@@ -110,7 +110,7 @@ namespace SyneRex
             var item = new ProgramSlotFileItem
             {
                 ProgramIndex = slotIndex,
-                Name = NormalizeProgramSlotName(slotIndex, model.Name),
+                Name = NormalizeProgramSlotName(slotIndex, GetProgramSlotDisplayName(slotIndex)),
                 Operations = operations,
                 Functions = functions
             };

@@ -262,10 +262,13 @@ namespace SyneRex
                     }
 
                     // Only controller loads refresh the mirror. It then matches what the
-                    // controller holds, per component key, so later syncs send only differences.
+                    // controller holds, per component key, so later syncs send only differences;
+                    // it is taken from the editor, in the form its captures are compared in, while
+                    // the system parameters let the editor be captured.
                     if (request.Source == ProgramLoadSource.Mcu)
                     {
-                        foreach ((string key, string value) in ProgramWorkspace.Components(WorkspaceJson(model), request.Scope, programIndex))
+                        var held = TryReadMotionSystemConfigInputs(out _, out _) ? CaptureEditorProject() : WorkspaceJson(model);
+                        foreach ((string key, string value) in ProgramWorkspace.Components(held, request.Scope, programIndex))
                         {
                             _mcuMirror[key] = value;
                         }
