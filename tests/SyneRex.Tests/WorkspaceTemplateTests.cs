@@ -314,6 +314,27 @@ public sealed class WorkspaceTemplateTests
     });
 
     [Fact]
+    public void SaveAndDownloadAsksEachQuestionOnceAndStopsAtANo() => InOwnProcess(nameof(SaveAndDownloadAsksEachQuestionOnceAndStopsAtANo), () =>
+    {
+        using var standIn = new McuStandIn();
+        using var window = Opened(standIn, new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId);
+        // The stand-in's board is blank: every task and the point matrix are empty.
+        foreach (ProgramDataScope scope in new[] { ProgramDataScope.Machine, ProgramDataScope.Points })
+        {
+            window.Dialogs.Clear();
+            Assert.True(Finish((Task<bool>)Call(window.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(scope, true))!),
+                string.Join(" / ", window.Dialogs));
+            Assert.Contains(window.Dialogs, text => text.Contains("点阵"));
+            Assert.Equal(window.Dialogs.Distinct(), window.Dialogs);
+        }
+
+        window.Answer = "No";
+        window.Dialogs.Clear();
+        Assert.False(Finish((Task<bool>)Call(window.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, true))!));
+        Assert.Single(window.Dialogs);
+    });
+
+    [Fact]
     public void WholeMachineSaveKeepsTheVisionCalibrationForTheNextWindow() => InOwnProcess(nameof(WholeMachineSaveKeepsTheVisionCalibrationForTheNextWindow), () =>
     {
         using var standIn = new McuStandIn();

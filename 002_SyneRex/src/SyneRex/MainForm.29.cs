@@ -233,13 +233,14 @@ namespace SyneRex
                             throw new IOException(readError);
                         CopyWorkspaceTaskNames(names, active);
                     }
-                    // Each download is told not to leave configuration mode, so the dictionary
-                    // write and an optional exit can follow in the same session.
+                    // The questions were asked above, so no download asks them again; none leaves
+                    // configuration mode, so the dictionary write and an optional exit can follow
+                    // in the same session.
                     var ok = request.Scope switch
                     {
                         ProgramDataScope.Task => DownloadActiveProgramSlotToMcu(confirmEmptySlot: false),
-                        ProgramDataScope.Points => DownloadProgramPointsToMcu(),
-                        _ => SaveConfigDefaultToFileAndMcu(),
+                        ProgramDataScope.Points => DownloadProgramPointsToMcu(confirmEmptyPointTable: false),
+                        _ => SaveConfigDefaultToFileAndMcu(false),
                     };
                     if (!ok) throw new IOException(GetSerialSyncErrorText());
                     // The data dictionary is written after the program download succeeds, which
