@@ -319,6 +319,36 @@ public class ProgramEditorTests
         Assert.Equal(task.Insert(output.Length, " DELAY_MS(delay_ms=250)"), Steps(form));
     }
 
+    /// <summary>Under Mono a button doesn't end the parameter grid's edit, so the step was written
+    /// from the cell's old value.</summary>
+    [Fact]
+    public void AParameterStillBeingTypedReachesItsStepOnInsertAndMove()
+    {
+        using var standIn = new McuStandIn();
+        using var window = new ProgramTransferTests.Window(standIn.Host);
+        MainForm form = window.Form;
+        ((TabControl)Get(form, "tabMain")!).SelectedTab = (TabPage)Get(form, "tabpageProgram")!;
+        Call(form, "ApplyConfigurationModeUiLock");
+        var parameters = (DataGridView)Get(form, "dgvProgramParams")!;
+        void TypeDelay(string value)
+        {
+            parameters.CurrentCell = parameters.Rows.Cast<DataGridViewRow>().Single(row => Equals(row.Tag, "delay_ms")).Cells["colProgramParamValue"];
+            Assert.True(parameters.BeginEdit(true));
+            parameters.EditingControl.Text = value;
+        }
+        Call(form, "InsertProgramOperationRow", 0, "DELAY_MS");
+        TypeDelay("555");
+        Call(form, "InsertProgramOperationRow", 0, "IO_WRITE");
+        Assert.StartsWith("IO_WRITE(delay_ms=0,", Steps(form));
+        Assert.Contains(" DELAY_MS(delay_ms=555) ", Steps(form));
+        TypeDelay("444");
+        Call(form, "btnProgramSeqDownClick");
+        Assert.StartsWith("DELAY_MS(delay_ms=555) IO_WRITE(delay_ms=444,", Steps(form));
+        TypeDelay("333");
+        Call(form, "btnProgramSeqUpClick");
+        Assert.StartsWith("IO_WRITE(delay_ms=333,", Steps(form));
+    }
+
     [Fact]
     public void DisplayNamesAreEditableInConfigurationModeButTheMotionModeRow()
     {

@@ -42,8 +42,10 @@ public partial class MainForm : Form
         // The index is clamped to [0, Rows.Count]; Count itself appends, so a caret of -1 or past
         // the end never throws.
         var insertIndex = Math.Max(0, Math.Min(rowIndex, dgvProgramSequence.Rows.Count));
-        // Pending parameter edits go to their step before the rows shift; the source index is
-        // stale once they have, so nothing is written through it until the grid is refreshed.
+        // Pending parameter edits, a cell still being typed in included, go to their step before
+        // the rows shift; the source index is stale once they have, so nothing is written through
+        // it until the grid is refreshed.
+        CommitProgramGridEdit(dgvProgramParams);
         SyncProgramParamsFromGrid();
         dgvProgramSequence.Rows.Insert(
             insertIndex,
@@ -124,8 +126,10 @@ public partial class MainForm : Form
             return;
         }
 
-        // Pending edits in the parameter grid are written back to the selected step before its row
-        // is removed, so they follow the step to its new position.
+        // Pending edits in the parameter grid, a cell still being typed in included, are written
+        // back to the selected step before its row is removed, so they follow the step to its new
+        // position.
+        CommitProgramGridEdit(dgvProgramParams);
         SyncProgramParamsFromGrid();
         var rowValues = GetRowValues(dgvProgramSequence.Rows[idx]);
         var modelTag = dgvProgramSequence.Rows[idx].Tag;
