@@ -212,6 +212,13 @@ public sealed class WorkspaceTemplateTests
         Assert.False(Blank());
     }
 
+    /// <summary>The stand-in's board approved as a machine of the farm.</summary>
+    private static Guid Approved(McuStandIn standIn) => new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId;
+
+    /// <summary>保存和下发 with the given scope, to the database only or downloaded to the MCU too.</summary>
+    private static bool SaveWorkspace(MainForm form, ProgramDataScope scope, bool download) =>
+        Finish((Task<bool>)Call(form, "SaveWorkspaceAsync", new ProgramSaveRequest(scope, download))!);
+
     /// <summary>
     /// A window on the connected stand-in, once it has read the machine from the MCU on opening and
     /// settled the drafts the database holds for it.
@@ -277,7 +284,7 @@ public sealed class WorkspaceTemplateTests
     public void LeavingConfigurationModeAfterADownloadOffersNoDraft() => InOwnProcess(nameof(LeavingConfigurationModeAfterADownloadOffersNoDraft), () =>
     {
         using var standIn = new McuStandIn();
-        Guid machine = new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId;
+        Guid machine = Approved(standIn);
         static void EditDownloadAndLeave(Window window, Action edit)
         {
             window.Run("EnterMcuConfigMode");
@@ -303,7 +310,7 @@ public sealed class WorkspaceTemplateTests
                 ((IList)Get(first.Form, "_programSlots")!)[0] = Slot(Operation("DELAY_MS", "sent"), Operation("END", ""));
                 ShowTask(first.Form, 0);
                 ((TextBox)Get(first.Form, "txtMotorStartRate")!).Text = "600";
-                Assert.True(Finish((Task<bool>)Call(first.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, true))!),
+                Assert.True(SaveWorkspace(first.Form, ProgramDataScope.Machine, true),
                     string.Join(" / ", first.Dialogs));
             });
         }
@@ -317,12 +324,12 @@ public sealed class WorkspaceTemplateTests
     public void SaveAndDownloadAsksEachQuestionOnceAndStopsAtANo() => InOwnProcess(nameof(SaveAndDownloadAsksEachQuestionOnceAndStopsAtANo), () =>
     {
         using var standIn = new McuStandIn();
-        using var window = Opened(standIn, new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId);
+        using var window = Opened(standIn, Approved(standIn));
         // The stand-in's board is blank: every task and the point matrix are empty.
         foreach (ProgramDataScope scope in new[] { ProgramDataScope.Machine, ProgramDataScope.Points })
         {
             window.Dialogs.Clear();
-            Assert.True(Finish((Task<bool>)Call(window.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(scope, true))!),
+            Assert.True(SaveWorkspace(window.Form, scope, true),
                 string.Join(" / ", window.Dialogs));
             Assert.Contains(window.Dialogs, text => text.Contains("点阵"));
             Assert.Equal(window.Dialogs.Distinct(), window.Dialogs);
@@ -330,7 +337,7 @@ public sealed class WorkspaceTemplateTests
 
         window.Answer = "No";
         window.Dialogs.Clear();
-        Assert.False(Finish((Task<bool>)Call(window.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, true))!));
+        Assert.False(SaveWorkspace(window.Form, ProgramDataScope.Machine, true));
         Assert.Single(window.Dialogs);
     });
 
@@ -338,7 +345,7 @@ public sealed class WorkspaceTemplateTests
     public void WholeMachineSaveKeepsTheVisionCalibrationForTheNextWindow() => InOwnProcess(nameof(WholeMachineSaveKeepsTheVisionCalibrationForTheNextWindow), () =>
     {
         using var standIn = new McuStandIn();
-        Guid machine = new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId;
+        Guid machine = Approved(standIn);
         using (var first = Opened(standIn, machine))
         {
             MainForm form = first.Form;
@@ -352,7 +359,7 @@ public sealed class WorkspaceTemplateTests
             first.Run("btnCalAffineMatrixClick");
             ((TextBox)Get(form, "txtRatioPixels")!).Text = "100";
             ((TextBox)Get(form, "txtRatioPulses")!).Text = "250";
-            Assert.True(Finish((Task<bool>)Call(form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, false))!),
+            Assert.True(SaveWorkspace(form, ProgramDataScope.Machine, false),
                 string.Join(" / ", first.Dialogs));
         }
 
@@ -371,10 +378,10 @@ public sealed class WorkspaceTemplateTests
     public void ConsistencyCheckListsWhereTheDatabaseProgramDiffersFromTheMcu() => InOwnProcess(nameof(ConsistencyCheckListsWhereTheDatabaseProgramDiffersFromTheMcu), () =>
     {
         using var standIn = new McuStandIn();
-        Guid machine = new MachineFarmRepository().ApproveMachine("stand-in", standIn.Mcu.UidHex).MachineId;
+        Guid machine = Approved(standIn);
         using var window = Opened(standIn, machine);
         // The window saves what it read to the database; then the database's task 3 is changed.
-        Assert.True(Finish((Task<bool>)Call(window.Form, "SaveWorkspaceAsync", new ProgramSaveRequest(ProgramDataScope.Machine, false))!),
+        Assert.True(SaveWorkspace(window.Form, ProgramDataScope.Machine, false),
             string.Join(" / ", window.Dialogs));
         HostCentralDatabase.Shared.SaveComponents(machine, new Dictionary<string, string>
         {
