@@ -202,6 +202,10 @@ namespace SyneRex
             rbStep1000.Visible = _showExtendedSteps;
             rbStep5000.Visible = _showExtendedSteps;
             rbStep10000.Visible = _showExtendedSteps;
+            if (!_showExtendedSteps && (rbStep1000.Checked || rbStep5000.Checked || rbStep10000.Checked))
+            {
+                rbStep10.Checked = true;
+            }
 
             int availableWidth = layoutRoot.ClientSize.Width - layoutRoot.Padding.Left - layoutRoot.Padding.Right;
             // Extended options get at least 179 px. The basic row is capped at 173 px or the
