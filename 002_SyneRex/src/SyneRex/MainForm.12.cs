@@ -304,7 +304,8 @@ namespace SyneRex
             {
                 // An input that parses as a Y output must also pass the Y capability check, and a
                 // failure rejects the whole source with that error.
-                if (TryParseProgramYOutputIndex(sourceText, out var yOutputIndex) &&
+                if (sourceText.StartsWith("Y", StringComparison.OrdinalIgnoreCase) &&
+                    TryParseProgramYOutputIndex(sourceText, out var yOutputIndex) &&
                     !TryValidateProgramYOutputCapability(yOutputIndex, "JUMP_IF_INPUT.compare_source", out error))
                 {
                     compareSource = 0;
@@ -481,13 +482,13 @@ namespace SyneRex
         private string GetProgramIndexerTargetDisplayValue(string value)
         {
             var token = value.Trim();
-            if (TryParseProgramYOutputIndex(token, out var yOutputIndex))
-            {
-                return GetProgramOutputIndexDisplayText(yOutputIndex);
-            }
             if (TryParseProgramIndexerMotorTarget(token, out var motorIndex))
             {
                 return GetMotorDisplayText(motorIndex);
+            }
+            if (TryParseProgramYOutputIndex(token, out var yOutputIndex))
+            {
+                return GetProgramOutputIndexDisplayText(yOutputIndex);
             }
             return token;
         }
