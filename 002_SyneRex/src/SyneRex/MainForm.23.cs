@@ -110,7 +110,7 @@ namespace SyneRex
                 {
                     // The linked source cancels on an 8-second timeout or when the form's lifetime
                     // token is cancelled; either case ends in the OperationCanceledException
-                    // handler, which changes no state.
+                    // handler, which reports a timeout as a failure unless the form is closing.
                     timeout.CancelAfter(TimeSpan.FromSeconds(8));
                     MachineAccessFetchResult fetched = await HostTelemetry.Shared
                         .FetchMachineAccessAsync(validatedMcuUid, timeout.Token);
@@ -157,7 +157,15 @@ namespace SyneRex
                     });
                 }
             }
-            catch (OperationCanceledException) { return; }
+            catch (OperationCanceledException)
+            {
+                if (_machineAccessLifetime.IsCancellationRequested)
+                    return;
+                RunOnUi(() => CompleteMachineAccessFailure(
+                    null,
+                    "同步超时",
+                    MachineAccessPhase.Failed));
+            }
             catch (Exception ex)
             {
                 string error = SafeMachineAccessError(ex.Message, "未知同步错误");
