@@ -139,7 +139,7 @@ namespace SyneRex
             _serverEditorReady = true;
             await Task.CompletedTask;
         }
-        catch (Exception ex) { SetEditorSaveStatus("读取内容初始化失败：" + ex.Message); }
+        catch (Exception ex) { _serverEditorReady = false; SetEditorSaveStatus("读取内容初始化失败：" + ex.Message); }
         finally { _editorServerBusy = false; }
     }
     private async Task<bool> LoadAndResolveDraftsAsync(HostMachineUserDataStore client, Guid machine)
