@@ -187,10 +187,10 @@ namespace SyneRex
                 entry.Zh = newZh;
             }
 
-            // English is rewritten whenever Chinese was migrated, even if the English was
-            // customised, so the two languages stay a matching pair; otherwise it moves only when
-            // blank or equal to oldEn.
-            if (zhIsOldDefault || string.IsNullOrWhiteSpace(entry.En) || string.Equals(entry.En.Trim(), oldEn, StringComparison.Ordinal))
+            // English is rewritten whenever Chinese was migrated to a different text, even if the
+            // English was customised, so the two languages stay a matching pair; otherwise it
+            // moves only when blank or equal to oldEn.
+            if ((zhIsOldDefault && !string.Equals(oldZh, newZh, StringComparison.Ordinal)) || string.IsNullOrWhiteSpace(entry.En) || string.Equals(entry.En.Trim(), oldEn, StringComparison.Ordinal))
             {
                 entry.En = newEn;
             }
