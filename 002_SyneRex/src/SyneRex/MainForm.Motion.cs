@@ -599,6 +599,7 @@ namespace SyneRex
                     total++;
 
                     bool found = false;
+                    var foundSize = patternSize;
                     OpenCvSharp.Point2f[] centers = null;
 
                     // =========================
@@ -618,8 +619,8 @@ namespace SyneRex
                         found = false;
 
                                     // 2. 再用 SimpleBlobDetector 检测亮点
-                                    var patternCirGrid = new OpenCvSharp.Size(5, 4); // 5 列 4 行（方形板）
-                                    var patternCirGrid45 = new OpenCvSharp.Size(4, 5); // 4 列 5 行（方形板）
+                                    var patternCirGrid = patternSize; // cols 列 rows 行
+                                    var patternCirGrid45 = new OpenCvSharp.Size(rows, cols); // 行列互换
                                     var bp = new OpenCvSharp.SimpleBlobDetector.Params
                                     {
                                         FilterByArea = true,
@@ -645,13 +646,14 @@ namespace SyneRex
                                         );
                                     if (!found)
                                     {
-                                        // 再试 4 列 5 行
+                                        // 再试行列互换
                                         found = OpenCvSharp.Cv2.FindCirclesGrid(
                                             gray,
                                             patternCirGrid45,
                                             out centers,
                                             OpenCvSharp.FindCirclesGridFlags.SymmetricGrid
                                         );
+                                        if (found) foundSize = patternCirGrid45;
                                     }
                         
                     }
@@ -666,7 +668,7 @@ namespace SyneRex
                         // calibImgs sees the overlay.
                         OpenCvSharp.Cv2.DrawChessboardCorners(
                             srcImg,
-                            patternSize,
+                            foundSize,
                             centers,
                             true);
                     }
