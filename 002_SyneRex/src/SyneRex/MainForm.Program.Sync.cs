@@ -104,8 +104,9 @@ public partial class MainForm
             SetStatus("全局变量清零失败");
             return false;
         }
-        // The grid is zeroed only after the controller confirms the clear. It assumes row 0
-        // already exists.
+        // The grid is zeroed only after the controller confirms the clear. Row 0 is created
+        // first if it does not exist yet.
+        if (dgvGlobalVariables.Rows.Count == 0) dgvGlobalVariables.Rows.Add();
         for (int i = 0; i < ProgramVariableCount; i++)
         {
             dgvGlobalVariables.Rows[0].Cells[i].Value = "0";
