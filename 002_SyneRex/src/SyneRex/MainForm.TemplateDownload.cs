@@ -52,22 +52,26 @@ public partial class MainForm
         }
         // Waits up to 30 seconds, polling every 100 ms, for the startup MCU read to finish before
         // rechecking the busy states.
+        _templateDownloadInProgress = true;
         DateTime waitDeadline = DateTime.UtcNow.AddSeconds(30);
         while (_startupMcuLoadInProgress && DateTime.UtcNow < waitDeadline)
             await Task.Delay(100);
         if (_startupMcuLoadInProgress || _editorServerBusy || serial?.IsFirmwareUpdateInProgress == true)
         {
             AppMessageBox.Show(this, "机器数据读取、数据库写入或固件升级尚未完成，请稍后重试。", "下载整机模板", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            _templateDownloadInProgress = false;
             return;
         }
         if (serial is not { IsPortOpen: true, IsConnected: true })
         {
             AppMessageBox.Show(this, "目标 MCU 已断开连接。", "下载整机模板", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            _templateDownloadInProgress = false;
             return;
         }
         if (!HostAccountContext.HasPermission("MACHINE.CONFIGURE"))
         {
             AppMessageBox.Show(this, "当前角色没有修改机器配置的权限。", "下载整机模板", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            _templateDownloadInProgress = false;
             return;
         }
         string routeDetail = string.IsNullOrWhiteSpace(_machineConnectionEndpoint)
@@ -79,7 +83,7 @@ public partial class MainForm
             _connectedMcuUid,
             routeDetail);
         if (AppMessageBox.Show(this, warning, "下载整机模板",
-                MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+                MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { _templateDownloadInProgress = false; return; }
         // Only a download that had to take configuration mode itself stops the machine and exits
         // configuration mode afterwards.
         bool enterBackendConfigMode = !HostOwnsConfigurationMode();
@@ -134,6 +138,8 @@ public partial class MainForm
             // Waits for any pending save even on failure so the status and message reflect the
             // finished state; written parts are not rolled back.
             await _mcuSaveCompletion;
+            if (enterBackendConfigMode && HostOwnsConfigurationMode())
+                TryExitOwnedConfigurationMode(out _);
             SetStatus("整机模板下载未完成：" + exception.Message);
             AppMessageBox.Show(
                 this,
