@@ -399,8 +399,8 @@ public partial class MainForm
       /// <summary>
       /// Gates every command sent to the controller. It fails with a status message when the port
       /// is not open or not connected. Run and step commands are refused while any
-      /// mode-incompatible instruction remains. While the slot 10 restore is pending, only load
-      /// commands are let through.
+      /// mode-incompatible instruction remains. While the slot 10 restore is pending, only load,
+      /// stop and pause commands are let through.
       /// </summary>
       private bool SendProgramControlCommand(CMD_ID_LONG cmd, byte[]? param = null, int timeoutMs = CMD_TIMEOUT_MS)
       {
@@ -423,7 +423,8 @@ public partial class MainForm
             }
             if (_functionDebugRestorePending && !_functionDebugActive
                 && cmd != CMD_ID_LONG.LOAD_PROGRAM && cmd != CMD_ID_LONG.LOAD_PROGRAM_DATA
-                && cmd != CMD_ID_LONG.LOAD_PROJECT && cmd != CMD_ID_LONG.LOAD_PROJECT_TEXT)
+                && cmd != CMD_ID_LONG.LOAD_PROJECT && cmd != CMD_ID_LONG.LOAD_PROJECT_TEXT
+                && cmd != CMD_ID_LONG.PROGRAM_STOP_ALL && cmd != CMD_ID_LONG.CMD_PROGRAM_STOP && cmd != CMD_ID_LONG.SHORT_PAUSE)
             {
                   SetStatus("槽10原任务尚未恢复，已禁止运行类命令；请重新连接后先完成恢复");
                   return false;
