@@ -295,11 +295,13 @@ namespace SyneRex
                 // TickCount64 is used so the 200 ms deadline is unaffected by wall-clock changes
                 // and does not wrap.
                 long deadline = Environment.TickCount64 + 200;
-                while (Environment.TickCount64 < deadline)
+                while (Environment.TickCount64 < deadline && got < resp.Length)
                 {
-                    // Waits only until a minimal frame's worth of bytes is buffered, then reads
-                    // whatever has arrived so far, up to 64 bytes.
-                    if (_port.BytesToRead >= 5) break;
+                    // Collects bytes until the frame length given by the byte count (or a 5-byte
+                    // exception reply) has arrived, up to 64 bytes.
+                    while (_port.BytesToRead > 0 && got < resp.Length)
+                        resp[got++] = (byte)_port.ReadByte();
+                    if (got >= 5 && got >= (resp[1] == request[1] ? 5 + resp[2] : 5)) break;
                     Thread.Sleep(1);
                 }
                 while (_port.BytesToRead > 0 && got < resp.Length)
