@@ -37,7 +37,7 @@ namespace SyneRex
                 CultureInfo cultureInfo = culture ?? CultureInfo.CurrentCulture;
                 // Tries the given culture first, then the invariant culture. This means "1.5" is
                 // still accepted where comma is the decimal separator.
-                if (double.TryParse(trimmed, NumberStyles.Float | NumberStyles.AllowThousands, cultureInfo, out double result) ||
+                if (double.TryParse(trimmed, NumberStyles.Float, cultureInfo, out double result) ||
                     double.TryParse(trimmed, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                     return result;
             }
