@@ -742,7 +742,7 @@ internal static class McuFirmwareUpdater
         // BootInfo payload layout: status 1; state; application valid; write protected; size, CRC
         // and resume offset as 32-bit big-endian values at bytes 4, 8 and 12; and a version of up
         // to 16 bytes at byte 16, ended by a NUL byte or the end of the field.
-        if (payload.Length < 33 || payload[0] != 1)
+        if (payload.Length < 32 || payload[0] != 1)
         {
             return null;
         }
