@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Ports;
+using System.Text.RegularExpressions;
 
 namespace Velnetra.EspProvisioningTool;
 
@@ -337,6 +338,10 @@ internal sealed class BridgeSelfTestForm : Form
         {
             ShowTestFailure("自检超时。请确认 ESP 已连接本窗口使用的测试 Server 端口。 ");
         }
+        catch (OperationCanceledException)
+        {
+            // The window is closing, so nothing is reported.
+        }
         catch (Exception ex)
         {
             ShowTestFailure(ex.Message);
@@ -402,9 +407,9 @@ internal sealed class BridgeSelfTestForm : Form
 
     private static byte[] ParseHexInput(string text, string fieldName)
     {
-        // Any character that is not a hex digit (spaces, commas, 0x prefixes' 'x') is dropped. For
-        // example, "0x55, AA" becomes "055AA", which is odd in length and is rejected.
-        var hex = new string(text.Where(Uri.IsHexDigit).ToArray());
+        // 0x prefixes are removed first, then any character that is not a hex digit (spaces, commas)
+        // is dropped. For example, "0x55, AA" becomes "55AA".
+        var hex = new string(Regex.Replace(text, @"\b0[xX]", "").Where(Uri.IsHexDigit).ToArray());
         if (hex.Length == 0) throw new InvalidOperationException($"{fieldName}不能为空。 ");
         if ((hex.Length & 1) != 0) throw new InvalidOperationException($"{fieldName}的HEX字符数量必须为偶数。 ");
         // 4096 hex characters = 2048 bytes, the largest frame allowed.
