@@ -460,10 +460,11 @@ public partial class MainForm : Form
             ssidComboBox.SelectedItem = sameSsid;
         else
             ssidComboBox.Text = string.IsNullOrWhiteSpace(previous) && choices.Length > 0 ? choices[0].Ssid : previous;
-        // Selecting the first row raises SelectedIndexChanged, which also sets the SSID text and
-        // the channel.
-        if (choices.Length > 0)
-            wifiNetworksListView.Items[0].Selected = true;
+        // Selecting the kept SSID's row, or the first row when the box was empty, raises
+        // SelectedIndexChanged, which also sets the SSID text and the channel.
+        int selectedIndex = sameSsid != null ? Array.IndexOf(choices, sameSsid) : string.IsNullOrWhiteSpace(previous) ? 0 : -1;
+        if (selectedIndex >= 0 && selectedIndex < choices.Length)
+            wifiNetworksListView.Items[selectedIndex].Selected = true;
     }
 
     private void SelectNetworkFromList()
