@@ -415,22 +415,22 @@ internal sealed class MachineRuntimeSession
                 error = "机器的新通信通道正在完成注册，请稍后再打开 HOST。";
                 return false;
             }
+            IMachineChannelConnection? connectionToUse = _activeConnection;
             if (preferredConnection is not null)
             {
-                IMachineChannelConnection? connectionToUse = ResolveApprovedConnectionLocked(preferredConnection);
+                connectionToUse = ResolveApprovedConnectionLocked(preferredConnection);
                 if (connectionToUse is null)
                 {
                     error = "选择的通信通道已经离线或未批准。";
                     return false;
                 }
-                _activeConnection = connectionToUse;
             }
-            if (_activeConnection is not { IsApproved: true })
+            if (connectionToUse is not { IsApproved: true })
             {
                 error = "机器当前没有可用的在线控制通道。";
                 return false;
             }
-            channel = _activeConnection;
+            channel = connectionToUse;
             _protocolSessionActive = true;
             _remoteProtocolSessionActive = remote;
         }
@@ -467,6 +467,7 @@ internal sealed class MachineRuntimeSession
                     : "所选通道未能取得 MCU 控制权：" + handshakeError;
                 return false;
             }
+            lock (_sync) _activeConnection = channel;
         }
         finally { _commandGate.Release(); }
 
