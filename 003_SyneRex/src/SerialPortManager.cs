@@ -1171,7 +1171,17 @@ namespace SyneRex
             try
             {
                 if (received.Length == 0) return;
-                _log.LogHex("RX-", received);
+                // Replies to the network-profile read and ESP tunnel may carry
+                // network settings, so they are logged without their bytes.
+                byte waiting = _waitingCmd;
+                if (waiting == 0x35 || waiting == 0x37)
+                {
+                    _log.Log("RX-", $"bytes={received.Length} payload=REDACTED");
+                }
+                else
+                {
+                    _log.LogHex("RX-", received);
+                }
                 RaiseComLog($"RX bytes={received.Length} via {_transport.DisplayName}");
                 OnRawBytesReceived?.Invoke(received);
 
