@@ -300,9 +300,9 @@ internal sealed class UpdateEngine
         long existingLength = File.Exists(partialPath)
             ? new FileInfo(partialPath).Length
             : 0L;
-        // A .partial file longer than the signed size cannot be a prefix of the Setup, so the
+        // A .partial file at or beyond the signed size leaves nothing to resume, so the
         // download starts over.
-        if (existingLength < 0 || existingLength > package.SizeBytes)
+        if (existingLength < 0 || existingLength >= package.SizeBytes)
         {
             TryDeleteFile(partialPath);
             existingLength = 0;
@@ -483,12 +483,15 @@ internal sealed class UpdateEngine
             await process.WaitForExitAsync(timeout.Token);
         }
         catch (OperationCanceledException)
-            when (!cancellationToken.IsCancellationRequested)
         {
             if (!process.HasExited)
             {
                 process.Kill(entireProcessTree: true);
                 process.WaitForExit(HostGracefulExitTimeoutMs);
+            }
+            if (cancellationToken.IsCancellationRequested)
+            {
+                throw;
             }
             throw new TimeoutException(
                 "Setup did not finish within the allowed time.");
