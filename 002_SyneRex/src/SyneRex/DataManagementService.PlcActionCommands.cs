@@ -1053,7 +1053,9 @@ namespace SyneRex
                 return false;
             }
 
-            return !TryParseProgramYOutputIndex(text?.Trim(), out var yIndex) ||
+            // Only a Y-prefixed input is a Y output; a bare number is a variable.
+            return text?.Trim().StartsWith("Y", StringComparison.OrdinalIgnoreCase) != true ||
+                   !TryParseProgramYOutputIndex(text.Trim(), out var yIndex) ||
                    TryValidateProgramYOutputCapability(yIndex, "JUMP_IF_INPUT", out error);
         }
 
