@@ -51,9 +51,10 @@ namespace Velnetra.EspProvisioningTool
 
         private static byte[] ParseHex(string text)
         {
-            // Every non-hex character is dropped first, so separators like spaces, colons or
-            // dashes are allowed. Input with no hex digits gives an empty array, not an error.
-            var digits = new string(text.Where(Uri.IsHexDigit).ToArray());
+            // 0x prefixes are removed, then every non-hex character is dropped, so separators like
+            // spaces, colons or dashes are allowed. Input with no hex digits gives an empty array,
+            // not an error.
+            var digits = new string(System.Text.RegularExpressions.Regex.Replace(text, @"\b0[xX]", "").Where(Uri.IsHexDigit).ToArray());
             if (digits.Length == 0)
             {
                 return [];
