@@ -347,6 +347,14 @@ public sealed class RunControlTests
         AssertText(window.Status, "电机动作未完成", "motor action is not complete");
         Assert.Equal("Stopped", window.State(0));
 
+        // While slot 10's own task waits to be restored, a run is refused but a stop still goes out.
+        window.Set("_functionDebugRestorePending", true);
+        window.Sent();
+        window.Click("btnOperationRun");
+        window.Click("btnOperationStop");
+        AssertSent(window, Frame(MotionCommandId.PROGRAM_STOP_ALL));
+        window.Set("_functionDebugRestorePending", false);
+
         // A locked machine sends no motion at all.
         window.Set("_machineAccessLocked", true);
         window.Call("ApplyMachineAccessCommandGate");
