@@ -6,7 +6,7 @@
 // host frames for this board, which reports its MCU ID there once the ESP is connected; a
 // configuration session held there ends when that server connection is lost or replaced.
 // Layouts: the tunnel ops and the save session are SerialPortManager's; the 0x36 status, the 0x37
-// profile and the saved profile are the provisioning tool's (EspProvisioningTool/MainForm.4.cs
+// profile and the saved profile are the provisioning tool's (EspProvisioningTool/MainForm.McuSession.cs
 // DescribeMcuWirelessStatus, ApplyMcuNetworkProfile, BuildMcuNetworkProfile).
 using System.Buffers.Binary;
 using System.IO.Hashing;

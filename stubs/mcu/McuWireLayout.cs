@@ -24,7 +24,7 @@ internal static class McuWireLayout
     internal const int SystemModeOffset = 85;     // SYSTEM_MODE, then CONFIG_OWNER
     internal const int MachineAccessOffset = 87;  // active state, pending state, active revision BE32
 
-    // Task state bytes (MainForm.26 ApplyProgramSlotStatesFromHeartbeat, MachineHeartbeatParser).
+    // Task state bytes (MainForm.ProjectText ApplyProgramSlotStatesFromHeartbeat, MachineHeartbeatParser).
     internal const byte TaskIdle = 0x00;
     internal const byte TaskRunning = 0x12;
     internal const byte TaskPaused = 0x22;
@@ -39,7 +39,7 @@ internal static class McuWireLayout
     /// error summary, which the stand-in always sends.</summary>
     internal const byte EmergencyStopSystemError = 1;
 
-    /// <summary>Config owner byte of the UART a host speaks on (MainForm.6 GetConnectedConfigOwner).</summary>
+    /// <summary>Config owner byte of the UART a host speaks on (MainForm.ConfigModeSession GetConnectedConfigOwner).</summary>
     internal static CONFIG_OWNER OwnerOfPort(byte port) => port switch
     {
         0 => CONFIG_OWNER.UART1,
@@ -56,8 +56,8 @@ internal static class McuWireLayout
 
     // ---- Configuration records. CONFIG_WRITE [type, count, index, body…]; CONFIG_READ [type] or
     // [type, index] answers [type, body…]: "the send layout without the count and index bytes"
-    // (MainForm.17/.21). CONFIG_READ [HOME_PROFILE, 0xFF] answers [HOME_PROFILE, format byte] (MainForm.21
-    // CheckHomeProfileFirmware). The factory records below are the values MainForm.15
+    // (MainForm.McuConfigRecords/.HomeProfile). CONFIG_READ [HOME_PROFILE, 0xFF] answers [HOME_PROFILE, format byte] (MainForm.HomeProfile
+    // CheckHomeProfileFirmware). The factory records below are the values MainForm.DisplayNameEditor
     // CreateDefaultMotionSystemConfig starts from.
 
     /// <summary>Factory bodies by (type, index).</summary>
@@ -65,7 +65,7 @@ internal static class McuWireLayout
     {
         var records = new Dictionary<(byte, byte), byte[]>
         {
-            // 0x07: 26 words, the 105-byte layout of MainForm.17 TryApplyMotorSpeedConfigPayload: start,
+            // 0x07: 26 words, the 105-byte layout of MainForm.McuConfigRecords TryApplyMotorSpeedConfigPayload: start,
             // end, acceleration, home search, backoff, latch, home init enabled, X, Y, Z, R, run end
             // enabled, X, Y, Z, R, axis max X, Y, Z, (R), vision, arc acceleration, pulse equivalent,
             // reset rate, R angle pulse equivalent, pause deceleration.
@@ -75,7 +75,7 @@ internal static class McuWireLayout
             [((byte)DATA_TYPE.MOTION_RATE_LIMIT, 0)] = Words(10000, 32000, 32000, 32000, 32000),
             // 0x0A: CNC interpolation, R axis, R limit, auto multi-axis reset (17-byte reply).
             [((byte)DATA_TYPE.MACHINE_MODE, 0)] = Words(0, 0, 0, 0),
-            // 0x0B: protocol port Uart3 (2), trace port Uart1 (0) (MainForm.30 MtgmCommPort).
+            // 0x0B: protocol port Uart3 (2), trace port Uart1 (0) (MainForm.LookupTables MtgmCommPort).
             [((byte)DATA_TYPE.COMM_PORT, 0)] = Words(2, 0),
             // 0x0D: default rates of motors 0..7.
             [((byte)DATA_TYPE.MOTOR_DEFAULT_RATE, 0)] = Words(4000, 4000, 4000, 4000, 4000, 4000, 4000, 4000),
@@ -99,7 +99,7 @@ internal static class McuWireLayout
         return bytes;
     }
 
-    // ---- Project text (MainForm.25/.26): CONFIG_WRITE [PROJECT_TEXT, chunkCount, chunkIndex, object
+    // ---- Project text (MainForm.ProjectText.Image/.ProjectText): CONFIG_WRITE [PROJECT_TEXT, chunkCount, chunkIndex, object
     // type, object index, total BE16, offset BE16, length, data ≤ 70]; CONFIG_READ [PROJECT_TEXT, object
     // type, object index, bank (0 newest, 1 A, 2 B), offset BE16, chunk limit] answers [PROJECT_TEXT,
     // type, index, bank, total BE16, offset BE16, count, data]. A completed write goes to the bank
@@ -127,7 +127,7 @@ internal static class McuWireLayout
     internal const int ImageWriteHeaderBytes = 8;
     internal const byte FunctionRecord = 41;
 
-    // ---- Flash fingerprints (MainForm.20): MCU_INFO [MCU_INFO_FEATURE_MASK] answers [1, 1, mask];
+    // ---- Flash fingerprints (MainForm.McuUpgrade): MCU_INFO [MCU_INFO_FEATURE_MASK] answers [1, 1, mask];
     // MCU_INFO [MCU_INFO_FLASH_IMAGE_SIGNATURE, kind, index] answers [2, kind, index, size BE16,
     // CRC-32 LE]. Kinds: 1 program slot, 2 point table, object type + 2 for project text.
     internal const byte FeatureFlashFingerprints = 0x20;
@@ -135,26 +135,26 @@ internal static class McuWireLayout
     internal const byte FingerprintPointTable = 2;
 
     // CONFIG_READ [QueryFeatureFlags] answers [16, 1, flags]: conditional wait 1, wait without
-    // output 4, timer control 8, wait error codes 16 (MainForm.27, MainForm.TimerTask).
+    // output 4, timer control 8, wait error codes 16 (MainForm.ServerDrafts, MainForm.TimerTask).
     internal const byte ProgramFeatureFlags = 1 | 4 | 8 | 16;
 
-    // ---- Program control (host: MainForm.RunControl, MainForm.4).
+    // ---- Program control (host: MainForm.RunControl, MainForm.InstructionTest).
     //   RUN [slot, mode]: mode 1 runs once, 2 repeats (MainForm.cs PROGRAM_RUN_ALL_MODE_SINGLE /
     //       _CONTINUOUS); slot 0xFF runs every kept slot 0..9. Refused (DENY_MOTOR_NOT_IDLE) while
     //       a motor test runs, as STEP is.
-    //   STEP [slot, row BE32] answers [done, next row BE32] (MainForm.4).
+    //   STEP [slot, row BE32] answers [done, next row BE32] (MainForm.InstructionTest).
     //   SHORT_PAUSE, RESUME: [slot] for one task, [] for all; RESUME is busy while an error is active.
-    //   CMD_PROGRAM_STOP [slot] (MainForm.4); PROGRAM_STOP_ALL, RUN_OR_RESUME, CONTROLLED_STOP,
+    //   CMD_PROGRAM_STOP [slot] (MainForm.InstructionTest); PROGRAM_STOP_ALL, RUN_OR_RESUME, CONTROLLED_STOP,
     //   EMERGENCY_STOP, SYSTEM_RESET, SYSTEM_REINITIALIZE: [].
     //   OUTPUT_6_SET [Y index, value]: 0 close, 1 open, 2 toggle (MainForm.cs IO_SWITCH_*).
-    //   ACK_ERROR [action, …] (MainForm.18/.28/.Firmware): 2 ends all tasks, 1 and 3 continue; a
+    //   ACK_ERROR [action, …] (MainForm.Heartbeat/.SystemReinitialize/.Firmware): 2 ends all tasks, 1 and 3 continue; a
     //   stop (any of the stops above) ends the alarms with the tasks.
     //   Errors go in the heartbeat's compact error summary: byte 76 is 0, bytes 77..84 hold the
-    //   active codes (0 = none); GET_ERROR_LIST stays empty (MainForm.18).
+    //   active codes (0 = none); GET_ERROR_LIST stays empty (MainForm.Heartbeat).
     //   Notice TEST_PRECISION [motor, 0, cycles BE16, done BE16, pulses BE32, early, compensated
-    //   (count BE16, average BE32, maximum BE32 each), exact count BE16] (MainForm.15).
+    //   (count BE16, average BE32, maximum BE32 each), exact count BE16] (MainForm.DisplayNameEditor).
     //   CONFIG_READ [QueryTaskTimers, slot] answers [0x11, 1, slot, 4, 4 × (index, state, 0, 0,
-    //   value LE32, preset LE32)]; state 1 timing, 3 expired, 4 paused, 8 stopped (MainForm.28).
+    //   value LE32, preset LE32)]; state 1 timing, 3 expired, 4 paused, 8 stopped (MainForm.SystemReinitialize).
     internal const byte RunOnce = 1;
     internal const byte RunRepeat = 2;
     internal const byte AllSlots = 0xFF;
@@ -173,7 +173,7 @@ internal static class McuWireLayout
     internal const byte TimerControlRecord = 52;
 
     /// <summary>Rows of a program slot image's task: a 20-byte header whose uint32 LE at 8 counts the
-    /// bytes after it, then records whose byte 1 is their length (MainForm.27, MainForm.TimerTask);
+    /// bytes after it, then records whose byte 1 is their length (MainForm.ServerDrafts, MainForm.TimerTask);
     /// the task's rows end where the first function record (op 41, MainForm.ProgramImage) begins.</summary>
     internal static int CountProgramRecords(byte[] image)
     {
@@ -193,7 +193,7 @@ internal static class McuWireLayout
         return -1;
     }
 
-    // ---- Vision compensation (host: MainForm.3). A running task that reaches REQUEST_ROI_OFFSET (op 8,
+    // ---- Vision compensation (host: MainForm.RoiManagement). A running task that reaches REQUEST_ROI_OFFSET (op 8,
     // ROI id uint32 LE at 4 of the record, MainForm.Operation.Serialization) sends ROI_OFFSET_REQUEST
     // [slot, ROI id BE32] unasked (type 0x05); the host answers with ROI_OFFSET [1, 1, requested ROI
     // BE32, ROI BE32, dX BE32, dY BE32, dA×10 BE32] (pulses; ROI 0 and zeros when it has no offset).

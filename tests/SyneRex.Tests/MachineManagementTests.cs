@@ -134,7 +134,7 @@ public sealed class MachineManagementTests
 
             // 运行 and 停机 work again (the stop waits for the board's heartbeat to say so). New runs
             // need the machine's access verified, which a controller window opened on it does
-            // (MainForm.23 ApplyMachineAccessCommandGate): that window's part is played here.
+            // (MainForm.MachineAccess ApplyMachineAccessCommandGate): that window's part is played here.
             ProtocolManager(form, Machine()).BlockNewMotionCommands = false;
             GridAction(form, grid, Machine(), "runPause");
             WindowDriver.Pump(1);

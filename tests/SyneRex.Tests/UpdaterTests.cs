@@ -110,7 +110,7 @@ public sealed class UpdaterTests
 
 /// <summary>A release (2.0.1 unless told) on the update server stand-in (the Setup stand-in as its
 /// Setup), and app folders of version 1.0.0 beside it. The Setup installs a small host that records its
-/// arguments and confirms a post-update start as Program.3.cs does.</summary>
+/// arguments and confirms a post-update start as Program.HostStartup.cs does.</summary>
 internal sealed class UpdateRelease : IDisposable
 {
     private const string HostSource = """

@@ -1,7 +1,7 @@
 // MCU protocol ids used by the controller window (SyneRex.MainForm), in one place so that the MCU
 // stand-in (stubs/) takes the same values. Where the code shows a value (a literal command byte,
 // a cast, a payload byte, SerialPortManager, MachineRunInterlock or the machine simulator in
-// Program.2.cs), that value is used and its source is named; where nothing shows one, the member
+// MachineClientSimulator.cs), that value is used and its source is named; where nothing shows one, the member
 // has one distinct value of its own.
 global using CMD_ID_LONG = SyneRex.MotionCommandId;
 
@@ -15,14 +15,14 @@ namespace SyneRex;
 public enum MotionCommandId : byte
 {
     HANDSHAKE = 0x01,              // SerialPortManager handshake, simulator
-    CONFIG_WRITE = 0x03,           // configuration records (MainForm.17/.19/.26)
+    CONFIG_WRITE = 0x03,           // configuration records (MainForm.McuConfigRecords/.RoiRecords/.ProjectText)
     CONFIG_READ = 0x04,            // configuration read, sub-command first (UartCommand)
     RESET_COUNT = 0x05,            // simulator: counter baseline reset
     PORT_DISCOVER = 0x06,          // SerialPortManager discovery
     PORT_CLAIM = 0x07,             // SerialPortManager claim
-    ROI_OFFSET = 8,                // MainForm.3 ROI offset reply
-    MOVE_TO = 9,                   // Jog, MainForm.2 move to ROI
-    HOME = 10,                     // MainForm.2 home, result handled in OnSerialCommandResult
+    ROI_OFFSET = 8,                // MainForm.RoiManagement ROI offset reply
+    MOVE_TO = 9,                   // Jog, MainForm.Calibration move to ROI
+    HOME = 10,                     // MainForm.Calibration home, result handled in OnSerialCommandResult
     RUN = 11,
     ROI_OFFSET_REQUEST = 12,       // sent by the MCU (OnSerialCommandFromMcu)
     STEP = 13,
@@ -32,7 +32,7 @@ public enum MotionCommandId : byte
     PROGRAM_STOP_ALL = 16,
     LOAD_PROGRAM = 17,
     OUTPUT_6_SET = 18,
-    TEST_PRECISION = 19,           // MainForm.2 precision test result
+    TEST_PRECISION = 19,           // MainForm.Calibration precision test result
     LOAD_PROGRAM_DATA = 20,
     LOAD_PROJECT = 21,
     LOAD_PROJECT_TEXT = 22,
@@ -42,22 +42,22 @@ public enum MotionCommandId : byte
     MOTOR_TEST_RUN = 23,           // mainform.Config.Motors
     MOTOR_TEST_STOP = 24,          // mainform.Config.Motors
     POINT_ST_CMD = 25,
-    HOME_MOTOR = 26,               // MainForm.4 post-reset homing
+    HOME_MOTOR = 26,               // MainForm.InstructionTest post-reset homing
     GLOBAL_VARIABLES = 27,         // MainForm.Program.Sync read/write/clear
     RUN_OR_RESUME = 0x20,          // MachineRuntimeSession, simulator
-    EMERGENCY_STOP = 0x21,         // MachineRuntimeSession, MainForm.28 (inside a 0x01 frame)
+    EMERGENCY_STOP = 0x21,         // MachineRuntimeSession, MainForm.SystemReinitialize (inside a 0x01 frame)
     SHORT_PAUSE = 0x23,            // MachineRuntimeSession, simulator
     RESUME = 0x25,                 // run-start id next to pause
-    SYSTEM_RESET = 0x26,           // MachineRuntimeSession, MainForm.2 ApplySystemResetCommandResult
-    SYSTEM_RESET_STARTED = 0x27,   // sent by the MCU (SerialPortManager, MainForm.2)
+    SYSTEM_RESET = 0x26,           // MachineRuntimeSession, MainForm.Calibration ApplySystemResetCommandResult
+    SYSTEM_RESET_STARTED = 0x27,   // sent by the MCU (SerialPortManager, MainForm.Calibration)
     GET_ERROR_LIST = 40,
-    ACK_ERROR = 41,                // MainForm.28/.Firmware continue or end after an alarm
+    ACK_ERROR = 41,                // MainForm.SystemReinitialize/.Firmware continue or end after an alarm
     ENTER_CONFIG_MODE = 0x2A,      // SerialPortManager
     EXIT_CONFIG_MODE = 0x2B,       // SerialPortManager, MainForm.PointMatrixTemplates
     CONFIG_MODE_KEEPALIVE = 44,    // MainForm.SequenceProgram keep-alive, owner byte
     FIRMWARE_INFO = 45,            // McuFirmwareUpdater: running application version
     ENTER_BOOTLOADER = 46,         // McuFirmwareUpdater
-    QUERY_MACHINE_ACCESS = 47,     // MainForm.23
+    QUERY_MACHINE_ACCESS = 47,     // MainForm.MachineAccess
     SYSTEM_REINITIALIZE = 49,
     PORT_ROLE_QUERY = 0x32,        // SerialPortManager, simulator
     CONTROLLED_STOP = 0x33,        // MachineRuntimeSession, simulator
@@ -125,7 +125,7 @@ public enum DENY_REASON : byte
     DENY_PROG_SESSION_DISABLED = 9,
 }
 
-/// <summary>Error and monitor commands (MainForm.18).</summary>
+/// <summary>Error and monitor commands (MainForm.Heartbeat).</summary>
 public enum Command : byte
 {
     GET_ERROR_LIST = MotionCommandId.GET_ERROR_LIST,
@@ -150,7 +150,7 @@ public enum MCU_COMMAND : byte
     MCU_CMD_GET_MCU_INFO = MotionCommandId.MCU_INFO,
 }
 
-/// <summary>Sub-commands of MCU_CMD_GET_MCU_INFO; the reply echoes the sub-command first (MainForm.20).</summary>
+/// <summary>Sub-commands of MCU_CMD_GET_MCU_INFO; the reply echoes the sub-command first (MainForm.McuUpgrade).</summary>
 public enum MCU_SUB_CMD : byte
 {
     MCU_INFO_FEATURE_MASK = 1,
@@ -169,22 +169,22 @@ public enum MTGM_AXIS : uint
 /// <summary>First byte of a configuration record (CONFIG_WRITE / CONFIG_READ).</summary>
 public enum DATA_TYPE : byte
 {
-    MOTION_SPEED = 0x06,           // MainForm.17 TryApplyMotorSpeedConfigPayload
-    MOTION_BASE = 0x07,            // MainForm.17 RequestMotorSpeedConfigFromMcu
-    MOTION_RATE_LIMIT = 0x09,      // MainForm.17
-    MACHINE_MODE = 0x0A,           // MainForm.17, SerialPortManager.ProbeApplicationReadiness
-    COMM_PORT = 0x0B,              // MainForm.17 SendCommPortConfig
-    SYSTEM_BUTTON = 0x0C,          // MainForm.17 SendSystemButtonConfig
-    MOTOR_DEFAULT_RATE = 0x0D,     // MainForm.17 SendRunMotorDefaultRateConfig
-    PROJECT_TEXT = 0x0E,           // MainForm.25/.26 project text chunks
-    HOME_PROFILE = 0x0F,           // MainForm.17 TryApplyHomeProfilePayload
+    MOTION_SPEED = 0x06,           // MainForm.McuConfigRecords TryApplyMotorSpeedConfigPayload
+    MOTION_BASE = 0x07,            // MainForm.McuConfigRecords RequestMotorSpeedConfigFromMcu
+    MOTION_RATE_LIMIT = 0x09,      // MainForm.McuConfigRecords
+    MACHINE_MODE = 0x0A,           // MainForm.McuConfigRecords, SerialPortManager.ProbeApplicationReadiness
+    COMM_PORT = 0x0B,              // MainForm.McuConfigRecords SendCommPortConfig
+    SYSTEM_BUTTON = 0x0C,          // MainForm.McuConfigRecords SendSystemButtonConfig
+    MOTOR_DEFAULT_RATE = 0x0D,     // MainForm.McuConfigRecords SendRunMotorDefaultRateConfig
+    PROJECT_TEXT = 0x0E,           // MainForm.ProjectText.Image/.ProjectText project text chunks
+    HOME_PROFILE = 0x0F,           // MainForm.McuConfigRecords TryApplyHomeProfilePayload
 }
 
 /// <summary>Program operations under CONFIG_READ; SerialPortManager.TryReadTaskTimers sends 0x11 and the slot.
 /// The payload layouts of the image reads are in stubs/mcu/McuWireLayout.cs (the MCU stand-in).</summary>
 public enum ProgramOpApi : byte
 {
-    QueryFeatureFlags = 0x10,      // MainForm.27/.TimerTask capability query 16
+    QueryFeatureFlags = 0x10,      // MainForm.ServerDrafts/.TimerTask capability query 16
     QueryTaskTimers = 0x11,
     ReadProgramSlotImage = 0x12,   // chunked reads of the program slot and point table images
     ReadPointTableImage = 0x13,

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace SyneRex;
 
 // Members of MainForm that its files call and that stood nowhere: the closure contexts of the
-// lifted local functions in MainForm.31.cs with the names their callers use, renamed constants,
+// lifted local functions in MainForm.ParamRowBuilders.cs with the names their callers use, renamed constants,
 // calls to methods that nothing else called, and the members the issues wrote here.
 public partial class MainForm
 {
@@ -15,7 +15,7 @@ public partial class MainForm
     private bool _editorDraftSaveInProgress;
     private readonly HostMachineUserDataStore _hostMachineUserDataStore = new();
 
-    #region Closure contexts of the lifted local functions (MainForm.31.cs)
+    #region Closure contexts of the lifted local functions (MainForm.ParamRowBuilders.cs)
 
     private struct ProgramParamGridContext
     {
