@@ -1,7 +1,7 @@
 // Stand-in (MCU board): the payload layouts the MCU stand-in speaks, in one place. Command ids come
 // from 002_SyneRex/src/SyneRex/McuProtocolIds.cs; frames are SerialPortManager's. Where the host
 // builds or parses a payload today, the layout below is that code's (named); where the host side
-// is still pending (M3, M4, M6), the layout is the one written here, derived from the constants
+// is still pending, the layout is the one written here, derived from the constants
 // and the neighbouring commands it names, and the host side is to match it.
 using System.Buffers.Binary;
 

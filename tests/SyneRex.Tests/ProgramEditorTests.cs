@@ -6,7 +6,7 @@ using static SyneRex.Tests.WindowDriver;
 namespace SyneRex.Tests;
 
 /// <summary>
-/// The controller window's program editor (M5): parameter rows and step summaries per operation
+/// The controller window's program editor: parameter rows and step summaries per operation
 /// type in both languages, point offsets and generation, the function editor dialog and the
 /// operation grouping store. The editor methods run on a MainForm built without its constructor,
 /// holding only the grids and fields they use.

@@ -7,7 +7,7 @@ using static SyneRex.Tests.WindowDriver;
 namespace SyneRex.Tests;
 
 /// <summary>
-/// The controller window's transfers with the MCU (M4): slot images built and parsed for every
+/// The controller window's transfers with the MCU: slot images built and parsed for every
 /// operation type, chunked writes read back against a fed transport, and the window's download and
 /// read jobs against the MCU stand-in.
 /// </summary>

@@ -6,7 +6,7 @@ using static SyneRex.Tests.WindowDriver;
 namespace SyneRex.Tests;
 
 /// <summary>
-/// The controller window's run control (M6) over a fed transport: each button sends its frames and
+/// The controller window's run control over a fed transport: each button sends its frames and
 /// the task states follow; the buttons are enabled by connection, mode and permission; refusals
 /// say why. Against the MCU stand-in: a timed-out wait raises an alarm, whose dialog's choice is
 /// sent, and the task timers are read.

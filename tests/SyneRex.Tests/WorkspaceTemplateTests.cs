@@ -9,7 +9,7 @@ using static SyneRex.Tests.WindowDriver;
 namespace SyneRex.Tests;
 
 /// <summary>
-/// The controller window's workspace in the central database (M7): templates of each kind saved
+/// The controller window's workspace in the central database: templates of each kind saved
 /// from the window and loaded back, the blank-workspace rule, drafts kept and restored, and the
 /// consistency check between the database and the MCU stand-in.
 /// </summary>
