@@ -454,27 +454,27 @@ public sealed class EspSerialProvisioningClient : IAsyncDisposable
         var bssid = string.Join(":", value.AsSpan(3, 6).ToArray()
             .Select(item => item.ToString("X2")));
         var wifiSsidLength = value[9];
-        int configSource;
+        int wifiPasswordLength;
         // Version 1 has no byte at index 10, so the second string field is empty and the data
         // starts at 10. A version 2 value shorter than 11 bytes is rejected through the -1 value.
         if (profileVersion < 2)
-            configSource = 0;
+            wifiPasswordLength = 0;
         else if (value.Length < 11)
-            configSource = -1;
+            wifiPasswordLength = -1;
         else
-            configSource = value[10];
+            wifiPasswordLength = value[10];
         var offset = profileVersion >= 2 ? 11 : 10;
         if (wifiSsidLength > 32
-            || configSource < 0
-            || configSource > 63
-            || offset + wifiSsidLength + configSource > value.Length)
+            || wifiPasswordLength < 0
+            || wifiPasswordLength > 63
+            || offset + wifiSsidLength + wifiPasswordLength > value.Length)
         {
             throw new InvalidDataException("ESP-MCU配网信息中的SSID字段无效。");
         }
         var wifiSsid = Encoding.UTF8.GetString(value, offset, wifiSsidLength);
         offset += wifiSsidLength;
-        var wifiPassword = Encoding.UTF8.GetString(value, offset, configSource);
-        offset += configSource;
+        var wifiPassword = Encoding.UTF8.GetString(value, offset, wifiPasswordLength);
+        offset += wifiPasswordLength;
         var local = DecodeServer(value, ref offset);
         var remote = DecodeServer(value, ref offset);
         if (offset != value.Length)

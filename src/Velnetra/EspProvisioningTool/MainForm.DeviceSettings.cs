@@ -328,19 +328,19 @@ public partial class MainForm : Form
     {
         // The local endpoint is shown unless it is disabled and the backup is enabled; only then
         // does the backup fill the single visible row.
-        ServerEndpointSettings identity =
+        ServerEndpointSettings endpoint =
             settings.LocalServer.Enabled || !settings.RemoteServer.Enabled
                 ? settings.LocalServer
                 : settings.RemoteServer;
 
-        if (identity.Enabled && !string.IsNullOrWhiteSpace(identity.Host))
+        if (endpoint.Enabled && !string.IsNullOrWhiteSpace(endpoint.Host))
         {
             localServerEnabledCheckBox.Checked = true;
-            localServerHostTextBox.Text = identity.Host;
+            localServerHostTextBox.Text = endpoint.Host;
             // The stored port is clamped to the input's 1–65535 range. A port of 0 is shown as 1,
             // because assigning 0 would throw.
             localServerPortNumeric.Value = Math.Clamp(
-                identity.Port,
+                endpoint.Port,
                 (ushort)1,
                 (ushort)65535);
         }
