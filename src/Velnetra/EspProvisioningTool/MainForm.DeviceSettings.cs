@@ -526,7 +526,7 @@ public partial class MainForm : Form
 
     private static Button CreateMcuActionButton(string text, Color backColor)
     {
-        var button = new Button
+        return new Button
         {
             Text = text,
             AutoSize = true,
@@ -537,7 +537,6 @@ public partial class MainForm : Form
             UseVisualStyleBackColor = false,
             Margin = new Padding(4, 2, 4, 2)
         };
-        return button;
     }
 
     private async Task ResetWifiAsync()
