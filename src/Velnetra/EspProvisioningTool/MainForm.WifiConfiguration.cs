@@ -226,7 +226,7 @@ namespace Velnetra.EspProvisioningTool
             var client = new EspProvisioningClient();
             try
             {
-                await client.ConnectAsync(host, 80, cancellationToken);
+                await client.ConnectAsync(host, EspProvisioningClient.DefaultPort, cancellationToken);
                 return client;
             }
             catch
