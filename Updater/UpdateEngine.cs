@@ -193,8 +193,8 @@ internal sealed class UpdateEngine
         }
         catch
         {
-            // The outer catch restores only when a backup still exists. If the restore at 158 or
-            // 175 already moved the backup back, it no longer exists, and only the old host is
+            // The outer catch restores only when a backup still exists. If one of the restores
+            // above already moved the backup back, it no longer exists, and only the old host is
             // restarted.
             if (backupDirectory != null && Directory.Exists(backupDirectory))
             {
@@ -210,7 +210,7 @@ internal sealed class UpdateEngine
         finally
         {
             // The verified Setup is removed on success too. The next run must download and verify
-            // again unless the early return at 269 finds a matching file.
+            // again unless DownloadAndValidateSetupAsync's early return finds a matching file.
             TryDeleteFile(setupCopy);
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in (MCU board): the payload layouts the MCU stand-in speaks, in one place. Command ids come
-// from 002_SyneRex/src/SyneRex/McuProtocolIds.cs; frames are SerialPortManager's. Where the host
+// from src/SyneRex/McuProtocolIds.cs; frames are SerialPortManager's. Where the host
 // builds or parses a payload today, the layout below is that code's (named); where the host side
 // is still pending, the layout is the one written here, derived from the constants
 // and the neighbouring commands it names, and the host side is to match it.
