@@ -136,7 +136,7 @@ namespace SyneRex
                 {
                     throw new InvalidOperationException("配网必须通过 Host 物理串口连接 MCU。");
                 }
-                var accepted = SendCommandSyncCore(0x35, request, timeout: 2000);
+                var accepted = SendCommandSyncCore((byte)MotionCommandId.ESP_TUNNEL, request, timeout: 2000);
                 if (!accepted)
                 {
                     throw new InvalidOperationException("MCU 配网转发失败，请确认 MCU 停机、目标 UART 正确且 Firmware 支持配网转发。" + LastSyncError);
@@ -153,7 +153,7 @@ namespace SyneRex
                 {
                     throw new InvalidOperationException("WiFi 重置需要物理直连 MCU。");
                 }
-                if (!SendCommandSyncCore(0x3C, "LYXR"u8.ToArray(), 2500))
+                if (!SendCommandSyncCore((byte)MotionCommandId.ESP_RESET, "LYXR"u8.ToArray(), 2500))
                 {
                     throw new InvalidOperationException("MCU 未接受 WiFi 重置。请确认已停止机器、关闭配网窗口，并升级到支持 PD7 复位的 Firmware。" + LastSyncError);
                 }
@@ -164,7 +164,7 @@ namespace SyneRex
         {
             lock (_syncCommandLock)
             {
-                if (!SendCommandSyncCore(0x37, Array.Empty<byte>(), 2500))
+                if (!SendCommandSyncCore((byte)MotionCommandId.NETWORK_PROFILE_READ, Array.Empty<byte>(), 2500))
                 {
                     throw new InvalidOperationException("读取 MCU 网络配置失败：" + LastSyncError);
                 }
@@ -176,7 +176,7 @@ namespace SyneRex
         {
             lock (_syncCommandLock)
             {
-                if (!SendCommandSyncCore(0x36, Array.Empty<byte>(), 2500))
+                if (!SendCommandSyncCore((byte)MotionCommandId.WIRELESS_STATUS, Array.Empty<byte>(), 2500))
                 {
                     throw new InvalidOperationException("读取 MCU 无线状态失败：" + LastSyncError);
                 }
@@ -206,8 +206,8 @@ namespace SyneRex
                 // TickCount 0 becomes 1.
                 uint sessionId = unchecked((uint)Environment.TickCount);
                 if (sessionId == 0) sessionId = 1;
-                byte mode = 1;
-                if (!SendCommandSyncCore(0x2A, new[] { mode }, 2500))
+                byte mode = (byte)SYSTEM_MODE.MODE_CONFIG;
+                if (!SendCommandSyncCore((byte)MotionCommandId.ENTER_CONFIG_MODE, new[] { mode }, 2500))
                 {
                     throw new InvalidOperationException("MCU 无法进入配置调试模式：" + LastSyncError);
                 }
@@ -219,7 +219,7 @@ namespace SyneRex
                     begin[8] = (byte)(wire.Length >> 8);
                     begin[9] = (byte)wire.Length;
                     WriteUInt32Be(begin, 10, ComputeCrc32(wire));
-                    if (!SendCommandSyncCore(0x38, begin, 3000))
+                    if (!SendCommandSyncCore((byte)MotionCommandId.NETWORK_PROFILE_BEGIN, begin, 3000))
                     {
                         throw new InvalidOperationException("MCU 开始保存网络配置失败：" + LastSyncError);
                     }
@@ -233,14 +233,14 @@ namespace SyneRex
                         chunk[4] = (byte)(offset >> 8);
                         chunk[5] = (byte)offset;
                         Buffer.BlockCopy(wire, offset, chunk, 6, length);
-                        if (!SendCommandSyncCore(0x39, chunk, 3000))
+                        if (!SendCommandSyncCore((byte)MotionCommandId.NETWORK_PROFILE_CHUNK, chunk, 3000))
                         {
                             throw new InvalidOperationException($"MCU 保存网络配置分片 {offset} 失败：" + LastSyncError);
                         }
                     }
                     var commit = new byte[4];
                     WriteUInt32Be(commit, 0, sessionId);
-                    if (!SendCommandSyncCore(0x3A, commit, 5000))
+                    if (!SendCommandSyncCore((byte)MotionCommandId.NETWORK_PROFILE_COMMIT, commit, 5000))
                     {
                         throw new InvalidOperationException("MCU 提交网络配置失败：" + LastSyncError);
                     }
@@ -250,19 +250,19 @@ namespace SyneRex
                 {
                     // The abort result is ignored so that the original exception is the one that
                     // propagates.
-                    SendCommandSyncCore(0x3B, Array.Empty<byte>(), 1500);
+                    SendCommandSyncCore((byte)MotionCommandId.NETWORK_PROFILE_ABORT, Array.Empty<byte>(), 1500);
                     throw;
                 }
                 finally
                 {
-                    SendCommandSyncCore(0x2B, new[] { mode }, 2500);
+                    SendCommandSyncCore((byte)MotionCommandId.EXIT_CONFIG_MODE, new[] { mode }, 2500);
                 }
             }
         }
 
         private byte[] ReadMcuNetworkProfileCore()
         {
-            if (!SendCommandSyncCore(0x37, Array.Empty<byte>(), 2500))
+            if (!SendCommandSyncCore((byte)MotionCommandId.NETWORK_PROFILE_READ, Array.Empty<byte>(), 2500))
             {
                 throw new InvalidOperationException("读取 MCU 网络配置失败：" + LastSyncError);
             }
@@ -558,7 +558,7 @@ namespace SyneRex
             }
             try
             {
-                bool accepted = SendCommandSyncCore(0x2B, owner, timeout);
+                bool accepted = SendCommandSyncCore((byte)MotionCommandId.EXIT_CONFIG_MODE, owner, timeout);
                 error = LastSyncError;
                 return accepted;
             }
@@ -587,7 +587,7 @@ namespace SyneRex
                     return false;
                 }
                 attempted = true;
-                bool accepted = SendCommandSyncCore(0x04, new[] { (byte)0x11, slot }, timeout: 600);
+                bool accepted = SendCommandSyncCore((byte)MotionCommandId.CONFIG_READ, new[] { (byte)ProgramOpApi.QueryTaskTimers, slot }, timeout: 600);
                 // A result of RES_FAIL, as opposed to a timeout, is taken to mean the firmware
                 // does not support this timer query.
                 unsupported = !accepted && _lastResultReceived && _lastResult == RESULT_STATUS.RES_FAIL;
@@ -609,11 +609,11 @@ namespace SyneRex
             {
                 // Success needs a 17-byte payload that echoes the sub-command 0x0A. A malformed
                 // but accepted reply is failure, yet it is still marked inconclusive.
-                if (SendCommandSyncCore(0x04, new byte[] { 0x0A }, timeout: 600))
+                if (SendCommandSyncCore((byte)MotionCommandId.CONFIG_READ, new byte[] { (byte)DATA_TYPE.MACHINE_MODE }, timeout: 600))
                 {
                     var payload = GetLastResultPayloadSnapshot();
                     var success = payload.Length == 17 &&
-                        payload[0] == 0x0A;
+                        payload[0] == (byte)DATA_TYPE.MACHINE_MODE;
                     return (success, inconclusive: true, success
                         ? string.Empty
                         : "Invalid MCU application readiness response.");
@@ -750,7 +750,7 @@ namespace SyneRex
             _log.Log("Result Ok", "");
             // Only a successful handshake (0x01) updates the hardware variant from its result
             // payload.
-            if (cmd == 0x01)
+            if (cmd == (byte)MotionCommandId.HANDSHAKE)
             {
                 ApplyHandshakeHardwareCapability(_lastResultPayload);
             }
@@ -902,8 +902,8 @@ namespace SyneRex
         {
             // A successful handshake gets a longer settling window. Normal commands
             // still need a short drain to avoid late ACK/RESULT contamination.
-            if (cmd == 0x01) return 150;
-            if (cmd == 0x03) return 80;
+            if (cmd == (byte)MotionCommandId.HANDSHAKE) return 150;
+            if (cmd == (byte)MotionCommandId.CONFIG_WRITE) return 80;
             return 20;
         }
 
@@ -989,7 +989,7 @@ namespace SyneRex
             {
                 // The timeout is clamped to 1..2000 ms. For example, timeout 5000 becomes 2000 and
                 // timeout 0 becomes 1.
-                if (!SendCommandSyncCore(0x04, new byte[] { 0x0C, 0x01 },
+                if (!SendCommandSyncCore((byte)MotionCommandId.CONFIG_READ, new byte[] { (byte)DATA_TYPE.SYSTEM_BUTTON, 0x01 },
                     Math.Min(Math.Max(timeout, 1), 2000)))
                 {
                     return BlockRunForSafety("无法确认急停开关配置，请检查连接后重试。");
@@ -1153,8 +1153,8 @@ namespace SyneRex
                 _transport.Write(data);
                 // ESP provisioning payload is stored in this byte[];
                 // do not leak Wi-Fi credentials into protocol logs.
-                if (data.Length >= 7 && data[0] == 0x55 &&
-                    data[1] == 0xAA && data[2] == 0x01 && data[4] == 0x35)
+                if (data.Length >= 7 && data[0] == HEADER1 &&
+                    data[1] == HEADER2 && data[2] == 0x01 && data[4] == (byte)MotionCommandId.ESP_TUNNEL)
                 {
                     _log.Log("TX RAW", "ESP provisioning payload=REDACTED");
                 }
@@ -1174,7 +1174,7 @@ namespace SyneRex
                 // Replies to the network-profile read and ESP tunnel may carry
                 // network settings, so they are logged without their bytes.
                 byte waiting = _waitingCmd;
-                if (waiting == 0x35 || waiting == 0x37)
+                if (waiting == (byte)MotionCommandId.ESP_TUNNEL || waiting == (byte)MotionCommandId.NETWORK_PROFILE_READ)
                 {
                     _log.Log("RX-", $"bytes={received.Length} payload=REDACTED");
                 }
@@ -1342,7 +1342,7 @@ namespace SyneRex
                 // The safety-config read that runs inside a run start is kept off OnCommandResult,
                 // so UI listeners never see it as a user query.
                 bool runSafetySnapshotRequest = _readingRunSafetyConfig &&
-                    cmdOrStatus == 0x04 && payload.Length > 0 && payload[0] == 0x0C;
+                    cmdOrStatus == (byte)MotionCommandId.CONFIG_READ && payload.Length > 0 && payload[0] == (byte)DATA_TYPE.SYSTEM_BUTTON;
                 // Only a matching command stores the result and payload for
                 // GetLastResultPayloadSnapshot. The event still fires for mismatched results.
                 if (cmdOrStatus == _waitingCmd)
@@ -1368,7 +1368,7 @@ namespace SyneRex
             {
                 // After an MCU reset notice, the emergency-input snapshot is dropped. A run start
                 // is then blocked until a fresh heartbeat arrives.
-                if (cmdOrStatus == 0x27)
+                if (cmdOrStatus == (byte)MotionCommandId.SYSTEM_RESET_STARTED)
                 {
                     ClearRunSafetySnapshot();
                     _log.Log("PROTO-DIAG",
@@ -1576,7 +1576,7 @@ namespace SyneRex
                         // least 3000 ms, for each of ACK and RESULT.
                         int attemptTimeout = Math.Max(
                             timeout, attempt == 0 ? 4000 : 3000);
-                        if (SendCommandSync(0x01, null, timeout: attemptTimeout))
+                        if (SendCommandSync((byte)MotionCommandId.HANDSHAKE, null, timeout: attemptTimeout))
                         {
                             ClearBootloaderDetection();
                             handshakeOk = true;
@@ -1708,7 +1708,7 @@ namespace SyneRex
             }
 
             int responseTimeout = Math.Max(timeout, 1000);
-            if (!SendCommandSync(0x06, discover, timeout: responseTimeout))
+            if (!SendCommandSync((byte)MotionCommandId.PORT_DISCOVER, discover, timeout: responseTimeout))
             {
                 return false;
             }
@@ -1782,7 +1782,7 @@ namespace SyneRex
             {
                 claim[24] = (byte)_requestedMcuUartRole;
             }
-            if (!SendCommandSync(0x07, claim, timeout: responseTimeout))
+            if (!SendCommandSync((byte)MotionCommandId.PORT_CLAIM, claim, timeout: responseTimeout))
             {
                 return false;
             }
@@ -1834,7 +1834,7 @@ namespace SyneRex
                     return true;
                 }
                 if (string.IsNullOrWhiteSpace(McuUniqueId) ||
-                    !SendCommandSync(0x01, Array.Empty<byte>(),
+                    !SendCommandSync((byte)MotionCommandId.HANDSHAKE, Array.Empty<byte>(),
                         timeout: Math.Max(discoveryTimeout, 3000)))
                 {
                     return false;
@@ -1864,7 +1864,7 @@ namespace SyneRex
                     return false;
                 }
                 var query = "MTGQ"u8.ToArray();
-                if (!SendCommandSync(0x32, query, Math.Max(timeout, 1000)))
+                if (!SendCommandSync((byte)MotionCommandId.PORT_ROLE_QUERY, query, Math.Max(timeout, 1000)))
                 {
                     return false;
                 }
@@ -1961,7 +1961,7 @@ namespace SyneRex
 
         private bool TryDetectBootloaderCore(int timeout)
         {
-            if (!SendCommandSync(0x70, Array.Empty<byte>(), timeout))
+            if (!SendCommandSync((byte)MotionCommandId.BOOT_INFO, Array.Empty<byte>(), timeout))
             {
                 return false;
             }
