@@ -272,7 +272,7 @@ namespace SyneRex
             // 点动命令格式：[轴号, 方向, 步进高字节, 步进低字节]
             byte[] jogCmd = new byte[] { axis, direction, stepHigh, stepLow };
             // The result only chooses the status text. A failed send is not retried.
-            bool queued = _serialManager.SendCommandSync(0x09, jogCmd, CommandTimeoutMs);
+            bool queued = _serialManager.SendCommandSync((byte)MotionCommandId.MOVE_TO, jogCmd, CommandTimeoutMs);
 
             EmitStatus(queued ? "点动命令已发送" : "点动命令发送失败");
             // This clears focus after every click, including failed ones, so no button keeps a

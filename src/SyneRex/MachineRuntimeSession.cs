@@ -342,9 +342,9 @@ internal sealed class MachineRuntimeSession
             {
                 var (command, timeout) = action switch
                 {
-                    MachineControlAction.RunOrResume => ((byte)32, 5000),
-                    MachineControlAction.ShortPause => ((byte)35, 5000),
-                    MachineControlAction.ControlledStop => ((byte)51, 30000),
+                    MachineControlAction.RunOrResume => ((byte)MotionCommandId.RUN_OR_RESUME, 5000),
+                    MachineControlAction.ShortPause => ((byte)MotionCommandId.SHORT_PAUSE, 5000),
+                    MachineControlAction.ControlledStop => ((byte)MotionCommandId.CONTROLLED_STOP, 30000),
                     _ => throw new InvalidOperationException("不支持的机器控制命令。")
                 };
                 ok = await Task.Run(() => ProtocolManager.SendCommandSync(command, Array.Empty<byte>(), timeout), cancellationToken)
@@ -452,7 +452,7 @@ internal sealed class MachineRuntimeSession
             handshakeAttempted = true;
             // The handshake is sent on the chosen channel's own manager, not the session manager,
             // with a 3000 ms timeout.
-            bool sessionOpened = channel.ProtocolManager.SendCommandSync(0x01, Array.Empty<byte>(), 3000);
+            bool sessionOpened = channel.ProtocolManager.SendCommandSync((byte)MotionCommandId.HANDSHAKE, Array.Empty<byte>(), 3000);
             failureKind = sessionOpened ? SyncCommandFailureKind.None : channel.ProtocolManager.LastSyncFailureKind;
             if (!sessionOpened)
             {
@@ -590,7 +590,7 @@ internal sealed class MachineRuntimeSession
         try
         {
             bool ok = await Task.Run(() => ProtocolManager.SendCommandSync(
-                (byte)52, "LYXP"u8.ToArray(), 5000), cancellationToken).ConfigureAwait(false);
+                (byte)MotionCommandId.WIFI_PROVISIONING, "LYXP"u8.ToArray(), 5000), cancellationToken).ConfigureAwait(false);
             if (ok)
             {
                 lock (_snapshotSync) _lastCommand = "进入无线配网 · 机器中心";
@@ -621,11 +621,11 @@ internal sealed class MachineRuntimeSession
     }
 
     private async Task<(bool Ok, bool Confirmed, string Detail)> SendEmergencyStopAsync(CancellationToken cancellationToken)
-        => await SendPrioritySystemCommandAsync(33, "急停",
+        => await SendPrioritySystemCommandAsync((byte)MotionCommandId.EMERGENCY_STOP, "急停",
             "急停已执行。", cancellationToken).ConfigureAwait(false);
 
     private async Task<(bool Ok, bool Confirmed, string Detail)> SendEmergencyResetAsync(CancellationToken cancellationToken)
-        => await SendPrioritySystemCommandAsync(38, "复位",
+        => await SendPrioritySystemCommandAsync((byte)MotionCommandId.SYSTEM_RESET, "复位",
             "复位命令已执行，MCU 正在重启。", cancellationToken).ConfigureAwait(false);
 
     private async Task<(bool Ok, bool Confirmed, string Detail)> SendPrioritySystemCommandAsync(
@@ -731,7 +731,7 @@ internal sealed class MachineRuntimeSession
                 // The session handshake (command 0x01) is only re-sent when the identity refresh
                 // succeeded, so a failed refresh is traced as a failure without touching the
                 // session.
-                if (identityRefreshed) identityRefreshed = ProtocolManager.SendCommandSync(0x01, Array.Empty<byte>(), 3000);
+                if (identityRefreshed) identityRefreshed = ProtocolManager.SendCommandSync((byte)MotionCommandId.HANDSHAKE, Array.Empty<byte>(), 3000);
                 TraceSession(identityRefreshed ? "identity-register-recovered" : "identity-register-recovery-failed",
                     ActiveConnection);
             }

@@ -272,7 +272,7 @@ namespace SyneRex
             payload[1] = 1;
             int offset = 2;
             WriteUInt32BE(payload, ref offset, rateHz);
-            bool ok = serial.SendCommandSync(23, payload, CMD_TIMEOUT_SET_CONFIG_MS);
+            bool ok = serial.SendCommandSync((byte)CMD_ID_LONG.MOTOR_TEST_RUN, payload, CMD_TIMEOUT_SET_CONFIG_MS);
             SetStatus(ok ? $"M{motorIndex} 已按 {rateHz} Hz 设置启动" : $"M{motorIndex} 启动失败: {GetSerialSyncErrorText()}");
             return ok;
         }
@@ -285,7 +285,7 @@ namespace SyneRex
                 return false;
             }
             // The stop command carries only the motor index byte.
-            bool ok = serial.SendCommandSync(24, new[] { (byte)motorIndex }, CMD_TIMEOUT_SET_CONFIG_MS);
+            bool ok = serial.SendCommandSync((byte)CMD_ID_LONG.MOTOR_TEST_STOP, new[] { (byte)motorIndex }, CMD_TIMEOUT_SET_CONFIG_MS);
             SetStatus(ok ? $"M{motorIndex} 已停止" : $"M{motorIndex} 停止失败: {GetSerialSyncErrorText()}");
             return ok;
         }

@@ -650,7 +650,7 @@ internal static class McuFirmwareUpdater
                 System.Threading.Thread.Sleep(BluetoothDataRetryDelayMs);
             }
 
-            if (serial.SendCommandSync(1, Array.Empty<byte>(), 3000))
+            if (serial.SendCommandSync((byte)MotionCommandId.HANDSHAKE, Array.Empty<byte>(), 3000))
             {
                 serial.TryRefreshMcuIdentity(5000);
                 return true;
@@ -658,7 +658,7 @@ internal static class McuFirmwareUpdater
 
             // If registration fails, the MCU identity is refreshed and registration is tried once
             // more within the same attempt.
-            if (serial.TryRefreshMcuIdentity(4000) && serial.SendCommandSync(1, Array.Empty<byte>(), 3000))
+            if (serial.TryRefreshMcuIdentity(4000) && serial.SendCommandSync((byte)MotionCommandId.HANDSHAKE, Array.Empty<byte>(), 3000))
             {
                 return true;
             }
