@@ -412,14 +412,14 @@ namespace SyneRex
         /// <summary>
         /// Axis bytes 0..3 map to X, Y, Z and R. Direction 0 is minus and 1 is plus.
         /// </summary>
-        private void btnXMinus_Click(object sender, EventArgs e) { MoveAxis(0, 0); }
-        private void btnXPlus_Click(object sender, EventArgs e) { MoveAxis(0, 1); }
-        private void btnYMinus_Click(object sender, EventArgs e) { MoveAxis(1, 0); }
-        private void btnYPlus_Click(object sender, EventArgs e) { MoveAxis(1, 1); }
-        private void btnZMinus_Click(object sender, EventArgs e) { MoveAxis(2, 0); }
-        private void btnZPlus_Click(object sender, EventArgs e) { MoveAxis(2, 1); }
-        private void btnRMinus_Click(object sender, EventArgs e) { MoveAxis(3, 0); }
-        private void btnRPlus_Click(object sender, EventArgs e) { MoveAxis(3, 1); }
+        private void btnXMinus_Click(object sender, EventArgs e) { MoveAxis(Motor.AxisX, Motor.DirNegtive); }
+        private void btnXPlus_Click(object sender, EventArgs e) { MoveAxis(Motor.AxisX, Motor.DirPositive); }
+        private void btnYMinus_Click(object sender, EventArgs e) { MoveAxis(Motor.AxisY, Motor.DirNegtive); }
+        private void btnYPlus_Click(object sender, EventArgs e) { MoveAxis(Motor.AxisY, Motor.DirPositive); }
+        private void btnZMinus_Click(object sender, EventArgs e) { MoveAxis(Motor.AxisZ, Motor.DirNegtive); }
+        private void btnZPlus_Click(object sender, EventArgs e) { MoveAxis(Motor.AxisZ, Motor.DirPositive); }
+        private void btnRMinus_Click(object sender, EventArgs e) { MoveAxis(Motor.AxisR, Motor.DirNegtive); }
+        private void btnRPlus_Click(object sender, EventArgs e) { MoveAxis(Motor.AxisR, Motor.DirPositive); }
 
         #region Designer-generated code
 
