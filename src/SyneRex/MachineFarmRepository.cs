@@ -688,7 +688,7 @@ internal sealed class MachineFarmRepository : IMachineFarmStore
                         WHERE MachineId = $machineId AND PortId = $portId;
                         """;
                     missing.Parameters.AddWithValue("$snapshot", snapshotAt);
-                    missing.Parameters.AddWithValue("$channel", observedViaChannelId?.ToString("D") ?? (object?)null ?? DBNull.Value);
+                    missing.Parameters.AddWithValue("$channel", observedViaChannelId?.ToString("D") ?? (object)DBNull.Value);
                     missing.Parameters.AddWithValue("$machineId", machineId.ToString("D"));
                     missing.Parameters.AddWithValue("$portId", binding.PortId);
                     missing.ExecuteNonQuery();
@@ -721,7 +721,7 @@ internal sealed class MachineFarmRepository : IMachineFarmStore
                 command.Parameters.AddWithValue("$role", (byte)binding.Role);
                 command.Parameters.AddWithValue("$lastSeen", roleLastSeen.ToString("O"));
                 command.Parameters.AddWithValue("$snapshot", snapshotAt);
-                command.Parameters.AddWithValue("$channel", observedViaChannelId?.ToString("D") ?? (object?)null ?? DBNull.Value);
+                command.Parameters.AddWithValue("$channel", observedViaChannelId?.ToString("D") ?? (object)DBNull.Value);
                 command.ExecuteNonQuery();
             }
 

@@ -384,7 +384,7 @@ internal static class McuFirmwareUpdater
                 // A chunk never crosses a 2048-byte flash page. At offset 2000 with 176 bytes
                 // allowed, only 48 bytes are sent before the page boundary.
                 int availableInPage = FlashPageBytes - (int)(offset % FlashPageBytes);
-                int remaining = (int)(image.Length - (int)offset);
+                int remaining = image.Length - (int)offset;
                 int chunkLength = Math.Min(dataBytesMaximum, Math.Min(availableInPage, remaining));
                 // Chunks are kept even-sized so offsets stay even, as ValidateResumeOffset
                 // requires. Only the final chunk of an odd-length image may be odd.
