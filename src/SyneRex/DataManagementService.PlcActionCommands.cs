@@ -804,7 +804,7 @@ namespace SyneRex
         {
             static byte ParseTarget(string normalized)
             {
-                byte value = normalized switch
+                return normalized switch
                 {
                     "MTGM_AXIS_X" or "X" => 0,
                     "MTGM_AXIS_Y" or "Y" => 1,
@@ -825,7 +825,6 @@ namespace SyneRex
                         => numeric,
                     _ => byte.MaxValue,
                 };
-                return value;
             }
 
             // The default follows the mode, so a missing key is always valid for it.

@@ -864,8 +864,7 @@ internal sealed class UpdateService : IDisposable
         try
         {
             byte[] bytes = File.ReadAllBytes(AppPaths.GetUpdatePath(UpdateStateFileName));
-            UpdateState? state = JsonSerializer.Deserialize<UpdateState>(bytes, _jsonOptions);
-            return state;
+            return JsonSerializer.Deserialize<UpdateState>(bytes, _jsonOptions);
         }
         catch
         {
