@@ -231,10 +231,10 @@ namespace SyneRex.Common
             // This is the 4πA/P² circularity of the raw contour; a perfect circle gives 1. Above
             // 0.75 the contour is replaced by its convex hull to remove edge notches. Otherwise it
             // is simplified with a tolerance of 1% of the perimeter.
-            double convexityRatio = perimeter > 1e-6 ? (4 * Math.PI * contourAreaRaw) / (perimeter * perimeter) : 0.0;
+            double rawCircularity = perimeter > 1e-6 ? (4 * Math.PI * contourAreaRaw) / (perimeter * perimeter) : 0.0;
 
             Cv.Point[] finalContour;
-            if (convexityRatio > 0.75)
+            if (rawCircularity > 0.75)
             {
                 finalContour = Cv.Cv2.ConvexHull(bestContour, false);
             }
