@@ -195,13 +195,13 @@ namespace SyneRex
 
             // The offsets are taken from the start point in decimal so that the subtraction of two
             // uint values cannot wrap.
-            var diaX = (decimal)viaX - startX;
-            var diaY = (decimal)viaY - startY;
+            var viaDeltaX = (decimal)viaX - startX;
+            var viaDeltaY = (decimal)viaY - startY;
             var deltaX = (decimal)endX - startX;
             var deltaY = (decimal)endY - startY;
             // This is the 2D cross product of (via - start) and (end - start). A zero value means
             // the points are collinear. Its sign gives the turn direction used below.
-            var denominator = diaX * deltaY - diaY * deltaX;
+            var denominator = viaDeltaX * deltaY - viaDeltaY * deltaX;
             if (denominator == 0)
             {
                 error = LocalText(
@@ -210,8 +210,8 @@ namespace SyneRex
                 return false;
             }
 
-            var viaOffsetX = (double)diaX;
-            var viaOffsetY = (double)diaY;
+            var viaOffsetX = (double)viaDeltaX;
+            var viaOffsetY = (double)viaDeltaY;
             var endOffsetX = (double)deltaX;
             var endOffsetY = (double)deltaY;
             var firstDistanceSquared = viaOffsetX * viaOffsetX + viaOffsetY * viaOffsetY;
