@@ -414,8 +414,7 @@ namespace SyneRex
         }
 
         /// <summary>
-        /// Byte size of each instruction in the compiled program; unknown types count as 4. Entries
-        /// that use shared constants change whenever those constants change.
+        /// Byte size of each instruction in the compiled program; unknown types count as 4.
         /// </summary>
         private static int GetProgramOperationDefaultSize(string opType)
         {
@@ -435,19 +434,19 @@ namespace SyneRex
                 "SAFE_MOVE_POINT" => 16,
                 "SAFE_MOVE_RELATIVE_POINT" => 16,
                 "SAFE_MOVE_POINT_WITH_OFFSET" => 16,
-                "SAFE_MOVE_XYZR" or "SAFE_MOVE_RELATIVE" => ProjectTextCrcOffset,
+                "SAFE_MOVE_XYZR" or "SAFE_MOVE_RELATIVE" => 28,
                 "MOVE_AXIS_ABSOLUTE" or "MOVE_AXIS_RELATIVE" => 16,
                 "MOVE_AXIS_ABSOLUTE_POINT" or "MOVE_AXIS_RELATIVE_POINT" => 16,
                 "MOVE_AXIS_ABSOLUTE_WITH_OFFSET" => 16,
-                "ARC_XY" => ProjectTextCrcOffset,
-                "ARC_THREE_POINT_XY" => ProjectTextCrcOffset,
-                "CIRCLE_XY" => ProgramVariableCount,
+                "ARC_XY" => 28,
+                "ARC_THREE_POINT_XY" => 28,
+                "CIRCLE_XY" => 20,
                 "ELLIPSE_XY" => 32,
                 "HOME" => 8,
                 "RESET_AXIS" => 8,
                 "SET_MOTION_PROFILE" => 36,
-                "SET_HOME_PROFILE" => ProjectTextCrcOffset,
-                "SET_AXIS_RATE_LIMIT" => ProjectTextCrcOffset,
+                "SET_HOME_PROFILE" => 28,
+                "SET_AXIS_RATE_LIMIT" => 28,
                 "RESTORE_TASK_DEFAULTS" => 8,
                 "SET_VAR" => 12,
                 "RUN_MOTOR" => 16,
@@ -462,7 +461,7 @@ namespace SyneRex
                 "JUMP" => 8,
                 "CALL_FUNCTION" => 8,
                 "JUMP_IF_INPUT" => 16,
-                "WAIT_FOR_SIGNAL" => ProgramVariableCount,
+                "WAIT_FOR_SIGNAL" => 20,
                 _ => 4
             };
         }
@@ -481,7 +480,7 @@ namespace SyneRex
             InitIoStatusCheckBoxes();
             // The UI timer starts before settings and data load, so its handler must cope with
             // state that is not yet loaded.
-            timerUI.Interval = ROI_OFFSET_RETRY_DELAY_MS;
+            timerUI.Interval = 200;
             timerUI.Tick += timerUI_Tick;
             timerUI.Start();
 
