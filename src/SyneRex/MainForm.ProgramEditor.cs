@@ -238,7 +238,7 @@ namespace SyneRex
                 var column = new DataGridViewTextBoxColumn
                 {
                     Name = $"colGlobalVariable{index}",
-                    HeaderText = index == 19 ? T("ProgramVariable.MotionMode.Short") : $"V{index}",
+                    HeaderText = index == ProgramMotionModeVariableIndex ? T("ProgramVariable.MotionMode.Short") : $"V{index}",
                     SortMode = DataGridViewColumnSortMode.NotSortable,
                     MinimumWidth = 32
                 };

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace SyneRex;
 
-// The program slot image and the global point table (M4): the record stream TryBuildProgramSlotImage
+// The program slot image and the global point table: the record stream TryBuildProgramSlotImage
 // puts behind its 20-byte header, the point table, and their parsers.
 //   record stream: the main task's records (rows 0..n-1, ending with END), then each function in
 //     FunctionId order as a function record [ProgramFunctionRecordOpCode, 8, 0, 0, function id, 0,

@@ -44,7 +44,7 @@ namespace SyneRex
                 // Running tasks are stopped before the controller's storage is written.
                 StopProgramTasksBeforeStorageWrite();
 
-                SetStatus($"下载任务进度: {_activeProgramIndex + 1}/{11}");
+                SetStatus($"下载任务进度: {_activeProgramIndex + 1}/{ProgramSlotCount}");
 
                 if (!TryBuildProgramSlotImage(_programSlots[_activeProgramIndex], out var programPackage, out var error))
                 {
@@ -113,7 +113,7 @@ namespace SyneRex
                 _programTextProtocolAvailableSlots.Remove(_activeProgramIndex);
                 _dataDictionaryMetadataAuthoritative = false;
                 _dataDictionaryProtocolAvailable = false;
-                SetStatus(StartupText($"读取任务进度: {_activeProgramIndex + 1}/{11}", $"Task read progress: {_activeProgramIndex + 1}/{11}"));
+                SetStatus(StartupText($"读取任务进度: {_activeProgramIndex + 1}/{ProgramSlotCount}", $"Task read progress: {_activeProgramIndex + 1}/{ProgramSlotCount}"));
                 if (!TryReadProgramSlotImage(_activeProgramIndex, out var slot, out var error))
                 {
                     // An empty slot on the controller is a success: the local slot is reset to
@@ -166,7 +166,7 @@ namespace SyneRex
             foreach (var slotIndex in slotIndexes)
             {
                 // Indexes outside the 11 slots are skipped instead of throwing.
-                if (slotIndex < 0 || slotIndex >= 11)
+                if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
                 {
                     continue;
                 }
@@ -342,7 +342,7 @@ namespace SyneRex
             if (btnProgramUsageStatFromMcu != null) btnProgramUsageStatFromMcu.Enabled = !busy && portReady;
             // Leaving the busy state re-applies the configuration-mode lock, which can disable
             // controls again that were just enabled above.
-            if (busy) SetStatus($"任务传输中... 当前槽位 {_activeProgramIndex + 1}/{11}");
+            if (busy) SetStatus($"任务传输中... 当前槽位 {_activeProgramIndex + 1}/{ProgramSlotCount}");
             else ApplyConfigurationModeUiLock();
         }
 
@@ -353,7 +353,7 @@ namespace SyneRex
             if (Disposing)
                 return;
             var points = GetProgramPointSnapshotForUsage();
-            for (var i = 0; i < 11; i++)
+            for (var i = 0; i < ProgramSlotCount; i++)
             {
                 var slot = i == _activeProgramIndex ? GetActiveProgramSlotSnapshotFromUi() : CloneProgramSlotModel(_programSlots[i]);
                 if (TryBuildProgramSlotUsage(slot, out var programBytes, out var error))
@@ -369,11 +369,11 @@ namespace SyneRex
 
             if (TryBuildPointTableUsage(points, out var localPointBytes, out var pointError))
             {
-                SetPointUsageGridRow(localPointBytes, localPointBytes, 4096, "本地", localPointBytes > 4096 ? Color.Red : SystemColors.ControlText);
+                SetPointUsageGridRow(localPointBytes, localPointBytes, ProgramPointTableMaxImageSize, "本地", localPointBytes > ProgramPointTableMaxImageSize ? Color.Red : SystemColors.ControlText);
             }
             else
             {
-                SetPointUsageGridRow(0, 0, 4096, pointError, Color.Red);
+                SetPointUsageGridRow(0, 0, ProgramPointTableMaxImageSize, pointError, Color.Red);
             }
             lblProgramUsageTotal.Text = string.Empty;
             ApplyOperationGroupFilter();
@@ -394,7 +394,7 @@ namespace SyneRex
                 var totalBytes = 0;
                 var readableSlots = 0;
                 var emptySlots = 0;
-                for (var i = 0; i < 11; i++)
+                for (var i = 0; i < ProgramSlotCount; i++)
                 {
                     SetStatus($"MCU任务空间统计: {GetProgramSlotStatusName(i)}");
                     // Any failed slot read, not only an empty slot, is counted as not downloaded
@@ -421,12 +421,12 @@ namespace SyneRex
                     // If the local table builds and its size differs from the controller's, the
                     // row is marked unsynchronised in red; the comparison is by size only, not
                     // content.
-                    SetPointUsageGridRow(localPointTableAvailable ? localPointTableBytes : mcuPointTableBytes, mcuPointTableBytes, 4096, localPointTableAvailable && mcuPointTableBytes != localPointTableBytes ? "未同步" : "MCU",
-                        mcuPointTableBytes > 4096 || (localPointTableAvailable && mcuPointTableBytes != localPointTableBytes) ? Color.Red : SystemColors.ControlText);
+                    SetPointUsageGridRow(localPointTableAvailable ? localPointTableBytes : mcuPointTableBytes, mcuPointTableBytes, ProgramPointTableMaxImageSize, localPointTableAvailable && mcuPointTableBytes != localPointTableBytes ? "未同步" : "MCU",
+                        mcuPointTableBytes > ProgramPointTableMaxImageSize || (localPointTableAvailable && mcuPointTableBytes != localPointTableBytes) ? Color.Red : SystemColors.ControlText);
                 }
                 else
                 {
-                    SetPointUsageGridRow(localPointTableAvailable ? localPointTableBytes : 0, 0, 4096, "MCU读取失败", Color.Red);
+                    SetPointUsageGridRow(localPointTableAvailable ? localPointTableBytes : 0, 0, ProgramPointTableMaxImageSize, "MCU读取失败", Color.Red);
                 }
 
                 lblProgramUsageTotal.ForeColor = SystemColors.ControlText;
@@ -551,10 +551,10 @@ namespace SyneRex
                 programBytes = 0;
                 return false;
             }
-            // Local usage is the variable count plus the record stream length, matching the
-            // totalLength check in TryBuildProgramSlotImage; for example 16 variables and 300
-            // record bytes report 316.
-            programBytes = ProgramVariableCount + recordStream.Count;
+            // Local usage is the header size plus the record stream length, matching the
+            // totalLength check in TryBuildProgramSlotImage; for example a 20-byte header and 300
+            // record bytes report 320.
+            programBytes = ProgramOpFlashHeaderSize + recordStream.Count;
             error = string.Empty;
             return true;
         }
@@ -677,13 +677,12 @@ namespace SyneRex
                 image = Array.Empty<byte>();
                 return false;
             }
-            // 4096 is the point table limit here, and the same figure is used by the usage grid in
-            // UpdateProgramUsageMonitor and UpdateProgramUsageMonitorFromMcu, so all three must
-            // change together.
-            if (table.Count > 4096)
+            // ProgramPointTableMaxImageSize is the point table limit here, and the same limit is
+            // used by the usage grid in UpdateProgramUsageMonitor and UpdateProgramUsageMonitorFromMcu.
+            if (table.Count > ProgramPointTableMaxImageSize)
             {
                 image = Array.Empty<byte>();
-                error = $"point table too large ({table.Count}/{4096})";
+                error = $"point table too large ({table.Count}/{ProgramPointTableMaxImageSize})";
                 return false;
             }
             image = table.ToArray();
@@ -698,10 +697,10 @@ namespace SyneRex
                 image = Array.Empty<byte>();
                 return false;
             }
-            // The size check uses ProgramVariableCount plus the record stream length, the same sum
+            // The size check uses the header size plus the record stream length, the same sum
             // TryBuildProgramSlotUsage reports, so the usage grid and the download limit agree on
             // what counts as too large.
-            var totalLength = ProgramVariableCount + recordStream.Count;
+            var totalLength = ProgramOpFlashHeaderSize + recordStream.Count;
             if (totalLength > ProgramOpSlotMaxImageSize)
             {
                 image = Array.Empty<byte>();
@@ -709,13 +708,13 @@ namespace SyneRex
                 return false;
             }
             var blob = new List<byte>(totalLength);
-            // The header is written little-endian field by field: magic, format code, variable
-            // count, record stream length, point table offset, point count, then the records.
+            // The header is written little-endian field by field: magic, format code, header
+            // size, record stream length, point table offset, point count, then the records.
             AppendUInt32LE(blob, ProgramOpFlashMagic);
             // The format code is 5 when the slot carries no points and 6 otherwise, so a reader
             // can tell whether the point table fields mean anything.
-            AppendUInt16LE(blob, pointCount == 0 ? (ushort)5 : (ushort)6);
-            AppendUInt16LE(blob, ProgramVariableCount);
+            AppendUInt16LE(blob, pointCount == 0 ? ProgramOpFlashVersion : ProgramOpFlashFunctionVersion);
+            AppendUInt16LE(blob, ProgramOpFlashHeaderSize);
             AppendUInt32LE(blob, (uint)recordStream.Count);
             // With no points the offset is written as 0 instead of whatever
             // TryBuildProgramRecordStream returned, keeping the header fixed for point-less slots.
