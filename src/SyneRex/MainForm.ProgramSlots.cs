@@ -100,7 +100,7 @@ public partial class MainForm : Form
         // one pixel and never drift. With an inner width of 500, cellWidth is about 45.45 and slot
         // 3 spans 144 to 190.
         var cellWidth = innerWidth / 11d;
-        for (int index = 0; index < 11; index++)
+        for (int index = 0; index < ProgramSlotCount; index++)
         {
             RadioButton? selector = _programSelectors[index];
             Label? nameLabel = _programSelectorNameLabels[index];
@@ -127,7 +127,7 @@ public partial class MainForm : Form
             selector.Text = IsProgramTestSlot(index) ? T("Program.InstructionTestShort") : index.ToString(CultureInfo.InvariantCulture);
             // The radio button is centred in its cell; when it is wider than the cell it is
             // left-aligned instead of shifted left past the cell edge.
-            selector.Location = new Point(left + Math.Max(0, (cellWidthInt - selector.PreferredSize.Width) / 2), VACUUM_Y_IO_INDEX);
+            selector.Location = new Point(left + Math.Max(0, (cellWidthInt - selector.PreferredSize.Width) / 2), 18);
             var labelLeft = left + 4;
             var labelWidth = Math.Max(1, cellWidthInt - 8);
             nameLabel.Location = new Point(labelLeft, 38);
@@ -142,7 +142,7 @@ public partial class MainForm : Form
     {
         // Out-of-range indexes and a reselect of the current slot are ignored, so reselecting
         // never reloads the grid and loses the current selection state.
-        if (newIndex < 0 || newIndex >= 11 || newIndex == _activeProgramIndex)
+        if (newIndex < 0 || newIndex >= ProgramSlotCount || newIndex == _activeProgramIndex)
         {
             return;
         }
@@ -157,21 +157,21 @@ public partial class MainForm : Form
     {
         // The save and load run only when switching away from another slot; when slot 10 is
         // already active its editor content is kept as is.
-        if (_activeProgramIndex != 10)
+        if (_activeProgramIndex != ProgramTestSlotIndex)
         {
             SaveActiveProgramSlotFromUi();
-            LoadProgramSlotIntoUi(10);
+            LoadProgramSlotIntoUi(ProgramTestSlotIndex);
         }
 
         // Raised while the Checked flags are set in code so selector change handlers can tell this
         // apart from a user click.
         _programSlotSwitching = true;
-        for (var index = 0; index < 11; index++)
+        for (var index = 0; index < ProgramSlotCount; index++)
         {
             if (_programSelectors[index] is not null)
             {
                 // Exactly one selector, slot 10, ends checked.
-                _programSelectors[index].Checked = index == 10;
+                _programSelectors[index].Checked = index == ProgramTestSlotIndex;
                 UpdateProgramSlotSelectorEmphasis(index);
             }
         }
@@ -187,7 +187,7 @@ public partial class MainForm : Form
     {
         // Captured before the save, since the save and activation below can change which slot is
         // active.
-        var wasActiveFromProgram = _activeProgramIndex == 10;
+        var wasActiveFromProgram = _activeProgramIndex == ProgramTestSlotIndex;
         // The monitor grid holds the newest instruction-test steps, so slot 10 is stored from it
         // first; ActivateProgramTestSlot would otherwise save the program editor over it.
         SaveInstructionTestSlotFromGrid();
@@ -196,14 +196,14 @@ public partial class MainForm : Form
         // is reloaded here to show what the monitor grid just saved.
         if (wasActiveFromProgram)
         {
-            LoadProgramSlotIntoUi(10);
+            LoadProgramSlotIntoUi(ProgramTestSlotIndex);
         }
     }
 
     private bool IsAnySystemProgramActive()
     {
         // Only slots 0 to 9 count; the instruction-test slot 10 is excluded.
-        for (var index = 0; index < 10; index++)
+        for (var index = 0; index < SystemProgramSlotCount; index++)
         {
             if (IsProgramSlotActive(index))
             {
@@ -216,7 +216,7 @@ public partial class MainForm : Form
 
     private bool IsAnyProgramSlotActive()
     {
-        for (var index = 0; index < 11; index++)
+        for (var index = 0; index < ProgramSlotCount; index++)
         {
             if (IsProgramSlotActive(index))
             {
@@ -229,14 +229,14 @@ public partial class MainForm : Form
 
     private bool IsProgramTestActive()
     {
-        return IsProgramSlotActive(10);
+        return IsProgramSlotActive(ProgramTestSlotIndex);
     }
 
     private bool IsProgramSlotActive(int slotIndex)
     {
         // Only Running and Paused count as active; Done, Error, Stopped and Empty do not.
         // Out-of-range indexes return false instead of throwing.
-        return slotIndex >= 0 && slotIndex < 11 &&
+        return slotIndex >= 0 && slotIndex < ProgramSlotCount &&
                (_programSlotUiStates[slotIndex] == ProgramSlotUiState.Running ||
                 _programSlotUiStates[slotIndex] == ProgramSlotUiState.Paused);
     }
@@ -537,7 +537,7 @@ public partial class MainForm : Form
             _highlightedInstructionTestRowIndex = -1;
             dgvInstructionTestSequence.Rows.Clear();
 
-            var slot = _programSlots[10];
+            var slot = _programSlots[ProgramTestSlotIndex];
             NormalizeProgramSlotModel(slot);
             foreach (var operation in slot.Operations)
             {
@@ -569,8 +569,8 @@ public partial class MainForm : Form
         CommitProgramGridEdit(dgvInstructionTestSequence);
         var slot = new ProgramSlotModel
         {
-            Name = _programSlots[10].Name,
-            Functions = _programSlots[10].Functions.Select(CloneProgramFunctionModel).ToList()
+            Name = _programSlots[ProgramTestSlotIndex].Name,
+            Functions = _programSlots[ProgramTestSlotIndex].Functions.Select(CloneProgramFunctionModel).ToList()
         };
         foreach (DataGridViewRow row in dgvInstructionTestSequence.Rows)
         {
@@ -581,8 +581,8 @@ public partial class MainForm : Form
         }
 
         NormalizeProgramSlotModel(slot);
-        _programSlots[10] = slot;
-        UpdateProgramSlotUiStateFromContent(10);
+        _programSlots[ProgramTestSlotIndex] = slot;
+        UpdateProgramSlotUiStateFromContent(ProgramTestSlotIndex);
         UpdateProgramUsageMonitor();
     }
 
@@ -692,7 +692,7 @@ public partial class MainForm : Form
 
     private string GetProgramSlotDisplayName(int slotIndex)
     {
-        if (slotIndex < 0 || slotIndex >= 11)
+        if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
         {
             return string.Empty;
         }
@@ -753,7 +753,7 @@ public partial class MainForm : Form
 
     private static bool IsProgramTestSlot(int slotIndex)
     {
-        return slotIndex == 10;
+        return slotIndex == ProgramTestSlotIndex;
     }
 
     private string GetProgramSlotStatusName(int slotIndex)
@@ -837,7 +837,7 @@ public partial class MainForm : Form
             config.Y.TryAdd($"Y{i}", string.Empty);
             config.YEn.TryAdd($"Y{i}", string.Empty);
         }
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < DisplayMotorNameCount; i++)
         {
             config.M.TryAdd($"M{i}", string.Empty);
             config.MEn.TryAdd($"M{i}", string.Empty);
@@ -847,7 +847,7 @@ public partial class MainForm : Form
             config.UART.TryAdd(GetCommPortKey(port.Key), port.Value);
             config.UARTEn.TryAdd(GetCommPortKey(port.Key), port.Value);
         }
-        for (var i = 0; i < 11; i++)
+        for (var i = 0; i < ProgramSlotCount; i++)
         {
             config.Programs.TryAdd($"Program{i}", string.Empty);
             config.ProgramsEn.TryAdd($"Program{i}", string.Empty);
@@ -859,15 +859,15 @@ public partial class MainForm : Form
         }
         // Unlike the other entries, variable 19 is always overwritten, so its description cannot
         // be changed from the config.
-        config.Variables[$"Variable{(byte)19}"] = "运动模式（0-系统启动，1-S 单动，2-C 连动）";
-        config.VariablesEn[$"Variable{(byte)19}"] = "Motion mode (0-System, 1-S Single, 2-C Continuous)";
+        config.Variables[$"Variable{ProgramMotionModeVariableIndex}"] = "运动模式（0-系统启动，1-S 单动，2-C 连动）";
+        config.VariablesEn[$"Variable{ProgramMotionModeVariableIndex}"] = "Motion mode (0-System, 1-S Single, 2-C Continuous)";
 
         // Existing codes are normalized before the defaults are added, so TryAdd sees the
         // normalized keys and does not add duplicates.
         NormalizeErrorCodeDefinitions(config);
-        config.ErrorCodes.TryAdd(FormatErrorCodeKey(2), new LocalizedErrorText { Zh = "任务执行错误", En = "Task execution error" });
-        config.ErrorCodes.TryAdd(FormatErrorCodeKey(3), new LocalizedErrorText { Zh = "运动超出轴范围", En = "Motion exceeded an axis limit" });
-        config.ErrorCodes.TryAdd(FormatErrorCodeKey(4), new LocalizedErrorText { Zh = "计数器存储错误", En = "Counter storage error" });
+        config.ErrorCodes.TryAdd(FormatErrorCodeKey(ERROR_CODE_PROGRAM_EXECUTION), new LocalizedErrorText { Zh = "任务执行错误", En = "Task execution error" });
+        config.ErrorCodes.TryAdd(FormatErrorCodeKey(ERROR_CODE_MOTION_LIMIT), new LocalizedErrorText { Zh = "运动超出轴范围", En = "Motion exceeded an axis limit" });
+        config.ErrorCodes.TryAdd(FormatErrorCodeKey(ERROR_CODE_COUNTER_FLASH), new LocalizedErrorText { Zh = "计数器存储错误", En = "Counter storage error" });
     }
 
     private static string FormatErrorCodeKey(ushort code)
