@@ -49,18 +49,18 @@ namespace SyneRex
             SaveActiveProgramSlotFromUi();
             // Over-long remarks in slots 0–10 are confirmed and truncated before the model is
             // built, so the built model holds the truncated text.
-            if (!ConfirmAndTruncateProjectTextRemarks(Enumerable.Range(0, 11), true))
+            if (!ConfirmAndTruncateProjectTextRemarks(Enumerable.Range(0, ProgramSlotCount), true))
             {
                 return false;
             }
             ProgramFileModel projectModel = BuildProgramFileModel(systemConfig);
-            if (!TryValidateProgramSlotsBeforeStorage(Enumerable.Range(0, 11), out string validationError))
+            if (!TryValidateProgramSlotsBeforeStorage(Enumerable.Range(0, ProgramSlotCount), out string validationError))
             {
                 AppMessageBox.Show(this, validationError, "整机任务参数检查", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 SetStatus("整机未下发：指令参数不满足条件");
                 return false;
             }
-            if (!EnsureSignalWaitFirmwareForSlots(Enumerable.Range(0, 11)))
+            if (!EnsureSignalWaitFirmwareForSlots(Enumerable.Range(0, ProgramSlotCount)))
             {
                 return false;
             }
@@ -74,7 +74,7 @@ namespace SyneRex
             {
                 return false;
             }
-            if (confirmDownload && !ConfirmEmptyProgramSlotDownloads(Enumerable.Range(0, 11)))
+            if (confirmDownload && !ConfirmEmptyProgramSlotDownloads(Enumerable.Range(0, ProgramSlotCount)))
             {
                 return false;
             }
@@ -328,7 +328,7 @@ LoadProgramSlotIntoUi(_activeProgramIndex);
 UpdateProgramGroupTitles();
 // All 11 slots are refreshed, because labels and mismatch flags may have changed in any of them,
 // not only in the active one.
-for (int slotIndex = 0; slotIndex < 11; slotIndex++)
+for (int slotIndex = 0; slotIndex < ProgramSlotCount; slotIndex++)
 {
     ApplyProgramSlotUiState(slotIndex);
 }
@@ -349,7 +349,7 @@ private void ApplyProjectDefaultProgramMetadata(
     foreach (ProgramSlotFileItem slotItem in model.Programs ?? Enumerable.Empty<ProgramSlotFileItem>())
     {
         int slotIndex = slotItem.ProgramIndex;
-        if (slotIndex < 0 || slotIndex >= 11)
+        if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
         {
             continue;
         }
@@ -382,10 +382,10 @@ private void ApplyProjectDefaultProgramMetadata(
             {
                 mismatchedRows.Add(index);
                 mismatchedRowCount++;
-                // ProgramVariableCount also caps how many detail lines are listed. The cap counts
+                // At most 20 detail lines are listed. The cap counts
                 // every message in the shared list, including row-count messages, and any rows
                 // beyond it are summarised once after the loop.
-                if (mismatchMessages.Count < ProgramVariableCount)
+                if (mismatchMessages.Count < 20)
                 {
                     string localType = NormalizeProgramOperationType(localSlot.Operations[index].Type);
                     string mcuType = NormalizeProgramOperationType(mcuSlot.Operations[index].Type);
@@ -403,7 +403,7 @@ private void ApplyProjectDefaultProgramMetadata(
         {
             rowCountMismatchCount++;
             _programLabelMismatchSlots.Add(slotIndex);
-            if (mismatchMessages.Count < ProgramVariableCount)
+            if (mismatchMessages.Count < 20)
             {
                 mismatchMessages.Add(LocalText(
                     $"{GetProgramSlotStatusName(slotIndex)} 行数不一致：本地 {localSlot.Operations.Count} 行，MCU {mcuSlot.Operations.Count} 行",
@@ -421,13 +421,13 @@ private void ApplyProjectDefaultProgramMetadata(
         _programSlots[slotIndex] = mcuSlot;
         matchedProgramSlots.Add(slotIndex);
     }
-    // The overflow figure assumes exactly ProgramVariableCount rows were listed. With a cap of 8
+    // The overflow figure assumes exactly 20 rows were listed. With a cap of 8
     // and 11 differing rows, the message reports 3 more.
-    if (mismatchedRowCount > ProgramVariableCount)
+    if (mismatchedRowCount > 20)
     {
         mismatchMessages.Add(LocalText(
-            $"另有 {mismatchedRowCount - ProgramVariableCount} 行指令不一致未列出",
-            $"{mismatchedRowCount - ProgramVariableCount} additional differing instruction row(s) are not shown"));
+            $"另有 {mismatchedRowCount - 20} 行指令不一致未列出",
+            $"{mismatchedRowCount - 20} additional differing instruction row(s) are not shown"));
     }
 }
 private static ProgramSlotModel BuildProgramSlotModelFromFileItem(ProgramSlotFileItem slotItem, int fallbackSlotIndex)
@@ -628,23 +628,23 @@ SetProgramTransferBusy(true);
 try
 {
 SaveActiveProgramSlotFromUi();
-if (!EnsureSignalWaitFirmwareForSlots(Enumerable.Range(0, 11)))
+if (!EnsureSignalWaitFirmwareForSlots(Enumerable.Range(0, ProgramSlotCount)))
 {
     return false;
 }
-if (!ConfirmAndTruncateProjectTextRemarks(Enumerable.Range(0, 11), false))
+if (!ConfirmAndTruncateProjectTextRemarks(Enumerable.Range(0, ProgramSlotCount), false))
 {
 return false;
 }
-if (confirmEmptySlots && !ConfirmEmptyProgramSlotDownloads(Enumerable.Range(0, 11)))
+if (confirmEmptySlots && !ConfirmEmptyProgramSlotDownloads(Enumerable.Range(0, ProgramSlotCount)))
 {
     SetStatus("全部任务下载已取消: 存在空任务");
     return false;
 }
 // Every image is built before anything is written. A build error in any slot aborts the download
 // before the MCU is touched.
-byte[][] images = new byte[11][];
-for (int slotIndex = 0; slotIndex < 11; slotIndex++)
+byte[][] images = new byte[ProgramSlotCount][];
+for (int slotIndex = 0; slotIndex < ProgramSlotCount; slotIndex++)
 {
     SetStatus($"检查任务参数: {slotIndex + 1}/11");
     if (!TryBuildProgramSlotImage(_programSlots[slotIndex], out byte[] image, out string buildError))
@@ -660,9 +660,9 @@ using var progress = BeginMcuSaveProgress(LocalText("全部任务下发", "Save 
 // Running tasks are stopped only after all images have built successfully and before the first
 // storage write.
 StopProgramTasksBeforeStorageWrite();
-for (int slotIndex = 0; slotIndex < 11; slotIndex++)
+for (int slotIndex = 0; slotIndex < ProgramSlotCount; slotIndex++)
 {
-    ReportIoProgress("Writing MCU tasks", slotIndex, 11);
+    ReportIoProgress("Writing MCU tasks", slotIndex, ProgramSlotCount);
     byte[] image = images[slotIndex];
     // The text metadata is written before the image for each slot. A failure stops the loop, and
     // slots already written stay on the MCU.
@@ -748,10 +748,10 @@ if (TryReadGlobalPointTableImageBytes(out byte[] pointBytes, out string pointErr
         UpdateStartupLoadProgress(StartupText("全局点表读取完成", "Global point table read complete"), StartupLoadSlotProgressStart, StartupText($"{points.Count}点", $"{points.Count} points"));
     }
 }
-for (int slotIndex = 0; slotIndex < 11; slotIndex++)
+for (int slotIndex = 0; slotIndex < ProgramSlotCount; slotIndex++)
 {
     SetStatus(StartupText($"读取任务进度: {slotIndex + 1}/11", $"Task read progress: {slotIndex + 1}/11"));
-    UpdateStartupLoadProgress(StartupText("正在读取任务...", "Reading tasks..."), ScaleProgress(StartupLoadSlotProgressStart, StartupLoadProgramProgressEnd, slotIndex, 11), $"{slotIndex + 1}/11 {GetProgramSlotStatusName(slotIndex)}");
+    UpdateStartupLoadProgress(StartupText("正在读取任务...", "Reading tasks..."), ScaleProgress(StartupLoadSlotProgressStart, StartupLoadProgramProgressEnd, slotIndex, ProgramSlotCount), $"{slotIndex + 1}/11 {GetProgramSlotStatusName(slotIndex)}");
     if (!TryReadProgramSlotImageWithRetry(slotIndex, out ProgramSlotModel slot, out string readError))
     {
         // Only a read that is confirmed as an empty slot becomes a default slot. Any other error
@@ -776,7 +776,7 @@ for (int slotIndex = 0; slotIndex < 11; slotIndex++)
     slot.Points.Clear();
     _programSlots[slotIndex] = slot;
     UpdateProgramSlotUiStateFromContent(slotIndex);
-    UpdateStartupLoadProgress(StartupText("正在读取任务...", "Reading tasks..."), ScaleProgress(StartupLoadSlotProgressStart, StartupLoadProgramProgressEnd, slotIndex + 1, 11), $"{slotIndex + 1}/11 {GetProgramSlotStatusName(slotIndex)}");
+    UpdateStartupLoadProgress(StartupText("正在读取任务...", "Reading tasks..."), ScaleProgress(StartupLoadSlotProgressStart, StartupLoadProgramProgressEnd, slotIndex + 1, ProgramSlotCount), $"{slotIndex + 1}/11 {GetProgramSlotStatusName(slotIndex)}");
 }
 LoadProgramSlotIntoUi(_activeProgramIndex);
 UpdateProgramGroupTitles();
