@@ -14,7 +14,7 @@ namespace SyneRex
 {
     public partial class MainForm : Form
     {
-        #region 工程文本协议(任务8、功能、点阵、数据字典)
+        #region 工程文本协议(任务、功能、点阵、数据字典)
 
         /// <summary>
         /// This returns false only when reading a bank fails. A bank that reads back empty is
@@ -125,7 +125,7 @@ namespace SyneRex
                 // big-endian) and chunk length (1 byte). The data follows the header.
                 byte[] payload = new byte[10 + length];
                 int p = 0;
-                payload[p++] = 0x0E;
+                payload[p++] = (byte)DATA_TYPE.PROJECT_TEXT;
                 payload[p++] = (byte)total;
                 payload[p++] = (byte)chunk;
                 payload[p++] = (byte)objectType;
@@ -139,7 +139,7 @@ namespace SyneRex
                 Buffer.BlockCopy(image, offset, payload, p, length);
                 // Chunks go in order and the send stops at the first failure. The controller may
                 // then hold a partially written bank.
-                if (!serial.SendCommandSync(0x03, payload, CMD_TIMEOUT_MS))
+                if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_WRITE, payload, CMD_TIMEOUT_MS))
                 {
                     error = string.Format(LocalText("项目文本第 {0}/{1} 个分片写入失败（类型 {2}，索引 {3}，偏移 {4}）：{5}",
                             "Project text chunk {0}/{1} write failed (type {2}, index {3}, offset {4}): {5}"),
@@ -230,8 +230,8 @@ namespace SyneRex
             // A remark is limited both ways: 8 user-perceived characters (text elements, so a
             // combined sequence counts once) and 32 UTF-8 bytes. For example, 8 CJK characters
             // take 24 bytes and pass, and 8 four-byte emoji take exactly 32 bytes.
-            const int maxCharacters = 8;
-            int maxUtf8Bytes = 32;
+            const int maxCharacters = ProjectTextRemarkMaxCharacters;
+            int maxUtf8Bytes = ProjectTextRemarkMaxUtf8Bytes;
             // A null remark is measured as empty, so it always passes.
             string value = text ?? string.Empty;
             int characters = System.Globalization.StringInfo.ParseCombiningCharacters(value).Length;
@@ -518,7 +518,7 @@ namespace SyneRex
             // There are 11 slots, with keys Program0 to Program10. A slot's own name fills in only
             // a missing stored name, and only when that name is not the default task name and no
             // English name is stored. Names already in the dictionary are never overwritten.
-            for (int programSlot = 0; programSlot < 11; programSlot++)
+            for (int programSlot = 0; programSlot < ProgramSlotCount; programSlot++)
             {
                 string programKey = $"Program{programSlot}";
                 snapshot.Programs.TryGetValue(programKey, out string storedCurrent);
@@ -640,7 +640,7 @@ namespace SyneRex
             // dictionary become the baseline only if their last reads succeeded.
             if (reason == "read-all")
             {
-                for (int slot = 0; slot < 11; slot++)
+                for (int slot = 0; slot < ProgramSlotCount; slot++)
                 {
                     AcceptMcuReadForTemplateBaseline("Slot:" + slot);
                 }
@@ -676,7 +676,7 @@ namespace SyneRex
             // pending Stopped state is kept for each slot, so heartbeats that still show the
             // pre-reset run do not bring it back.
             _resetTaskStatesAwaitingApplicationConnection = true;
-            for (int slot = 0; slot < 11; slot++)
+            for (int slot = 0; slot < ProgramSlotCount; slot++)
             {
                 _resetTaskPendingStops[slot] = true;
                 ProgramSlotUiState target = IsProgramSlotEmpty(_programSlots[slot])
@@ -701,7 +701,7 @@ namespace SyneRex
                 return;
             }
             _resetTaskStatesAwaitingApplicationConnection = false;
-            for (int slot = 0; slot < 11; slot++)
+            for (int slot = 0; slot < ProgramSlotCount; slot++)
             {
                 if (_resetTaskPendingStops[slot] &&
                     _programSlotPendingStopStates[slot] == ProgramSlotUiState.Stopped)
@@ -721,7 +721,7 @@ namespace SyneRex
                 return;
             }
             bool executionHighlightChanged = false;
-            for (int slot = 0; slot < 11; slot++)
+            for (int slot = 0; slot < ProgramSlotCount; slot++)
             {
                 // Each slot has one state byte. The low nibble is the state code and the high
                 // nibble holds UI flags.
@@ -740,17 +740,17 @@ namespace SyneRex
                         : ProgramSlotUiState.Idle;
                     isExplicitConfirmation = true;
                 }
-                else if (stateCode == 4)
+                else if (stateCode == PROGRAM_RUNNER_STATUS_ERROR)
                 {
                     explicitState = ProgramSlotUiState.Error;
                     isExplicitConfirmation = true;
                 }
-                else if (stateCode is 5 or 6)
+                else if (stateCode is PROGRAM_RUNNER_STATUS_STOPPED or 6)
                 {
                     explicitState = ProgramSlotUiState.Stopped;
                     isExplicitConfirmation = true;
                 }
-                else if (stateCode == 3)
+                else if (stateCode == PROGRAM_RUNNER_STATUS_DONE)
                 {
                     // For code 3, a pending stop state takes priority. Otherwise a slot that was
                     // Paused or Done is shown as Done, and any other state stays as it is.
@@ -769,11 +769,11 @@ namespace SyneRex
                     explicitState = IsProgramSlotEmpty(_programSlots[slot])
                         ? ProgramSlotUiState.Empty : ProgramSlotUiState.Idle;
                 }
-                else if (uiFlags == 1 && stateCode == 2)
+                else if (uiFlags == 1 && stateCode == PROGRAM_RUNNER_STATUS_RUNNING)
                 {
                     explicitState = ProgramSlotUiState.Running;
                 }
-                else if (uiFlags == 2 && stateCode == 2)
+                else if (uiFlags == 2 && stateCode == PROGRAM_RUNNER_STATUS_RUNNING)
                 {
                     explicitState = ProgramSlotUiState.Paused;
                 }
