@@ -33,8 +33,8 @@ namespace SyneRex
                 "TEST_PRECISION" => RequireJoin(
                     IsMultiAxisInterpolationMode() ? GetTestPrecisionTargetDisplayValue(GetOptionalOperationField("axis", "X")) : GetOperationSummaryMotor(GetTestPrecisionTargetDisplayValue(GetOptionalOperationField("axis", "X"))),
                     LocalText(
-                        $"回零后 {GetOptionalOperationField("test_pulse_count", 10000.ToString(CultureInfo.InvariantCulture))} 脉冲 × {GetOptionalOperationField("test_count", 10.ToString(CultureInfo.InvariantCulture))} 次",
-                        $"After homing {GetOptionalOperationField("test_pulse_count", 10000.ToString(CultureInfo.InvariantCulture))} pulses × {GetOptionalOperationField("test_count", 10.ToString(CultureInfo.InvariantCulture))}")),
+                        $"回零后 {GetOptionalOperationField("test_pulse_count", DefaultTestPrecisionPulseCount.ToString(CultureInfo.InvariantCulture))} 脉冲 × {GetOptionalOperationField("test_count", DefaultTestPrecisionCount.ToString(CultureInfo.InvariantCulture))} 次",
+                        $"After homing {GetOptionalOperationField("test_pulse_count", DefaultTestPrecisionPulseCount.ToString(CultureInfo.InvariantCulture))} pulses × {GetOptionalOperationField("test_count", DefaultTestPrecisionCount.ToString(CultureInfo.InvariantCulture))}")),
                 "IO_WRITE" => RequireJoin(
                     $"{GetOperationSummaryOutput(GetOptionalOperationField("io_index", "0"))} = {GetProgramIoValueDisplayValue(GetOptionalOperationField("io_value", "0"))}",
                     RequireProgramDelayParameterText("delay_ms", "延时", "Delay", "ms", "0")),
@@ -144,13 +144,13 @@ namespace SyneRex
             // Remarks must fit both device limits: at most 8 text elements (grapheme clusters, not
             // UTF-16 chars) and at most 32 UTF-8 bytes. Text within both limits is returned
             // unchanged.
-            if (StringInfo.ParseCombiningCharacters(value).Length <= 8
-                && Encoding.UTF8.GetByteCount(value) <= 32)
+            if (StringInfo.ParseCombiningCharacters(value).Length <= ProjectTextRemarkMaxCharacters
+                && Encoding.UTF8.GetByteCount(value) <= ProjectTextRemarkMaxUtf8Bytes)
             {
                 return value;
             }
 
-            var destination = new StringBuilder(Math.Min(value.Length, 8));
+            var destination = new StringBuilder(Math.Min(value.Length, ProjectTextRemarkMaxCharacters));
             TextElementEnumerator elements = StringInfo.GetTextElementEnumerator(value);
             int count = 0;
             int bytes = 0;
@@ -158,11 +158,11 @@ namespace SyneRex
             // split. The loop stops at the first element that would pass 32 bytes, even if a
             // later, shorter element would fit. For example, eight 4-byte emoji make exactly 32
             // bytes, but a ninth element is cut by the count limit.
-            while (count < 8 && elements.MoveNext())
+            while (count < ProjectTextRemarkMaxCharacters && elements.MoveNext())
             {
                 string element = elements.GetTextElement();
                 int elementBytes = Encoding.UTF8.GetByteCount(element);
-                if (bytes + elementBytes > 32)
+                if (bytes + elementBytes > ProjectTextRemarkMaxUtf8Bytes)
                 {
                     break;
                 }
@@ -259,7 +259,7 @@ namespace SyneRex
         {
             return objectType switch
             {
-                ProjectTextObjectType.Program => 4096,
+                ProjectTextObjectType.Program => ProjectTextProgramBankSize,
                 ProjectTextObjectType.Point => ProjectTextPointBankSize,
                 ProjectTextObjectType.Dictionary => ProjectTextDictionaryBankSize,
                 _ => 0,
@@ -296,7 +296,7 @@ namespace SyneRex
             // header up to ProjectTextCrcOffset, then resumes at byte 32. This assumes the CRC
             // field sits just before byte 32, so the stored CRC never feeds its own calculation.
             uint crc = UpdateProjectTextCrc32(uint.MaxValue, image[..ProjectTextCrcOffset]);
-            return UpdateProjectTextCrc32(crc, image[32..]) ^ uint.MaxValue;
+            return UpdateProjectTextCrc32(crc, image[ProjectTextHeaderSize..]) ^ uint.MaxValue;
         }
 
         private static uint UpdateProjectTextCrc32(uint crc, ReadOnlySpan<byte> data)
@@ -350,7 +350,7 @@ namespace SyneRex
             try
             {
                 byte[] compressed = CompressProjectTextJson(payload);
-                int recordSize = 32 + compressed.Length;
+                int recordSize = ProjectTextHeaderSize + compressed.Length;
                 int bankSize = GetProjectTextBankSize(objectType);
                 // The 32-byte header counts against the bank capacity too. For example, 4,070
                 // compressed bytes plus 32 gives 4,102 bytes, which is rejected by a 4,096-byte
@@ -363,13 +363,13 @@ namespace SyneRex
 
                 image = new byte[recordSize];
                 BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0, 4), ProjectTextMagic);
-                BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(4, 2), 1);
-                BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(6, 2), 32);
+                BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(4, 2), ProjectTextVersion);
+                BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(6, 2), ProjectTextHeaderSize);
                 image[8] = (byte)objectType;
                 // The object index is stored as one byte, so an index above 255 wraps here. The
                 // parser compares against the same wrapped byte.
                 image[9] = (byte)objectIndex;
-                BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(10, 2), 1);
+                BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(10, 2), ProjectTextFlagDeflateJson);
                 BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(12, 4), generation);
                 BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(16, 4), (uint)sourceImage.Length);
                 // The CRC of the uncompressed source image is stored next to its length, so a
@@ -377,7 +377,7 @@ namespace SyneRex
                 // payload.
                 BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(20, 4), CalculateProjectTextCrc32(sourceImage));
                 BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(24, 4), (uint)compressed.Length);
-                compressed.CopyTo(image.AsSpan(32));
+                compressed.CopyTo(image.AsSpan(ProjectTextHeaderSize));
                 // The record CRC must be computed after every other header field and the payload
                 // are in place, and written last. Changing any byte after this point would
                 // invalidate it.
@@ -404,7 +404,7 @@ namespace SyneRex
             header = new ProjectTextHeader();
             payload = Array.Empty<byte>();
             error = string.Empty;
-            if (image.Length < 32)
+            if (image.Length < ProjectTextHeaderSize)
             {
                 error = "文本镜像头不完整";
                 return false;
@@ -419,11 +419,11 @@ namespace SyneRex
             // slot requested, so a record read from the wrong slot is rejected. The payload length
             // must fill the image exactly, with no trailing bytes.
             if (magic != ProjectTextMagic
-                || version != 1
-                || headerSize != 32
+                || version != ProjectTextVersion
+                || headerSize != ProjectTextHeaderSize
                 || image[8] != (byte)expectedType
                 || image[9] != (byte)expectedIndex
-                || payloadSize != image.Length - 32
+                || payloadSize != image.Length - ProjectTextHeaderSize
                 || CalculateProjectTextRecordCrc32(image) != recordCrc)
             {
                 error = "文本镜像格式或 CRC 无效";
@@ -443,7 +443,7 @@ namespace SyneRex
             };
             // Flags are checked only after the CRC passes, so this error means a well-formed
             // record with an unsupported flag value, not corruption.
-            if (header.Flags != 1)
+            if (header.Flags != ProjectTextFlagDeflateJson)
             {
                 error = $"不支持的文本镜像标志 0x{header.Flags:X4}";
                 return false;
@@ -451,7 +451,7 @@ namespace SyneRex
 
             // The cast to int cannot overflow, because payloadSize was already proven equal to
             // image.Length - 32.
-            payload = image.AsSpan(32, (int)payloadSize).ToArray();
+            payload = image.AsSpan(ProjectTextHeaderSize, (int)payloadSize).ToArray();
             return true;
         }
 
@@ -466,7 +466,7 @@ namespace SyneRex
             error = string.Empty;
             int imageSize = -1;
             int offset = 0;
-            int chunkSize = 128;
+            int chunkSize = ProjectTextReadChunkDataMaxLen;
             var result = new List<byte>();
             string stage = LocalText("读取备注和名称", "Reading text and names");
             SetMcuSaveStage(stage);
@@ -474,7 +474,7 @@ namespace SyneRex
             {
                 var request = new byte[]
                 {
-                    14,
+                    (byte)DATA_TYPE.PROJECT_TEXT,
                     (byte)objectType,
                     (byte)objectIndex,
                     bankSelector,
@@ -499,7 +499,7 @@ namespace SyneRex
                 }
 
                 if (response.Length < 9
-                    || response[0] != 14
+                    || response[0] != (byte)DATA_TYPE.PROJECT_TEXT
                     || response[1] != (byte)objectType
                     || response[2] != (byte)objectIndex)
                 {
