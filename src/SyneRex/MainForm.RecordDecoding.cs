@@ -374,10 +374,10 @@ namespace SyneRex
             var variableIndex = image[offset + 4];
             // Index 0xFF is the system count variable. That variable is always shown with "+"
             // whatever byte 5 holds.
-            model.Parameters["variable_index"] = variableIndex == 0xFF
+            model.Parameters["variable_index"] = variableIndex == ProgramSystemCountVariableIndex
                 ? ProgramSystemCountVariableText
                 : variableIndex.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            model.Parameters["assign_mode"] = variableIndex == 0xFF
+            model.Parameters["assign_mode"] = variableIndex == ProgramSystemCountVariableIndex
                 ? "+"
                 : DecodeVarAssignMode(image[offset + 5]);
             model.Parameters["value"] = ParseUInt32Le(image, offset + 8).ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -546,11 +546,11 @@ namespace SyneRex
         {
             // Codes 60 and 61 are constant inputs. They are tested before the range checks, and
             // callers see them as "0" and "1".
-            if (inputIndex == 60)
+            if (inputIndex == ProgramValueFalseIndex)
             {
                 return "0";
             }
-            if (inputIndex == 61)
+            if (inputIndex == ProgramValueTrueIndex)
             {
                 return "1";
             }
@@ -564,22 +564,22 @@ namespace SyneRex
             {
                 return $"VAR {inputIndex - X_IO_STATUS_COUNT}";
             }
-            if (inputIndex >= ProgramOpReadChunkDataMaxLen && inputIndex < 88)
+            if (inputIndex >= ProgramYOutputIndexBase && inputIndex < ProgramTimerValueIndexBase)
             {
-                return $"Y{inputIndex - ProgramOpReadChunkDataMaxLen}";
+                return $"Y{inputIndex - ProgramYOutputIndexBase}";
             }
-            if (inputIndex >= 88 && inputIndex < 92)
+            if (inputIndex >= ProgramTimerValueIndexBase && inputIndex < ProgramTimerTimeoutIndexBase)
             {
-                return $"T{inputIndex - 88}.Value";
+                return $"T{inputIndex - ProgramTimerValueIndexBase}.Value";
             }
-            if (inputIndex >= 92 && inputIndex < 96)
+            if (inputIndex >= ProgramTimerTimeoutIndexBase && inputIndex < ProgramExtendedYOutputIndexBase)
             {
-                return $"T{inputIndex - 92}.Timeout";
+                return $"T{inputIndex - ProgramTimerTimeoutIndexBase}.Timeout";
             }
             // Codes 96..103 continue the Y outputs from Y24 onward.
-            if (inputIndex >= 96 && inputIndex < 104)
+            if (inputIndex >= ProgramExtendedYOutputIndexBase && inputIndex < 104)
             {
-                return $"Y{24 + inputIndex - 96}";
+                return $"Y{24 + inputIndex - ProgramExtendedYOutputIndexBase}";
             }
 
             return $"X{inputIndex}";
@@ -596,9 +596,9 @@ namespace SyneRex
             2 => "MANUAL_VALUE",
             3 => $"VAR {compareIndex}",
             4 => $"VAR {compareIndex + 10}",
-            5 => DecodeProgramInputIndex(compareIndex),
-            6 => ProgramYStateCloseText,
-            7 => ProgramYStateOpenText,
+            ProgramCompareSourceValueIndex => DecodeProgramInputIndex(compareIndex),
+            ProgramCompareSourceYStateClose => ProgramYStateCloseText,
+            ProgramCompareSourceYStateOpen => ProgramYStateOpenText,
             _ => "MANUAL_VALUE"
         };
 
