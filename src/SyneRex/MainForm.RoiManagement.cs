@@ -322,7 +322,7 @@ namespace SyneRex
 
             // 分配未占用的Id(0-7)
             var usedIds = roiList
-                .Where(roi => roi.Id >= 0 && roi.Id <= 7)
+                .Where(roi => roi.Id >= 0 && roi.Id <= ROI_MAX_INDEX)
                 .Select(roi => roi.Id)
                 .ToHashSet();
 
@@ -580,7 +580,7 @@ namespace SyneRex
 		// Command code 8 is the set-ROI-offset command; the call blocks up to
 		// ROI_OFFSET_SEND_TIMEOUT_MS and a false result is only reported in the status bar, never
 		// retried.
-		bool sent = serial.SendCommandSync(8, payload, ROI_OFFSET_SEND_TIMEOUT_MS);
+		bool sent = serial.SendCommandSync((byte)CMD_ID_LONG.ROI_OFFSET, payload, ROI_OFFSET_SEND_TIMEOUT_MS);
 		if (sent)
 		{
 			SetStatus($"{statusPrefix} sent reqRoi={requestedRoiId}, roi={roiId}, dX={dxPulse}, dY={dyPulse}, dA={dAngleX10 / 10.0:F1}deg");
@@ -602,8 +602,8 @@ namespace SyneRex
 
 		// The axis sign is 1 for both axes here, so pixel offsets go out with the ratio applied
 		// but no direction flip.
-		int dxPulse = PixelOffsetToPulse(feature.OffsetX, 1);
-		int dyPulse = PixelOffsetToPulse(feature.OffsetY, 1);
+		int dxPulse = PixelOffsetToPulse(feature.OffsetX, ROI_OFFSET_SIGN_X);
+		int dyPulse = PixelOffsetToPulse(feature.OffsetY, ROI_OFFSET_SIGN_Y);
 		// The angle is sent in tenths of a degree, e.g. 1.26 deg rounds to 13 and the receiver
 		// divides by 10 to get 1.3.
 		int dAngleX10 = ClampToInt32((long)Math.Round(feature.AngleOffset * 10.0));

@@ -90,7 +90,7 @@ namespace SyneRex
             WriteInt32BE(bytes, ref idx, y);          // Y（大端）
 
             return serial.SendCommandSync(
-                3,
+                (byte)CMD_ID_LONG.CONFIG_WRITE,
                 bytes,
                 CMD_TIMEOUT_SET_CONFIG_MS);
         }
@@ -148,7 +148,7 @@ namespace SyneRex
         private static int GetProtocolRoiIdOrZero(int? roiId)
         {
             // Null means no ROI. It is sent as 0, so 0 should not be used as a real ROI id.
-            return roiId ?? 0;
+            return roiId ?? ROI_REQUEST_NONE_ID;
         }
 
         private void treeDisplayNames_AfterSelect_1(object sender, TreeViewEventArgs e)
