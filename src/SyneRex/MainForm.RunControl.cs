@@ -128,7 +128,7 @@ public partial class MainForm
             ReportProgramCommandFailure("继续运行失败: ", "Resume failed: ");
             return;
         }
-        for (int slot = 0; slot < 11; slot++)
+        for (int slot = 0; slot < ProgramSlotCount; slot++)
             TryMarkProgramSlotContinue(slot);
         UpdateProgramControlButtonStates();
         SetStatus(LocalText("已继续运行", "Resumed"));
@@ -141,7 +141,7 @@ public partial class MainForm
             ReportProgramCommandFailure("暂停失败: ", "Pause failed: ");
             return;
         }
-        for (int slot = 0; slot < 11; slot++)
+        for (int slot = 0; slot < ProgramSlotCount; slot++)
             TryMarkProgramSlotPaused(slot);
         UpdateProgramControlButtonStates();
         SetStatus(LocalText("全部任务已暂停", "All tasks paused"));

@@ -264,7 +264,7 @@ namespace SyneRex
             byte[] owner = CreateConfigOwnerPayload();
             // The keep-alive is command byte 44 followed by the first owner byte. The owner
             // payload must therefore hold at least one byte.
-            byte[] keepalive = new byte[] { 44, owner[0] };
+            byte[] keepalive = new byte[] { (byte)CMD_ID_LONG.CONFIG_MODE_KEEPALIVE, owner[0] };
             _configModeKeepAlive = new ConfigurationModeKeepAlive(() =>
             {
                 // Ticks while the port is closed or disconnected are skipped rather than failing.
@@ -429,7 +429,7 @@ namespace SyneRex
         private void EditProgramFunctionSlot(int functionId)
         {
             // Function ids are valid from 0 to 15. Others are ignored silently.
-            if (functionId < 0 || functionId >= 16)
+            if (functionId < 0 || functionId >= ProgramFunctionMaxCount)
                 return;
 
             // Pending grid edits are flushed to the slot before the function is copied. Otherwise
@@ -721,7 +721,7 @@ namespace SyneRex
         {
             // During function debugging, control commands target slot 10 instead of the active
             // program slot.
-            return _functionDebugActive ? 10 : _activeProgramIndex;
+            return _functionDebugActive ? ProgramTestSlotIndex : _activeProgramIndex;
         }
 
         private string GetProgramControlStatusName(int slotIndex)
