@@ -440,11 +440,11 @@ namespace SyneRex
         ? LocalText("无输出", "No Output") : GetProgramOutputIndexDisplayValue(value);
     private static bool TryEncodeSignalWaitOutput(ProgramOperationRowModel model, out uint output, out string error)
     {
-        // No Output is encoded as the variable mask rather than a channel so the record can carry
+        // No Output is encoded as SignalWaitNoOutput rather than a channel so the record can carry
         // "no output" in its single output byte.
         if (IsSignalWaitNoOutput(GetProgramParam(model, "timeout_output", "4")))
         {
-            output = ProgramPointIndexVariableMask;
+            output = SignalWaitNoOutput;
             error = string.Empty;
             return true;
         }
@@ -470,7 +470,7 @@ namespace SyneRex
             || !TryGetErrorCodeParam(model, "timeout_error_code", out ushort timeoutErrorCode, out error)) return false;
         // Besides No Output, only outputs Y4 and above pass, and the hardware capability check
         // runs only when the index is at least 4; indices below 4 get their own message.
-        if (outByte != ProgramPointIndexVariableMask && (outByte < 4U
+        if (outByte != SignalWaitNoOutput && (outByte < 4U
             || !TryValidateProgramYOutputCapability((int)outByte, "WAIT_FOR_SIGNAL.timeout_output", out error)))
         {
             if (outByte < 4U)
@@ -491,14 +491,14 @@ namespace SyneRex
         // Field order here must match ParseSignalWaitRecord: channel at 4, compare type 5,
         // condition 6, compare parameter 7, value 8-11, timeout 12-15, output 16, error code 17,
         // two padding bytes.
-        AppendRecordHeader(buffer, 51, ProgramVariableCount);
+        AppendRecordHeader(buffer, 51, 20);
         buffer.Add(channel);
         buffer.Add(rightType);
         buffer.Add(cond);
         buffer.Add(rightParam);
         AppendUInt32LE(buffer, rightValue);
         AppendUInt32LE(buffer, timeout);
-        // The No Output mask becomes 255 after the byte cast, the value the image scanners look
+        // The No Output value becomes 255 after the byte cast, the value the image scanners look
         // for.
         buffer.Add((byte)outByte);
         buffer.Add((byte)timeoutErrorCode);
@@ -520,7 +520,7 @@ namespace SyneRex
         model.Parameters["timeout_output"] = image[offset + 16].ToString(CultureInfo.InvariantCulture);
         // Bytes below 128 decode as no error code, matching the 128 threshold used by the firmware
         // check.
-        model.Parameters["timeout_error_code"] = image[offset + 17] >= 128
+        model.Parameters["timeout_error_code"] = image[offset + 17] >= ERROR_CODE_CUSTOM_FIRST
             ? FormatErrorCodeKey(image[offset + 17]) : string.Empty;
         return model;
     }
@@ -535,7 +535,7 @@ namespace SyneRex
         return CheckSignalWaitFirmware(waits.Length > 0,
             waits.Any(operation => IsSignalWaitNoOutput(GetProgramParam(operation, "timeout_output", "4"))),
             waits.Any(operation => TryGetErrorCodeParam(operation, "timeout_error_code", out ushort code, out _)
-                && code >= 128), out error);
+                && code >= ERROR_CODE_CUSTOM_FIRST), out error);
     }
     private bool CheckSignalWaitFirmware(bool needed, out string error) => CheckSignalWaitFirmware(needed, false, out error);
     private bool CheckSignalWaitFirmware(bool needed, bool noOutputNeeded, out string error) =>
@@ -546,13 +546,13 @@ namespace SyneRex
         if (!needed) return true;
         // Query 16 asks the firmware for its conditional-wait capability flags; a failed send, a
         // missing link or an unexpected reply all fall through to the "not supported" error.
-        if (serial != null && serial.SendCommandSync(4,
-            new byte[] { 16 }, CMD_TIMEOUT_SET_CONFIG_MS))
+        if (serial != null && serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ,
+            new byte[] { (byte)ProgramOpApi.QueryFeatureFlags }, CMD_TIMEOUT_SET_CONFIG_MS))
         {
             var ack = serial.GetLastResultPayloadSnapshot();
             // The reply must echo 16, report 1 and set bit 0 (wait supported); bit 4 adds error
             // codes and bit 2 adds No Output, each checked only when a task in the slots needs it.
-            if (ack.Length == 3 && ack[0] == 16 && ack[1] == 1
+            if (ack.Length == 3 && ack[0] == (byte)ProgramOpApi.QueryFeatureFlags && ack[1] == 1
                 && (ack[2] & 1) != 0)
             {
                 if (errorCodeNeeded && (ack[2] & 16) == 0)
@@ -578,13 +578,13 @@ namespace SyneRex
     private static bool ProgramImageContainsSignalWaitNoOutput(byte[] image) => ProgramImageContainsSignalWaitOutput(image, true);
     private static bool ProgramImageContainsSignalWaitOutput(byte[] image, bool noOutputOnly)
     {
-        if (image.Length < ProgramVariableCount) return false;
+        if (image.Length < ProgramOpFlashHeaderSize) return false;
         // The program image holds a 20-byte header and the length at offset 8 counts the bytes
         // after it, so a length field of 100 gives a 120-byte image; a declared size past the
         // buffer means a truncated image and reports no wait.
         long programSize = 20L + ParseUInt32Le(image, 8);
         if (programSize > image.Length) return false;
-        for (int offset = ProgramVariableCount; offset + 4 <= programSize;)
+        for (int offset = ProgramOpFlashHeaderSize; offset + 4 <= programSize;)
         {
             int length = image[offset + 1];
             // Records carry their own length at byte 1; a length under 4 or one running past the
@@ -593,8 +593,8 @@ namespace SyneRex
             if (length < 4 || offset + length > programSize) return false;
             // Record type 51 is the conditional wait; the no-output form counts only a full-length
             // record whose timeout output byte is 255, the value written for No Output.
-            if (image[offset] == 51 && (!noOutputOnly || length == ProgramVariableCount
-                && image[offset + 16] == 255))
+            if (image[offset] == 51 && (!noOutputOnly || length == 20
+                && image[offset + 16] == SignalWaitNoOutput))
                 return true;
             offset += length;
         }
@@ -602,16 +602,16 @@ namespace SyneRex
     }
     private static bool ProgramImageContainsSignalWaitErrorCode(byte[] image)
     {
-        if (image.Length < ProgramVariableCount) return false;
+        if (image.Length < ProgramOpFlashHeaderSize) return false;
         long programSize = 20L + ParseUInt32Le(image, 8);
         if (programSize > image.Length) return false;
-        for (int offset = ProgramVariableCount; offset + 4 <= programSize;)
+        for (int offset = ProgramOpFlashHeaderSize; offset + 4 <= programSize;)
         {
             int length = image[offset + 1];
             if (length < 4 || offset + length > programSize) return false;
             // A non-zero byte 17 in a full-length wait record is a timeout error code, which older
             // firmware cannot run.
-            if (image[offset] == 51 && length == ProgramVariableCount && image[offset + 17] != 0) return true;
+            if (image[offset] == 51 && length == 20 && image[offset + 17] != 0) return true;
             offset += length;
         }
         return false;
