@@ -107,7 +107,7 @@ public partial class MainForm
             }
             if (!inconclusive || DateTime.UtcNow >= deadline)
                 throw new IOException(StartupText("MCU 应用程序未就绪: ", "MCU application not ready: ") + message);
-            await Task.Delay(ROI_OFFSET_RETRY_DELAY_MS);
+            await Task.Delay(200);
         }
         return false;
     }

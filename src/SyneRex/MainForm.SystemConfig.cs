@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace SyneRex;
 
-// The motion system configuration (M4): the System-Config tab read back into a
+// The motion system configuration: the System-Config tab read back into a
 // MotionSystemConfigModel and checked (the inverse of UpdateMotionSystemUi), the CONFIG_WRITE
 // records it goes to the MCU in ([type, record count, record index, body]; a CONFIG_READ reply is
 // the same without count and index, TryApplyMotorSpeedConfigPayload), and the tab's buttons.
@@ -217,20 +217,20 @@ public partial class MainForm
         }
         var steps = new (string Name, Func<bool> Send)[]
         {
-            ("0x07", () => SendConfigRecord(0x07, config.StartRateHz, config.EndRateHz, config.AccelerationStepsPerS2,
+            ("0x07", () => SendConfigRecord((byte)DATA_TYPE.MOTION_BASE, config.StartRateHz, config.EndRateHz, config.AccelerationStepsPerS2,
                 config.HomeSearchRateHz, config.HomeBackoffRateHz, config.HomeLatchRateHz, config.HomeInitEnabled ? 1u : 0u,
                 unchecked((uint)config.HomeInitX), unchecked((uint)config.HomeInitY), unchecked((uint)config.HomeInitZ), unchecked((uint)config.HomeInitR),
                 config.RunEndEnabled ? 1u : 0u, unchecked((uint)config.RunEndX), unchecked((uint)config.RunEndY), unchecked((uint)config.RunEndZ), unchecked((uint)config.RunEndR),
                 config.AxisMaxX, config.AxisMaxY, config.AxisMaxZ, config.AxisMaxR, config.VisionEnabled ? 1u : 0u,
                 config.ArcAccelerationStepsPerS2, config.PulseEquivalentNm, config.ResetRateHz, config.RAnglePulseEquivalentX1000,
                 config.PauseDecelerationStepsPerS2)),
-            ("0x09", () => SendConfigRecord(0x09, config.ArcMaxRateHz, config.AxisMaxRateX, config.AxisMaxRateY, config.AxisMaxRateZ, config.AxisMaxRateR)),
-            ("0x0A", () => SendConfigRecord(0x0A, config.CncInterpolationEnabled ? 1u : 0u, config.RAxisEnabled ? 1u : 0u,
+            ("0x09", () => SendConfigRecord((byte)DATA_TYPE.MOTION_RATE_LIMIT, config.ArcMaxRateHz, config.AxisMaxRateX, config.AxisMaxRateY, config.AxisMaxRateZ, config.AxisMaxRateR)),
+            ("0x0A", () => SendConfigRecord((byte)DATA_TYPE.MACHINE_MODE, config.CncInterpolationEnabled ? 1u : 0u, config.RAxisEnabled ? 1u : 0u,
                 config.RAxisLimitEnabled ? 1u : 0u, config.AutoMultiAxisResetAfterSystemReset ? 1u : 0u)),
             ("0x0B", () => SendCommPortConfig(config)),
             ("0x0C", () => SendSystemButtonConfig(config, PhysicalSystemButtonChunkCount)),
             ("0x0D", () => SendRunMotorDefaultRateConfig(config)),
-            ("0x0F", () => serial.SendCommandSync(0x03, homeProfile, CMD_TIMEOUT_SET_CONFIG_MS)),
+            ("0x0F", () => serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_WRITE, homeProfile, CMD_TIMEOUT_SET_CONFIG_MS)),
         };
         using (BeginIoOperation("Writing MCU settings..."))
         {
@@ -259,7 +259,7 @@ public partial class MainForm
         data[offset++] = 0;
         foreach (var word in words)
             WriteUInt32BE(data, ref offset, word);
-        return serial.SendCommandSync(0x03, data, CMD_TIMEOUT_SET_CONFIG_MS);
+        return serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_WRITE, data, CMD_TIMEOUT_SET_CONFIG_MS);
     }
 
     #region System-Config tab buttons (designer-wired)
