@@ -428,13 +428,13 @@ namespace SyneRex
                     buttons[index],
                     true,
                     12 + (buttonWidth + 5) * column,
-                    ProgramVariableCount + 31 * row,
+                    20 + 31 * row,
                     buttonWidth,
                     26);
             }
 
             // The group box height covers all rows plus an 8 px margin, and is at least 68 px.
-            groupBox.Height = Math.Max(68, ProgramVariableCount + rowCount * 26 + (rowCount - 1) * 5 + 8);
+            groupBox.Height = Math.Max(68, 20 + rowCount * 26 + (rowCount - 1) * 5 + 8);
         }
 
         private void ApplyProgramGridColumnLayout(bool multiAxis)
