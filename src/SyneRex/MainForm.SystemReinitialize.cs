@@ -31,7 +31,7 @@ namespace SyneRex
         {
             HostErrorEvent[] visible = events.Where(item => item.Severity >= 2).ToArray();
             return visible.Length > 0 &&
-                   visible.All(item => item.Code == 1 &&
+                   visible.All(item => item.Code == ERROR_CODE_LEGACY_CONDITION_TIMEOUT &&
                        item.Severity == 2 &&
                        item.SourceType == 1);
         }
@@ -86,7 +86,7 @@ namespace SyneRex
                 // alarm list the user actually answered.
                 byte[] payload = [3, (byte)listSequence, (byte)(listSequence >> 8)];
                 if (owner.SendCommandSync(
-                        (byte)DisplayXNameCount,
+                        (byte)CMD_ID_LONG.ACK_ERROR,
                         payload,
                         CMD_TIMEOUT_SET_CONFIG_MS))
                 {
@@ -145,13 +145,13 @@ namespace SyneRex
 
         private void RecordSystemInitializeLifecycle(byte[] data)
         {
-            const int programStateOffset = 3;
-            // Reads the byte at offset 32 (3 + 29), so the packet must be at least the task-state
-            // offset long. Shorter packets leave the previous snapshot and timestamp untouched.
+            // Reads the byte at HEARTBEAT_LCM_INFO_OFFSET (32), so the packet must be at least the
+            // task-state offset long. Shorter packets leave the previous snapshot and timestamp
+            // untouched.
             if (data.Length < HEARTBEAT_PROGRAM_TASK_STATE_OFFSET) return;
             lock (_systemInitializeLifecycleLock)
             {
-                _systemInitializeLongCommandId = data[programStateOffset + 29];
+                _systemInitializeLongCommandId = data[HEARTBEAT_LCM_INFO_OFFSET];
                 // This timestamp is the freshness proof checked by the interlock. A zero value
                 // means no heartbeat has been seen since the last clear.
                 _systemInitializeHeartbeatUtcTicks = DateTime.UtcNow.Ticks;
@@ -243,7 +243,7 @@ namespace SyneRex
             try
             {
                 if (!IsSystemInitializeConnectionCurrent(manager, generation) ||
-                    !manager.SendCommand(1, [33]))
+                    !manager.SendCommand(1, [(byte)CMD_ID_LONG.EMERGENCY_STOP]))
                 {
                     ReportSystemInitializeBlocked("停机命令发送失败，未执行后续系统初始化。");
                     return false;
@@ -471,7 +471,7 @@ namespace SyneRex
             var header = new FlowLayoutPanel
             {
                 Dock = DockStyle.Top,
-                Height = X_IO_STATUS_COUNT,
+                Height = 40,
                 WrapContents = false,
                 Padding = new Padding(0, 1, 0, 0)
             };
@@ -489,12 +489,12 @@ namespace SyneRex
             };
             // There are 11 task entries, and the selected index is taken from the active program
             // index, which must be in the range 0 to 10.
-            for (var index = 0; index < 11; index++)
+            for (var index = 0; index < ProgramSlotCount; index++)
                 _taskTimerSlot.Items.Add($"Task {index}");
             _taskTimerSlot.SelectedIndex = _activeProgramIndex;
             _taskTimerRead = new Button
             {
-                Size = new Size(96, ProjectTextCrcOffset),
+                Size = new Size(96, 28),
                 Margin = new Padding(0),
                 FlatStyle = FlatStyle.Standard
             };
@@ -506,7 +506,7 @@ namespace SyneRex
                 Dock = DockStyle.Bottom,
                 Height = 39,
                 Padding = new Padding(0, 8, 0, 0),
-                ForeColor = Color.FromArgb(StartupLoadProgramProgressEnd, 112, 129),
+                ForeColor = Color.FromArgb(95, 112, 129),
                 AutoEllipsis = true
             };
             _taskTimerGrid = new DataGridView
@@ -527,17 +527,17 @@ namespace SyneRex
                 EnableHeadersVisualStyles = false,
                 ColumnHeadersHeightSizeMode =
                     DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
-                ColumnHeadersHeight = HEARTBEAT_PROGRAM_TASK_STATE_OFFSET,
+                ColumnHeadersHeight = 34,
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect
             };
             _taskTimerGrid.ColumnHeadersDefaultCellStyle.BackColor =
                 Color.FromArgb(235, 241, 247);
             _taskTimerGrid.ColumnHeadersDefaultCellStyle.ForeColor =
-                Color.FromArgb(X_IO_STATUS_COUNT, 55, ProjectTextChunkDataMaxLen);
+                Color.FromArgb(40, 55, 70);
             _taskTimerGrid.DefaultCellStyle.SelectionBackColor =
                 Color.FromArgb(218, 234, 249);
             _taskTimerGrid.DefaultCellStyle.SelectionForeColor =
-                Color.FromArgb(25, HEARTBEAT_SYS_ERROR_OFFSET, 65);
+                Color.FromArgb(25, 45, 65);
             _taskTimerGrid.DefaultCellStyle.Padding = new Padding(6, 2, 6, 2);
             _taskTimerGrid.AlternatingRowsDefaultCellStyle.BackColor =
                 Color.FromArgb(247, 249, 252);
@@ -552,10 +552,10 @@ namespace SyneRex
                 column.SortMode = DataGridViewColumnSortMode.NotSortable;
             // There are always four timer rows (T0 to T3), matching the four entries parsed from a
             // snapshot.
-            for (var timer = 0; timer < 4; timer++)
+            for (var timer = 0; timer < ProgramTaskTimerCount; timer++)
             {
                 var row = _taskTimerGrid.Rows.Add($"T{timer}", "—", "—", "—");
-                _taskTimerGrid.Rows[row].Height = HEARTBEAT_PROGRAM_TASK_STATE_OFFSET;
+                _taskTimerGrid.Rows[row].Height = 34;
             }
             _taskTimerGrid.CurrentCell = null;
 
@@ -618,7 +618,7 @@ namespace SyneRex
 
         private void ShowTaskTimerSnapshot(TaskTimerSnapshot snapshot)
         {
-            for (var timer = 0; timer < 4; timer++)
+            for (var timer = 0; timer < ProgramTaskTimerCount; timer++)
             {
                 var row = _taskTimerGrid.Rows[timer];
                 row.Cells[1].Value =
@@ -635,8 +635,8 @@ namespace SyneRex
                                      (state & 2) != 0 ? LocalText("已到期", "Expired") :
                                      LocalText("计时中", "Timing");
                 row.Cells[3].Style.ForeColor =
-                    (state & 2) != 0 ? Color.FromArgb(175, StartupLoadProgramProgressEnd, 10) :
-                    (state & 1) != 0 ? Color.FromArgb(ProgramVariableCount, 115, StartupLoadProgramProgressEnd) : Color.DimGray;
+                    (state & 2) != 0 ? Color.FromArgb(175, 95, 10) :
+                    (state & 1) != 0 ? Color.FromArgb(20, 115, 95) : Color.DimGray;
             }
             _taskTimerHint.Text = string.Format(CultureInfo.CurrentCulture,
                 LocalText("上次读取 {0} · 点击读取更新", "Read at {0} · Click Read to update"),
@@ -646,15 +646,15 @@ namespace SyneRex
         private static bool TryParseTaskTimerSnapshot(
             byte[] payload, int slot, out uint[] values, out uint[] presets, out byte[] states)
         {
-            values = new uint[4];
-            presets = new uint[4];
-            states = new byte[4];
+            values = new uint[ProgramTaskTimerCount];
+            presets = new uint[ProgramTaskTimerCount];
+            states = new byte[ProgramTaskTimerCount];
             // The payload must be exactly 52 bytes: a 4-byte header (17, 1, slot, 4) followed by
             // four 12-byte timer records.
-            if (payload.Length != 52 || payload[0] != 17 ||
+            if (payload.Length != 52 || payload[0] != (byte)ProgramOpApi.QueryTaskTimers ||
                 payload[1] != 1 || payload[2] != slot || payload[3] != 4)
                 return false;
-            for (var timer = 0; timer < 4; timer++)
+            for (var timer = 0; timer < ProgramTaskTimerCount; timer++)
             {
                 var offset = 4 + timer * 12;
                 // Each record is laid out as index, state, two zero bytes, value LE32, preset
