@@ -44,7 +44,7 @@ public partial class MainForm
         }
         // The template must hold exactly slots 0 to 10; duplicates collapse under Distinct, but
         // any missing or extra index cancels the download.
-        bool hasAllTaskSlots = (model.Programs ?? new List<ProgramSlotFileItem>()).Select(program => program.ProgramIndex).Distinct().OrderBy(index => index).SequenceEqual(Enumerable.Range(0, 11));
+        bool hasAllTaskSlots = (model.Programs ?? new List<ProgramSlotFileItem>()).Select(program => program.ProgramIndex).Distinct().OrderBy(index => index).SequenceEqual(Enumerable.Range(0, ProgramSlotCount));
         if (!hasAllTaskSlots)
         {
             AppMessageBox.Show(this, "该整机模板没有完整保存 Slot 0–10，已取消下载。", "下载整机模板", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -80,7 +80,7 @@ public partial class MainForm
     {
         // Type 52 records must name timer 0 to 3, an action 1 to 4, and carry zero padding and a
         // zero preset; anything else is rejected.
-        if (image[offset + 4] >= 4 ||
+        if (image[offset + 4] >= ProgramTaskTimerCount ||
             image[offset + 5] is < 1 or > 4 ||
             image[offset + 6] != 0 || image[offset + 7] != 0 ||
             ParseUInt32Le(image, offset + 8) != 0)
@@ -97,10 +97,10 @@ public partial class MainForm
         if (!needed) return true;
         // Asks the MCU for feature group 16; the reply must be exactly 3 bytes with flag 1 and bit
         // 8 set before timer control is accepted.
-        if (serial != null && serial.SendCommandSync(4, new byte[] { 16 }, CMD_TIMEOUT_SET_CONFIG_MS))
+        if (serial != null && serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, new byte[] { (byte)ProgramOpApi.QueryFeatureFlags }, CMD_TIMEOUT_SET_CONFIG_MS))
         {
             byte[] response = serial.GetLastResultPayloadSnapshot();
-            if (response.Length == 3 && response[0] == 16 && response[1] == 1 && (response[2] & 8) != 0)
+            if (response.Length == 3 && response[0] == (byte)ProgramOpApi.QueryFeatureFlags && response[1] == 1 && (response[2] & 8) != 0)
                 return true;
         }
         error = LocalText("MCU 尚不支持定时器停止、暂停、继续和复位，请先更新固件。未下发任务。",
