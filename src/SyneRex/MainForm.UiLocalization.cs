@@ -308,10 +308,10 @@ public partial class MainForm : Form
 
     private string GetMotorButtonDisplayText(int motorIndex, bool isRunning)
     {
-        var motorName = _uiLanguage == UiLanguage.English
+        var stateText = _uiLanguage == UiLanguage.English
             ? (isRunning ? "(Run)" : "(Stop)")
             : (isRunning ? "(运行)" : "(停止)");
-        return $"M{motorIndex} {motorName}";
+        return $"M{motorIndex} {stateText}";
     }
 
     private string GetYStatusDisplayText(int index, bool? isHighLevel)
@@ -393,7 +393,7 @@ public partial class MainForm : Form
     {
         // V19 is the motion mode. It always shows the fixed description and ignores any configured
         // variable name.
-        if (variableIndex == 19)
+        if (variableIndex == ProgramMotionModeVariableIndex)
         {
             var readOnlyModeText = string.Format(CultureInfo.InvariantCulture, T("DisplayNames.VariableFormat"), variableIndex);
             return ComposeDisplayTextForLanguage(readOnlyModeText, T("ProgramVariable.MotionMode.Description"));
@@ -414,7 +414,7 @@ public partial class MainForm : Form
         // V19 is excluded as a Set Variable target, and the system count variable is appended at
         // the end.
         return Enumerable.Range(0, ProgramVariableCount)
-            .Where(i => i != 19)
+            .Where(i => i != ProgramMotionModeVariableIndex)
             .Select(GetProgramVariableDisplayText)
             .Concat(new[] { ProgramSystemCountVariableText });
     }
@@ -424,7 +424,7 @@ public partial class MainForm : Form
         // The system count variable is recognised either by its display text or by the raw index
         // 255.
         if (IsProgramSystemCountVariable(value)
-            || string.Equals((value ?? string.Empty).Trim(), 255.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal))
+            || string.Equals((value ?? string.Empty).Trim(), ProgramSystemCountVariableIndex.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal))
         {
             return ProgramSystemCountVariableText;
         }
@@ -441,7 +441,7 @@ public partial class MainForm : Form
 
     private static bool IsProgramSystemCountVariable(byte variableIndex)
     {
-        return variableIndex == 255;
+        return variableIndex == ProgramSystemCountVariableIndex;
     }
 
     private IEnumerable<string> GetProgramPointIndexOptions()
@@ -521,7 +521,7 @@ public partial class MainForm : Form
         {
             // At most the first eight rows of the general grid are labelled, each with motor M0 to
             // M7.
-            for (var i = 0; i < 8 && i < _generalMotorSettingsGrid.Rows.Count; i++)
+            for (var i = 0; i < DisplayMotorNameCount && i < _generalMotorSettingsGrid.Rows.Count; i++)
             {
                 _generalMotorSettingsGrid.Rows[i].Cells[0].Value = GetMotorDisplayText(i);
             }
@@ -547,7 +547,7 @@ public partial class MainForm : Form
                 var column = dgvGlobalVariables.Columns[i];
                 // Column 19 gets the short mode header instead of V19. The full name is shown in
                 // the tooltip.
-                column.HeaderText = i == 19 ? T("ProgramVariable.MotionMode.Short") : $"V{i}";
+                column.HeaderText = i == ProgramMotionModeVariableIndex ? T("ProgramVariable.MotionMode.Short") : $"V{i}";
                 column.HeaderCell.ToolTipText = GetProgramVariableDisplayText(i);
                 column.ReadOnly = false;
             }
@@ -555,7 +555,7 @@ public partial class MainForm : Form
 
         // Eleven slots are refreshed, which matches the 0 to 10 bound checked in RenameProgramSlot
         // and ApplyProgramSlotUiState.
-        for (var slot = 0; slot < 11; slot++)
+        for (var slot = 0; slot < ProgramSlotCount; slot++)
         {
             ApplyProgramSlotUiState(slot);
         }
@@ -569,7 +569,7 @@ public partial class MainForm : Form
 
     private void RenameProgramSlot(int slotIndex)
     {
-        if (slotIndex < 0 || slotIndex >= 11)
+        if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
         {
             return;
         }
@@ -651,7 +651,7 @@ public partial class MainForm : Form
 
     private void ApplyProgramSlotUiState(int slotIndex)
     {
-        if (slotIndex < 0 || slotIndex >= 11)
+        if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
         {
             return;
         }
