@@ -103,7 +103,7 @@ public partial class MainForm
             Application.DoEvents();
             // Succeeds only if the request was sent and a type 15 config reply arrived while
             // events were pumped.
-            return sent && _workspaceReadConfigTypes.Contains((byte)15)
+            return sent && _workspaceReadConfigTypes.Contains((byte)DATA_TYPE.HOME_PROFILE)
                 ? _workspaceReadConfig.Value : throw new IOException(GetSerialSyncErrorText());
         }
         finally
@@ -127,10 +127,10 @@ public partial class MainForm
         }
         if (scope != ProgramDataScope.Points)
         {
-            IEnumerable<int> slots = scope == ProgramDataScope.Task ? [task] : Enumerable.Range(0, 11);
+            IEnumerable<int> slots = scope == ProgramDataScope.Task ? [task] : Enumerable.Range(0, ProgramSlotCount);
             foreach (int index in slots)
             {
-                ReportMcuSaveProgress($"{AppLocalization.Text("正在读取任务", "Reading tasks")} {index + 1}/11", index, 11);
+                ReportMcuSaveProgress($"{AppLocalization.Text("正在读取任务", "Reading tasks")} {index + 1}/11", index, ProgramSlotCount);
                 ProgramSlotModel slot;
                 if (!TryReadProgramSlotImageBytes(index, out byte[] image, out string slotError))
                 {
