@@ -56,10 +56,10 @@ namespace SyneRex
                     if (IsDisposed || Disposing || !ReferenceEquals(manager, serial) || !manager.IsConnected || session != _signalWaitSession) return;
                     // A parsed result is cached per slot whatever the selection is. It is shown
                     // only if that slot is still selected.
-                    if (ok && TryParseTaskTimerSnapshot(payload, slot, out uint[] freq, out uint[] duty, out byte[] valid))
+                    if (ok && TryParseTaskTimerSnapshot(payload, slot, out uint[] values, out uint[] presets, out byte[] states))
                     {
                         _taskTimerUnsupported = false;
-                        TaskTimerSnapshot snap = new(freq, duty, valid, System.DateTime.Now);
+                        TaskTimerSnapshot snap = new(values, presets, states, System.DateTime.Now);
                         _taskTimerSnapshots[slot] = snap;
                         if (slot == _taskTimerSlot.SelectedIndex) ShowTaskTimerSnapshot(snap);
                         return;
