@@ -132,7 +132,7 @@ namespace SyneRex
             {
                 ProgramDataScope.Task => new[] { active },
                 ProgramDataScope.Points => Array.Empty<int>(),
-                _ => Enumerable.Range(0, 11),
+                _ => Enumerable.Range(0, ProgramSlotCount),
             };
             if (!ConfirmAndTruncateProjectTextRemarks(slots, includePoints: request.Scope != ProgramDataScope.Task)) return false;
             if (request.Scope != ProgramDataScope.Points && !TryValidateProgramSlotsBeforeStorage(slots, out configError))

@@ -119,7 +119,7 @@ public partial class MainForm
       {
             // Slots 0..10 exist; index 10 is the instruction-test slot read directly by
             // UpdateInstructionTestStatus. Out-of-range indexes are ignored silently.
-            if (slotIndex < 0 || slotIndex >= 11)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
             {
                   return;
             }
@@ -155,7 +155,7 @@ public partial class MainForm
       /// </summary>
       private void SetProgramSlotUiState(int slotIndex, ProgramSlotUiState state)
       {
-            if (slotIndex < 0 || slotIndex >= 11)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
             {
                   return;
             }
@@ -173,12 +173,12 @@ public partial class MainForm
                   return;
             }
             // Always reflects slot 10, whichever slot is selected.
-            lblInstructionTestStatus.Text = T("Program.InstructionTest") + ": " + GetProgramSlotUiStateText(_programSlotUiStates[10]);
-            lblInstructionTestStatus.ForeColor = GetProgramSlotUiStateColor(_programSlotUiStates[10]);
+            lblInstructionTestStatus.Text = T("Program.InstructionTest") + ": " + GetProgramSlotUiStateText(_programSlotUiStates[ProgramTestSlotIndex]);
+            lblInstructionTestStatus.ForeColor = GetProgramSlotUiStateColor(_programSlotUiStates[ProgramTestSlotIndex]);
       }
       private void SetProgramSlotStatusBar(int slotIndex, ProgramSlotUiState state)
       {
-            if (slotIndex < 0 || slotIndex >= 11)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
             {
                   return;
             }
@@ -204,7 +204,7 @@ public partial class MainForm
       /// </summary>
       private void UpdateProgramSlotUiStateFromContent(int slotIndex)
       {
-            if (slotIndex < 0 || slotIndex >= 11)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
             {
                   return;
             }
@@ -226,7 +226,7 @@ public partial class MainForm
       /// </summary>
       private void ResetAllProgramSlotUiStatesFromContent()
       {
-            for (int slotIndex = 0; slotIndex < 11; slotIndex++)
+            for (int slotIndex = 0; slotIndex < ProgramSlotCount; slotIndex++)
             {
                   _programSlotPendingStopStates[slotIndex] = null;
                   _programSlotUiStates[slotIndex] = IsProgramSlotEmpty(_programSlots[slotIndex])
@@ -242,7 +242,7 @@ public partial class MainForm
       private bool TryMarkProgramSlotRunning(int slotIndex)
       {
             SaveActiveProgramSlotFromUi();
-            if (slotIndex < 0 || slotIndex >= 11)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
             {
                   return false;
             }
@@ -259,7 +259,7 @@ public partial class MainForm
       }
       private bool TryMarkProgramSlotPaused(int slotIndex)
       {
-            if (slotIndex < 0 || slotIndex >= 11)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
             {
                   return false;
             }
@@ -273,7 +273,7 @@ public partial class MainForm
       }
       private bool TryMarkProgramSlotDone(int slotIndex)
       {
-            if (slotIndex < 0 || slotIndex >= 11)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
             {
                   return false;
             }
@@ -290,7 +290,7 @@ public partial class MainForm
       }
       private bool TryMarkProgramSlotContinue(int slotIndex)
       {
-            if (slotIndex < 0 || slotIndex >= 11)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
             {
                   return false;
             }
@@ -305,7 +305,7 @@ public partial class MainForm
       }
       private bool TryMarkProgramSlotStopped(int slotIndex)
       {
-            if (slotIndex < 0 || slotIndex >= 11)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount)
             {
                   return false;
             }
@@ -326,7 +326,7 @@ public partial class MainForm
             int count = 0;
             // Loops over slots 0..9 only, so the instruction-test slot 10 is never marked running
             // by a run-all. The return value counts non-empty slots.
-            for (int slotIndex = 0; slotIndex < 10; slotIndex++)
+            for (int slotIndex = 0; slotIndex < SystemProgramSlotCount; slotIndex++)
             {
                   if (IsProgramSlotEmpty(_programSlots[slotIndex]))
                   {
@@ -344,7 +344,7 @@ public partial class MainForm
       {
             int count = 0;
             // Covers all 11 slots, including slot 10, unlike the run-all loop.
-            for (int slotIndex = 0; slotIndex < 11; slotIndex++)
+            for (int slotIndex = 0; slotIndex < ProgramSlotCount; slotIndex++)
             {
                   if (IsProgramSlotEmpty(_programSlots[slotIndex]))
                   {
@@ -365,7 +365,7 @@ public partial class MainForm
       /// </summary>
       private bool RequestProgramSlotStopState(int slotIndex, ProgramSlotUiState stoppedState, bool applyImmediately)
       {
-            if (slotIndex < 0 || slotIndex >= 11 || stoppedState != ProgramSlotUiState.Stopped)
+            if (slotIndex < 0 || slotIndex >= ProgramSlotCount || stoppedState != ProgramSlotUiState.Stopped)
             {
                   return false;
             }
@@ -387,7 +387,7 @@ public partial class MainForm
       private int RequestAllProgramSlotStopStates(ProgramSlotUiState stoppedState, bool applyImmediately)
       {
             int count = 0;
-            for (int slotIndex = 0; slotIndex < 11; slotIndex++)
+            for (int slotIndex = 0; slotIndex < ProgramSlotCount; slotIndex++)
             {
                   if (RequestProgramSlotStopState(slotIndex, stoppedState, applyImmediately))
                   {
