@@ -604,8 +604,8 @@ namespace SyneRex
             // returned instead.
             if (xText.Length == 0 && yText.Length == 0 && zText.Length == 0)
             {
-                maxX = 31360u;
-                maxY = 31360u;
+                maxX = DefaultAxisMaxX;
+                maxY = DefaultAxisMaxY;
                 maxZ = DefaultAxisMaxZ;
                 maxR = 0;
                 return true;

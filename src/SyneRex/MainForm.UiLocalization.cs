@@ -400,8 +400,8 @@ public partial class MainForm : Form
         }
 
         var key = $"Variable{variableIndex}";
-        var configuredName = string.Format(CultureInfo.InvariantCulture, T("DisplayNames.VariableFormat"), variableIndex);
-        return ComposeDisplayTextForLanguage(configuredName, GetLocalizedConfiguredDisplayName(displayNames.Variables, displayNames.VariablesEn, key));
+        var variableText = string.Format(CultureInfo.InvariantCulture, T("DisplayNames.VariableFormat"), variableIndex);
+        return ComposeDisplayTextForLanguage(variableText, GetLocalizedConfiguredDisplayName(displayNames.Variables, displayNames.VariablesEn, key));
     }
 
     private IEnumerable<string> GetProgramVariableOptions()
