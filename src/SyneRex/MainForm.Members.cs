@@ -4,7 +4,7 @@ namespace SyneRex;
 
 // Members of MainForm that its files call and that stood nowhere: the closure contexts of the
 // lifted local functions in MainForm.ParamRowBuilders.cs with the names their callers use, renamed constants,
-// calls to methods that nothing else called, and the members the issues wrote here.
+// calls to methods that nothing else called, and a few other members.
 public partial class MainForm
 {
     private const int HEARTBEAT_CONFIG_OWNER_OFFSET = HEARTBEAT_SYSTEM_MODE_OFFSET + 1;
@@ -98,7 +98,7 @@ public partial class MainForm
 
     #endregion
 
-    #region Designer companions (M2)
+    #region Designer companions
 
     // The operation buttons live on the task window, which may swap a button for a latched one
     // (ApplyOperationButtonTypes): each use looks the current instance up by name.
@@ -159,7 +159,7 @@ public partial class MainForm
 
     #endregion
 
-    #region Program editor (M5)
+    #region Program editor
 
     private string GetSystemModeDisplayName(bool interpolation) =>
         interpolation ? LocalText("插补模式", "Interpolation Mode") : LocalText("非插补模式", "Non-Interpolation Mode");

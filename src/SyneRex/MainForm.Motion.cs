@@ -85,7 +85,7 @@ namespace SyneRex
 
         private void OnSerialConnected(string portName)
         {
-            // HAL38: neither cached mode is reusable by the next serial session.
+            // Neither cached mode is reusable by the next serial session.
             ClearHomeTaskStateSnapshot();
             ClearSystemInitializeLifecycleSnapshot();
             // Once the form is disposing, BeginInvoke would fail, so the UI part is skipped
@@ -145,7 +145,7 @@ namespace SyneRex
 
             InitProgramTypeList();
             SetStatus(StartupText($"机器连接成功: {portName}", $"Machine connected: {portName}"));
-            // Phase 2.4 — let the backend know we are live on this port so it can attribute the upcoming
+            // Let the backend know we are live on this port so it can attribute the upcoming
             // program downloads + status heartbeats to this device.
             ReportMcuConnectionSucceeded(portName);
             QueueMachineAccessSync();
@@ -171,7 +171,7 @@ namespace SyneRex
                 BeginInvoke(new Action(OnSerialDisconnected));
                 return;
             }
-            // Phase 2.4 — report the disconnect for the port that was last connected.
+            // Report the disconnect for the port that was last connected.
             ReportMcuDisconnected(_lastMachinePortName);
             InvalidateMcuStartupReadiness();
             HideTestPrecisionResultStatus();
@@ -351,7 +351,7 @@ namespace SyneRex
 
         private void BindJogControlsToSerial()
         {
-            // Post-Phase-A: jog controls live inside TaskEditorWindow's manual tab. Wire the
+            // Jog controls live inside TaskEditorWindow's manual tab. Wire the
             // SerialPortManager directly so jog moves go out through the user's serial port.
             if (_taskEditorWindow == null) return;
             var jog = _taskEditorWindow.JogControl;
