@@ -46,9 +46,9 @@ public partial class MainForm
     private int AddProgramParamPointCombo(string name, string value, string[] options) => AddProgramParamComboRowSameKey(name, value, options, ref _programParamGridContext);
     private int AddProgramIndexerTargetRow(string displayName, string parameterKey, string value, string[] options) => AddEditableProgramParamComboRow(displayName, parameterKey, value, options, ref _programParamGridContext);
     private void AddProgramSpeedRow(string displayName, string parameterKey) => AddProgramDefaultOrCurrentRow(displayName, parameterKey, ref _programParamGridContext);
-    private void AddProgramParamMotorIndexRow(string defaultValue) => AddProgramHomeModeRow(defaultValue, ref _programParamGridContext);
+    private void AddProgramParamHomeModeRow(string defaultValue) => AddProgramHomeModeRow(defaultValue, ref _programParamGridContext);
     private void AddProgramParamRequestRoiRow(string parameterKey, bool includeNoCompensation, string defaultValue) => AddCompensationIdRow(parameterKey, includeNoCompensation, defaultValue, ref _programParamGridContext);
-    private void EnsureMultiAxisTaskPointRequirement() => AddOptionalCompensationIdRow(ref _programParamGridContext);
+    private void AddProgramParamCompensationIdRow() => AddOptionalCompensationIdRow(ref _programParamGridContext);
 
     private string GetOptionalOperationField(string name, string fallback = "0") => GetSummaryParam(name, fallback, ref _operationSummaryContext);
     private string FormatProgramLabeledValue(string zh, string en, string value) => FormatSummaryItem(zh, en, value, ref _operationSummaryContext);

@@ -70,11 +70,11 @@ public partial class MainForm
 
             case "MOVE_POINT_ID":
                 AddProgramParamRow("point_index", ProgramModelValue(model, "point_index", "0"));
-                EnsureMultiAxisTaskPointRequirement();
+                AddProgramParamCompensationIdRow();
                 break;
             case "MOVE_RELATIVE_POINT":
                 AddProgramParamPointCombo("point_index", GetProgramPointIndexDisplayValue(ProgramModelValue(model, "point_index", "0")), GetProgramPointIndexOptions().ToArray());
-                EnsureMultiAxisTaskPointRequirement();
+                AddProgramParamCompensationIdRow();
                 break;
             // MOVE_XYZ shares this branch, so it also shows and keeps an "r" row even though its
             // name lists only three axes.
@@ -84,7 +84,7 @@ public partial class MainForm
                 AddProgramParamRow("y", ProgramModelValue(model, "y", "0"));
                 AddProgramParamRow("z", ProgramModelValue(model, "z", "0"));
                 AddProgramParamRow("r", ProgramModelValue(model, "r", "0"));
-                EnsureMultiAxisTaskPointRequirement();
+                AddProgramParamCompensationIdRow();
                 break;
             case "MOVE_XYZ_WITH_OFFSET":
                 AddProgramParamRow(T("ProgramParam.MoveXYZWithOffset.PointIndex"), ProgramModelValue(model, "point_index", "0"), "point_index");
@@ -96,7 +96,7 @@ public partial class MainForm
                 AddProgramParamRow("y", ProgramModelValue(model, "y", "0"));
                 AddProgramParamRow("z", ProgramModelValue(model, "z", "0"));
                 AddProgramParamRow("r", ProgramModelValue(model, "r", "0"));
-                EnsureMultiAxisTaskPointRequirement();
+                AddProgramParamCompensationIdRow();
                 break;
             // Absolute and relative safe moves share one layout. Only the step type tells the
             // runtime how to read point_index.
@@ -104,10 +104,10 @@ public partial class MainForm
             case "SAFE_MOVE_RELATIVE_POINT":
                 AddProgramParamPointCombo("point_index", GetProgramPointIndexDisplayValue(ProgramModelValue(model, "point_index", "0")), GetProgramPointIndexOptions().ToArray());
                 AddProgramParamRow("safe_z", ProgramModelValue(model, "safe_z", 0.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-                EnsureMultiAxisTaskPointRequirement();
+                AddProgramParamCompensationIdRow();
                 break;
-            // The offset variant adds an ROI id and does not run the multi-axis point check,
-            // unlike the plain safe moves above.
+            // The offset variant adds an ROI id and no compensation id, unlike the plain safe
+            // moves above.
             case "SAFE_MOVE_POINT_WITH_OFFSET":
                 AddProgramParamPointCombo("point_index", GetProgramPointIndexDisplayValue(ProgramModelValue(model, "point_index", "0")), GetProgramPointIndexOptions().ToArray());
                 AddProgramParamRow("safe_z", ProgramModelValue(model, "safe_z", 0.ToString(System.Globalization.CultureInfo.InvariantCulture)));
@@ -120,7 +120,7 @@ public partial class MainForm
                 AddProgramParamRow("z", ProgramModelValue(model, "z", "0"));
                 AddProgramParamRow("r", ProgramModelValue(model, "r", "0"));
                 AddProgramParamRow("safe_z", ProgramModelValue(model, "safe_z", 0.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-                EnsureMultiAxisTaskPointRequirement();
+                AddProgramParamCompensationIdRow();
                 break;
             case "MOVE_AXIS_ABSOLUTE":
             case "MOVE_AXIS_RELATIVE":
@@ -130,22 +130,22 @@ public partial class MainForm
                 // move is relative. Changing the step type keeps the entered number but changes
                 // its meaning.
                 AddProgramParamRow(model.Type == "MOVE_AXIS_RELATIVE" ? LocalText("相对坐标（脉冲）", "Relative Coordinate (pulses)") : LocalText("目标坐标（脉冲）", "Target Coordinate (pulses)"), ProgramModelValue(model, "pulse_count", "0"), "pulse_count");
-                // The offset variant asks for an ROI id in place of the multi-axis point check.
-                // The absolute and relative variants run the check.
+                // The offset variant asks for an ROI id in place of the compensation id that the
+                // absolute and relative variants get.
                 if (model.Type == "MOVE_AXIS_ABSOLUTE_WITH_OFFSET")
                 {
                     AddProgramParamRequestRoiRow("roi_id", false, "0");
                 }
                 else
                 {
-                    EnsureMultiAxisTaskPointRequirement();
+                    AddProgramParamCompensationIdRow();
                 }
                 break;
             case "MOVE_AXIS_ABSOLUTE_POINT":
             case "MOVE_AXIS_RELATIVE_POINT":
                 AddProgramParamCombo("axis", ProgramModelValue(model, "axis", "X"), new[] { "X", "Y", "Z", "R" });
                 AddProgramParamPointCombo("point_index", GetProgramPointIndexDisplayValue(ProgramModelValue(model, "point_index", "0")), GetProgramPointIndexOptions().ToArray());
-                EnsureMultiAxisTaskPointRequirement();
+                AddProgramParamCompensationIdRow();
                 break;
             case "ARC_XY":
                 AddProgramParamRow("x", ProgramModelValue(model, "x", "0"));
@@ -183,9 +183,9 @@ public partial class MainForm
                 AddProgramParamCombo("direction", ProgramModelValue(model, "direction", "CW"), new[] { "CW", "CCW" });
                 break;
             case "HOME":
-                // HOME defaults the motor index to "2" and RESET_AXIS to "1". The argument is the
-                // default used when the step has no stored motor index.
-                AddProgramParamMotorIndexRow("2");
+                // HOME defaults the home mode to "2" and RESET_AXIS to "1". The argument is the
+                // default used when the step has no stored home mode.
+                AddProgramParamHomeModeRow("2");
                 // The DEFAULT entry is always first and stores ProgramSystemDefaultParameterText
                 // rather than a letter, so steps saved without an explicit order still show a
                 // matching choice.
@@ -222,7 +222,7 @@ public partial class MainForm
                 break;
             case "RESET_AXIS":
                 AddProgramParamCombo("axis", ProgramModelValue(model, "axis", "X"), new[] { "X", "Y", "Z", "R" });
-                AddProgramParamMotorIndexRow("1");
+                AddProgramParamHomeModeRow("1");
                 break;
             case "SET_MOTION_PROFILE":
                 AddProgramSpeedRow(LocalText("启动速度（Hz）", "Start Rate (Hz)"), "start_rate_hz");
