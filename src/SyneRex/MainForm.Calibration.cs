@@ -440,8 +440,8 @@ private void CalibGrab()
 		AppMessageBox.Show("Already captured 16 images");
 		return;
 	}
-	OpenCvSharp.Mat luckyImage = UserVisionControl.GrabOneFrame();
-	if (luckyImage == null || luckyImage.Empty())
+	OpenCvSharp.Mat frame = UserVisionControl.GrabOneFrame();
+	if (frame == null || frame.Empty())
 	{
 		AppMessageBox.Show("抓图失败");
 		return;
@@ -449,7 +449,7 @@ private void CalibGrab()
 	// Frees any Mat already in the slot before storing the clone, so a re-grab does not leak
 	// native memory.
 	calibImgs[calibIdx]?.Dispose();
-	calibImgs[calibIdx] = luckyImage.Clone();
+	calibImgs[calibIdx] = frame.Clone();
 	PictureBox[] array = GetCalibPictureBoxes();
 	if (array != null && calibIdx < array.Length)
 	{
@@ -461,7 +461,7 @@ private void CalibGrab()
 			array[calibIdx].Image = null;
 			image.Dispose();
 		}
-		array[calibIdx].Image = MatToBitmapSafe(luckyImage);
+		array[calibIdx].Image = MatToBitmapSafe(frame);
 		array[calibIdx].SizeMode = PictureBoxSizeMode.Zoom;
 	}
 	calibIdx++;
@@ -687,35 +687,35 @@ private void btnRunToSelectedRoiClick()
 		AppMessageBox.Show("请先选择一个ROI");
 		return;
 	}
-	object val = dgvRoi.CurrentRow.Cells["colMx"].Value;
-	object val2 = dgvRoi.CurrentRow.Cells["colMy"].Value;
-	object val3 = dgvRoi.CurrentRow.Cells["colId"].Value;
-	object val4 = dgvRoi.CurrentRow.Cells["colName"].Value;
-	if (!double.TryParse(Convert.ToString(val), out var result) || !double.TryParse(Convert.ToString(val2), out var result2))
+	object mxValue = dgvRoi.CurrentRow.Cells["colMx"].Value;
+	object myValue = dgvRoi.CurrentRow.Cells["colMy"].Value;
+	object roiId = dgvRoi.CurrentRow.Cells["colId"].Value;
+	object roiName = dgvRoi.CurrentRow.Cells["colName"].Value;
+	if (!double.TryParse(Convert.ToString(mxValue), out var mx) || !double.TryParse(Convert.ToString(myValue), out var my))
 	{
 		AppMessageBox.Show("ROI Mx/My is invalid.");
 		return;
 	}
 	// ROI machine coordinates are rounded to whole numbers before packing. For example, 12.5
 	// becomes 12, because Math.Round rounds to even.
-	int num = (int)Math.Round(result);
-	int num2 = (int)Math.Round(result2);
+	int x = (int)Math.Round(mx);
+	int y = (int)Math.Round(my);
 	// The payload is 9 bytes: a leading byte of 15, then X and Y as big-endian Int32.
-	byte[] array = new byte[9];
-	int num3 = 0;
-	array[num3++] = 15;
-	WriteInt32BE(array, ref num3, num);
-	WriteInt32BE(array, ref num3, num2);
-	if (serial.SendCommandSync(9, array, CMD_TIMEOUT_MS))
+	byte[] payload = new byte[9];
+	int offset = 0;
+	payload[offset++] = 15;
+	WriteInt32BE(payload, ref offset, x);
+	WriteInt32BE(payload, ref offset, y);
+	if (serial.SendCommandSync(9, payload, CMD_TIMEOUT_MS))
 	{
 		// The ROI image is refreshed only after the move command reports success.
 		if (UserVisionControl.CaptureForRoiUpdate())
 		{
-			SetStatus($"Move to ROI[{val3}-{val4}] + update image");
+			SetStatus($"Move to ROI[{roiId}-{roiName}] + update image");
 		}
 		else
 		{
-			SetStatus($"Move to ROI[{val3}-{val4}] (capture failed)");
+			SetStatus($"Move to ROI[{roiId}-{roiName}] (capture failed)");
 		}
 	}
 }
@@ -771,17 +771,17 @@ private List<List<double>> MatToList(OpenCvSharp.Mat m)
 	{
 		return null;
 	}
-	List<List<double>> list = new List<List<double>>();
+	List<List<double>> rows = new List<List<double>>();
 	for (int i = 0; i < m.Rows; i++)
 	{
-		List<double> list2 = new List<double>();
+		List<double> row = new List<double>();
 		for (int j = 0; j < m.Cols; j++)
 		{
-			list2.Add(m.At<double>(i, j));
+			row.Add(m.At<double>(i, j));
 		}
-		list.Add(list2);
+		rows.Add(row);
 	}
-	return list;
+	return rows;
 }
 
 /// <summary>

@@ -450,8 +450,8 @@ namespace SyneRex
             // are never read as variable names.
             if (text is "0" or "1")
                 return text;
-            if (TryParseProgramTimerInput(text, out byte timerId, out bool outputOn))
-                return $"T{timerId}.{(outputOn ? "Timeout" : "Value")}";
+            if (TryParseProgramTimerInput(text, out byte timerId, out bool readTimeout))
+                return $"T{timerId}.{(readTimeout ? "Timeout" : "Value")}";
             if (TryParseProgramXInputIndex(text, out byte xIndex))
                 return GetOperationSummaryName($"X{xIndex}", GetLocalizedConfiguredDisplayName(displayNames.X, displayNames.XEn, $"X{xIndex}"));
             // This runs after the X parse. Text starting with Y that does not parse as an output
