@@ -567,9 +567,9 @@ public partial class MainForm
                     // colour they last had.
                     if (savedHomeEnabled)
                     {
-                        SetGridCellDirty(row.Cells[4], !GridCellUIntEquals(row.Cells[4], (uint?)saved.MotorHomeRateHz?[motorId] ?? 0u));
-                        SetGridCellDirty(row.Cells[5], !GridCellUIntEquals(row.Cells[5], (uint?)saved.MotorHomeMaxTravel?[motorId] ?? 0u));
-                        SetGridCellDirty(row.Cells[6], !GridCellUIntEquals(row.Cells[6], (uint?)saved.MotorPostResetPosition?[motorId] ?? 0u));
+                        SetGridCellDirty(row.Cells[4], !GridCellUIntEquals(row.Cells[4], saved.MotorHomeRateHz?[motorId] ?? 0u));
+                        SetGridCellDirty(row.Cells[5], !GridCellUIntEquals(row.Cells[5], saved.MotorHomeMaxTravel?[motorId] ?? 0u));
+                        SetGridCellDirty(row.Cells[6], !GridCellUIntEquals(row.Cells[6], saved.MotorPostResetPosition?[motorId] ?? 0u));
                     }
                 }
             }
@@ -590,9 +590,9 @@ public partial class MainForm
                     SetGridCellDirty(row.Cells[3], !(Convert.ToBoolean(row.Cells[3].Value ?? false, CultureInfo.InvariantCulture) == savedHomeEnabled));
                     if (savedHomeEnabled)
                     {
-                        SetGridCellDirty(row.Cells[4], !GridCellUIntEquals(row.Cells[4], (uint?)saved.MotorHomeRateHz?[motorId] ?? 0u));
-                        SetGridCellDirty(row.Cells[5], !GridCellUIntEquals(row.Cells[5], (uint?)saved.MotorHomeMaxTravel?[motorId] ?? 0u));
-                        SetGridCellDirty(row.Cells[6], !GridCellUIntEquals(row.Cells[6], (uint?)saved.MotorPostResetPosition?[motorId] ?? 0u));
+                        SetGridCellDirty(row.Cells[4], !GridCellUIntEquals(row.Cells[4], saved.MotorHomeRateHz?[motorId] ?? 0u));
+                        SetGridCellDirty(row.Cells[5], !GridCellUIntEquals(row.Cells[5], saved.MotorHomeMaxTravel?[motorId] ?? 0u));
+                        SetGridCellDirty(row.Cells[6], !GridCellUIntEquals(row.Cells[6], saved.MotorPostResetPosition?[motorId] ?? 0u));
                     }
                 }
             }

@@ -701,10 +701,9 @@ namespace SyneRex
 
         private void SyncProgramCurrentRowsFromHeartbeat(byte[] data)
         {
-            int requiredOffset = HEARTBEAT_ERROR_SUMMARY_OFFSET;
             // A frame too short for the row table clears every slot's row. Grids are repainted
             // only if some slot actually had a row.
-            if (data.Length < requiredOffset)
+            if (data.Length < HEARTBEAT_ERROR_SUMMARY_OFFSET)
             {
                 bool rowsChanged = false;
                 for (int slot = 0; slot < _programCurrentRows.Length; slot++)
@@ -808,8 +807,7 @@ namespace SyneRex
 
         private void UpdateJogDisplays(int x, int y, int z, int r)
         {
-            TaskEditorFloatingForm taskEditor = _taskEditorWindow;
-            taskEditor?.JogControl.SetPosition(x, y, z, r);
+            _taskEditorWindow?.JogControl.SetPosition(x, y, z, r);
         }
 
         // 安全读取 IO 数据，数据不足时返回 false

@@ -170,9 +170,8 @@ public partial class MainForm : System.Windows.Forms.Form {
         bool currentIsEnd = string.Equals(currentType, "END", StringComparison.OrdinalIgnoreCase);
         bool isTestPrecision = string.Equals(currentType, "TEST_PRECISION", StringComparison.OrdinalIgnoreCase);
         if (isTestPrecision) {
-            string testingText = "回零重复定位测试运行中...";
             HideTestPrecisionResultStatus();
-            SetStatus(testingText);
+            SetStatus("回零重复定位测试运行中...");
         } else {
             HideTestPrecisionResultStatus();
         }
@@ -206,8 +205,7 @@ public partial class MainForm : System.Windows.Forms.Form {
             }
             return;
         } else if (isTestPrecision) {
-            string failedText = "回零重复定位测试启动失败: 系统忙或任务不可执行";
-            SetTestPrecisionResultStatus(AppLocalization.Translate(failedText));
+            SetTestPrecisionResultStatus(AppLocalization.Translate("回零重复定位测试启动失败: 系统忙或任务不可执行"));
             SetStatus(LocalText("测试结果", "Test Results"));
         } else {
             SetStatus(slotName + "单步失败: 系统忙或任务不可执行");
