@@ -230,7 +230,7 @@ private bool IsHomeCommandStateStale()
 /// </summary>
 private void OnSerialCommandResult(byte cmd, RESULT_STATUS result, byte[] payload)
 {
-    if (cmd == 19)
+    if (cmd == (byte)CMD_ID_LONG.TEST_PRECISION)
     {
         StopTestPrecisionTiming();
     }
@@ -250,22 +250,22 @@ private void OnSerialCommandResult(byte cmd, RESULT_STATUS result, byte[] payloa
         });
         return;
     }
-    if (cmd == 38)
+    if (cmd == (byte)CMD_ID_LONG.SYSTEM_RESET)
     {
         ApplySystemResetCommandResult(result);
     }
-    else if (cmd == 10)
+    else if (cmd == (byte)CMD_ID_LONG.HOME)
     {
         // A reply to command 10 clears the in-flight home flag whatever the result, so another
         // home can be started after a failure.
         ResetHomeCommandState();
         SetStatus((result == RESULT_STATUS.OK) ? "Home completed" : ("Home failed: " + result));
     }
-    else if (cmd == 19)
+    else if (cmd == (byte)CMD_ID_LONG.TEST_PRECISION)
     {
         HandleTestPrecisionResult(result, payload);
     }
-    else if (cmd == 4)
+    else if (cmd == (byte)CMD_ID_LONG.CONFIG_READ)
     {
         // Only successful replies with a payload are used. A two-byte payload whose first byte is
         // 15 is ignored before the range test below.
@@ -303,7 +303,7 @@ private void OnSerialCommandResult(byte cmd, RESULT_STATUS result, byte[] payloa
 /// </summary>
 private void OnSerialCommandFromMcu(byte cmd, byte[] payload)
 {
-    if (cmd == 19)
+    if (cmd == (byte)CMD_ID_LONG.TEST_PRECISION)
     {
         StopTestPrecisionTiming();
     }
@@ -321,18 +321,18 @@ private void OnSerialCommandFromMcu(byte cmd, byte[] payload)
         });
         return;
     }
-    if (cmd == 39)
+    if (cmd == (byte)CMD_ID_LONG.SYSTEM_RESET_STARTED)
     {
         // The reset handler is started and not awaited, so this event returns at once. Its
         // exceptions are not observed here.
         _ = HandleMcuSystemResetStartedAsync();
         return;
     }
-    if (cmd == 12)
+    if (cmd == (byte)CMD_ID_LONG.ROI_OFFSET_REQUEST)
     {
         HandleRoiOffsetRequestFromMcu(payload);
     }
-    else if (cmd == 19)
+    else if (cmd == (byte)CMD_ID_LONG.TEST_PRECISION)
     {
         HandleTestPrecisionResultFromMcu(payload);
     }
@@ -646,7 +646,7 @@ private async Task RunHomeCommandAsync()
 	{
         // The blocking send runs on the thread pool so the UI stays responsive for up to
         // CMD_TIMEOUT_HOMING_MS.
-        success = await Task.Run(() => serialManager.SendCommandSync(10, null, CMD_TIMEOUT_HOMING_MS));
+        success = await Task.Run(() => serialManager.SendCommandSync((byte)CMD_ID_LONG.HOME, null, CMD_TIMEOUT_HOMING_MS));
 		if (success)
 		{
 			ResetHomeCommandState();
@@ -706,7 +706,7 @@ private void btnRunToSelectedRoiClick()
 	payload[offset++] = 15;
 	WriteInt32BE(payload, ref offset, x);
 	WriteInt32BE(payload, ref offset, y);
-	if (serial.SendCommandSync(9, payload, CMD_TIMEOUT_MS))
+	if (serial.SendCommandSync((byte)CMD_ID_LONG.MOVE_TO, payload, CMD_TIMEOUT_MS))
 	{
 		// The ROI image is refreshed only after the move command reports success.
 		if (UserVisionControl.CaptureForRoiUpdate())

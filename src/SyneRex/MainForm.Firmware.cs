@@ -236,7 +236,7 @@ public partial class MainForm
             // Local alarm state is cleared only after the controller acknowledges the continue
             // command. A failed send leaves the alarm in place.
             if (shownSerial == null || !shownSerial.IsConnected ||
-                !shownSerial.SendCommandSync(41,
+                !shownSerial.SendCommandSync((byte)Command.ACK_ERROR,
                     new byte[] { 3 }, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 AppMessageBox.Show(this, LocalText("未能继续，请检查设备故障或复位。", "Unable to continue. Check the machine fault or reset."));

@@ -129,7 +129,7 @@ public partial class MainForm : System.Windows.Forms.Form {
             SetStatus("回零：M" + motorIndex + " 正在回原点");
             // SendCommandSync blocks, so it runs on the thread pool to keep the UI thread
             // responsive. The timeout still bounds each motor.
-            bool homeOk = await Task.Run(() => serial.SendCommandSync(26, param, timeoutMs));
+            bool homeOk = await Task.Run(() => serial.SendCommandSync((byte)CMD_ID_LONG.HOME_MOTOR, param, timeoutMs));
             if (!homeOk) {
                 SetStatus("回零：M" + motorIndex + " 回原点失败，已停止后续电机：" + GetSerialSyncErrorText());
                 AppMessageBox.Show(this, "M" + motorIndex + " 在最大行程内未完成回原点，后续电机未执行。", "回零失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -184,7 +184,7 @@ namespace SyneRex
 
         private static MachineAccessSnapshot QueryMachineAccess(SerialPortManager manager)
         {
-            const byte queryMachineAccessCommand = 47;
+            const byte queryMachineAccessCommand = (byte)CMD_ID_LONG.QUERY_MACHINE_ACCESS;
             if (!manager.SendCommandSync(queryMachineAccessCommand,
                                          Array.Empty<byte>(), CMD_TIMEOUT_SET_CONFIG_MS))
             {

@@ -38,7 +38,7 @@ namespace SyneRex
             // the low 8 bits of the value reach the wire.
             WriteUInt32BE(data, ref offset, (byte)config.ProtocolPort);
             WriteUInt32BE(data, ref offset, (byte)config.TracePort);
-            return serial.SendCommandSync(0x03, data, CMD_TIMEOUT_SET_CONFIG_MS);
+            return serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_WRITE, data, CMD_TIMEOUT_SET_CONFIG_MS);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace SyneRex
                     uint type = globalIndex == 2 && inputs[globalIndex] != uint.MaxValue ? 2u : types[globalIndex];
                     WriteUInt32BE(data, ref offset, type);
                 }
-                if (!serial.SendCommandSync(0x03, data, CMD_TIMEOUT_SET_CONFIG_MS)) return false;
+                if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_WRITE, data, CMD_TIMEOUT_SET_CONFIG_MS)) return false;
             }
             return true;
         }
@@ -102,7 +102,7 @@ namespace SyneRex
                 uint rate = GetModeMotorDefaultRateHz(config, bit, config.CncInterpolationEnabled);
                 WriteUInt32BE(data, ref offset, rate);
             }
-            return serial.SendCommandSync(0x03, data, CMD_TIMEOUT_SET_CONFIG_MS);
+            return serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_WRITE, data, CMD_TIMEOUT_SET_CONFIG_MS);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace SyneRex
             }
 
             byte[] data = new byte[] { 0x07 };
-            if (!serial.SendCommandSync(0x04, data, CMD_TIMEOUT_SET_CONFIG_MS))
+            if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, data, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 SetStatus("运动系统参数读取失败: " + GetSerialSyncErrorText());
                 ShowAllSystemModeSettingsTabsAfterMcuReadFailure();
@@ -134,19 +134,19 @@ namespace SyneRex
 
             bool ok = true;
             byte[] rateData = new byte[] { 0x09 };
-            if (!serial.SendCommandSync(0x04, rateData, CMD_TIMEOUT_SET_CONFIG_MS))
+            if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, rateData, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 ok = false;
                 SetStatus("运动限速参数读取失败: " + GetSerialSyncErrorText());
             }
             byte[] modeData = new byte[] { 0x0A };
-            if (!serial.SendCommandSync(0x04, modeData, CMD_TIMEOUT_SET_CONFIG_MS))
+            if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, modeData, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 ok = false;
                 SetStatus("机器模式参数读取失败: " + GetSerialSyncErrorText());
             }
             byte[] portData = new byte[] { 0x0B };
-            if (!serial.SendCommandSync(0x04, portData, CMD_TIMEOUT_SET_CONFIG_MS))
+            if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, portData, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 ok = false;
                 SetStatus("通信端口参数读取失败: " + GetSerialSyncErrorText());
@@ -157,7 +157,7 @@ namespace SyneRex
             for (byte chunk = 0; chunk < 2; chunk++)
             {
                 byte[] buttonData = new byte[] { 0x0C, chunk };
-                if (!serial.SendCommandSync(0x04, buttonData, CMD_TIMEOUT_SET_CONFIG_MS))
+                if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, buttonData, CMD_TIMEOUT_SET_CONFIG_MS))
                 {
                     buttonOk = false;
                     break;
@@ -171,11 +171,11 @@ namespace SyneRex
             byte[] outputData = new byte[] { 0x0D };
             // The motor-rate result is held until after the homing-profile read. Its failure is
             // reported only after the 0x0F status message is set.
-            bool motorRateOk = serial.SendCommandSync(0x04, outputData, CMD_TIMEOUT_SET_CONFIG_MS);
+            bool motorRateOk = serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, outputData, CMD_TIMEOUT_SET_CONFIG_MS);
             byte[] resetProfileData = new byte[] { 0x0F };
             // A failed 0x0F read leaves ok untouched. Older firmware lacks this record, so the
             // failure only shows a status hint.
-            if (!serial.SendCommandSync(0x04, resetProfileData, CMD_TIMEOUT_SET_CONFIG_MS))
+            if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, resetProfileData, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 SetStatus(LocalText(
                     "MCU 使用旧版复位参数；下载新参数前需要更新固件。",

@@ -722,7 +722,7 @@ namespace SyneRex
                 // The last request byte carries the chunk limit. It is cast to byte, so any limit
                 // above 255 would wrap around.
                 request[request.Length - 1] = (byte)chunkLimit;
-                if (serial.SendCommandSync(4, request, CMD_TIMEOUT_SET_CONFIG_MS))
+                if (serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, request, CMD_TIMEOUT_SET_CONFIG_MS))
                 {
                     payload = serial.GetLastResultPayloadSnapshot();
                     error = string.Empty;
@@ -783,7 +783,7 @@ namespace SyneRex
                 return false;
             }
 
-            if (!serial.SendCommandSync(43, CreateConfigOwnerPayload(), CMD_TIMEOUT_SET_CONFIG_MS))
+            if (!serial.SendCommandSync((byte)PktId.CMD_EXIT_CONFIG_MODE, CreateConfigOwnerPayload(), CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 error = GetSerialSyncErrorText();
                 return false;

@@ -18,7 +18,7 @@ public partial class MainForm
             if (showStatus) SetStatus("读取全局变量失败: 机器未连接");
             return false;
         }
-        if (!serial.SendCommandSync(27, new byte[] { 0x00 }, CMD_TIMEOUT_SET_CONFIG_MS))
+        if (!serial.SendCommandSync((byte)CMD_ID_LONG.GLOBAL_VARIABLES, new byte[] { GlobalVariableDebugReadAction }, CMD_TIMEOUT_SET_CONFIG_MS))
         {
             if (showStatus) SetStatus("读取全局变量失败");
             return false;
@@ -70,7 +70,7 @@ public partial class MainForm
             return false;
         }
         // Column 19 only accepts 0, 1 or 2.
-        if (cell.ColumnIndex == 19 && value > 2u)
+        if (cell.ColumnIndex == ProgramMotionModeVariableIndex && value > 2u)
         {
             SetStatus(T("ProgramVariable.MotionMode.InvalidValue"));
             return false;
@@ -80,10 +80,10 @@ public partial class MainForm
         // Writing V5 = 300 sends 01 05 00 00 01 2C.
         byte[] payload = new byte[6];
         int offset = 0;
-        payload[offset++] = 0x01;
+        payload[offset++] = GlobalVariableDebugWriteAction;
         payload[offset++] = (byte)cell.ColumnIndex;
         WriteUInt32BE(payload, ref offset, value);
-        if (!serial.SendCommandSync(27, payload, CMD_TIMEOUT_SET_CONFIG_MS))
+        if (!serial.SendCommandSync((byte)CMD_ID_LONG.GLOBAL_VARIABLES, payload, CMD_TIMEOUT_SET_CONFIG_MS))
         {
             SetStatus($"写入V{cell.ColumnIndex}失败");
             return false;
@@ -99,7 +99,7 @@ public partial class MainForm
             SetStatus("全局变量清零失败: 机器未连接");
             return false;
         }
-        if (!serial.SendCommandSync(27, new byte[] { 0x02 }, CMD_TIMEOUT_SET_CONFIG_MS))
+        if (!serial.SendCommandSync((byte)CMD_ID_LONG.GLOBAL_VARIABLES, new byte[] { GlobalVariableDebugClearAction }, CMD_TIMEOUT_SET_CONFIG_MS))
         {
             SetStatus("全局变量清零失败");
             return false;
