@@ -268,7 +268,7 @@ namespace SyneRex
             if (!IsHomeProfileValid(config)) throw new InvalidDataException("Invalid axis homing defaults.");
             // The buffer is 72 bytes: a 4-byte header, 12 rates × 4 bytes (48), the order (4) and
             // 4 backoffs × 4 bytes (16). All values are big-endian.
-            var p = new byte[72]; int o = 0; p[o++] = 0x0F; p[o++] = totalCount; p[o++] = index; p[o++] = 0x02;
+            var p = new byte[72]; int o = 0; p[o++] = (byte)DATA_TYPE.HOME_PROFILE; p[o++] = totalCount; p[o++] = index; p[o++] = 0x02;
             foreach (uint value in config.AxisHomeStageRateHz!) WriteUInt32BE(p, ref o, value);
             WriteUInt32BE(p, ref o, config.HomeResetOrder);
             foreach (uint backoff in config.AxisHomeBackoffPulses!) WriteUInt32BE(p, ref o, backoff);
@@ -280,7 +280,7 @@ namespace SyneRex
             // The reply is 70 bytes: a 2-byte header, then 48 bytes of rates at offset 2, the
             // order at offset 50 and the backoffs at offsets 54..69. This is the send layout
             // without the count and index bytes.
-            if (payload.Length != 70 || payload[0] != 0x0F || payload[1] != 0x02) return false;
+            if (payload.Length != 70 || payload[0] != (byte)DATA_TYPE.HOME_PROFILE || payload[1] != 0x02) return false;
             // During a workspace capture the values go into the captured config. Otherwise they
             // are applied over the saved config.
             var config = _workspaceCaptureConfig ? _workspaceReadConfig ?? CreateDefaultMotionSystemConfig() : _savedMotionSystemConfig ?? CreateDefaultMotionSystemConfig();
@@ -311,13 +311,13 @@ namespace SyneRex
             error = string.Empty;
             if (serial != null &&
                 serial.SendCommandSync((byte)UartCommand.CMD_0x04_SETTING_MODE,
-                    new byte[] { 0x0F, 0xFF },
+                    new byte[] { (byte)DATA_TYPE.HOME_PROFILE, 0xFF },
                     CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 byte[] result = serial.GetLastResultPayloadSnapshot();
                 // Only this exact 2-byte reply counts as support. A timeout or any other reply
                 // blocks the download.
-                if (result.Length == 2 && result[0] == 0x0F && result[1] == 0x02)
+                if (result.Length == 2 && result[0] == (byte)DATA_TYPE.HOME_PROFILE && result[1] == 0x02)
                     return true;
             }
             error = LocalText(

@@ -31,7 +31,7 @@ namespace SyneRex
             if (serial == null) return false;
             byte[] data = new byte[11];
             int offset = 0;
-            data[offset++] = 0x0B;
+            data[offset++] = (byte)DATA_TYPE.COMM_PORT;
             data[offset++] = totalCount;
             data[offset++] = index;
             // Each port enum goes through a byte before it is widened to the 32-bit field, so only
@@ -57,7 +57,7 @@ namespace SyneRex
             {
                 byte[] data = new byte[101];
                 int offset = 0;
-                data[offset++] = 0x0C;
+                data[offset++] = (byte)DATA_TYPE.SYSTEM_BUTTON;
                 data[offset++] = totalCount;
                 // The record index moves on with the chunk. A caller that passes index i therefore
                 // uses slots i and i+1 of totalCount.
@@ -92,7 +92,7 @@ namespace SyneRex
             NormalizeMotorDefaultRates(ref config);
             byte[] data = new byte[StartupLoadSlotProgressStart];
             int offset = 0;
-            data[offset++] = 0x0D;
+            data[offset++] = (byte)DATA_TYPE.MOTOR_DEFAULT_RATE;
             data[offset++] = totalCount;
             data[offset++] = index;
             for (int bit = 0; bit < 8; bit++)
@@ -124,7 +124,7 @@ namespace SyneRex
                 return false;
             }
 
-            byte[] data = new byte[] { 0x07 };
+            byte[] data = new byte[] { (byte)DATA_TYPE.MOTION_BASE };
             if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, data, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 SetStatus("运动系统参数读取失败: " + GetSerialSyncErrorText());
@@ -133,19 +133,19 @@ namespace SyneRex
             }
 
             bool ok = true;
-            byte[] rateData = new byte[] { 0x09 };
+            byte[] rateData = new byte[] { (byte)DATA_TYPE.MOTION_RATE_LIMIT };
             if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, rateData, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 ok = false;
                 SetStatus("运动限速参数读取失败: " + GetSerialSyncErrorText());
             }
-            byte[] modeData = new byte[] { 0x0A };
+            byte[] modeData = new byte[] { (byte)DATA_TYPE.MACHINE_MODE };
             if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, modeData, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 ok = false;
                 SetStatus("机器模式参数读取失败: " + GetSerialSyncErrorText());
             }
-            byte[] portData = new byte[] { 0x0B };
+            byte[] portData = new byte[] { (byte)DATA_TYPE.COMM_PORT };
             if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, portData, CMD_TIMEOUT_SET_CONFIG_MS))
             {
                 ok = false;
@@ -156,7 +156,7 @@ namespace SyneRex
             // It stops at the first failed chunk.
             for (byte chunk = 0; chunk < 2; chunk++)
             {
-                byte[] buttonData = new byte[] { 0x0C, chunk };
+                byte[] buttonData = new byte[] { (byte)DATA_TYPE.SYSTEM_BUTTON, chunk };
                 if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, buttonData, CMD_TIMEOUT_SET_CONFIG_MS))
                 {
                     buttonOk = false;
@@ -168,11 +168,11 @@ namespace SyneRex
                 ok = false;
                 SetStatus("系统按钮参数读取失败: " + GetSerialSyncErrorText());
             }
-            byte[] outputData = new byte[] { 0x0D };
+            byte[] outputData = new byte[] { (byte)DATA_TYPE.MOTOR_DEFAULT_RATE };
             // The motor-rate result is held until after the homing-profile read. Its failure is
             // reported only after the 0x0F status message is set.
             bool motorRateOk = serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, outputData, CMD_TIMEOUT_SET_CONFIG_MS);
-            byte[] resetProfileData = new byte[] { 0x0F };
+            byte[] resetProfileData = new byte[] { (byte)DATA_TYPE.HOME_PROFILE };
             // A failed 0x0F read leaves ok untouched. Older firmware lacks this record, so the
             // failure only shows a status hint.
             if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, resetProfileData, CMD_TIMEOUT_SET_CONFIG_MS))
@@ -308,13 +308,13 @@ namespace SyneRex
         private bool TryApplyMotorSpeedConfigPayload(byte[] payload)
         {
             if (payload == null || payload.Length == 0) return false;
-            if (payload[0] == 0x0F)
+            if (payload[0] == (byte)DATA_TYPE.HOME_PROFILE)
                 return TryApplyHomeProfilePayload(payload);
             MotionSystemConfigModel parsed;
             bool legacyVisionConfig = false;
             bool physicalButtonConfig = false;
             bool motorDefaultConfig = false;
-            if (payload[0] == 0x06)
+            if (payload[0] == (byte)DATA_TYPE.MOTION_SPEED)
             {
                 if (payload.Length < 13) return false;
                 parsed = CreateDefaultMotionSystemConfig();
@@ -324,7 +324,7 @@ namespace SyneRex
                 NormalizePauseDeceleration(ref parsed);
                 NormalizeHomeProfiles(ref parsed);
             }
-            else if (payload[0] == 0x07)
+            else if (payload[0] == (byte)DATA_TYPE.MOTION_BASE)
             {
                 if (payload.Length < 77) return false;
                 legacyVisionConfig = true;
@@ -400,7 +400,7 @@ namespace SyneRex
                 NormalizePauseDeceleration(ref parsed);
                 NormalizeHomeProfiles(ref parsed);
             }
-            else if (payload[0] == 0x09)
+            else if (payload[0] == (byte)DATA_TYPE.MOTION_RATE_LIMIT)
             {
                 if (payload.Length < 17) return false;
                 // The discarded out value is not used in the shown code.
@@ -413,7 +413,7 @@ namespace SyneRex
                 // 32000.
                 parsed.AxisMaxRateR = payload.Length >= 21 ? ParseUInt32Be(payload[17], payload[18], payload[19], payload[20]) : 32000u;
             }
-            else if (payload[0] == 0x0A)
+            else if (payload[0] == (byte)DATA_TYPE.MACHINE_MODE)
             {
                 if (payload.Length < 5) return false;
                 if (!TryReadWorkspaceConfigBase(out parsed, out _)) parsed = CreateDefaultMotionSystemConfig();
@@ -429,7 +429,7 @@ namespace SyneRex
                 parsed.AutoMultiAxisResetAfterSystemReset = payload.Length >= 17
                     && ParseUInt32Be(payload[13], payload[14], payload[15], payload[16]) != 0;
             }
-            else if (payload[0] == 0x0B)
+            else if (payload[0] == (byte)DATA_TYPE.COMM_PORT)
             {
                 if (payload.Length < 9) return false;
                 if (!TryReadWorkspaceConfigBase(out parsed, out _)) parsed = CreateDefaultMotionSystemConfig();
@@ -440,7 +440,7 @@ namespace SyneRex
                 parsed.ProtocolPort = (MtgmCommPort)(byte)protocolPort;
                 parsed.TracePort = (MtgmCommPort)(byte)tracePort;
             }
-            else if (payload[0] == 0x0C)
+            else if (payload[0] == (byte)DATA_TYPE.SYSTEM_BUTTON)
             {
                 if (payload.Length < 33) return false;
                 physicalButtonConfig = true;
@@ -520,7 +520,7 @@ namespace SyneRex
                 parsed.PhysicalButtonTypes = types;
                 SyncLegacyPhysicalButtonFields(ref parsed);
             }
-            else if (payload[0] == 0x0D)
+            else if (payload[0] == (byte)DATA_TYPE.MOTOR_DEFAULT_RATE)
             {
                 if (payload.Length < 33) return false;
                 motorDefaultConfig = true;
@@ -544,7 +544,7 @@ namespace SyneRex
             {
                 return false;
             }
-            if (payload[0] != 0x0A && _confirmedMcuInterpolationMode.HasValue)
+            if (payload[0] != (byte)DATA_TYPE.MACHINE_MODE && _confirmedMcuInterpolationMode.HasValue)
                 parsed.CncInterpolationEnabled = _confirmedMcuInterpolationMode.Value;
 
             // Records that carry motion fields are rejected if any required rate, limit or
