@@ -366,36 +366,36 @@ namespace SyneRex
                     AxisMaxX = ParseUInt32Be(payload[homeOffset], payload[homeOffset + 1], payload[homeOffset + 2], payload[homeOffset + 3]),
                     AxisMaxY = ParseUInt32Be(payload[homeOffset + 4], payload[homeOffset + 5], payload[homeOffset + 6], payload[homeOffset + 7]),
                     AxisMaxZ = ParseUInt32Be(payload[homeOffset + 8], payload[homeOffset + 9], payload[homeOffset + 10], payload[homeOffset + 11]),
-                    AxisMaxR = 0,
+                    AxisMaxR = DefaultAxisMaxR,
                     VisionEnabled = payload.Length > visionOffset + 3
                         ? ParseUInt32Be(payload[visionOffset], payload[visionOffset + 1], payload[visionOffset + 2], payload[visionOffset + 3]) != 0
                         : false,
                     ArcAccelerationStepsPerS2 = payload.Length > arcOffset + 3
                         ? ParseUInt32Be(payload[arcOffset], payload[arcOffset + 1], payload[arcOffset + 2], payload[arcOffset + 3])
-                        : 100000u,
+                        : DefaultArcAccelerationStepsPerS2,
                     PulseEquivalentNm = pulseOffset >= 0 && payload.Length > pulseOffset + 3
                         ? ParseUInt32Be(payload[pulseOffset], payload[pulseOffset + 1], payload[pulseOffset + 2], payload[pulseOffset + 3])
-                        : 9375u,
+                        : DefaultPulseEquivalentNm,
                     ResetRateHz = resetRateOffset >= 0
                         ? ParseUInt32Be(payload[resetRateOffset], payload[resetRateOffset + 1], payload[resetRateOffset + 2], payload[resetRateOffset + 3])
                         : ParseUInt32Be(payload[13], payload[14], payload[15], payload[16]),
                     RAnglePulseEquivalentX1000 = rAnglePulseOffset >= 0
                         ? ParseUInt32Be(payload[rAnglePulseOffset], payload[rAnglePulseOffset + 1], payload[rAnglePulseOffset + 2], payload[rAnglePulseOffset + 3])
-                        : 17778u,
+                        : DefaultRAnglePulseEquivalentX1000,
                     PauseDecelerationStepsPerS2 = pauseDecelerationOffset >= 0
                         ? ParseUInt32Be(payload[pauseDecelerationOffset], payload[pauseDecelerationOffset + 1], payload[pauseDecelerationOffset + 2], payload[pauseDecelerationOffset + 3])
-                        : 960000u,
-                    ArcMaxRateHz = 10000,
-                    AxisMaxRateX = 32000,
-                    AxisMaxRateY = 32000,
-                    AxisMaxRateZ = 32000,
-                    AxisMaxRateR = 32000,
-                    CncInterpolationEnabled = false,
-                    RAxisEnabled = false,
-                    RAxisLimitEnabled = false,
-                    AutoMultiAxisResetAfterSystemReset = false,
-                    ProtocolPort = MtgmCommPort.Uart3,
-                    TracePort = MtgmCommPort.Uart1
+                        : DefaultPauseDecelerationStepsPerS2,
+                    ArcMaxRateHz = DefaultArcMaxRateHz,
+                    AxisMaxRateX = DefaultAxisMaxRateX,
+                    AxisMaxRateY = DefaultAxisMaxRateY,
+                    AxisMaxRateZ = DefaultAxisMaxRateZ,
+                    AxisMaxRateR = DefaultAxisMaxRateR,
+                    CncInterpolationEnabled = DefaultCncInterpolationEnabled,
+                    RAxisEnabled = DefaultRAxisEnabled,
+                    RAxisLimitEnabled = DefaultRAxisLimitEnabled,
+                    AutoMultiAxisResetAfterSystemReset = DefaultAutoMultiAxisResetAfterSystemReset,
+                    ProtocolPort = DefaultProtocolPort,
+                    TracePort = DefaultTracePort
                 };
                 NormalizePauseDeceleration(ref parsed);
                 NormalizeHomeProfiles(ref parsed);
@@ -411,7 +411,7 @@ namespace SyneRex
                 parsed.AxisMaxRateZ = ParseUInt32Be(payload[13], payload[14], payload[15], payload[16]);
                 // The R-axis max rate arrives only in 21-byte or longer replies. Otherwise it is
                 // 32000.
-                parsed.AxisMaxRateR = payload.Length >= 21 ? ParseUInt32Be(payload[17], payload[18], payload[19], payload[20]) : 32000u;
+                parsed.AxisMaxRateR = payload.Length >= 21 ? ParseUInt32Be(payload[17], payload[18], payload[19], payload[20]) : DefaultAxisMaxRateR;
             }
             else if (payload[0] == (byte)DATA_TYPE.MACHINE_MODE)
             {

@@ -737,8 +737,8 @@ public partial class MainForm
         {
             _generalMotorSettingsGrid.Rows.Add(
                 GetMotorDisplayText(i),
-                4000u.ToString(CultureInfo.InvariantCulture),
-                FormatMotorDivider(4000u));
+                MotorDefaultRateHz.ToString(CultureInfo.InvariantCulture),
+                FormatMotorDivider(MotorDefaultRateHz));
         }
 
         _groupBoxMultiAxisAuxMotorSettings = groupBoxMultiAxisAuxMotorSettings;
@@ -747,8 +747,8 @@ public partial class MainForm
         {
             _multiAxisAuxMotorSettingsGrid.Rows.Add(
                 GetMotorDisplayText(i),
-                4000u.ToString(CultureInfo.InvariantCulture),
-                FormatMotorDivider(4000u));
+                MotorDefaultRateHz.ToString(CultureInfo.InvariantCulture),
+                FormatMotorDivider(MotorDefaultRateHz));
         }
         ApplyMotorDefaultSpeedLanguage();
     }
