@@ -84,13 +84,13 @@ namespace SyneRex
 
         /// <summary>
         /// Sends the 8 motor default rates (type 0x0D) as 3 header bytes plus 8 × 4 bytes, which is
-        /// 35 bytes. The buffer length reuses a constant that happens to equal 35.
+        /// 35 bytes.
         /// </summary>
         private bool SendRunMotorDefaultRateConfig(MotionSystemConfigModel config, byte totalCount = 1, byte index = 0)
         {
             if (serial == null) return false;
             NormalizeMotorDefaultRates(ref config);
-            byte[] data = new byte[StartupLoadSlotProgressStart];
+            byte[] data = new byte[35];
             int offset = 0;
             data[offset++] = (byte)DATA_TYPE.MOTOR_DEFAULT_RATE;
             data[offset++] = totalCount;
@@ -333,16 +333,16 @@ namespace SyneRex
                 // word shifts vision, arc and pulse by 4. Example: with 89 bytes, the axis max
                 // starts at 65, vision at 77, arc at 81 and pulse at 85. With 77 bytes, those are
                 // 57, 69 and 73, and pulse takes its default.
-                bool hasSystemMode = payload.Length >= HEARTBEAT_SYSTEM_MODE_OFFSET;
-                bool hasBaseline = payload.Length >= HEARTBEAT_BASELINE_BYTES;
+                bool hasSystemMode = payload.Length >= 85;
+                bool hasBaseline = payload.Length >= 93;
                 int homeOffset = hasSystemMode ? 65 : 57;
                 int visionOffset = hasSystemMode ? (hasBaseline ? 81 : 77) : 69;
-                int arcOffset = hasSystemMode ? (hasBaseline ? HEARTBEAT_SYSTEM_MODE_OFFSET : 81) : 73;
-                int pulseOffset = hasSystemMode ? (hasBaseline ? 89 : HEARTBEAT_SYSTEM_MODE_OFFSET) : -1;
+                int arcOffset = hasSystemMode ? (hasBaseline ? 85 : 81) : 73;
+                int pulseOffset = hasSystemMode ? (hasBaseline ? 89 : 85) : -1;
                 // The fields added later (reset rate, R angle pulse, pause decel) are present only
                 // at lengths 97, 101 and 105. When a field is missing it takes a fixed default,
                 // and the reset rate falls back to the home search rate.
-                int resetRateOffset = payload.Length >= 97 ? HEARTBEAT_BASELINE_BYTES : -1;
+                int resetRateOffset = payload.Length >= 97 ? 93 : -1;
                 int rAnglePulseOffset = payload.Length >= 101 ? 97 : -1;
                 int pauseDecelerationOffset = payload.Length >= 105 ? 101 : -1;
                 parsed = new MotionSystemConfigModel
@@ -351,18 +351,18 @@ namespace SyneRex
                     EndRateHz = ParseUInt32Be(payload[5], payload[6], payload[7], payload[8]),
                     AccelerationStepsPerS2 = ParseUInt32Be(payload[9], payload[10], payload[11], payload[12]),
                     HomeSearchRateHz = ParseUInt32Be(payload[13], payload[14], payload[15], payload[16]),
-                    HomeBackoffRateHz = ParseUInt32Be(payload[17], payload[VACUUM_Y_IO_INDEX], payload[19], payload[ProgramVariableCount]),
+                    HomeBackoffRateHz = ParseUInt32Be(payload[17], payload[18], payload[19], payload[20]),
                     HomeLatchRateHz = ParseUInt32Be(payload[21], payload[22], payload[23], payload[24]),
-                    HomeInitEnabled = ParseUInt32Be(payload[25], payload[26], payload[27], payload[ProjectTextCrcOffset]) != 0,
-                    HomeInitX = ParseInt32Be(payload[29], payload[StartupLoadProgramProgressStart], payload[31], payload[32]),
-                    HomeInitY = ParseInt32Be(payload[33], payload[HEARTBEAT_PROGRAM_TASK_STATE_OFFSET], payload[StartupLoadSlotProgressStart], payload[36]),
-                    HomeInitZ = ParseInt32Be(payload[37], payload[38], payload[39], payload[X_IO_STATUS_COUNT]),
-                    HomeInitR = hasSystemMode ? ParseInt32Be(payload[DisplayXNameCount], payload[42], payload[43], payload[44]) : 0,
-                    RunEndEnabled = hasSystemMode ? ParseUInt32Be(payload[HEARTBEAT_SYS_ERROR_OFFSET], payload[HEARTBEAT_COUNTER_OFFSET], payload[47], payload[48]) != 0 : ParseUInt32Be(payload[DisplayXNameCount], payload[42], payload[43], payload[44]) != 0,
-                    RunEndX = hasSystemMode ? ParseInt32Be(payload[49], payload[50], payload[51], payload[52]) : ParseInt32Be(payload[HEARTBEAT_SYS_ERROR_OFFSET], payload[HEARTBEAT_COUNTER_OFFSET], payload[47], payload[48]),
-                    RunEndY = hasSystemMode ? ParseInt32Be(payload[53], payload[HEARTBEAT_PROGRAM_TASK_ROW_OFFSET], payload[55], payload[56]) : ParseInt32Be(payload[49], payload[50], payload[51], payload[52]),
-                    RunEndZ = hasSystemMode ? ParseInt32Be(payload[57], payload[58], payload[59], payload[60]) : ParseInt32Be(payload[53], payload[HEARTBEAT_PROGRAM_TASK_ROW_OFFSET], payload[55], payload[56]),
-                    RunEndR = hasSystemMode ? ParseInt32Be(payload[61], payload[62], payload[63], payload[ProgramOpReadChunkDataMaxLen]) : 0,
+                    HomeInitEnabled = ParseUInt32Be(payload[25], payload[26], payload[27], payload[28]) != 0,
+                    HomeInitX = ParseInt32Be(payload[29], payload[30], payload[31], payload[32]),
+                    HomeInitY = ParseInt32Be(payload[33], payload[34], payload[35], payload[36]),
+                    HomeInitZ = ParseInt32Be(payload[37], payload[38], payload[39], payload[40]),
+                    HomeInitR = hasSystemMode ? ParseInt32Be(payload[41], payload[42], payload[43], payload[44]) : 0,
+                    RunEndEnabled = hasSystemMode ? ParseUInt32Be(payload[45], payload[46], payload[47], payload[48]) != 0 : ParseUInt32Be(payload[41], payload[42], payload[43], payload[44]) != 0,
+                    RunEndX = hasSystemMode ? ParseInt32Be(payload[49], payload[50], payload[51], payload[52]) : ParseInt32Be(payload[45], payload[46], payload[47], payload[48]),
+                    RunEndY = hasSystemMode ? ParseInt32Be(payload[53], payload[54], payload[55], payload[56]) : ParseInt32Be(payload[49], payload[50], payload[51], payload[52]),
+                    RunEndZ = hasSystemMode ? ParseInt32Be(payload[57], payload[58], payload[59], payload[60]) : ParseInt32Be(payload[53], payload[54], payload[55], payload[56]),
+                    RunEndR = hasSystemMode ? ParseInt32Be(payload[61], payload[62], payload[63], payload[64]) : 0,
                     AxisMaxX = ParseUInt32Be(payload[homeOffset], payload[homeOffset + 1], payload[homeOffset + 2], payload[homeOffset + 3]),
                     AxisMaxY = ParseUInt32Be(payload[homeOffset + 4], payload[homeOffset + 5], payload[homeOffset + 6], payload[homeOffset + 7]),
                     AxisMaxZ = ParseUInt32Be(payload[homeOffset + 8], payload[homeOffset + 9], payload[homeOffset + 10], payload[homeOffset + 11]),
@@ -509,10 +509,10 @@ namespace SyneRex
                             bool alarmEnabled = ParseUInt32Be(payload[9], payload[10], payload[11], payload[12]) != 0;
                             inputs[2] = alarmEnabled ? ParseUInt32Be(payload[13], payload[14], payload[15], payload[16]) : uint.MaxValue;
                             types[2] = 0u;
-                            bool boardVacuumEnabled = ParseUInt32Be(payload[17], payload[VACUUM_Y_IO_INDEX], payload[19], payload[ProgramVariableCount]) != 0;
+                            bool boardVacuumEnabled = ParseUInt32Be(payload[17], payload[18], payload[19], payload[20]) != 0;
                             inputs[3] = boardVacuumEnabled ? ParseUInt32Be(payload[21], payload[22], payload[23], payload[24]) : uint.MaxValue;
-                            bool machineLockEnabled = ParseUInt32Be(payload[25], payload[26], payload[27], payload[ProjectTextCrcOffset]) != 0;
-                            inputs[8] = machineLockEnabled ? ParseUInt32Be(payload[29], payload[StartupLoadProgramProgressStart], payload[31], payload[32]) : uint.MaxValue;
+                            bool machineLockEnabled = ParseUInt32Be(payload[25], payload[26], payload[27], payload[28]) != 0;
+                            inputs[8] = machineLockEnabled ? ParseUInt32Be(payload[29], payload[30], payload[31], payload[32]) : uint.MaxValue;
                         }
                     }
                 }
