@@ -53,7 +53,7 @@ namespace SyneRex
             uint[] types = NormalizePhysicalButtonTypes(config.PhysicalButtonTypes);
             // The chunks go out in order and stop at the first failed send, so a failure on chunk
             // 1 leaves chunk 0 already written on the controller.
-            for (int chunk = 0; chunk < 2; chunk++)
+            for (int chunk = 0; chunk < PhysicalSystemButtonChunkCount; chunk++)
             {
                 byte[] data = new byte[101];
                 int offset = 0;
@@ -64,8 +64,8 @@ namespace SyneRex
                 data[offset++] = (byte)(index + chunk);
                 data[offset++] = (byte)chunk;
                 data[offset++] = 0x02;
-                int baseIndex = chunk * 8;
-                for (int i = 0; i < 8; i++)
+                int baseIndex = chunk * PhysicalSystemButtonsPerChunk;
+                for (int i = 0; i < PhysicalSystemButtonsPerChunk; i++)
                 {
                     int globalIndex = baseIndex + i;
                     // uint.MaxValue marks an unassigned button. It is still written as the input
@@ -74,7 +74,7 @@ namespace SyneRex
                     WriteUInt32BE(data, ref offset, inputs[globalIndex]);
                     // Slot 2 is forced to type 2 whenever it has an input. The parser keeps type 2
                     // only for slot 2, and any other type becomes 0 or 1.
-                    uint type = globalIndex == 2 && inputs[globalIndex] != uint.MaxValue ? 2u : types[globalIndex];
+                    uint type = globalIndex == 2 && inputs[globalIndex] != uint.MaxValue ? PhysicalButtonTypeResetCount : types[globalIndex];
                     WriteUInt32BE(data, ref offset, type);
                 }
                 if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_WRITE, data, CMD_TIMEOUT_SET_CONFIG_MS)) return false;
@@ -154,7 +154,7 @@ namespace SyneRex
             bool buttonOk = true;
             // The button table is read one 8-slot chunk at a time, matching the two-record write.
             // It stops at the first failed chunk.
-            for (byte chunk = 0; chunk < 2; chunk++)
+            for (byte chunk = 0; chunk < PhysicalSystemButtonChunkCount; chunk++)
             {
                 byte[] buttonData = new byte[] { (byte)DATA_TYPE.SYSTEM_BUTTON, chunk };
                 if (!serial.SendCommandSync((byte)CMD_ID_LONG.CONFIG_READ, buttonData, CMD_TIMEOUT_SET_CONFIG_MS))
@@ -449,11 +449,11 @@ namespace SyneRex
                 uint[] types = NormalizePhysicalButtonTypes(parsed.PhysicalButtonTypes);
                 // Chunked format: [0x0C, chunk, 2, 8 × 12 bytes] = 99 bytes, chunk 0 or 1. This
                 // mirrors the write layout minus the total and index header bytes.
-                if (payload.Length == 99 && payload[2] == 2 && payload[1] < 2)
+                if (payload.Length == 99 && payload[2] == 2 && payload[1] < PhysicalSystemButtonChunkCount)
                 {
                     int chunk = payload[1];
-                    int baseIndex = chunk * 8;
-                    for (int i = 0; i < 8; i++)
+                    int baseIndex = chunk * PhysicalSystemButtonsPerChunk;
+                    for (int i = 0; i < PhysicalSystemButtonsPerChunk; i++)
                     {
                         int offset = 3 + i * 12;
                         int globalIndex = baseIndex + i;
@@ -463,7 +463,7 @@ namespace SyneRex
                         inputs[globalIndex] = enabled ? input : uint.MaxValue;
                         // Only slot 2 can hold type 2. Any other value collapses to 1 if it is 1,
                         // otherwise to 0.
-                        types[globalIndex] = globalIndex == 2 && type == 2 ? 2 : type == 1 ? 1u : 0;
+                        types[globalIndex] = globalIndex == 2 && type == PhysicalButtonTypeResetCount ? PhysicalButtonTypeResetCount : type == PhysicalButtonTypeHold ? PhysicalButtonTypeHold : PhysicalButtonTypeMomentary;
                     }
                 }
                 else
@@ -474,7 +474,7 @@ namespace SyneRex
                     int chunkSize = (payload.Length - 1) / 12;
                     if (chunkSize >= 10)
                     {
-                        int count = Math.Min(16, chunkSize);
+                        int count = Math.Min(PhysicalSystemButtonWireSlotCount, chunkSize);
                         for (int i = 0; i < count; i++)
                         {
                             int offset = 1 + i * 12;
@@ -482,7 +482,7 @@ namespace SyneRex
                             uint input = ParseUInt32Be(payload[offset + 4], payload[offset + 5], payload[offset + 6], payload[offset + 7]);
                             uint type = ParseUInt32Be(payload[offset + 8], payload[offset + 9], payload[offset + 10], payload[offset + 11]);
                             inputs[i] = enabled ? input : uint.MaxValue;
-                            types[i] = i == 2 && type == 2 ? 2 : type == 1 ? 1u : 0;
+                            types[i] = i == 2 && type == PhysicalButtonTypeResetCount ? PhysicalButtonTypeResetCount : type == PhysicalButtonTypeHold ? PhysicalButtonTypeHold : PhysicalButtonTypeMomentary;
                         }
                     }
                     else
@@ -490,7 +490,7 @@ namespace SyneRex
                         int legacyChunkSize = (payload.Length - 1) / 8;
                         if (legacyChunkSize >= 10)
                         {
-                            int count = Math.Min(16, legacyChunkSize);
+                            int count = Math.Min(PhysicalSystemButtonWireSlotCount, legacyChunkSize);
                             for (int i = 0; i < count; i++)
                             {
                                 int offset = 1 + i * 8;
