@@ -220,10 +220,10 @@ public partial class MainForm : Form
         treeDisplayNames.Nodes.Clear();
         AddDisplayNameTreeGroup(T("DisplayNames.XInputs"), "X", displayNames.X, displayNames.XEn, DisplayXNameCount);
         AddDisplayNameTreeGroup(T("DisplayNames.YOutputs"), "Y", displayNames.Y, displayNames.YEn, 32);
-        AddDisplayNameTreeGroup(T("DisplayNames.Motors"), "M", displayNames.M, displayNames.MEn, 8);
+        AddDisplayNameTreeGroup(T("DisplayNames.Motors"), "M", displayNames.M, displayNames.MEn, DisplayMotorNameCount);
         // UART rows start at UART1, so five ports give keys UART1 to UART5.
-        AddDisplayNameTreeGroup(T("DisplayNames.UartPorts"), "UART", displayNames.UART, displayNames.UARTEn, 5, firstIndex: 1);
-        AddDisplayNameTreeGroup(T("DisplayNames.Programs"), "Program", displayNames.Programs, displayNames.ProgramsEn, 11);
+        AddDisplayNameTreeGroup(T("DisplayNames.UartPorts"), "UART", displayNames.UART, displayNames.UARTEn, DisplayUartPortCount, firstIndex: 1);
+        AddDisplayNameTreeGroup(T("DisplayNames.Programs"), "Program", displayNames.Programs, displayNames.ProgramsEn, ProgramSlotCount);
         AddDisplayNameTreeGroup(T("DisplayNames.Variables"), "Variable", displayNames.Variables, displayNames.VariablesEn, ProgramVariableCount);
         AddErrorCodeTreeGroup();
         // Collapsing hides every row, but reselecting the previous node expands its parents again.

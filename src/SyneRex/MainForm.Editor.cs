@@ -323,7 +323,7 @@ namespace SyneRex
                 });
             }
 
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < ProgramSlotCount; i++)
             {
                 var slot = _programSlots[i];
                 // Each slot is normalised in place before it is serialised, so a save also
@@ -433,7 +433,7 @@ namespace SyneRex
             _programPointLabelMismatchRows.Clear();
             // Every slot is reset first, so slots absent from the file come out as defaults rather
             // than keeping old content.
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < ProgramSlotCount; i++)
             {
                 _programSlots[i] = CreateDefaultProgramSlotModel();
             }
@@ -445,7 +445,7 @@ namespace SyneRex
                 foreach (var slotItem in model.Programs)
                 {
                     // Entries with a slot index outside 0-10 are skipped without an error.
-                    if (slotItem.ProgramIndex < 0 || slotItem.ProgramIndex >= 11)
+                    if (slotItem.ProgramIndex < 0 || slotItem.ProgramIndex >= ProgramSlotCount)
                     {
                         continue;
                     }
@@ -743,7 +743,7 @@ namespace SyneRex
             // about a pending switch.
             var coordinateAxisMode = interpolationModeOverride ?? IsMultiAxisInterpolationMode();
             _programModeCompatibilityIssues.Clear();
-            for (var slotIndex = 0; slotIndex < 11; slotIndex++)
+            for (var slotIndex = 0; slotIndex < ProgramSlotCount; slotIndex++)
             {
                 var slot = _programSlots[slotIndex];
                 for (var rowIndex = 0; rowIndex < slot.Operations.Count; rowIndex++)

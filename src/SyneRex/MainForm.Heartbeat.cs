@@ -728,13 +728,13 @@ namespace SyneRex
             bool mainChanged = false;
             bool instructionTestChanged = false;
 
-            for (int slot = 0; slot < 11; slot++)
+            for (int slot = 0; slot < ProgramSlotCount; slot++)
             {
-                int rowOffset = HEARTBEAT_PROGRAM_TASK_ROW_OFFSET + slot * 2;
+                int rowOffset = HEARTBEAT_PROGRAM_TASK_ROW_OFFSET + slot * HEARTBEAT_PROGRAM_TASK_ROW_BYTES;
                 ushort rawRow = ParseUInt16Le(data[rowOffset], data[rowOffset + 1]);
                 // A slot pending a stop, or a raw row of 0xFFFF, shows no executing row (-1).
                 int decodedRow = _programSlotPendingStopStates[slot].GetValueOrDefault() != ProgramSlotUiState.Stopped
-                    && rawRow != 0xFFFF ? rawRow : -1;
+                    && rawRow != HEARTBEAT_PROGRAM_TASK_ROW_NONE ? rawRow : -1;
                 if (_programCurrentRows[slot] == decodedRow)
                 {
                     continue;
@@ -744,7 +744,7 @@ namespace SyneRex
                 // Only the grid showing the changed slot is repainted. Slot 10 feeds the
                 // instruction test grid.
                 mainChanged |= slot == GetProgramControlSlotIndex();
-                instructionTestChanged |= slot == 10;
+                instructionTestChanged |= slot == ProgramTestSlotIndex;
             }
             if (mainChanged) ApplyProgramExecutionRowHighlight();
             if (instructionTestChanged) ApplyInstructionTestExecutionRowHighlight();
@@ -769,7 +769,7 @@ namespace SyneRex
             ApplyExecutionRowHighlight(
                 dgvInstructionTestSequence,
                 ref _highlightedInstructionTestRowIndex,
-                _programCurrentRows[10],
+                _programCurrentRows[ProgramTestSlotIndex],
                 followExecution: false);
         }
 

@@ -433,7 +433,7 @@ namespace SyneRex
             if (data.Length < HEARTBEAT_SYS_ERROR_OFFSET)
                 return;
             int mask = 0;
-            for (int slot = 0; slot < 11; slot++)
+            for (int slot = 0; slot < HEARTBEAT_PROGRAM_TASK_STATE_COUNT; slot++)
             {
                 byte packed = data[HEARTBEAT_PROGRAM_TASK_STATE_OFFSET + slot];
                 // A slot is marked when its low nibble is 2 and its high nibble is 1 or 2. Bit n
@@ -457,7 +457,7 @@ namespace SyneRex
             int activeMask = _homeTaskActiveMask;
             // A slot blocks homing if either the device mask or the UI state shows it running or
             // paused. Either source alone is enough.
-            int[] activeSlots = Enumerable.Range(0, 11)
+            int[] activeSlots = Enumerable.Range(0, ProgramSlotCount)
                 .Where(i => (activeMask & (1 << i)) != 0 ||
                             _programSlotUiStates[i] == ProgramSlotUiState.Running ||
                             _programSlotUiStates[i] == ProgramSlotUiState.Paused

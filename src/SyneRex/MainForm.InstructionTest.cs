@@ -265,13 +265,13 @@ public partial class MainForm : System.Windows.Forms.Form {
     private void PrepareInstructionTestSlotForFreshRun() {
         // A slot that is already running is left alone. Any other state gets a stop first, so Run
         // starts from the beginning rather than resuming.
-        if (_programSlotUiStates[10] == ProgramSlotUiState.Running) {
+        if (_programSlotUiStates[ProgramTestSlotIndex] == ProgramSlotUiState.Running) {
             return;
         }
         // Slot 10 is the instruction-test slot.
-        byte[] stopPayload = new byte[] { 10 };
+        byte[] stopPayload = new byte[] { ProgramTestSlotIndex };
         if (SendProgramControlCommand(CMD_ID_LONG.CMD_PROGRAM_STOP, stopPayload, CMD_TIMEOUT_MS)) {
-            TryMarkProgramSlotStopped(10);
+            TryMarkProgramSlotStopped(ProgramTestSlotIndex);
         }
     }
 
@@ -519,7 +519,7 @@ public partial class MainForm : System.Windows.Forms.Form {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return false;
                 SaveActiveProgramSlotFromUi();
                 // Range 0–10 covers all eleven slots, including slot 10 for instruction tests.
-                if (!ConfirmAndTruncateProjectTextRemarks(Enumerable.Range(0, 11), true)) return false;
+                if (!ConfirmAndTruncateProjectTextRemarks(Enumerable.Range(0, ProgramSlotCount), true)) return false;
                 MotionSystemConfigModel? configuration = null;
                 if (dialog.IncludesSystemSettings) {
                     if (!TryReadMotionSystemConfigInputs(out var currentConfiguration, out var configurationMessage)) {
@@ -530,7 +530,7 @@ public partial class MainForm : System.Windows.Forms.Form {
                     configuration = currentConfiguration;
                 }
                 var model = BuildProgramFileModel(configuration, includeHostMachineConfiguration: true);
-                if (!TryValidateProgramSlotsBeforeStorage(Enumerable.Range(0, 11), out string validationMessage)) {
+                if (!TryValidateProgramSlotsBeforeStorage(Enumerable.Range(0, ProgramSlotCount), out string validationMessage)) {
                     AppMessageBox.Show(this, validationMessage, "整机程序参数检查", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     SetStatus("整机模板未保存：指令参数不满足条件");
                     return false;

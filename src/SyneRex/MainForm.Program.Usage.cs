@@ -39,7 +39,7 @@ public partial class MainForm
         dgvProgramUsage.Columns.Add(new DataGridViewTextBoxColumn { Name = "colUsageCapacity", HeaderText = T("Monitor.ProgramUsage.CapacityBytes"), FillWeight = 80F });
         dgvProgramUsage.Columns.Add(new DataGridViewTextBoxColumn { Name = "colUsageStatus", HeaderText = T("Monitor.ProgramUsage.Status"), FillWeight = 95F });
         // The used-bytes column starts empty until statistics are filled in.
-        for (int taskSlot = 0; taskSlot < 11; taskSlot++)
+        for (int taskSlot = 0; taskSlot < ProgramSlotCount; taskSlot++)
         {
             dgvProgramUsage.Rows.Add(
                 GetProgramSlotKeyText(taskSlot),
@@ -54,7 +54,7 @@ public partial class MainForm
             T("ProgramUsage.PointTable"),
             T("ProgramUsage.GlobalPointTable"),
             "",
-            4096.ToString(CultureInfo.InvariantCulture),
+            ProgramPointTableMaxImageSize.ToString(CultureInfo.InvariantCulture),
             T("ProgramUsage.Local"));
         dgvProgramUsage.RowTemplate.Height = 24;
         dgvProgramUsage.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
@@ -78,7 +78,7 @@ public partial class MainForm
         string status,
         Color foreColor)
     {
-        if (dgvProgramUsage == null || slotIndex < 0 || slotIndex >= 11) return;
+        if (dgvProgramUsage == null || slotIndex < 0 || slotIndex >= ProgramSlotCount) return;
         EnsureProgramUsageGridRows();
         var row = dgvProgramUsage.Rows[slotIndex];
         row.Cells["colUsageSlot"].Value = GetProgramSlotKeyText(slotIndex);
@@ -101,7 +101,7 @@ public partial class MainForm
         if (dgvProgramUsage == null) return;
         EnsureProgramUsageGridRows();
         // Row 11 always exists here, because the ensure call above adds it.
-        var row = dgvProgramUsage.Rows[11];
+        var row = dgvProgramUsage.Rows[ProgramSlotCount];
         row.Cells["colUsageSlot"].Value = T("ProgramUsage.PointTable");
         row.Cells["colUsageName"].Value = T("ProgramUsage.GlobalPointTable");
         row.Cells["colUsageUsed"].Value =
@@ -124,7 +124,7 @@ public partial class MainForm
     private void EnsureProgramUsageGridRows()
     {
         if (dgvProgramUsage == null) return;
-        while (dgvProgramUsage.Rows.Count < 11)
+        while (dgvProgramUsage.Rows.Count < ProgramSlotCount)
         {
             int taskSlot = dgvProgramUsage.Rows.Count;
             dgvProgramUsage.Rows.Add(
@@ -134,13 +134,13 @@ public partial class MainForm
                 ProgramOpSlotMaxImageSize.ToString(CultureInfo.InvariantCulture),
                 T("ProgramUsage.Local"));
         }
-        if (dgvProgramUsage.Rows.Count == 11)
+        if (dgvProgramUsage.Rows.Count == ProgramSlotCount)
         {
             dgvProgramUsage.Rows.Add(
                 T("ProgramUsage.PointTable"),
                 T("ProgramUsage.GlobalPointTable"),
                 "",
-                4096.ToString(CultureInfo.InvariantCulture),
+                ProgramPointTableMaxImageSize.ToString(CultureInfo.InvariantCulture),
                 T("ProgramUsage.Local"));
         }
     }
@@ -365,7 +365,7 @@ public partial class MainForm
         }
 
         bool interpolationMode = IsMultiAxisInterpolationMode();
-        for (int functionId = 0; functionId < 16; functionId++)
+        for (int functionId = 0; functionId < ProgramFunctionMaxCount; functionId++)
         {
             ProgramFunctionModel? function = _programSlots[_activeProgramIndex].Functions
                 .FirstOrDefault(item => item.FunctionId == functionId);
@@ -433,7 +433,7 @@ public partial class MainForm
         WireProgramSlotNameLabelEvents();
         LayoutProgramSlotSelectorVisuals();
         groupBoxSelectProgram.Resize += (_, _) => LayoutProgramSlotSelectorVisuals();
-        for (int i = 0; i < 11; i++)
+        for (int i = 0; i < ProgramSlotCount; i++)
         {
             // A copy of the loop variable is captured so each handler keeps its own index.
             int index = i;
@@ -445,7 +445,7 @@ public partial class MainForm
         }
 
         ResetAllProgramSlotUiStatesFromContent();
-        for (int i = 0; i < 11; i++)
+        for (int i = 0; i < ProgramSlotCount; i++)
         {
             UpdateProgramSlotSelectorEmphasis(i);
         }
@@ -479,7 +479,7 @@ public partial class MainForm
 
     private void WireProgramSlotNameLabelEvents()
     {
-        for (int i = 0; i < 11; i++)
+        for (int i = 0; i < ProgramSlotCount; i++)
         {
             var label = _programSelectorNameLabels[i];
             if (label == null) continue;
