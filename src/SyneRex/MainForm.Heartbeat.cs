@@ -120,7 +120,7 @@ namespace SyneRex
             heartbeatLcmId = 0;
             heartbeatLcState = 0;
             heartbeatSysError = SysErrorCode.NoError;
-            TryReadHeartbeatLifecycleInfo(data, 32);
+            TryReadHeartbeatLifecycleInfo(data, HEARTBEAT_LCM_INFO_OFFSET);
             // The system error byte is read from the fixed offset regardless of whether the
             // lifecycle read succeeded.
             heartbeatSysError = (SysErrorCode)(data[HEARTBEAT_SYS_ERROR_OFFSET]);
@@ -321,7 +321,7 @@ namespace SyneRex
             // Version byte 1 is required, and the length must be exact: 4 header bytes plus 16 per
             // event. For example, a count of 3 needs 52 bytes. Any mismatch returns null, and the
             // caller then keeps its current list.
-            if (payload.Length < 4 || payload[0] != 1) return null;
+            if (payload.Length < 4 || payload[0] != ERROR_PROTOCOL_VERSION) return null;
             int count = payload[1];
             if (payload.Length != 4 + count * 16) return null;
             var events = new List<HostErrorEvent>(count);
@@ -585,7 +585,7 @@ namespace SyneRex
             int stackCount = data[pos++];
             // Each stack entry is 5 bytes: a handle id, total words, and free words. For example,
             // 3 entries need 15 bytes after the count byte.
-            if (data.Length < pos + stackCount * 5)
+            if (data.Length < pos + stackCount * MONITOR_STACK_ITEM_BYTES)
             {
                 error = "Stack统计长度不足";
                 return false;
@@ -649,7 +649,7 @@ namespace SyneRex
             dgvTaskStackStats.Rows.Clear();
             for (int i = 0; i < stackCount; i++)
             {
-                int pos = offset + i * 5;
+                int pos = offset + i * MONITOR_STACK_ITEM_BYTES;
                 byte handleId = data[pos];
                 ushort totalWords = ParseUInt16Le(data, pos + 1);
                 ushort freeWords = ParseUInt16Le(data, pos + 3);
@@ -689,8 +689,8 @@ namespace SyneRex
                 return IsProgramTestSlot(slot) ? "mtgm_test" : $"mtgm_p{slot}";
             }
             int uartBase = 13;
-            if (id >= uartBase && id < uartBase + 5) return $"uart{id - uartBase + 1}_rx";
-            if (id == uartBase + 5) return "uart1_tx_demo";
+            if (id >= uartBase && id < uartBase + MonitorUartTaskCount) return $"uart{id - uartBase + 1}_rx";
+            if (id == uartBase + MonitorUartTaskCount) return "uart1_tx_demo";
             return $"task_{id}";
         }
 
@@ -817,8 +817,8 @@ namespace SyneRex
             // buffers so stale bits are never shown.
             if (data.Length >= 32)
             {
-                Array.Copy(data, 16, heartbeatYBytes, 0, heartbeatYBytes.Length);
-                Array.Copy(data, 24, heartbeatXBytes, 0, heartbeatXBytes.Length);
+                Array.Copy(data, HEARTBEAT_Y_STATUS_OFFSET, heartbeatYBytes, 0, heartbeatYBytes.Length);
+                Array.Copy(data, HEARTBEAT_X_STATUS_OFFSET, heartbeatXBytes, 0, heartbeatXBytes.Length);
                 return true;
             }
 
