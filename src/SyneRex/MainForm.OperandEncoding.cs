@@ -22,7 +22,7 @@ namespace SyneRex
                 // Timer value reads encode as 88 + id and timeout reads as 92 + id, so T2.Value
                 // gives 90 and T2.Timeout gives 94. The option list offers only T0-T3, which keeps
                 // the two ranges apart.
-                inputIndex = (byte)((readTimeout ? 92 : 88) + timerId);
+                inputIndex = (byte)((readTimeout ? ProgramTimerTimeoutIndexBase : ProgramTimerValueIndexBase) + timerId);
                 error = string.Empty;
                 return true;
             }
@@ -33,7 +33,7 @@ namespace SyneRex
                 IsProgramXStateOpenText(token) ||
                 IsProgramYStateOpenText(token))
             {
-                inputIndex = 60;
+                inputIndex = ProgramValueFalseIndex;
                 error = string.Empty;
                 return true;
             }
@@ -42,7 +42,7 @@ namespace SyneRex
                 IsProgramXStateCloseText(token) ||
                 IsProgramYStateCloseText(token))
             {
-                inputIndex = 61;
+                inputIndex = ProgramValueTrueIndex;
                 error = string.Empty;
                 return true;
             }
@@ -61,7 +61,7 @@ namespace SyneRex
                 // Y outputs are split across two windows. Y0-Y23 map to 64-87 and Y24-Y31 map to
                 // 96-103, which skips the timer slots 88-95. For example, Y5 gives 69 and Y26
                 // gives 98.
-                inputIndex = (byte)(yOutputIndex < 24 ? 64 + yOutputIndex : 96 + (yOutputIndex - 24));
+                inputIndex = (byte)(yOutputIndex < 24 ? ProgramYOutputIndexBase + yOutputIndex : ProgramExtendedYOutputIndexBase + (yOutputIndex - 24));
                 error = string.Empty;
                 return true;
             }
@@ -290,13 +290,13 @@ namespace SyneRex
             }
             if (IsProgramYStateCloseText(sourceText))
             {
-                compareSource = 6;
+                compareSource = ProgramCompareSourceYStateClose;
                 error = string.Empty;
                 return true;
             }
             if (IsProgramYStateOpenText(sourceText))
             {
-                compareSource = 7;
+                compareSource = ProgramCompareSourceYStateOpen;
                 error = string.Empty;
                 return true;
             }
@@ -311,7 +311,7 @@ namespace SyneRex
                     compareSource = 0;
                     return false;
                 }
-                compareSource = 5;
+                compareSource = ProgramCompareSourceValueIndex;
                 compareIndex = inputIndex;
                 error = string.Empty;
                 return true;
@@ -392,8 +392,8 @@ namespace SyneRex
                 "1",
                 .. Enumerable.Range(0, X_IO_STATUS_COUNT).Select(i => GetXInputDisplayText(i)),
                 .. GetProgramOutputIndexOptions(),
-                .. Enumerable.Range(0, 4).Select(i => $"T{i}.Value"),
-                .. Enumerable.Range(0, 4).Select(i => $"T{i}.Timeout"),
+                .. Enumerable.Range(0, ProgramTaskTimerCount).Select(i => $"T{i}.Value"),
+                .. Enumerable.Range(0, ProgramTaskTimerCount).Select(i => $"T{i}.Timeout"),
                 .. GetProgramVariableOptions()
             ];
         }

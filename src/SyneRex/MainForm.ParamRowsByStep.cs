@@ -55,7 +55,7 @@ public partial class MainForm
 
             case "TIMER_START":
                 AddProgramParamCombo(LocalText("任务定时器", "Task Timer"), "timer_id", ProgramModelValue(model, "timer_id", "T0"),
-                    Enumerable.Range(0, 4).Select(i => $"T{i}").ToArray());
+                    Enumerable.Range(0, ProgramTaskTimerCount).Select(i => $"T{i}").ToArray());
                 // The stored action stays in its raw form, default "START", and is mapped through
                 // TimerActionDisplay both for the current value and for every option. This keeps
                 // the two in the same display form.
