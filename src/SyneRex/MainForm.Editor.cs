@@ -94,7 +94,7 @@ namespace SyneRex
                 if (!model.Parameters.ContainsKey("acceleration_steps_s2"))
                 {
                     // The default acceleration and deceleration are 32000 steps/s².
-                    model.Parameters["acceleration_steps_s2"] = 32000u.ToString(CultureInfo.InvariantCulture);
+                    model.Parameters["acceleration_steps_s2"] = ProgramRunMotorDefaultAccelerationStepsS2.ToString(CultureInfo.InvariantCulture);
                 }
 
                 return;
@@ -203,15 +203,15 @@ namespace SyneRex
             {
                 if (!model.Parameters.ContainsKey("axis"))
                 {
-                    model.Parameters["axis"] = "X";
+                    model.Parameters["axis"] = DefaultTestPrecisionAxis;
                 }
                 if (!model.Parameters.ContainsKey("test_pulse_count"))
                 {
-                    model.Parameters["test_pulse_count"] = 10_000.ToString(CultureInfo.InvariantCulture);
+                    model.Parameters["test_pulse_count"] = DefaultTestPrecisionPulseCount.ToString(CultureInfo.InvariantCulture);
                 }
                 if (!model.Parameters.ContainsKey("test_count"))
                 {
-                    model.Parameters["test_count"] = 10.ToString(CultureInfo.InvariantCulture);
+                    model.Parameters["test_count"] = DefaultTestPrecisionCount.ToString(CultureInfo.InvariantCulture);
                 }
 
                 return;

@@ -40,16 +40,16 @@ public partial class MainForm
                 if (!TryGetTestPrecisionTargetParam(model, out var testAxis, out error)) return false;
                 // A missing test_pulse_count defaults to 10000. Zero is rejected because a test
                 // with no pulses has nothing to measure.
-                if (!uint.TryParse(GetProgramParam(model, "test_pulse_count", 10000u.ToString(CultureInfo.InvariantCulture)).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var testPulseCount) || testPulseCount == 0u)
+                if (!uint.TryParse(GetProgramParam(model, "test_pulse_count", DefaultTestPrecisionPulseCount.ToString(CultureInfo.InvariantCulture)).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var testPulseCount) || testPulseCount == 0u)
                 {
                     error = "TEST_PRECISION.test_pulse_count invalid";
                     return false;
                 }
                 // test_count must be 1-100 and defaults to 10. Parsing as ushort makes negative or
                 // oversized text fail the parse rather than wrap around.
-                if (!ushort.TryParse(GetProgramParam(model, "test_count", 10.ToString(CultureInfo.InvariantCulture)).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var testCount) || testCount == 0 || testCount > 100)
+                if (!ushort.TryParse(GetProgramParam(model, "test_count", DefaultTestPrecisionCount.ToString(CultureInfo.InvariantCulture)).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var testCount) || testCount == 0 || testCount > MaxTestPrecisionCount)
                 {
-                    error = $"TEST_PRECISION.test_count invalid, use 1-{(ushort)100}";
+                    error = $"TEST_PRECISION.test_count invalid, use 1-{MaxTestPrecisionCount}";
                     return false;
                 }
                 // Layout is axis byte, pad byte, 16-bit count, then 32-bit pulse count: 4 + 1 + 1
@@ -326,11 +326,11 @@ public partial class MainForm
                     error = "ELLIPSE_XY requires major_radius >= minor_radius > 0";
                     return false;
                 }
-                if (ellipseMinorRadius < 10u)
+                if (ellipseMinorRadius < MinEllipseMinorRadiusSteps)
                 {
                     error = LocalText(
-                        $"ELLIPSE_XY 短半轴不能小于 {10u} pulse",
-                        $"ELLIPSE_XY minor_radius cannot be less than {10u} pulses");
+                        $"ELLIPSE_XY 短半轴不能小于 {MinEllipseMinorRadiusSteps} pulse",
+                        $"ELLIPSE_XY minor_radius cannot be less than {MinEllipseMinorRadiusSteps} pulses");
                     return false;
                 }
                 if (ellipseMajorRadius > MaxEllipseRadiusSteps)
@@ -343,11 +343,11 @@ public partial class MainForm
                 // The right side is widened to ulong so that minor_radius * 10 cannot overflow
                 // uint. For example, a minor radius of 500,000,000 times 10 does not fit in 32
                 // bits.
-                if (ellipseMajorRadius > ellipseMinorRadius * 10ul)
+                if (ellipseMajorRadius > ellipseMinorRadius * (ulong)MaxEllipseAxisRatio)
                 {
                     error = LocalText(
-                        $"ELLIPSE_XY 长短半轴比例不能超过 {10}:1",
-                        $"ELLIPSE_XY major/minor radius ratio cannot exceed {10}:1");
+                        $"ELLIPSE_XY 长短半轴比例不能超过 {MaxEllipseAxisRatio}:1",
+                        $"ELLIPSE_XY major/minor radius ratio cannot exceed {MaxEllipseAxisRatio}:1");
                     return false;
                 }
                 // The angle is an integer scaled by 1000, so ±360000 covers at most one full turn
@@ -587,7 +587,7 @@ public partial class MainForm
                 {
                     varAssignMode = 1;
                 }
-                else if (varIndex == 19)
+                else if (varIndex == ProgramMotionModeVariableIndex)
                 {
                     error = T("ProgramVariable.MotionMode.TaskReadOnly");
                     return false;
@@ -632,9 +632,9 @@ public partial class MainForm
                 if (!TryGetDefaultableUInt32Param(model, "speed_hz", 1u, ref motorSpeedOverrideMask, ref motorSpeedExplicitMask, out var motorSpeedHz, out error)) return false;
                 // The 1-4000 Hz range is only enforced when speed_hz was given explicitly.
                 // Otherwise the value is sent with its mask bits.
-                if ((motorSpeedExplicitMask & 1u) != 0 && (motorSpeedHz == 0 || motorSpeedHz > 4000))
+                if ((motorSpeedExplicitMask & 1u) != 0 && (motorSpeedHz == 0 || motorSpeedHz > ProgramRunMotorMaxSpeedHz))
                 {
-                    error = $"SET_MOTOR_SPEED speed_hz 必须在 1-{4000} 之间";
+                    error = $"SET_MOTOR_SPEED speed_hz 必须在 1-{ProgramRunMotorMaxSpeedHz} 之间";
                     return false;
                 }
                 buffer.Add(motorSpeedIndex);

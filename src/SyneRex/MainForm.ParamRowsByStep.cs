@@ -35,10 +35,10 @@ public partial class MainForm
                         : Enumerable.Range(0, 8).Select(i => $"M{i}").ToArray());
                 // The defaults are formatted with the invariant culture, so the text carries no
                 // culture-specific group separator in any UI language.
-                AddProgramParamRow(LocalText("Test脉冲数量", "Test Pulse Count"), ProgramModelValue(model, "test_pulse_count", 10000.ToString(System.Globalization.CultureInfo.InvariantCulture)), "test_pulse_count");
-                // The ushort cast keeps the default count within the unsigned 16-bit range used
-                // for this parameter, 0 to 65535.
-                AddProgramParamRow(LocalText("测试次数", "Test Count"), ProgramModelValue(model, "test_count", ((ushort)10).ToString(System.Globalization.CultureInfo.InvariantCulture)), "test_count");
+                AddProgramParamRow(LocalText("Test脉冲数量", "Test Pulse Count"), ProgramModelValue(model, "test_pulse_count", DefaultTestPrecisionPulseCount.ToString(System.Globalization.CultureInfo.InvariantCulture)), "test_pulse_count");
+                // The default count is a ushort, within the unsigned 16-bit range used for this
+                // parameter, 0 to 65535.
+                AddProgramParamRow(LocalText("测试次数", "Test Count"), ProgramModelValue(model, "test_count", DefaultTestPrecisionCount.ToString(System.Globalization.CultureInfo.InvariantCulture)), "test_count");
                 break;
 
             case "IO_WRITE":
@@ -270,7 +270,7 @@ public partial class MainForm
                 // The acceleration default of 32000 pulses/s² here and the stop deceleration
                 // default below are written with the invariant culture for the same reason as the
                 // other numeric defaults.
-                AddProgramParamRow("acceleration_steps_s2", ProgramModelValue(model, "acceleration_steps_s2", 32000.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                AddProgramParamRow("acceleration_steps_s2", ProgramModelValue(model, "acceleration_steps_s2", ProgramRunMotorDefaultAccelerationStepsS2.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                 break;
 
             case "SET_MOTOR_SPEED":
@@ -307,20 +307,20 @@ public partial class MainForm
                 break;
             case "PICK":
                 AddProgramParamPointCombo("point_index", GetProgramPointIndexDisplayValue(ProgramModelValue(model, "point_index", "0")), GetProgramPointIndexOptions().ToArray());
-                AddProgramParamRow("safe_z", ProgramModelValue(model, "safe_z", 0.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                AddProgramParamRow("safe_z", ProgramModelValue(model, "safe_z", DefaultPickSafeZ.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                 AddProgramParamCombo(LocalText("Y输出", "Y Output"), "io_index", GetProgramOutputIndexDisplayValue(ProgramModelValue(model, "io_index", DefaultPickIoIndex.ToString(System.Globalization.CultureInfo.InvariantCulture))), GetProgramOutputIndexOptions().ToArray());
                 // PICK defaults io_value to "0" and PLACE defaults it to "1". Both default to the
                 // same DefaultPickIoIndex output, so a new pick and a new place drive one output
                 // in opposite states.
                 AddProgramParamCombo(LocalText("IO状态", "IO State"), "io_value", GetProgramIoValueDisplayValue(ProgramModelValue(model, "io_value", "0")), new[] { LocalText("闭合", "Close"), LocalText("断开", "Open") });
-                AddProgramParamRow(LocalText("IO延时ms", "IO Delay ms"), ProgramModelValue(model, "io_delay_ms", 100.ToString(System.Globalization.CultureInfo.InvariantCulture)), "io_delay_ms");
+                AddProgramParamRow(LocalText("IO延时ms", "IO Delay ms"), ProgramModelValue(model, "io_delay_ms", DefaultPickIoCloseDelayMs.ToString(System.Globalization.CultureInfo.InvariantCulture)), "io_delay_ms");
                 break;
             case "PLACE":
                 AddProgramParamPointCombo("point_index", GetProgramPointIndexDisplayValue(ProgramModelValue(model, "point_index", "0")), GetProgramPointIndexOptions().ToArray());
-                AddProgramParamRow("safe_z", ProgramModelValue(model, "safe_z", 0.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                AddProgramParamRow("safe_z", ProgramModelValue(model, "safe_z", DefaultPickSafeZ.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                 AddProgramParamCombo(LocalText("Y输出", "Y Output"), "io_index", GetProgramOutputIndexDisplayValue(ProgramModelValue(model, "io_index", DefaultPickIoIndex.ToString(System.Globalization.CultureInfo.InvariantCulture))), GetProgramOutputIndexOptions().ToArray());
                 AddProgramParamCombo(LocalText("IO状态", "IO State"), "io_value", GetProgramIoValueDisplayValue(ProgramModelValue(model, "io_value", "1")), new[] { LocalText("闭合", "Close"), LocalText("断开", "Open") });
-                AddProgramParamRow(LocalText("IO延时ms", "IO Delay ms"), ProgramModelValue(model, "io_delay_ms", 100.ToString(System.Globalization.CultureInfo.InvariantCulture)), "io_delay_ms");
+                AddProgramParamRow(LocalText("IO延时ms", "IO Delay ms"), ProgramModelValue(model, "io_delay_ms", DefaultPickIoOpenDelayMs.ToString(System.Globalization.CultureInfo.InvariantCulture)), "io_delay_ms");
                 break;
             case "JUMP":
                 // A plain JUMP defaults to an empty mark and asks for mark options with false.
