@@ -8,11 +8,11 @@ public partial class MainForm
         // few fixed system codes map to 1–4, and any other value passes through unchanged.
         return code switch
         {
-            >= 0x8000 and <= 0x807F => (ushort)(code - 0x8000 + 128),
-            0x2101 => 1,
-            0x2201 => 2,
-            0x3201 => 3,
-            0x5102 => 4,
+            >= 0x8000 and <= 0x807F => (ushort)(code - 0x8000 + ERROR_CODE_CUSTOM_FIRST),
+            0x2101 => ERROR_CODE_LEGACY_CONDITION_TIMEOUT,
+            0x2201 => ERROR_CODE_PROGRAM_EXECUTION,
+            0x3201 => ERROR_CODE_MOTION_LIMIT,
+            0x5102 => ERROR_CODE_COUNTER_FLASH,
             _ => code,
         };
     }
@@ -26,7 +26,7 @@ public partial class MainForm
             // checks below then act on that value while the original key is kept.
             var key = TryParseErrorCodeText(item.Key, out var code) ? FormatErrorCodeKey(code) : item.Key;
             // Definitions for code 1 are dropped from the stored table altogether.
-            if (code == 1)
+            if (code == ERROR_CODE_LEGACY_CONDITION_TIMEOUT)
                 continue;
 
             var text = item.Value ?? new LocalizedErrorText();
@@ -34,7 +34,7 @@ public partial class MainForm
             // to the plain label. Example: 130 with "User error 0x8002" becomes "User error".
             if (code is >= 128 and <= 255)
             {
-                var defaultCode = $"0x{(ushort)(0x8000 + code - 128):X4}";
+                var defaultCode = $"0x{(ushort)(0x8000 + code - ERROR_CODE_CUSTOM_FIRST):X4}";
                 if (string.Equals(text.Zh?.Trim(), "用户错误 " + defaultCode, StringComparison.OrdinalIgnoreCase))
                     text.Zh = "用户错误";
                 if (string.Equals(text.En?.Trim(), "User error " + defaultCode, StringComparison.OrdinalIgnoreCase))
@@ -146,7 +146,7 @@ public partial class MainForm
         };
         // Range(128, 128) covers 128–255. Because 0 is outside that range, FirstOrDefault
         // returning 0 means every user code is taken.
-        var firstAvailableUserCode = Enumerable.Range(128, 128)
+        var firstAvailableUserCode = Enumerable.Range(ERROR_CODE_CUSTOM_FIRST, ERROR_CODE_CUSTOM_COUNT)
             .FirstOrDefault(code => !displayNames.ErrorCodes.ContainsKey(FormatErrorCodeKey((ushort)code)));
         if (firstAvailableUserCode == 0)
         {

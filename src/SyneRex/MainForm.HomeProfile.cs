@@ -340,7 +340,7 @@ namespace SyneRex
 
             // Bit 7 carries home mode 1 and the low 7 bits carry the order, where 0 means DEFAULT
             // and 1..9 mean A..I. ParseProfileHomeRecord decodes the same packing.
-            parameter = (byte)((order & 0x7F) | (homeMode == 1 ? 0x80 : 0));
+            parameter = (byte)((order & 0x7F) | (homeMode == 1 ? MultiAxisHomeSingleStageFlag : 0));
             error = string.Empty;
             return true;
         }
@@ -370,7 +370,7 @@ namespace SyneRex
                     image[offset + 4]);
                 // A set bit 7 means mode "1" and a clear bit 7 means mode "2", the reverse of how
                 // TryGetMultiAxisHomeParameter packs it.
-                model.Parameters["home_mode"] = (image[offset + 5] & 0x80) != 0
+                model.Parameters["home_mode"] = (image[offset + 5] & MultiAxisHomeSingleStageFlag) != 0
                     ? "1" : "2";
                 model.Parameters["home_order"] = order == 0
                     ? ProgramSystemDefaultParameterText

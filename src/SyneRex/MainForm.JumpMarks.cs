@@ -42,7 +42,7 @@ namespace SyneRex
                     {
                         (bool exited, string exitError) = await Task.Run(() =>
                         {
-                            bool ok = manager.TryExitConfigurationModeForHostClose(owner, 3000, out string message);
+                            bool ok = manager.TryExitConfigurationModeForHostClose(owner, HostCloseExitTimeoutMs, out string message);
                             return (ok, message);
                         });
                         if (!exited)
@@ -179,8 +179,8 @@ namespace SyneRex
             // fail on the count.
             int characterCount = StringInfo.ParseCombiningCharacters(text).Length;
             int utf8Length = Encoding.UTF8.GetByteCount(text);
-            if (characterCount > 8 ||
-                utf8Length > 32)
+            if (characterCount > ProgramMarkMaxCharacters ||
+                utf8Length > ProgramMarkMaxUtf8Bytes)
             {
                 error = $"Mark {text} 超限：当前 {characterCount} 个字符/{utf8Length} 字节，" +
                         "最多 8 个字符/" +

@@ -605,7 +605,7 @@ namespace SyneRex
 
             // Kind 1 is read back as a program slot; every other kind falls through to the global
             // point table read.
-            if (kind == 1)
+            if (kind == FlashKindProgramSlot)
                 return TryReadProgramSlotImageBytes(index, out byte[] actualProgram, out _) &&
                     actualProgram.AsSpan().SequenceEqual(expected);
             return TryReadGlobalPointTableImageBytes(out byte[] actualGlobal, out _) &&
