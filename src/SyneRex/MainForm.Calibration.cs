@@ -393,7 +393,7 @@ private void JpgGen(object sender, EventArgs e)
 	try
 	{
 		int width = 3000;
-		int height = CMD_TIMEOUT_MS;
+		int height = 2000;
 		int cols = 11;
 		int rows = 8;
 		int block = 240;

@@ -620,14 +620,14 @@ public partial class MainForm : Form
             Name = "groupPixelPulseRatio",
             Text = "Pixel-Pulse Ratio",
             Size = new System.Drawing.Size(340, 165),
-            Location = new System.Drawing.Point(565, ProgramVariableCount),
+            Location = new System.Drawing.Point(565, 20),
             Anchor = AnchorStyles.Top | AnchorStyles.Right
         };
 
         var lblPixels = new Label
         {
             AutoSize = true,
-            Location = new System.Drawing.Point(10, ProjectTextCrcOffset),
+            Location = new System.Drawing.Point(10, 28),
             Text = "Pixel Base"
         };
 
@@ -671,7 +671,7 @@ public partial class MainForm : Form
             Name = "btnApplyPixelPulseRatio",
             Text = "应用并保存",
             Size = new System.Drawing.Size(80, 25),
-            Location = new System.Drawing.Point(120, HEARTBEAT_MACHINE_ACCESS_OFFSET)
+            Location = new System.Drawing.Point(120, 87)
         };
         // The button both applies and saves, so a valid input is written to storage at once.
         btnSaveRatio.Click += (_, _) => ApplyPixelPulseRatioFromUi(saveToFile: true);
@@ -720,11 +720,11 @@ public partial class MainForm : Form
             var testRuntimePulses = ParseUInt32Be(payload[6], payload[7], payload[8], payload[9]);
             var earlyHitCount = ParseUInt16Be(payload[10], payload[11]);
             var earlyAverageError = ParseUInt32Be(payload[12], payload[13], payload[14], payload[15]);
-            var earlyMaximumError = ParseUInt32Be(payload[16], payload[17], payload[VACUUM_Y_IO_INDEX], payload[19]);
-            var compensatedHitCount = ParseUInt16Be(payload[ProgramVariableCount], payload[21]);
+            var earlyMaximumError = ParseUInt32Be(payload[16], payload[17], payload[18], payload[19]);
+            var compensatedHitCount = ParseUInt16Be(payload[20], payload[21]);
             var compensatedAverageError = ParseUInt32Be(payload[22], payload[23], payload[24], payload[25]);
-            var compensatedMaximumError = ParseUInt32Be(payload[26], payload[27], payload[ProjectTextCrcOffset], payload[29]);
-            var exactHitCount = ParseUInt16Be(payload[StartupLoadProgramProgressStart], payload[31]);
+            var compensatedMaximumError = ParseUInt32Be(payload[26], payload[27], payload[28], payload[29]);
+            var exactHitCount = ParseUInt16Be(payload[30], payload[31]);
             message = LocalText(
                 $"轴：{axisName}\r\n次数：{completedCycles}/{configuredCycles}\r\n测试脉冲：{testRuntimePulses}\r\n\r\n提前触发：{earlyHitCount} 次，平均 {earlyAverageError}，最大 {earlyMaximumError}\r\n补偿触发：{compensatedHitCount} 次，平均 {compensatedAverageError}，最大 {compensatedMaximumError}\r\n正点触发：{exactHitCount} 次",
                 $"Axis: {axisName}\r\nCycles: {completedCycles}/{configuredCycles}\r\nTest pulses: {testRuntimePulses}\r\n\r\nEarly hits: {earlyHitCount}, avg {earlyAverageError}, max {earlyMaximumError}\r\nCompensated hits: {compensatedHitCount}, avg {compensatedAverageError}, max {compensatedMaximumError}\r\nExact hits: {exactHitCount}");

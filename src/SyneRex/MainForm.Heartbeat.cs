@@ -37,7 +37,7 @@ namespace SyneRex
 
             dgv.RowHeadersVisible = true;
             dgv.EnableHeadersVisualStyles = false;
-            dgv.RowHeadersWidth = X_IO_STATUS_COUNT;
+            dgv.RowHeadersWidth = 40;
 
             dgv.Columns.Add("Vx", "Vx");
             dgv.Columns.Add("Vy", "Vy");
@@ -95,10 +95,10 @@ namespace SyneRex
            byte b3)
         {
             // Four little-endian bytes form an unsigned value. For example, 10 27 00 00 gives
-            // 10000. Anything above ProgramTimerMaxPresetMs, including values with the top bit
-            // set, becomes int.MaxValue instead of wrapping to a negative int.
+            // 10000. Anything above int.MaxValue, including values with the top bit set, becomes
+            // int.MaxValue instead of wrapping to a negative int.
             uint value = (uint)(b0 | (b1 << 8) | (b2 << 16) | (b3 << 24));
-            return value <= ProgramTimerMaxPresetMs ? (int)value : int.MaxValue;
+            return value <= int.MaxValue ? (int)value : int.MaxValue;
         }
 
         private void UpdatePos(byte[] data)
@@ -158,7 +158,7 @@ namespace SyneRex
                 // There are eight code bytes starting at offset 77, and zero marks an empty slot.
                 // Sorting and removing duplicates keeps the signature independent of slot order.
                 // For example, 5,0,3,5 gives "3,5".
-                ushort[] activeCodes = data.Skip(36 + 41).Take(8).Where(code => code != 0)
+                ushort[] activeCodes = data.Skip(77).Take(8).Where(code => code != 0)
                     .Select(code => (ushort)code).Distinct().OrderBy(code => code).ToArray();
                 string signature = string.Join(",", activeCodes);
                 _heartbeatErrorCount = (byte)activeCodes.Length;
@@ -535,7 +535,7 @@ namespace SyneRex
         private bool TryApplySystemMonitorStatsPayload(byte[] data, out string error)
         {
             error = string.Empty;
-            if (data == null || data.Length < ProgramOpReadChunkDataMaxLen)
+            if (data == null || data.Length < 64)
             {
                 error = "数据长度不足";
                 return false;
@@ -632,14 +632,14 @@ namespace SyneRex
         private bool UpdateHomePrecisionStatsFromMonitorPayload(byte[] data, ref int pos, out string error)
         {
             error = string.Empty;
-            int requiredBytes = 1 + 4 + X_IO_STATUS_COUNT;
+            int requiredBytes = 1 + 4 + 40;
             if (data.Length < pos + requiredBytes)
             {
                 error = "回零重复定位统计长度不足";
                 return false;
             }
 
-            pos += HEARTBEAT_SYS_ERROR_OFFSET;
+            pos += 45;
             return true;
         }
 
@@ -669,7 +669,7 @@ namespace SyneRex
                 int rowIndex = dgvTaskStackStats.Rows.Add(name, totalWords, freeWords, usedWords);
                 dgvTaskStackStats.Rows[rowIndex].DefaultCellStyle.ForeColor =
                     freeWords < 32 ? Color.Red :
-                    freeWords < ProgramOpReadChunkDataMaxLen ? Color.DarkOrange :
+                    freeWords < 64 ? Color.DarkOrange :
                     SystemColors.ControlText;
             }
             // Recapture applies only to the first payload after a clear. Later reads keep the

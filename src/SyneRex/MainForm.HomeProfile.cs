@@ -163,8 +163,8 @@ namespace SyneRex
             _axisHomeDefaultsGrid.RowHeadersVisible = false;
             _axisHomeDefaultsGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             _axisHomeDefaultsGrid.BackgroundColor = Color.White;
-            _axisHomeDefaultsGrid.ColumnHeadersHeight = X_IO_STATUS_COUNT;
-            _axisHomeDefaultsGrid.RowTemplate.Height = ProgramVariableCount;
+            _axisHomeDefaultsGrid.ColumnHeadersHeight = 40;
+            _axisHomeDefaultsGrid.RowTemplate.Height = 20;
             _axisHomeDefaultsGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Axis", ReadOnly = true, FillWeight = 45f });
             for (int stage = 0; stage < 3; stage++) _axisHomeDefaultsGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Stage" + stage, FillWeight = 90f });
             _axisHomeDefaultsGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "BackoffPulses", FillWeight = 100f });

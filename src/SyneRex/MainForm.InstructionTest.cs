@@ -66,7 +66,7 @@ public partial class MainForm : System.Windows.Forms.Form {
     private async Task<bool> WaitForSystemResetReconnectAsync(string actionName) {
         // This waits one fixed delay before the first check, so the port state left over from
         // before the MCU restart is not taken as a new connection.
-        await Task.Delay(ROI_OFFSET_SEND_TIMEOUT_MS);
+        await Task.Delay(1500);
         int attempt = 0;
         // The loop has no attempt limit. It ends only on a ready MCU, an IOException, or disposal
         // of the form.

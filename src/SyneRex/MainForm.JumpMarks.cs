@@ -724,7 +724,7 @@ namespace SyneRex
                 margin * 2 + smallButtonWidth, LayoutPixels(78),
                 smallButtonWidth, LayoutPixels(26));
             btnProgramApplyOffsetPlus.SetBounds(
-                margin * 2 + smallButtonWidth, LayoutPixels(VACUUM_Y_IO_INDEX),
+                margin * 2 + smallButtonWidth, LayoutPixels(18),
                 smallButtonWidth, LayoutPixels(26));
             btnProgramApplyOffsetMinus.SetBounds(
                 margin * 2 + smallButtonWidth, LayoutPixels(47),
@@ -805,7 +805,7 @@ namespace SyneRex
                     continue;
                 buttons[i].SetBounds(
                     margin + i * (width + margin), y, width,
-                    LayoutPixels(ProjectTextCrcOffset));
+                    LayoutPixels(28));
             }
         }
     }

@@ -556,7 +556,7 @@ namespace SyneRex
             for (int i = 0; i < variableButtons.Length; i++)
             {
                 variableButtons[i].SetBounds(variableActionWidth,
-                                             LayoutPixels(ProgramVariableCount + i * 31),
+                                             LayoutPixels(20 + i * 31),
                                              LayoutPixels(110), LayoutPixels(27));
             }
 
@@ -567,8 +567,8 @@ namespace SyneRex
             groupBox7.SetBounds(margin, groupBoxGlobalVariables.Bottom + margin, leftWidth, inStatusHeight);
             groupBox8.SetBounds(margin, groupBox7.Bottom + margin, leftWidth, motorHeight - inStatusHeight);
             groupBox9.SetBounds(margin, groupBox8.Bottom + margin, leftWidth, outputHeight);
-            btnProgramUsageStatFromMcu.SetBounds(rightX, margin, LayoutPixels(140), LayoutPixels(ProjectTextCrcOffset));
-            btnClearSystemMonitorStats.SetBounds(rightX + LayoutPixels(150), margin, LayoutPixels(110), LayoutPixels(ProjectTextCrcOffset));
+            btnProgramUsageStatFromMcu.SetBounds(rightX, margin, LayoutPixels(140), LayoutPixels(28));
+            btnClearSystemMonitorStats.SetBounds(rightX + LayoutPixels(150), margin, LayoutPixels(110), LayoutPixels(28));
 
             int pulseStatsHeight = LayoutPixels(104);
             int taskStatsHeight = Math.Max(LayoutPixels(120),
@@ -597,9 +597,9 @@ namespace SyneRex
             int margin = LayoutPixels(10);
             int clientWidth = tabSysConfig.ClientSize.Width;
             int clientHeight = tabSysConfig.ClientSize.Height;
-            int rightWidth = Math.Min(LayoutPixels(330), clientWidth * ProjectTextCrcOffset / 100);
+            int rightWidth = Math.Min(LayoutPixels(330), clientWidth * 28 / 100);
             int leftWidth = clientWidth - rightWidth - margin * 3;
-            int buttonStripHeight = LayoutPixels(StartupLoadProgramProgressStart);
+            int buttonStripHeight = LayoutPixels(30);
             int buttonY = clientHeight - margin - buttonStripHeight;
             tabSysConfig.AutoScroll = false;
             tabControlSystemModeSettings.SetBounds(margin, margin, leftWidth,
@@ -640,20 +640,20 @@ namespace SyneRex
             // The display-name panel is built upward from its bottom edge: save row, refresh row,
             // name field, key field, and the tree takes what is left above.
             int displayCrudY = groupDisplayNames.Height
-                               - margin - LayoutPixels(ProjectTextCrcOffset);
+                               - margin - LayoutPixels(28);
             int refreshY = displayCrudY - LayoutPixels(32);
             int selectedNameY = refreshY
-                                - LayoutPixels(HEARTBEAT_PROGRAM_TASK_STATE_OFFSET);
+                                - LayoutPixels(34);
             int selectedInfoY = selectedNameY
-                                - LayoutPixels(ProjectTextCrcOffset);
+                                - LayoutPixels(28);
             int treeHeight = selectedInfoY - LayoutPixels(36);
             treeDisplayNames.SetBounds(margin, LayoutPixels(24), treeWidth,
-                treeHeight - LayoutPixels(StartupLoadProgramProgressStart));
+                treeHeight - LayoutPixels(30));
             _btnAddUserErrorCode?.SetBounds(margin, treeHeight,
-                displayButtonWidth, LayoutPixels(ProjectTextCrcOffset));
+                displayButtonWidth, LayoutPixels(28));
             _btnDeleteUserErrorCode?.SetBounds(margin * 2 + displayButtonWidth, treeHeight,
-                displayButtonWidth, LayoutPixels(ProjectTextCrcOffset));
-            int keyX = Math.Min(LayoutPixels(110), treeWidth * X_IO_STATUS_COUNT / 100);
+                displayButtonWidth, LayoutPixels(28));
+            int keyX = Math.Min(LayoutPixels(110), treeWidth * 40 / 100);
             lblSelectedDisplayKeyCaption.Location = new Point(margin, selectedInfoY + LayoutPixels(3));
             lblSelectedDisplayKey.SetBounds(margin + keyX, selectedInfoY,
                                             treeWidth - keyX, LayoutPixels(23));
@@ -661,13 +661,13 @@ namespace SyneRex
             txtSelectedDisplayName.SetBounds(margin + keyX, selectedNameY,
                                              treeWidth - keyX, LayoutPixels(23));
             btnReloadDisplayNames.SetBounds(margin, refreshY,
-                displayButtonWidth, LayoutPixels(ProjectTextCrcOffset));
+                displayButtonWidth, LayoutPixels(28));
             _btnReadDisplayNamesFromMcu.SetBounds(margin * 2 + displayButtonWidth, refreshY,
-                displayButtonWidth, LayoutPixels(ProjectTextCrcOffset));
+                displayButtonWidth, LayoutPixels(28));
             _btnSaveDisplayNameTemplate.SetBounds(margin, displayCrudY,
-                displayButtonWidth, LayoutPixels(ProjectTextCrcOffset));
+                displayButtonWidth, LayoutPixels(28));
             btnSaveDisplayNames.SetBounds(margin * 2 + displayButtonWidth, displayCrudY,
-                displayButtonWidth, LayoutPixels(ProjectTextCrcOffset));
+                displayButtonWidth, LayoutPixels(28));
         }
 
         #region MCU mirror/backup

@@ -738,7 +738,7 @@ namespace SyneRex
             model.Parameters["x"] = ((int)ParseUInt32Le(image, offset + 4)).ToString(CultureInfo.InvariantCulture);
             model.Parameters["y"] = ((int)ParseUInt32Le(image, offset + 8)).ToString(CultureInfo.InvariantCulture);
             model.Parameters["z"] = ((int)ParseUInt32Le(image, offset + 12)).ToString(CultureInfo.InvariantCulture);
-            if (recordSize >= MainForm.ProgramVariableCount)
+            if (recordSize >= 20)
             {
                 model.Parameters["r"] = ((int)ParseUInt32Le(image, offset + 16)).ToString(CultureInfo.InvariantCulture);
             }
@@ -757,7 +757,7 @@ namespace SyneRex
                 model.Parameters["x"] = ((int)ParseUInt32Le(image, offset + 4)).ToString(CultureInfo.InvariantCulture);
                 model.Parameters["y"] = ((int)ParseUInt32Le(image, offset + 8)).ToString(CultureInfo.InvariantCulture);
                 model.Parameters["z"] = ((int)ParseUInt32Le(image, offset + 12)).ToString(CultureInfo.InvariantCulture);
-                if (recordSize >= MainForm.ProgramVariableCount)
+                if (recordSize >= 20)
                 {
                     model.Parameters["r"] = ((int)ParseUInt32Le(image, offset + 16)).ToString(CultureInfo.InvariantCulture);
                 }
@@ -782,7 +782,7 @@ namespace SyneRex
             model.Parameters["y"] = ParseUInt32Le(image, offset + 8).ToString(CultureInfo.InvariantCulture);
             model.Parameters["z"] = ParseUInt32Le(image, offset + 12).ToString(CultureInfo.InvariantCulture);
             model.Parameters["i"] = ((int)ParseUInt32Le(image, offset + 16)).ToString(CultureInfo.InvariantCulture);
-            model.Parameters["j"] = ((int)ParseUInt32Le(image, offset + MainForm.ProgramVariableCount)).ToString(CultureInfo.InvariantCulture);
+            model.Parameters["j"] = ((int)ParseUInt32Le(image, offset + 20)).ToString(CultureInfo.InvariantCulture);
             model.Parameters["direction"] = DecodeArcDirection(image[offset + 24]);
             return model;
         }
@@ -794,7 +794,7 @@ namespace SyneRex
             model.Parameters["start_y"] = ParseUInt32Le(image, offset + 8).ToString(CultureInfo.InvariantCulture);
             model.Parameters["via_x"] = ParseUInt32Le(image, offset + 12).ToString(CultureInfo.InvariantCulture);
             model.Parameters["via_y"] = ParseUInt32Le(image, offset + 16).ToString(CultureInfo.InvariantCulture);
-            model.Parameters["end_x"] = ParseUInt32Le(image, offset + MainForm.ProgramVariableCount).ToString(CultureInfo.InvariantCulture);
+            model.Parameters["end_x"] = ParseUInt32Le(image, offset + 20).ToString(CultureInfo.InvariantCulture);
             model.Parameters["end_y"] = ParseUInt32Le(image, offset + 24).ToString(CultureInfo.InvariantCulture);
             return model;
         }

@@ -26,7 +26,7 @@ public partial class MainForm
                 // The function id is read before the header is written, so a bad id stops here
                 // with nothing appended.
                 if (!TryGetByteParam(model, "function_id", out var functionId, out error)) return false;
-                AppendRecordHeader(buffer, X_IO_STATUS_COUNT, 8);
+                AppendRecordHeader(buffer, 40, 8);
                 buffer.Add(functionId);
                 // The two padding bytes and the 16-bit zero fill the payload to 4 bytes, matching
                 // the declared length of 8.
@@ -34,7 +34,7 @@ public partial class MainForm
                 AppendUInt16LE(buffer, 0);
                 return true;
             case "SYSTEM_INITIALIZE":
-                AppendRecordHeader(buffer, HEARTBEAT_PROGRAM_TASK_STATE_OFFSET, 4);
+                AppendRecordHeader(buffer, 34, 4);
                 return true;
             case "TEST_PRECISION":
                 if (!TryGetTestPrecisionTargetParam(model, out var testAxis, out error)) return false;
@@ -93,7 +93,7 @@ public partial class MainForm
             case "MOVE_RELATIVE_POINT":
                 // The point index goes through the program point encoding rather than a plain uint
                 // parse, unlike MOVE_POINT_ID.
-                AppendRecordHeader(buffer, StartupLoadSlotProgressStart, 12);
+                AppendRecordHeader(buffer, 35, 12);
                 if (!TryEncodeProgramPointIndexParam(model, "point_index", out var relativePointIndex, out error) ||
                     !TryGetCompensationIdParam(model, out var relativeCompensationId, out error)) return false;
                 AppendUInt32LE(buffer, relativePointIndex);
@@ -174,7 +174,7 @@ public partial class MainForm
             case "SAFE_MOVE_RELATIVE":
                 // Two opcodes share one layout: four axis values, then safe_z, then the
                 // compensation id. Only the signedness of the four values differs between them.
-                AppendRecordHeader(buffer, model.Type == "SAFE_MOVE_XYZR" ? (byte)StartupLoadProgramProgressStart : (byte)31, ProjectTextCrcOffset);
+                AppendRecordHeader(buffer, model.Type == "SAFE_MOVE_XYZR" ? (byte)30 : (byte)31, 28);
                 if (model.Type == "SAFE_MOVE_XYZR")
                 {
                     if (!TryGetUInt32Param(model, "x", out var safeMoveX, out error) ||
@@ -260,7 +260,7 @@ public partial class MainForm
                 AppendUInt32LE(buffer, axisPointCompensationId);
                 return true;
             case "ARC_XY":
-                AppendRecordHeader(buffer, 17, ProjectTextCrcOffset);
+                AppendRecordHeader(buffer, 17, 28);
                 if (!TryGetUInt32Param(model, "x", out var arcX, out error) ||
                     !TryGetUInt32Param(model, "y", out var arcY, out error) ||
                     !TryGetUInt32Param(model, "z", out var arcZ, out error) ||
@@ -288,7 +288,7 @@ public partial class MainForm
                     !TryGetUInt32Param(model, "end_x", out var arc3pXs, out error) ||
                     !TryGetUInt32Param(model, "end_y", out var arc3pYs, out error) ||
                     !TryValidateThreePointArcXyParameters(arc3pXys, arc3pYys, arc3pVxs, arc3pVys, arc3pXs, arc3pYs, out error)) return false;
-                AppendRecordHeader(buffer, 44, ProjectTextCrcOffset);
+                AppendRecordHeader(buffer, 44, 28);
                 AppendUInt32LE(buffer, arc3pXys);
                 AppendUInt32LE(buffer, arc3pYys);
                 AppendUInt32LE(buffer, arc3pVxs);
@@ -360,7 +360,7 @@ public partial class MainForm
                 {
                     // This checks that the current start point lies on the ellipse. The angle is
                     // divided by the scale and converted from degrees to radians.
-                    var theta = ellipseRotationAngle / RAnglePulseEquivalentScale * Math.PI / 180.0d;
+                    var theta = ellipseRotationAngle / 1000.0 * Math.PI / 180.0d;
                     var cosTheta = Math.Cos(theta);
                     var sinTheta = Math.Sin(theta);
                     // i and j point from the start to the center, so the start relative to the
@@ -399,7 +399,7 @@ public partial class MainForm
                 AppendUInt16LE(buffer, 0);
                 return true;
             case "HOME":
-                AppendRecordHeader(buffer, HEARTBEAT_COUNTER_OFFSET, 8);
+                AppendRecordHeader(buffer, 46, 8);
                 if (!TryGetHomeAxisMask(model, out var homeAxisMask, out error) ||
                     !TryGetMultiAxisHomeParameter(model, out var multiAxisHomeParameter, out error)) return false;
                 // Only bits 0-3 (X, Y, Z, R) are allowed. A mask of zero would home nothing and is
@@ -469,7 +469,7 @@ public partial class MainForm
                     error = LocalText("释放脉冲或最大行程超出范围", "Release pulses or maximum travel is out of range.");
                     return false;
                 }
-                AppendRecordHeader(buffer, 48, ProjectTextCrcOffset);
+                AppendRecordHeader(buffer, 48, 28);
                 buffer.Add(homeProfileAxis);
                 // The masks fit in a byte because only bits 0-4 are ever set.
                 buffer.Add((byte)homeExplicitMask);
@@ -486,7 +486,7 @@ public partial class MainForm
                 {
                     if (!TryGetDefaultableUInt32Param(model, xyzNames[xyzIndex], 1u << xyzIndex, ref xyzOverrideMask, ref xyzExplicitMask, out xyzValues[xyzIndex], out error)) return false;
                 }
-                AppendRecordHeader(buffer, 49, ProjectTextCrcOffset);
+                AppendRecordHeader(buffer, 49, 28);
                 AppendUInt32LE(buffer, xyzOverrideMask);
                 AppendUInt32LE(buffer, xyzExplicitMask);
                 foreach (var xyzValue in xyzValues) AppendUInt32LE(buffer, xyzValue);

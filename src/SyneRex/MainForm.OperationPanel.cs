@@ -709,9 +709,9 @@ public partial class MainForm
             // Standard error is read and discarded. Only standard output and the exit code decide
             // the result.
             process.StandardError.ReadToEnd();
-            // The wait is bounded by that constant. A git process that does not exit in time is
-            // killed, and the call fails instead of blocking the UI.
-            if (!process.WaitForExit(ROI_OFFSET_SEND_TIMEOUT_MS))
+            // The wait is bounded at 1500 ms. A git process that does not exit in time is killed,
+            // and the call fails instead of blocking the UI.
+            if (!process.WaitForExit(1500))
             {
                 try { process.Kill(); } catch { }
                 return false;

@@ -121,7 +121,7 @@ namespace SyneRex
                 corners,
                 new OpenCvSharp.Size(11, 11),
                 new OpenCvSharp.Size(-1, -1),
-                new TermCriteria(CriteriaTypes.Count | CriteriaTypes.Eps, StartupLoadProgramProgressStart, 0.001));
+                new TermCriteria(CriteriaTypes.Count | CriteriaTypes.Eps, 30, 0.001));
             gray.Dispose();
             return true;
         }
@@ -814,7 +814,7 @@ namespace SyneRex
                 "btnSavePointMatrixTemplate",
                 "保存点阵模板",
                 new WinFormsPoint(381, 58),
-                new WinFormsSize(115, ProjectTextCrcOffset),
+                new WinFormsSize(115, 28),
                 (_, _) => SavePointMatrixTemplate());
             groupBoxProgramPoints.Controls.Add(_btnSavePointMatrixTemplate);
             _taskEditorWindow?.AttachPointMatrixActions(
@@ -836,7 +836,7 @@ namespace SyneRex
                 "btnSaveDisplayNameTemplate",
                 "保存模板",
                 new WinFormsPoint(10, 628),
-                new WinFormsSize(150, ProjectTextCrcOffset),
+                new WinFormsSize(150, 28),
                 (_, _) => SaveDisplayNameTemplate());
             groupDisplayNames.Controls.Add(_btnSaveDisplayNameTemplate);
             ConfigureTemplateButton(
@@ -844,7 +844,7 @@ namespace SyneRex
                 "btnReadDisplayNamesFromMcu",
                 "从MCU读取",
                 new WinFormsPoint(170, 596),
-                new WinFormsSize(150, ProjectTextCrcOffset),
+                new WinFormsSize(150, 28),
                 (_, _) => ReadDisplayNamesFromMcu());
             groupDisplayNames.Controls.Add(_btnReadDisplayNamesFromMcu);
 
@@ -866,14 +866,14 @@ namespace SyneRex
                     "btnSavePixelRatioTemplate",
                     "保存比例模板",
                     new WinFormsPoint(10, 122),
-                    new WinFormsSize(150, ProjectTextCrcOffset),
+                    new WinFormsSize(150, 28),
                     (_, _) => SavePixelRatioTemplate());
                 ConfigureTemplateButton(
                     _btnLoadPixelRatioTemplate,
                     "btnLoadPixelRatioTemplate",
                     "加载比例模板",
                     new WinFormsPoint(170, 122),
-                    new WinFormsSize(150, ProjectTextCrcOffset),
+                    new WinFormsSize(150, 28),
                     (_, _) => LoadPixelRatioTemplate());
                 ratioGroupBox.Controls.Add(_btnSavePixelRatioTemplate);
                 ratioGroupBox.Controls.Add(_btnLoadPixelRatioTemplate);
