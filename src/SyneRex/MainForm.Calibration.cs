@@ -76,8 +76,8 @@ private void AddButton(string buttonName, Action buttonAction, string buttonText
 	{
 		throw new InvalidOperationException("Error: Button '" + buttonName + "' does not exist.");
 	}
-	ButtonBase val = array[0] as ButtonBase;
-	if ((object)val == null)
+	ButtonBase button = array[0] as ButtonBase;
+	if ((object)button == null)
 	{
 		throw new InvalidOperationException("Error: Control '" + buttonName + "' is not a button control.");
 	}
@@ -90,8 +90,8 @@ private void AddButton(string buttonName, Action buttonAction, string buttonText
 	{
 		buttonClickHandlers.Add(buttonName, buttonAction);
 	}
-	((Control)val).Click -= Button_Click;
-	((Control)val).Click += Button_Click;
+	((Control)button).Click -= Button_Click;
+	((Control)button).Click += Button_Click;
 }
 
 public void BindMyButtons()
@@ -524,8 +524,8 @@ private void CalibRun()
 		OpenCvSharp.Mat[] tvecs;
 		// The image size is taken from the first image, so all captures are expected to share one
 		// resolution. The returned value is the RMS reprojection error.
-		double val = OpenCvSharp.Cv2.CalibrateCamera(objPtsList, imgPtsList, calibImgs[0].Size(), cameraMatrix, distCoeffs, out rvecs, out tvecs);
-		SetStatus($"标定完成 误差={val:F6}");
+		double rmsError = OpenCvSharp.Cv2.CalibrateCamera(objPtsList, imgPtsList, calibImgs[0].Size(), cameraMatrix, distCoeffs, out rvecs, out tvecs);
+		SetStatus($"标定完成 误差={rmsError:F6}");
 	}
 	catch (Exception ex)
 	{
@@ -822,42 +822,42 @@ private void btnTestMatrixClick()
 private void CalMatrixV2W()
 {
 	// A null result from ComputeAffine leaves the stored matrix and its label unchanged.
-	OpenCvSharp.Mat val = ComputeAffine(MatrixDir.MATRIX_V2W);
-	if (val != null)
+	OpenCvSharp.Mat matrix = ComputeAffine(MatrixDir.MATRIX_V2W);
+	if (matrix != null)
 	{
 		if (affineData == null)
 		{
 			affineData = new AffineData();
 		}
-		affineData.affineMatrixVtoW = MatToList(val);
+		affineData.affineMatrixVtoW = MatToList(matrix);
 		((Control)lblMatrixV2W).Text = MatrixToLabelString(affineData.affineMatrixVtoW);
 	}
 }
 
 private void CalMatrixV2M()
 {
-	OpenCvSharp.Mat val = ComputeAffine(MatrixDir.MATRIX_V2M);
-	if (val != null)
+	OpenCvSharp.Mat matrix = ComputeAffine(MatrixDir.MATRIX_V2M);
+	if (matrix != null)
 	{
 		if (affineData == null)
 		{
 			affineData = new AffineData();
 		}
-		affineData.affineMatrixVtoM = MatToList(val);
+		affineData.affineMatrixVtoM = MatToList(matrix);
 		((Control)lblMatrixV2M).Text = MatrixToLabelString(affineData.affineMatrixVtoM);
 	}
 }
 
 private void CalMatrixW2M()
 {
-	OpenCvSharp.Mat val = ComputeAffine(MatrixDir.MATRIX_W2M);
-	if (val != null)
+	OpenCvSharp.Mat matrix = ComputeAffine(MatrixDir.MATRIX_W2M);
+	if (matrix != null)
 	{
 		if (affineData == null)
 		{
 			affineData = new AffineData();
 		}
-		affineData.affineMatrixWtoM = MatToList(val);
+		affineData.affineMatrixWtoM = MatToList(matrix);
 		((Control)lblMatrixW2M).Text = MatrixToLabelString(affineData.affineMatrixWtoM);
 	}
 }
