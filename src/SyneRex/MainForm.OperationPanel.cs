@@ -511,8 +511,7 @@ public partial class MainForm
         if (combo == null) return;
         // Type 1 falls back to index 0 when the combo has only the Momentary item. Any other type
         // value also selects index 0.
-        int index = type == 1u && combo.Items.Count > 1 ? 1 : 0;
-        combo.SelectedIndex = index;
+        combo.SelectedIndex = type == 1u && combo.Items.Count > 1 ? 1 : 0;
     }
 
     private static uint GetSelectedPhysicalButtonType(System.Windows.Forms.ComboBox combo)
