@@ -70,7 +70,7 @@ public partial class MainForm
         }
 
         // 读取原任务镜像作为真实恢复基线。
-        if (!TryReadProgramSlotImageBytes(10, out byte[] originalSlot, out string backupError))
+        if (!TryReadProgramSlotImageBytes(ProgramTestSlotIndex, out byte[] originalSlot, out string backupError))
         {
             AppMessageBox.Show(this, "无法备份槽10，函数调试没有启动：" + backupError,
                 "函数调试", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -118,7 +118,7 @@ public partial class MainForm
         _functionDebugSourceDirty = false;
         // Slot 10 is marked stopped because it now holds a freshly written task that has not been
         // started.
-        TryMarkProgramSlotStopped(10);
+        TryMarkProgramSlotStopped(ProgramTestSlotIndex);
         SetStatus($"F{function.FunctionId} 已临时装入槽10，可运行或单步调试");
         return true;
     }
@@ -140,8 +140,8 @@ public partial class MainForm
         // This text is reported only when the send itself fails, because verification then never
         // runs to fill in verifyError.
         string verifyError = "write failed";
-        if (!TrySendProgramSlotImage(10, image) ||
-            !TryVerifyProgramSlotImage(10, image, out verifyError))
+        if (!TrySendProgramSlotImage(ProgramTestSlotIndex, image) ||
+            !TryVerifyProgramSlotImage(ProgramTestSlotIndex, image, out verifyError))
         {
             error = verifyError;
             return false;
@@ -167,9 +167,9 @@ public partial class MainForm
         if (serial != null && serial.IsPortOpen && serial.IsConnected)
         {
             // The STOP payload is a single byte holding the slot number.
-            byte[] slotBuffer = { 10 };
+            byte[] slotBuffer = { ProgramTestSlotIndex };
             SendProgramControlCommand(CMD_ID_PROGRAM_STOP, slotBuffer, CMD_TIMEOUT_MS);
-            TryMarkProgramSlotStopped(10);
+            TryMarkProgramSlotStopped(ProgramTestSlotIndex);
         }
         _functionDebugActive = false;
         // A failed restore keeps the pending flag set, so the next debug start or reconnect tries
