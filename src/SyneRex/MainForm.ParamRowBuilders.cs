@@ -20,7 +20,6 @@ using System.Data.Common;
 using Dalbezo.Data;
 using Dalbezo.Accounts;
 using OpenCvSharp;
-using Sp = System.IO.Ports.SerialPort;
 
 namespace SyneRex
 {

@@ -10,29 +10,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using OpenCvSharp;
-using WinFormsAppState = System.Windows.Forms.Application;
-using WinFormsButton = System.Windows.Forms.Button;
-using WinFormsCheckBox = System.Windows.Forms.CheckBox;
-using WinFormsFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
-using WinFormsDataGridView = System.Windows.Forms.DataGridView;
-using WinFormsFormState = System.Windows.Forms.FormWindowState;
-using WinFormsDialogResult = System.Windows.Forms.DialogResult;
-using WinFormsDockStyle = System.Windows.Forms.DockStyle;
-using WinFormsFileDialog = System.Windows.Forms.FileDialog;
-using WinFormsMessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
-using WinFormsMessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using WinFormsKeys = System.Windows.Forms.Keys;
-using WinFormsLabel = System.Windows.Forms.Label;
-using WinFormsNumericUpDown = System.Windows.Forms.NumericUpDown;
-using WinFormsOpenFileDialog = System.Windows.Forms.OpenFileDialog;
-using WinFormsSaveFileDialog = System.Windows.Forms.SaveFileDialog;
-using WinFormsTextBox = System.Windows.Forms.TextBox;
-using WinFormsToolTip = System.Windows.Forms.ToolTip;
-using WinFormsColor = System.Drawing.Color;
-using WinFormsFont = System.Drawing.Font;
-using WinFormsPoint = System.Drawing.Point;
-using WinFormsSize = System.Drawing.Size;
-using WinFormsCvSize = System.Drawing.Size;
+using Point = System.Drawing.Point;
+using Size = System.Drawing.Size;
 
 namespace SyneRex
 {
@@ -649,7 +628,7 @@ namespace SyneRex
         private void ResizeStatusMenu()
         {
             _statusMenu.AutoSize = true;
-            int preferredWidth = _statusMenu.GetPreferredSize(WinFormsSize.Empty).Width;
+            int preferredWidth = _statusMenu.GetPreferredSize(Size.Empty).Width;
             _statusMenu.AutoSize = false;
             // The width is 1.5 times the auto-sized width, rounded to the nearest pixel (for
             // example 81 gives 122). AutoSize is briefly switched on only to measure, then off
@@ -813,8 +792,8 @@ namespace SyneRex
                 _btnSavePointMatrixTemplate,
                 "btnSavePointMatrixTemplate",
                 "保存点阵模板",
-                new WinFormsPoint(381, 58),
-                new WinFormsSize(115, 28),
+                new Point(381, 58),
+                new Size(115, 28),
                 (_, _) => SavePointMatrixTemplate());
             groupBoxProgramPoints.Controls.Add(_btnSavePointMatrixTemplate);
             _taskEditorWindow?.AttachPointMatrixActions(
@@ -826,7 +805,7 @@ namespace SyneRex
                 btnProgramPointReadFromMcu,
                 btnProgramPointDownloadToMcu,
                 _btnSavePointMatrixTemplate);
-            dgvProgramPoints.Dock = WinFormsDockStyle.Fill;
+            dgvProgramPoints.Dock = DockStyle.Fill;
             dgvProgramPoints.BringToFront();
 
             btnReloadDisplayNames.Visible = true;
@@ -835,16 +814,16 @@ namespace SyneRex
                 _btnSaveDisplayNameTemplate,
                 "btnSaveDisplayNameTemplate",
                 "保存模板",
-                new WinFormsPoint(10, 628),
-                new WinFormsSize(150, 28),
+                new Point(10, 628),
+                new Size(150, 28),
                 (_, _) => SaveDisplayNameTemplate());
             groupDisplayNames.Controls.Add(_btnSaveDisplayNameTemplate);
             ConfigureTemplateButton(
                 _btnReadDisplayNamesFromMcu,
                 "btnReadDisplayNamesFromMcu",
                 "从MCU读取",
-                new WinFormsPoint(170, 596),
-                new WinFormsSize(150, 28),
+                new Point(170, 596),
+                new Size(150, 28),
                 (_, _) => ReadDisplayNamesFromMcu());
             groupDisplayNames.Controls.Add(_btnReadDisplayNamesFromMcu);
 
@@ -865,15 +844,15 @@ namespace SyneRex
                     _btnSavePixelRatioTemplate,
                     "btnSavePixelRatioTemplate",
                     "保存比例模板",
-                    new WinFormsPoint(10, 122),
-                    new WinFormsSize(150, 28),
+                    new Point(10, 122),
+                    new Size(150, 28),
                     (_, _) => SavePixelRatioTemplate());
                 ConfigureTemplateButton(
                     _btnLoadPixelRatioTemplate,
                     "btnLoadPixelRatioTemplate",
                     "加载比例模板",
-                    new WinFormsPoint(170, 122),
-                    new WinFormsSize(150, 28),
+                    new Point(170, 122),
+                    new Size(150, 28),
                     (_, _) => LoadPixelRatioTemplate());
                 ratioGroupBox.Controls.Add(_btnSavePixelRatioTemplate);
                 ratioGroupBox.Controls.Add(_btnLoadPixelRatioTemplate);
@@ -903,11 +882,11 @@ namespace SyneRex
         }
 
         private static void ConfigureTemplateButton(
-            WinFormsButton button,
+            Button button,
             string name,
             string text,
-            WinFormsPoint location,
-            WinFormsSize size,
+            Point location,
+            Size size,
             EventHandler handler)
         {
             button.Name = name;

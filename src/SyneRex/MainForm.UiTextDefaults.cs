@@ -14,7 +14,6 @@ using Dalbezo.Data;
 using Dalbezo.Accounts;
 using System.ComponentModel.Design;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
-using VideoCapthousePixelFormats = OpenCvSharp.VideoCaptureProperties;
 namespace SyneRex
 {
     public partial class MainForm : Form

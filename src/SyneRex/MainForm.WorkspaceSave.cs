@@ -6,48 +6,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using DesktopProcess = System.Diagnostics.Process;
-using DesktopRectangle = System.Drawing.Rectangle;
-using DesktopPen = System.Drawing.Pen;
-using DesktopPoint = System.Drawing.Point;
-using DesktopColor = System.Drawing.Color;
-using DesktopBitmap = System.Drawing.Bitmap;
-using DesktopImage = System.Drawing.Image;
-using DesktopGraphics = System.Drawing.Graphics;
-using DesktopKeyEventArgs = System.Windows.Forms.KeyEventArgs;
-using DesktopPreviewKeyDownEventArgs = System.Windows.Forms.PreviewKeyDownEventArgs;
-using DesktopFormClosingEventArgs = System.Windows.Forms.FormClosingEventArgs;
-using DesktopFormClosedEventArgs = System.Windows.Forms.FormClosedEventArgs;
-using DesktopHtmlElementEventArgs = System.Windows.Forms.HtmlElementEventArgs;
-using DesktopWidgetHost = System.Windows.Forms.Form;
-using DesktopMouseButtons = System.Windows.Forms.MouseButtons;
-using DesktopDialogResult = System.Windows.Forms.DialogResult;
-using DesktopCursor = System.Windows.Forms.Cursor;
-using DesktopKeys = System.Windows.Forms.Keys;
-using DesktopCheckState = System.Windows.Forms.CheckState;
-using DesktopRadioButton = System.Windows.Forms.RadioButton;
-using DesktopLabel = System.Windows.Forms.Label;
-using DesktopGroupBox = System.Windows.Forms.GroupBox;
-using DesktopButton = System.Windows.Forms.Button;
-using DesktopTreeNode = System.Windows.Forms.TreeNode;
-using DesktopSplitterPanel = System.Windows.Forms.SplitterPanel;
-using DesktopToolStripItemClickedEventHandler = System.Windows.Forms.ToolStripItemClickedEventHandler;
-using DesktopProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using DesktopNumericUpDown = System.Windows.Forms.NumericUpDown;
-using DesktopListBox = System.Windows.Forms.ListBox;
-using DesktopDataGridView = System.Windows.Forms.DataGridView;
-using DesktopDataTable = System.Data.DataTable;
-using DesktopComboBox = System.Windows.Forms.ComboBox;
-using DesktopToolStripButton = System.Windows.Forms.ToolStripButton;
-using DesktopTextBox = System.Windows.Forms.TextBox;
-using DesktopTableLayoutPanel = System.Windows.Forms.TableLayoutPanel;
-using DesktopCheckBox = System.Windows.Forms.CheckBox;
-using DesktopFlowDirection = System.Windows.Forms.FlowDirection;
-using DesktopEventHandler = System.EventHandler;
 
 namespace SyneRex
 {
-    public partial class MainForm : DesktopWidgetHost
+    public partial class MainForm : Form
     {
         /// <summary>
         /// Called after the database save succeeds. Machine scope, or having no baseline yet, takes
@@ -97,7 +59,7 @@ namespace SyneRex
         async Task<bool> ShowWorkspaceSaveAsync(ProgramDataScope scope, bool closing = false)
         {
             using var dialog = new ProgramSaveDialog(scope, serial?.IsConnected ?? false, closing);
-            if (dialog.ShowDialog(this) != DesktopDialogResult.OK || dialog.Request is not { } request) return false;
+            if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Request is not { } request) return false;
             // The finally block resets this flag, so a later ordinary save never exits
             // configuration mode.
             _workspaceExitAfterSave = closing;
@@ -315,8 +277,8 @@ namespace SyneRex
             using var dialog = new ProgramCloseDialog(template: false);
             return dialog.ShowDialog(this) switch
             {
-                DesktopDialogResult.Yes => await ShowWorkspaceSaveAsync(ProgramDataScope.Machine, closing: true),
-                DesktopDialogResult.No => true,
+                DialogResult.Yes => await ShowWorkspaceSaveAsync(ProgramDataScope.Machine, closing: true),
+                DialogResult.No => true,
                 _ => false,
             };
         }
@@ -340,11 +302,11 @@ namespace SyneRex
             });
             scope.SelectedIndex = 0;
             dialog.Padding = new Padding(16);
-            var next = WorkspaceDialogUi.Button(AppLocalization.Text("下一步", "Next"), (_, _) => dialog.DialogResult = DesktopDialogResult.OK);
+            var next = WorkspaceDialogUi.Button(AppLocalization.Text("下一步", "Next"), (_, _) => dialog.DialogResult = DialogResult.OK);
             next.Dock = DockStyle.Bottom;
             dialog.Controls.Add(scope);
             dialog.Controls.Add(next);
-            if (dialog.ShowDialog(this) != DesktopDialogResult.OK) return;
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
             // These case numbers must follow the order of the items added to the combo box above.
             switch (scope.SelectedIndex)
             {
