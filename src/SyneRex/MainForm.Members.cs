@@ -52,19 +52,19 @@ public partial class MainForm
 
     private string GetOptionalOperationField(string name, string fallback = "0") => GetSummaryParam(name, fallback, ref _operationSummaryContext);
     private string FormatProgramLabeledValue(string zh, string en, string value) => FormatSummaryItem(zh, en, value, ref _operationSummaryContext);
-    private static string RequireJoin(params string[] values) => JoinSummaryItems(values);
+    private static string JoinProgramSummaryItems(params string[] values) => JoinSummaryItems(values);
     private string FormatProgramUnitValue(string value, string unit) => FormatSummaryValueWithUnit(value, unit, ref _operationSummaryContext);
-    private string RequireProgramDelayParameterText(string name, string zh, string en, string unit = "", string fallback = "0") => FormatSummaryParam(name, zh, en, unit, fallback, ref _operationSummaryContext);
-    private string RequireProgramDecimalParameterText(string name = "compensation_id", string fallback = NoCompensationIdText) => FormatSummaryCompensation(name, fallback, ref _operationSummaryContext);
-    private string BuildProgramLocationRefSummary() => FormatSummaryPoint(ref _operationSummaryContext);
+    private string FormatProgramParameterSummary(string name, string zh, string en, string unit = "", string fallback = "0") => FormatSummaryParam(name, zh, en, unit, fallback, ref _operationSummaryContext);
+    private string BuildProgramCompensationSummary(string name = "compensation_id", string fallback = NoCompensationIdText) => FormatSummaryCompensation(name, fallback, ref _operationSummaryContext);
+    private string BuildProgramPointSummary() => FormatSummaryPoint(ref _operationSummaryContext);
     private string BuildProgramMotorSummary() => FormatSummaryMotor(ref _operationSummaryContext);
-    private string RequireProgramPositiveDecimalParameterText(string name = "acceleration_steps_s2", string zh = "加速度", string en = "Accel") => FormatSummaryAcceleration(name, zh, en, ref _operationSummaryContext);
+    private string BuildProgramAccelerationSummary(string name = "acceleration_steps_s2", string zh = "加速度", string en = "Accel") => FormatSummaryAcceleration(name, zh, en, ref _operationSummaryContext);
     private string BuildProgramXyzSummary(bool includeOptionalR = true) => FormatSummaryCoordinates(includeOptionalR, ref _operationSummaryContext);
-    private string GetProgramMotorMoveModeSummaryText() => FormatSummarySafeZ(ref _operationSummaryContext);
-    private string RequireProgramBinaryValueText(string valueName = "io_value", string fallback = "0") => FormatSummaryOutput(valueName, fallback, ref _operationSummaryContext);
+    private string BuildProgramSafeZSummary() => FormatSummarySafeZ(ref _operationSummaryContext);
+    private string BuildProgramOutputSummary(string valueName = "io_value", string fallback = "0") => FormatSummaryOutput(valueName, fallback, ref _operationSummaryContext);
     private string BuildProgramConditionSummary() => FormatSummaryInputCondition(ref _operationSummaryContext);
     private string BuildProgramFlowTargetSummary() => FormatSummaryJumpTarget(ref _operationSummaryContext);
-    private string BuildHomeAxisHeadlineText(string fallback) => FormatSummaryHomeMode(fallback, ref _operationSummaryContext);
+    private string BuildProgramHomeModeSummary(string fallback) => FormatSummaryHomeMode(fallback, ref _operationSummaryContext);
 
     private void AppendInterpolationTableWarning(string name, uint rate, uint acceleration, List<string> sections)
     {
