@@ -798,17 +798,17 @@ namespace SyneRex
                     ? LocalText($"切换到“{modeName}”后将有 {_programModeCompatibilityIssues.Count} 条不兼容指令。允许切换，但修正这些指令前不能保存并下载。", $"Switching to '{modeName}' will leave {_programModeCompatibilityIssues.Count} incompatible operation(s). Switching is allowed, but save + download will be rejected until they are corrected.")
                 : LocalText($"当前 M0-M3 模式为“{modeName}”，检测到 {_programModeCompatibilityIssues.Count} 条不兼容指令。系统运行已锁定。", $"The current M0-M3 mode is '{modeName}'. {_programModeCompatibilityIssues.Count} incompatible operation(s) were found, so system run is locked.");
             var lines = new List<string> { heading, string.Empty };
-            // At most 20 issues are listed, and the rest are summarised as
+            // At most ListedDetailLineLimit (20) issues are listed, and the rest are summarised as
             // a count, so 25 issues show 20 lines and then "+ 5 more". Row numbers are shown
             // 1-based.
-            foreach (var issue in _programModeCompatibilityIssues.Take(20))
+            foreach (var issue in _programModeCompatibilityIssues.Take(ListedDetailLineLimit))
             {
                 var section = issue.FunctionId == null ? LocalText("主程序", "Main") : $"F{issue.FunctionId.Value}";
                 lines.Add($"{GetProgramSlotDisplayName(issue.SlotIndex)} / {section} / {LocalText("第", "row ")}{issue.RowIndex + 1}: {issue.OperationType} - {issue.Reason}");
             }
-            if (_programModeCompatibilityIssues.Count > 20)
+            if (_programModeCompatibilityIssues.Count > ListedDetailLineLimit)
             {
-                lines.Add(LocalText($"……另有 {_programModeCompatibilityIssues.Count - 20} 条未显示", $"...+ {_programModeCompatibilityIssues.Count - 20} more"));
+                lines.Add(LocalText($"……另有 {_programModeCompatibilityIssues.Count - ListedDetailLineLimit} 条未显示", $"...+ {_programModeCompatibilityIssues.Count - ListedDetailLineLimit} more"));
             }
             lines.Add(string.Empty);
             lines.Add((rejectSave || switchWarning)

@@ -382,10 +382,10 @@ private void ApplyProjectDefaultProgramMetadata(
             {
                 mismatchedRows.Add(index);
                 mismatchedRowCount++;
-                // At most 20 detail lines are listed. The cap counts
+                // At most ListedDetailLineLimit detail lines are listed. The cap counts
                 // every message in the shared list, including row-count messages, and any rows
                 // beyond it are summarised once after the loop.
-                if (mismatchMessages.Count < 20)
+                if (mismatchMessages.Count < ListedDetailLineLimit)
                 {
                     string localType = NormalizeProgramOperationType(localSlot.Operations[index].Type);
                     string mcuType = NormalizeProgramOperationType(mcuSlot.Operations[index].Type);
@@ -403,7 +403,7 @@ private void ApplyProjectDefaultProgramMetadata(
         {
             rowCountMismatchCount++;
             _programLabelMismatchSlots.Add(slotIndex);
-            if (mismatchMessages.Count < 20)
+            if (mismatchMessages.Count < ListedDetailLineLimit)
             {
                 mismatchMessages.Add(LocalText(
                     $"{GetProgramSlotStatusName(slotIndex)} 行数不一致：本地 {localSlot.Operations.Count} 行，MCU {mcuSlot.Operations.Count} 行",
@@ -421,13 +421,13 @@ private void ApplyProjectDefaultProgramMetadata(
         _programSlots[slotIndex] = mcuSlot;
         matchedProgramSlots.Add(slotIndex);
     }
-    // The overflow figure assumes exactly 20 rows were listed. With a cap of 8
+    // The overflow figure assumes exactly ListedDetailLineLimit rows were listed. With a cap of 8
     // and 11 differing rows, the message reports 3 more.
-    if (mismatchedRowCount > 20)
+    if (mismatchedRowCount > ListedDetailLineLimit)
     {
         mismatchMessages.Add(LocalText(
-            $"另有 {mismatchedRowCount - 20} 行指令不一致未列出",
-            $"{mismatchedRowCount - 20} additional differing instruction row(s) are not shown"));
+            $"另有 {mismatchedRowCount - ListedDetailLineLimit} 行指令不一致未列出",
+            $"{mismatchedRowCount - ListedDetailLineLimit} additional differing instruction row(s) are not shown"));
     }
 }
 private static ProgramSlotModel BuildProgramSlotModelFromFileItem(ProgramSlotFileItem slotItem, int fallbackSlotIndex)

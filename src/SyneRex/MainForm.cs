@@ -186,6 +186,9 @@ public partial class MainForm : Form
     private const int DisplayXNameCount = 41;
     private const int DisplayMotorNameCount = 8;
     private const int ProgramVariableCount = 20;
+    /// <summary>How many detail lines a mismatch or compatibility message lists before it
+    /// summarises the rest as a count.</summary>
+    private const int ListedDetailLineLimit = 20;
     /// <summary>
     /// This is the last of the 20 regular variable indices (0..19).
     /// </summary>
