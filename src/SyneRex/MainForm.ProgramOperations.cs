@@ -506,8 +506,8 @@ namespace SyneRex
             // The motion UI is first filled from defaults; later loads may update it.
             UpdateMotionSystemUi(CreateDefaultMotionSystemConfig(), true);
             LoadRoisFromDatabase();
-            LoadAffineFromDatabase();
             InitAffineGrid();
+            LoadAffineFromDatabase();
             InitRoiGrid();
             InitPropertyGridRoiRule();
             InitRoiBinding();

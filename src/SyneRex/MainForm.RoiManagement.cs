@@ -198,19 +198,19 @@ namespace SyneRex
             // Area and aspect are floored at 1 and 0.01 so a degenerate selection still gives a
             // positive range.
             double area = Math.Max(1.0, f.Area);
-            // Min and max are both the measured value times 1, so the range has zero width until
-            // the factors are changed.
-            rule.MinArea = area * 1;
-            rule.MaxArea = area * 1;
+            // Min and max are the measured value less and plus 10 %, so a later frame of the same
+            // part still passes.
+            rule.MinArea = area * 0.9;
+            rule.MaxArea = area * 1.1;
 
             rule.EnableCircularity = true;
-            // Only a lower circularity bound is set, equal to the measured value.
-            rule.MinCircularity = Math.Max(0.0, f.Circularity * 1);
+            // Only a lower circularity bound is set, 10 % under the measured value.
+            rule.MinCircularity = Math.Max(0.0, f.Circularity * 0.9);
 
             rule.EnableAspectRatio = true;
             double aspect = Math.Max(0.01, f.Aspect);
-            rule.MinAspect = aspect * 1;
-            rule.MaxAspect = aspect * 1;
+            rule.MinAspect = aspect * 0.9;
+            rule.MaxAspect = aspect * 1.1;
 
             rule.StandardCenterX = f.Center.X;
             rule.StandardCenterY = f.Center.Y;

@@ -27,8 +27,10 @@ namespace SyneRex
             {
                     ApplicationConfiguration.Initialize();
 
-                    NativeMethods.SetDllDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Runtime"));
+                    // SetDllDirectory keeps one folder, so Runtime is set last; the application's own
+                    // folder is searched first anyway.
                     NativeMethods.SetDllDirectory(AppDomain.CurrentDomain.BaseDirectory);
+                    NativeMethods.SetDllDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Runtime"));
 
                     string dataDir = AppPaths.DataDirectory;
                     if (!Directory.Exists(dataDir))

@@ -271,6 +271,11 @@ public sealed class VisionWindowTests : IDisposable
         Assert.True(roi.Feature.Passed, roi.Feature.FailReason);
         Assert.Equal(0, roi.Feature.OffsetX, 6);
 
+        // The same bar seen a little larger on the next frame still passes.
+        window.EnableVision(Frame("larger", 100, 100, 122, 61));
+        window.Click("btnEvaluateRoi");
+        Assert.True(roi.Feature.Passed, roi.Feature.FailReason);
+
         // A longer bar on the next frame.
         window.EnableVision(Frame("longer", 100, 100, 140));
         window.Click("btnEvaluateRoi");

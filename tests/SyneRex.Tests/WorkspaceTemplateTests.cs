@@ -359,11 +359,15 @@ public sealed class WorkspaceTemplateTests
             first.Run("btnCalAffineMatrixClick");
             ((TextBox)Get(form, "txtRatioPixels")!).Text = "100";
             ((TextBox)Get(form, "txtRatioPulses")!).Text = "250";
+            // As a whole-machine template download keeps them.
+            first.Run("SaveHostMachineConfigurationToDatabase");
             Assert.True(SaveWorkspace(form, ProgramDataScope.Machine, false),
                 string.Join(" / ", first.Dialogs));
         }
 
         using var next = Opened(standIn, machine);
+        // The window shows the saved calibration points as it opens.
+        Assert.Equal(300d, Convert.ToDouble(((DataGridView)Get(next.Form, "dgvMatrixPoints")!).Rows[5].Cells["Vx"].Value));
         Assert.True(Finish((Task<bool>)Call(next.Form, "LoadWorkspaceProgramAsync", new ProgramLoadRequest(ProgramDataScope.Machine, ProgramLoadSource.Database), false)!),
             string.Join(" / ", next.Dialogs));
         VisionROIDefine roi = Assert.Single(((IEnumerable)Get(next.Form, "roiList")!).Cast<VisionROIDefine>());
